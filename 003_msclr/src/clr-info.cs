@@ -1,0 +1,1 @@
+[assembly: System.Runtime.CompilerServices.AssemblyVersion("0.0.0.0")]

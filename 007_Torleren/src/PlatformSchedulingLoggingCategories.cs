@@ -1,0 +1,5 @@
+public class PlatformSchedulingLoggingCategories
+{
+    // Fields
+    public const string Scheduling = "Scheduling";
+}

@@ -1,0 +1,27 @@
+namespace JaldeMex.Alarm.Client.Model.Interfaces
+{
+    /// <summary>
+    /// Unknown is -1, so Active is 0 and the later values count up from there.
+    /// </summary>
+    public enum AlarmDisplayType
+    {
+        Unknown = -1,
+        Active,
+        Unacknowledged,
+        Acknowledged,
+        Disabled,
+        Configured,
+        HardwareActive,
+        HardwareUnacknowledged,
+        HardwareAcknowledgedOn,
+        HardwareDisabled,
+        HardwareConfigured,
+
+        Summary,
+        On,
+        Off,
+        HardwareOn,
+        HardwareOff,
+        SOE
+    }
+}

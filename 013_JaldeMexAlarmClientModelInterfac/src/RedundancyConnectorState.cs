@@ -1,0 +1,17 @@
+namespace JaldeMex.Alarm.Client.Model.Interfaces
+{
+    /// <summary>
+    /// State of a connector/cluster instance.
+    /// </summary>
+    public enum RedundancyConnectorState
+    {
+        /// <summary>
+        /// Order runs from no connection, to one node connected, to a redundant pair.
+        /// </summary>
+        Disconnected,
+
+        Connected,
+
+        Redundant
+    }
+}
