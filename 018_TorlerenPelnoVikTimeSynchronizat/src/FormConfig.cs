@@ -755,6 +755,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 						{
 							f.ShowDialog();
 						}
+						// Mono disables the form while the box is shown, so the controls are brought up to date again.
+						UpdateUI();
 						finishInput = true;
 					}
 				}

@@ -125,7 +125,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
             var system = Environment.OSVersion;
 
-            if (!system.Platform.Equals(PlatformID.Win32NT))
+            if (!system.Platform.Equals(PlatformID.Win32NT) && !system.Platform.Equals(PlatformID.Unix))
             {
                 UserInterface.ShowMessage(GetLocalizedString("IncompatibleOS"), GetLocalizedString("IncompatibleOSMessage"), MessageBoxIcon.Error);
                 return;

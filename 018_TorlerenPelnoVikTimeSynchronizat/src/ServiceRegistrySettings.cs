@@ -257,6 +257,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 					{
 						object ovalue;
 						ovalue = key.GetValue(settingKeyName);
+						key.Close();
 						if (ovalue != null)
 						{
 							value = ovalue.ToString();
@@ -301,6 +302,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 					if (key != null)
 					{
 						key.SetValue(settingKeyName, value, kind);
+						key.Close();
 					}
 				}
 				catch (ObjectDisposedException e)
