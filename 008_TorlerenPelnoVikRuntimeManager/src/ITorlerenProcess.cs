@@ -43,46 +43,4 @@ namespace Torleren.PelnoVik.RuntimeManager
         OpcDaServer = 2
     }
 
-    /// <summary>
-    /// One supervised runtime process that the supervisor can start, stop, restart and query.
-    /// </summary>
-    public interface ITorlerenProcess
-    {
-        event MessageReceivedEventHandler InstanceMessageReceived;
-
-        ProcessStatus ProcessStatus { get; }
-        object Identity { get; }
-        int ProcessID { get; }
-        string ProcessIDString { get; }
-        /// <summary>
-        /// ProcessID may change on restart, so this keeps an earlier identifier separately.
-        /// </summary>
-        int SavedProcessID { get; }
-        string CPUs { get; }
-        bool ProcessRunning { get; }
-        bool AttachedProcess { get; }
-        string ProjectName { get; }
-        DateTime CompileTime { get; }
-        DateTime StartTime { get; }
-        string TypeString { get; }
-        TorlerenComponent[] Components { get; }
-        string ComponentString { get; }
-        /// <summary>
-        /// Settable so the supervisor can mark a process for restart; ShouldAutoRestart is
-        /// read-only.
-        /// </summary>
-        bool RestartFlag { get; set; }
-        bool ShouldAutoRestart { get; }
-
-        // Need to know the process type for debugging purposes
-        TorlerenProcessType ProcessType { get; }
-
-        void Restart();
-        void Start();
-        void Stop();
-        bool Contains(TorlerenComponent[] components);
-        void ShowKernel();
-        void DumpKernel();
-        void ReloadRDB();        
-    }
 }

@@ -171,6 +171,8 @@ namespace Torleren.PelnoVik.RuntimeManager
                 // only forwards its arguments and exits.
                 using (Mutex singleInstanceMutex   = new Mutex(true, singleInstanceMutexName, out ownership ))
                 {
+                    // A named mutex does not reach other processes under Mono; the first instance's window does.
+                    ownership = ownership && InterOpUtil.FindWindow(null, "PelnoVikRuntimeManagerSingleInstanceHiddenWindow") == IntPtr.Zero;
                     if( ownership )
                     {
                         Instance.commandLineArgs = args;

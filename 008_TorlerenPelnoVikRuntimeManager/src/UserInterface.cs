@@ -6,10 +6,7 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using System.Diagnostics;
-using Torleren.PelnoVik.Contracts.RuntimeConfiguration;
 using Torleren.PelnoVik.InterProcessComms;
-using Torleren.PelnoVik.Authorization.V7;
-using Torleren.PelnoVik.Contracts.RuntimeManager.Properties;
 using System.Drawing;
 
 namespace Torleren.PelnoVik.RuntimeManager
