@@ -101,10 +101,14 @@ namespace Torleren.PelnoVik.InterProcessComms
             MessageReceived = null;
         }
 
+        /// <summary>
+        /// Closes the window to other processes. The handle is released rather than destroyed (Mono
+        /// cannot destroy a window that belongs to no control); it ends with the process.
+        /// </summary>
         public void ShutDown()
         {
             _endpoint.Dispose();
-            DestroyHandle();
+            ReleaseHandle();
         }
 
         protected void addChannel(int processId, IntPtr channelHandle)
