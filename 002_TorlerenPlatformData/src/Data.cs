@@ -439,9 +439,15 @@ namespace Torleren.Platform.Data
 				public int NumericPrecision { get; set; }
 				public int NumericScale { get; set; }
 
+				/// <summary>The text width used when the [SQL] TextColWidth setting cannot be read.</summary>
+				public const int TypeCodeTextMaximalLegacyWidth = 0xA6A;
+
+				/// <summary>The timestamp format used when the [SQL] DefaultTimestampFormat setting cannot be read.</summary>
+				public const string DefaultTimestampLegacyFormat = "s";
+
 				public Column(string strColumnName, string strNETDBTypeName,
-							  System.Type nETType, int nColumnSize, int nNumericPrecision,
-							  int nNumericScale)
+							  System.Type nETType, int nColumnSize = -1, int nNumericPrecision = -1,
+							  int nNumericScale = -1)
 				{
 					this.ColumnName = strColumnName;
 					this.NETDBTypeName = strNETDBTypeName;

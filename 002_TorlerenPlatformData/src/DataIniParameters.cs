@@ -11,6 +11,10 @@ namespace Torleren.Platform.Data
         private const int ERR = 1;
         private const int WRONGARG = 2;
 
+        public const string GROUP_SQL = "SQL";
+        public const string PARAM_TEXT_COL_WIDTH = "TextColWidth";
+        public const string PARAM_DEFAULT_TIMESTAMP_FORMAT = "DefaultTimestampFormat";
+
         /// <summary>
         /// One named setting within a group, as read from the INI file; the typed value lives in
         /// the DataIniParamWithValue subclasses.

@@ -118,6 +118,126 @@ namespace Torleren.Platform.Data
 
   #endregion
 
+  #region The names the callers use for the codes above
+
+  // Each name below carries the value of the DataErrorCode, DataInfoType or DataTraceLevel of the
+  // same meaning, so every caller hands back the same numbers and error texts.
+
+  // The data manager's names for the error codes.
+  public enum DataError
+  {
+    eDataNoError = DataErrorCode.eDataErrorNoError,
+    eDataInternalError = DataErrorCode.eDataErrorGeneralSoftware,
+    eDataRegistrationProblem = DataErrorCode.eDataErrorGeneralSoftware,
+    eDataWrongParameter = DataErrorCode.eDataErrorWrongArgument,
+    eDataConnectionStillOpen = DataErrorCode.eDataErrorConnectionStillActive,
+    eDataWrongHandle = DataErrorCode.eDataErrorConnectionNotExists,
+    eDataIniTooManyConnections = DataErrorCode.eDataErrorTooManyConnections,
+    eDataEndOfData = DataErrorCode.eDataErrorRecordsetEndOfData,
+    eDataIniTooManyRecordsets = DataErrorCode.eDataErrorRecordsetsSizeExceeded
+  };
+
+  // The connection proxy's names for the error codes.
+  public enum kDataErrors
+  {
+    kNoError = DataErrorCode.eDataErrorNoError,
+    kUnkonwn = DataErrorCode.eDataErrorGeneralSoftware,
+    kNoManager = DataErrorCode.eDataErrorGeneralSoftware,
+    kInputOutsideLimits = DataErrorCode.eDataErrorWrongArgument,
+    kNoResources = DataErrorCode.eDataErrorNoMemory,
+    kInvalidHandle = DataErrorCode.eDataErrorConnectionNotExists,
+    kNoProxy = DataErrorCode.eDataErrorRecordsetNotExists,
+    kEndOfFile = DataErrorCode.eDataErrorRecordsetEndOfData,
+    kNoCache = DataErrorCode.eDataErrorRecordsetIsClosed,
+    kNotFound = DataErrorCode.eDataErrorDataDeviceRecordNotFound,
+    kUsedSqlRecordsetGetMaxRows = DataErrorCode.eDataErrorMixingNewAndOldCalls,
+    kUsedSqlRecordsetGetCurrentRow = DataErrorCode.eDataErrorMixingNewAndOldCalls,
+    kUsedSqlRecordsetGetValue = DataErrorCode.eDataErrorMixingNewAndOldCalls,
+    /// <summary>
+    /// Not an error: the call succeeded and the caller must drop the handle it used.
+    /// </summary>
+    kProxyNeedsInvalidation = DataErrorCode.eDataErrorMixingNewAndOldCalls + 1
+  };
+
+  // The recordset proxies' names for the error codes.
+  public static class ProxyError
+  {
+    public const int CIE_OK = (int)DataErrorCode.eDataErrorNoError;
+    public const int CIE_FEATURE_NOT_SUPPORTED = (int)DataErrorCode.eDataErrorGeneralSoftware;
+    public const int CIE_PROVIDER_ERROR = (int)DataErrorCode.eDataErrorDBError;
+    public const int FMC_ProxyCanceled = (int)DataErrorCode.eDataErrorUserCanceledOperation;
+    public const int CIE_END_OF_DATASET = (int)DataErrorCode.eDataErrorRecordsetEndOfData;
+    public const int CIE_FIELD_NAME_UNDEFINED = (int)DataErrorCode.eDataErrorRecordsetFieldNotFound;
+  }
+
+  // The table cache's names for the error codes.
+  public enum DataErrorCodes
+  {
+    DataErrorNone = DataErrorCode.eDataErrorNoError,
+    DataErrorNullPointer = DataErrorCode.eDataErrorGeneralSoftware,
+    DataErrorNull = DataErrorCode.eDataErrorGeneralSoftware,
+    DataErrorInvalidTraceLevel = DataErrorCode.eDataErrorWrongArgument,
+    DataErrorString = DataErrorCode.eDataErrorWrongArgument,
+    DataErrorMissingObject = DataErrorCode.eDataErrorRecordsetNotExists,
+    DataErrorColumnInfo = DataErrorCode.eDataErrorRecordsetFieldNotFound,
+    DataErrorContextInvalidState = DataErrorCode.eDataErrorDataInconsistent,
+    DataErrorDiffInfoSameAttJust = DataErrorCode.eDataErrorDataInconsistent
+  };
+
+  // The data manager's names for the Info types.
+  public enum DataInfo
+  {
+    eConnectString = DataInfoType.eDataInfoConnect,
+    eLastCommand = DataInfoType.eDataInfoSelect,
+    eIsDevice = DataInfoType.eDataInfoFile,
+    eHasRows = DataInfoType.eDataInfoFormat,
+    eRecordsAffected = DataInfoType.eDataInfoHandle,
+    eConnectionState = DataInfoType.eDataInfoState,
+    estoredRecordset = DataInfoType.eDataInfoDefConnection,
+    eProvider = DataInfoType.eDataInfoTransaction
+  };
+
+  public static class DataConstants
+  {
+    // The connection proxy's names for the Info types.
+    public enum SQLINFO
+    {
+      CONNECT = DataInfoType.eDataInfoConnect,
+      SELECT = DataInfoType.eDataInfoSelect,
+      FILE = DataInfoType.eDataInfoFile,
+      MAXROWS = DataInfoType.eDataInfoFormat,
+      CURRENTROW = DataInfoType.eDataInfoHandle,
+      CONNECTSTATE = DataInfoType.eDataInfoState,
+      VALUE = DataInfoType.eDataInfoDefConnection,
+      COMMIT = DataInfoType.eDataInfoTransaction
+    };
+  }
+
+  public enum kDataTraceType
+  {
+    kDataTraceAllOff = DataTraceLevel.eDataTraceNoTracing
+  };
+
+  // Whether a recordset field is null, as FieldIsNull hands it back.
+  public enum DataIIDXIsNull
+  {
+    eDataIIDXNoIsNotNull = 0,
+    eDataIIDXYesIsNull = 1
+  };
+
+  // The names of the script functions a call comes from (DataTaskBuffer.FunctionName).
+  public static class Constants
+  {
+    public static class FunctionName
+    {
+      public const string SQLNext = "SQLNext";
+      public const string SQLEnd = "SQLEnd";
+      public const string SQLDeviceNext = "SQLDeviceNext";
+    }
+  }
+
+  #endregion
+
   // Delegate used to implement DataManager::DoSomethingEx
   public delegate int DataUnManagedCallbackHandler(DataTaskBufferBase operationContext);
 }

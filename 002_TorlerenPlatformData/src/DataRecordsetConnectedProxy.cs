@@ -12,6 +12,9 @@ namespace Torleren.Platform.Data
     /// </summary>
     public class DataRecordsetConnectedProxy : DataRecordsetProxy
     {
+        /// <summary>The cache key of a recordset's first row.</summary>
+        public const long FirstRow = 0;
+
         #region constructor
 
         /// <summary>
