@@ -60,7 +60,8 @@ namespace Tests.RuntimeManager
 
         public void Dispose()
         {
-            foreach (string file in Directory.GetFiles(Path.Combine(Folder, "ipc"), "process-*"))
+            string messages = Path.Combine(Folder, "ipc");
+            foreach (string file in Directory.Exists(messages) ? Directory.GetFiles(messages, "process-*") : new string[0])
             {
                 try
                 {

@@ -17,7 +17,7 @@ namespace Tests.TimeSync
             if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
                 return;
             int number = 100 + Process.GetCurrentProcess().Id % 800;
-            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + number + " -nolisten tcp -terminate") { UseShellExecute = false });
+            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + number + " -nolisten tcp") { UseShellExecute = false });
             AppDomain.CurrentDomain.ProcessExit += (s, e) => _xvfb.Kill();
             StandIns.WaitFor(() => File.Exists("/tmp/.X11-unix/X" + number));
             Environment.SetEnvironmentVariable("DISPLAY", ":" + number);
