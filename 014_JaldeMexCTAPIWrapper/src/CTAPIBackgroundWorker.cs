@@ -162,7 +162,7 @@ namespace JaldeMex.CTAPIWrapper
         }
 
 
-        public virtual CTAPIGetTableTask GetTable(string tableName, string Filter, String Cluster, string[] Fields)
+        public virtual CTAPIGetTableTask GetTable(string tableName, string Filter, String Cluster, params string[] Fields)
         {
             var task = new CTAPIGetTableTask(this, Queue, tableName, Filter, Cluster, Fields, (t) =>
             {

@@ -19,11 +19,11 @@ namespace JaldeMex.CTAPIWrapper
         /// below the base gives a negative value that matches no named member, and the cast never
         /// throws for unnamed values.
         /// </summary>
-        public static CT_API_ERROR Win32ToCtError(int errorCode)
+        public static CT_ERROR Win32ToCtError(int errorCode)
         {
             // Plain int subtraction in an unchecked context cannot throw; a result with no
             // matching member is returned as an unnamed enum value rather than rejected.
-            return (CT_API_ERROR)(errorCode - ERROR_USER_DEFINED_BASE);
+            return (CT_ERROR)(errorCode - ERROR_USER_DEFINED_BASE);
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace JaldeMex.CTAPIWrapper
         /// table task compares converted errors against these members. Gaps in the numbering (270,
         /// 330 to 335, 397 to 399) are left as they stand.
         /// </summary>
-        public enum CT_API_ERROR
+        public enum CT_ERROR
         {
             // general errors
             CT_ERROR_NO_ERROR = 0,           /* no error is returned */
@@ -75,6 +75,7 @@ namespace JaldeMex.CTAPIWrapper
             CT_ERROR_FLOAT_TRAP = 287,          /* trap which may signify plc/driver is not connected */
             CT_ERROR_OUT_OF_BUFFERS = 288,          /* whilst in async the function ran out of buffers and so didn't execute. */
             CT_ERROR_NAME_NO_EXIST = 289,          /* file or directory not found */
+            CT_ERROR_CANNOT_CONVERT_NAME = CT_ERROR_NAME_NO_EXIST,  /* a table, object or property name that cannot be resolved */
             CT_ERROR_NOT_FINISHED = 290,          /* the thread blocked as a result of an async function call */
             CT_ERROR_FILE_NOT_TORLEREN = 291,          /* file was not created by torleren */
             CT_ERROR_INVALID_FUNCTION = 292,          /* function is invalid */

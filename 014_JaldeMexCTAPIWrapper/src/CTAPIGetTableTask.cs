@@ -135,7 +135,7 @@ namespace JaldeMex.CTAPIWrapper
         private void TableClose()
         {
             // If the operation was not canceled...
-            if (this.Error != (int)CTAPIErrors.CT_API_ERROR.CT_ERROR_CANCELED)
+            if (this.Error != (int)CTAPIErrors.CT_ERROR.CT_ERROR_CANCELED)
             {
                 // A zero return from the close signals failure.
                 int returnValue = CTAPI.ctFindClose(TableHandle);
@@ -192,7 +192,7 @@ namespace JaldeMex.CTAPIWrapper
                 // Store the error flag.
                 this.Error = Marshal.GetLastWin32Error();
                 // End of the table is not a real error.
-                if (CTAPIErrors.Win32ToCtError(this.Error) == CTAPIErrors.CT_API_ERROR.CT_ERROR_OBJECT_NOT_FOUND)
+                if (CTAPIErrors.Win32ToCtError(this.Error) == CTAPIErrors.CT_ERROR.CT_ERROR_OBJECT_NOT_FOUND)
                 {
                     this.Error = 0;
                     this.Result = true;

@@ -18,7 +18,7 @@ namespace JaldeMex.CTAPIWrapper
         /// </summary>
         /// <param name="functionName">The name of the Cicode function.</param>
         /// <param name="args">All the arguments the function needs. Use a null value if a parameter is not required, object will be used if possible: Object.Empty doesn't exist.</param>
-        public CicodeFunctionDefinition(string functionName, IConvertible[] args)
+        public CicodeFunctionDefinition(string functionName, params IConvertible[] args)
         {
             this.FunctionName = functionName;
             this.Parameters = args;
