@@ -1,7 +1,6 @@
 using Torleren.Platform.Tasks;
 using JaldeMex.CTAPIWrapper;
 using JaldeMex.TimeSchedulerControls.DataModels;
-using JaldeMex.TimeSchedulerControls.Util;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -12,7 +12,6 @@ using GalaSoft.MvvmLight.Messaging;
 using Telerik.Windows.Controls.ScheduleView;
 
 using JaldeMex.TimeSchedulerControls.DataModels;
-using JaldeMex.TimeSchedulerControls.Utilities;
 using JaldeMex.TimeSchedulerControls.Properties;
 
 #endregion

@@ -6,7 +6,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using System.Windows.Controls;
 using System.Linq;
-using JaldeMex.TimeSchedulerControls.Requests;
 using JaldeMex.TimeSchedulerControls.Services;
 using Telerik.Windows.Controls.ScheduleView;
 using JaldeMex.TimeSchedulerControls.Views;

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using JaldeMex.TimeSchedulerControls.Properties;
-using JaldeMex.TimeSchedulerControls.Requests;
 using JaldeMex.TimeSchedulerControls.Services;
 using JaldeMex.TimeSchedulerControls.Views;
 using System.Collections.Generic;

@@ -9,13 +9,11 @@ using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using JaldeMex.TimeSchedulerControls;
 using JaldeMex.TimeSchedulerControls.DataModels;
-using JaldeMex.TimeSchedulerControls.ViewModels.Dialogs;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.ScheduleView;
 using Torleren.Platform.Logging;
 using Torleren.Platform.Tasks;
 using SchedulerDialogViewModel = Telerik.Windows.Controls.AppointmentDialogViewModel;
-using SwitchAppointment = JaldeMex.TimeSchedulerControls.DataModels.Appointment;
 using System.Windows.Input;
 using System.Diagnostics;
 

@@ -598,5 +598,13 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
                 base.ConnectionLost();
             }
         }
+
+        /// <summary>
+        /// Disposing cleans the view model up.
+        /// </summary>
+        public void Dispose()
+        {
+            Cleanup();
+        }
     }
 }

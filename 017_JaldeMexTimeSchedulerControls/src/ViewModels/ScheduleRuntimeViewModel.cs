@@ -160,5 +160,13 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
         }
 
         #endregion
+
+        /// <summary>
+        /// Disposing cleans the view model up.
+        /// </summary>
+        public void Dispose()
+        {
+            Cleanup();
+        }
     }
 }

@@ -11,7 +11,6 @@ using Appointment = Telerik.Windows.Controls.Appointment;
 using JaldeMex.TimeSchedulerControls;
 using JaldeMex.TimeSchedulerControls.DataModels;
 using JaldeMex.TimeSchedulerControls.Services;
-using JaldeMex.TimeSchedulerControls.ViewModels.Dialogs;
 using Torleren.Platform.Tasks;
 using GalaSoft.MvvmLight.Messaging;
 namespace JaldeMex.TimeSchedulerControls.ViewModels
@@ -377,6 +376,14 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
                 RaisePropertyChanged("IsNotRecurrent");
                 _isRecurrent = false;
             }
+        }
+
+        /// <summary>
+        /// Disposing cleans the view model up.
+        /// </summary>
+        public void Dispose()
+        {
+            Cleanup();
         }
     }
 }

@@ -4,7 +4,6 @@ using Microsoft.Win32;
 using JaldeMex.TimeSchedulerControls.Properties;
 using JaldeMex.TimeSchedulerControls.DataModels;
 using JaldeMex.TimeSchedulerControls.Views;
-using JaldeMex.TimeSchedulerControls.ViewModels.Dialogs;
 using Telerik.Windows.Controls;
 using SchedulerDialogViewModel = Telerik.Windows.Controls.AppointmentDialogViewModel;
 using Telerik.Windows.Controls.ScheduleView;

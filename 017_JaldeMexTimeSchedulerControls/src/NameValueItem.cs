@@ -1,0 +1,29 @@
+using GalaSoft.MvvmLight;
+
+namespace JaldeMex.TimeSchedulerControls
+{
+    /// <summary>
+    /// A value with its display name, selectable in a list (for example the week days of a
+    /// recurrence).
+    /// </summary>
+    public class NameValueItem<T> : ObservableObject
+    {
+        private bool _isSelected;
+
+        public NameValueItem(T value, string name)
+        {
+            Value = value;
+            Name = name;
+        }
+
+        public T Value { get; private set; }
+
+        public string Name { get; private set; }
+
+        public bool IsSelected
+        {
+            get { return _isSelected; }
+            set { Set(ref _isSelected, value); }
+        }
+    }
+}
