@@ -10,10 +10,11 @@ namespace JaldeMex.TimeSchedulerControls
     {
         private bool _isSelected;
 
-        public NameValueItem(T value, string name)
+        public NameValueItem(T value, string name, bool isSelected = false)
         {
             Value = value;
             Name = name;
+            _isSelected = isSelected;
         }
 
         public T Value { get; private set; }

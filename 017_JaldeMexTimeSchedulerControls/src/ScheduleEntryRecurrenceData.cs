@@ -89,7 +89,7 @@ namespace JaldeMex.TimeSchedulerControls
         public RecurrenceSpecialDaysIncluded SpecialDaysIncluded { get; set; }
         public string SpecialDaysCategories { get; set; }
 
-        public ScheduleEntryRecurrenceData(RecurrenceFrequency recurrenceFrequency, int interval, DayOfWeek dayOfWeek, RecurrenceDays daysOfWeekMask, int? maxOccurrences, DateTime? recursUntil, int? dayOrdinal, int? dayOfMonth, int? monthOfYear, RecurrenceSpecialDaysIncluded specialDaysIncluded, string specialDaysCategories)
+        public ScheduleEntryRecurrenceData(RecurrenceFrequency recurrenceFrequency, int interval, DayOfWeek dayOfWeek, RecurrenceDays daysOfWeekMask, int? maxOccurrences = null, DateTime? recursUntil = null, int? dayOrdinal = null, int? dayOfMonth = null, int? monthOfYear = null, RecurrenceSpecialDaysIncluded specialDaysIncluded = RecurrenceSpecialDaysIncluded.None, string specialDaysCategories = null)
         {
             this.Frequency = recurrenceFrequency;
             this.Interval = interval;

@@ -188,10 +188,11 @@ int ctOpenEx(const char *host, const char *user, const char *password, unsigned 
 {
     Client *client = handle;
     load();
-    if (!client || !host || strcasecmp(host, host_name) != 0)
+    /* No host is the runtime on this machine, and no user its session: the first user listed. */
+    if (!client || (host && strcasecmp(host, host_name) != 0))
         return fail(CT_ERROR_NO_SERVER);
     for (int u = 0; u < user_count; u++) {
-        if (user && password && strcasecmp(users[u][0], user) == 0 && strcmp(users[u][1], password) == 0) {
+        if (!user || (password && strcasecmp(users[u][0], user) == 0 && strcmp(users[u][1], password) == 0)) {
             client->open = 1;
             copy(client->user, users[u][0], sizeof client->user);
             return 1;

@@ -99,6 +99,18 @@ namespace Telerik.Windows.Controls
 
     public class AppointmentDialogViewModel
     {
+        public event EventHandler Confirmed;
+
+        public event EventHandler Cancelled;
+    }
+
+    public class ConfirmDialogViewModel
+    {
+    }
+
+    public class RadTreeViewItem : HeaderedItemsControl
+    {
+        public bool IsSelected { get; set; }
     }
 
     public class RadScheduleView : ScheduleViewBase
@@ -154,6 +166,16 @@ namespace Telerik.Windows.Controls.ScheduleView
     {
         public event EventHandler VisibleRangeChanged;
 
+        public IEnumerable AppointmentsSource { get; set; }
+
+        public IEnumerable SpecialSlotsSource { get; set; }
+
+        public IDateSpan VisibleRange { get; set; }
+
+        public ScheduleViewDragDropBehavior DragDropBehavior { get; set; }
+
+        public IList<IOccurrence> SelectedAppointments { get; } = new List<IOccurrence>();
+
         public void ScrollTimeRuler(TimeSpan time, bool alignToTop, bool animate)
         {
         }
@@ -172,7 +194,7 @@ namespace Telerik.Windows.Controls.ScheduleView
         void CopyFrom(IAppointment other);
     }
 
-    public class AppointmentBase : IAppointment
+    public class AppointmentBase : IAppointment, IOccurrence
     {
         public DateTime Start { get; set; }
 
@@ -204,7 +226,11 @@ namespace Telerik.Windows.Controls.ScheduleView
     {
     }
 
-    public class Occurrence
+    public interface IOccurrence
+    {
+    }
+
+    public class Occurrence : IOccurrence
     {
         public IAppointment Appointment { get; set; }
     }
@@ -237,6 +263,8 @@ namespace Telerik.Windows.Controls.ScheduleView
         public DateTime Start { get; set; }
 
         public DateTime End { get; set; }
+
+        public bool IsReadOnly { get; set; }
     }
 
     public class DragDropState
@@ -273,26 +301,38 @@ namespace Telerik.Windows.Controls.ScheduleView
 
     public class AppointmentCreatingEventArgs : EventArgs
     {
+        public IAppointment Appointment { get; set; }
+
+        public bool Cancel { get; set; }
     }
 
     public class AppointmentCreatedEventArgs : EventArgs
     {
+        public IAppointment CreatedAppointment { get; set; }
     }
 
     public class AppointmentEditingEventArgs : EventArgs
     {
+        public IAppointment Appointment { get; set; }
+
+        public bool Cancel { get; set; }
     }
 
     public class AppointmentEditedEventArgs : EventArgs
     {
+        public IAppointment Appointment { get; set; }
     }
 
     public class AppointmentDeletingEventArgs : EventArgs
     {
+        public IAppointment Appointment { get; set; }
+
+        public bool Cancel { get; set; }
     }
 
     public class AppointmentDeletedEventArgs : EventArgs
     {
+        public IAppointment Appointment { get; set; }
     }
 
     public class AppointmentSavingEventArgs : EventArgs
@@ -301,5 +341,8 @@ namespace Telerik.Windows.Controls.ScheduleView
 
     public class ShowDialogEventArgs : EventArgs
     {
+        public object DialogViewModel { get; set; }
+
+        public bool Cancel { get; set; }
     }
 }

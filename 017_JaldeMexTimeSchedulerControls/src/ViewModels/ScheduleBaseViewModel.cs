@@ -39,7 +39,7 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
         private static string _shortTimeFormat;
         private static string _shortDateFormat;
         protected ScheduleTabViewModel _scheduleTabViewModel;
-        protected GalaSoft.MvvmLight.Messaging.Messenger _messenger = Messenger.Default;
+        protected GalaSoft.MvvmLight.Messaging.IMessenger _messenger = Messenger.Default;
         protected ResourceViewModel _selectedItem;
         protected string _visibility;
         protected bool _showDialog;

@@ -237,7 +237,7 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
                     SchedulerResourceAppointment sra;
                     // One-off entries take their times from the appointment. Recurring entries
                     // take them from the dialog's start and end dates.
-                    if (recurrence == null || recurrence.Frequency == ScheduleEntryRecurrenceData.RecreationFrequency.None)
+                    if (recurrence == null || recurrence.Frequency == ScheduleEntryRecurrenceData.RecurrenceFrequency.None)
                     {
                         // non-recurring Scheduler event
                         sra = new SchedulerResourceAppointment(SelectedItemFullName, _selectedState,
@@ -377,7 +377,7 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
                 {
                     SchedulerResourceAppointment sra = null;
                     var recurrence = RecurrenceDialogViewModel.Recurrence;
-                    if (recurrence == null || recurrence.Frequency == ScheduleEntryRecurrenceData.RecreationFrequency.None)
+                    if (recurrence == null || recurrence.Frequency == ScheduleEntryRecurrenceData.RecurrenceFrequency.None)
                     {
                         // non-recurring Schedule Entry
                         sra = new SchedulerResourceAppointment(SelectedItemFullName, _selectedState,

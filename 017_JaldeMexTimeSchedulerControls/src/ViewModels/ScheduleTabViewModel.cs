@@ -22,11 +22,6 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
     {
 
         #region Fields and Constants
-        /// <summary>
-        /// SchedulingDiskTimeChangedEventHandler to specify the event Handler.
-        /// </summary>
-        public delegate void SchedulingDiskTimeChangedEventHandler();
-
         private const string _visibilityVisible = "Visible";
         private const string _visibilityHidden = "Hidden";
         /// <summary>

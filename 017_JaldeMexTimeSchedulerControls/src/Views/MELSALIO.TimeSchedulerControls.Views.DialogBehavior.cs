@@ -6,7 +6,7 @@ namespace JaldeMex.TimeSchedulerControls.Views
 {
     public class DialogBehavior : Behavior<FrameworkElement>
     {
-        private Messenger _messenger = Messenger.Default;
+        private IMessenger _messenger = Messenger.Default;
         /// <summary>
         /// A hidden 1x1 transparent window with no taskbar entry gives the message box an owner.
         /// </summary>

@@ -143,6 +143,13 @@ namespace Torleren.Platform.Tasks
             _method = method;
         }
 
+        /// <summary>
+        /// A task for a queue that runs it itself, through <see cref="ITaskQueue.Enqueue"/>.
+        /// </summary>
+        public Task(TaskMethod method) : this(null, method)
+        {
+        }
+
         protected override void ExecuteTask()
         {
             _method(this);

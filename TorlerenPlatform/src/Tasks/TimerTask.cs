@@ -26,6 +26,14 @@ namespace Torleren.Platform.Tasks
             _timer = new Timer(_ => new Task(_queue, _method).Enqueue());
         }
 
+        /// <summary>
+        /// Runs the method on the queue now, besides the timer's own runs.
+        /// </summary>
+        public void Enqueue()
+        {
+            new Task(_queue, _method).Enqueue();
+        }
+
         public void Start(int dueTime)
         {
             _timer.Change(dueTime, _period);

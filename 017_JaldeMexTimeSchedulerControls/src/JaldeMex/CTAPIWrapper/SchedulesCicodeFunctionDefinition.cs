@@ -20,12 +20,9 @@ namespace JaldeMex.CTAPIWrapper
         public SchedulesCicodeFunctionDefinition(string cluster, string resourceName, string state, DateTime startTime, DateTime endTime, string description)
             : base("ScheduleItemAdd")
         {
-            //If the description contains at least one instance of the double quote character, it must be escaped.
-            string descriptionWithEscapedQuotes = description.Replace("\"", "^\"");
-            // A null description throws at Replace. Quotes are escaped with a caret, so a"b
-            // becomes a^"b. Times are sent as text of UTC file-time ticks, and ToFileTimeUtc
-            // throws for times before the file-time epoch.
-            Parameters = new IConvertible[] { cluster, resourceName, state, startTime.ToFileTimeUtc().ToString(), endTime.ToFileTimeUtc().ToString(), descriptionWithEscapedQuotes };
+            // BuildCommand escapes the quotes of the description. Times are sent as text of UTC
+            // file-time ticks, and ToFileTimeUtc throws for times before the file-time epoch.
+            Parameters = new IConvertible[] { cluster, resourceName, state, startTime.ToFileTimeUtc().ToString(), endTime.ToFileTimeUtc().ToString(), description };
         }
 
         /// <summary>
@@ -61,12 +58,9 @@ namespace JaldeMex.CTAPIWrapper
         public SchedulesCicodeFunctionDefinition(string cluster, int scheduleId, string state, DateTime startTime, DateTime endTime, string description)
             : base("ScheduleItemModify")
         {
-            //If the description contains at least one instance of the double quote character, it must be escaped.
-            string descriptionWithEscapedQuotes = description.Replace("\"", "^\"");
-
             // Uses the same time and description encoding as add, but targets the entry by
             // scheduleId instead of resource name.
-            Parameters = new IConvertible[] { cluster, scheduleId, state, startTime.ToFileTimeUtc().ToString(), endTime.ToFileTimeUtc().ToString(), descriptionWithEscapedQuotes };
+            Parameters = new IConvertible[] { cluster, scheduleId, state, startTime.ToFileTimeUtc().ToString(), endTime.ToFileTimeUtc().ToString(), description };
         }
 
         /// <summary>
