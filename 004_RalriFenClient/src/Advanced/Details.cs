@@ -213,22 +213,6 @@ namespace RalriFen.Client.Advanced
     }
 
     /// <summary>
-    /// The state of a server.
-    /// </summary>
-    public sealed class ServerStateDetails
-    {
-        internal ServerStateDetails()
-        {
-        }
-
-        public ServerState State { get; internal set; }
-
-        public string StateDescription { get; internal set; }
-
-        public DateTimeOffset StateChangeTime { get; internal set; }
-    }
-
-    /// <summary>
     /// An event of an object's journal.
     /// </summary>
     public sealed class EventDetails
