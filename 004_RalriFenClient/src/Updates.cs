@@ -63,6 +63,11 @@ namespace RalriFen.Client
 
         public ObjectPermissions Permissions { get; private set; }
 
+        public static explicit operator ObjectPermissions(ObjectPermissionSet set)
+        {
+            return set.Permissions;
+        }
+
         public bool Contains(ObjectPermissions permission)
         {
             return (Permissions & permission) == permission;
@@ -140,6 +145,10 @@ namespace RalriFen.Client.Advanced
         public Type DataType { get; internal set; }
 
         public TimeSpan UpdateRate { get; internal set; }
+
+        public string InitialStatus { get; internal set; }
+
+        public object InitialValue { get; internal set; }
     }
 
     /// <summary>

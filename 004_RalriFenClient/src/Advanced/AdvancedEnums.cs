@@ -94,6 +94,7 @@ namespace RalriFen.Client.Advanced
     [Flags]
     internal enum EnumerationFlags : byte
     {
+        Filtered                    = 0x01,
         AllowEditing                = 0x02,
         ShowValue                   = 0x04
     }
@@ -313,7 +314,9 @@ namespace RalriFen.Client.Advanced
     public enum ImportOptions
     {
         None = 0,
-        Merge = 1
+        AsNew = 0,
+        Merge = 1,
+        IntoInstance = 2
     }
 
     /// <summary>

@@ -20,5 +20,11 @@ namespace RalriFen.Client.Advanced
         /// on the next change request.
         /// </summary>
         DoNotResetPreExpiredFlag = 1,
+
+        /// <summary>
+        /// The lowest and the highest of the options the server takes.
+        /// </summary>
+        LicensedUsersOnly = None,
+        AnyUser = 2,
     }
 }

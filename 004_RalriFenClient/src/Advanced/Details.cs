@@ -28,7 +28,7 @@ namespace RalriFen.Client.Advanced
         public ReadOnlyCollection<string> DerivedClasses { get; internal set; }
 
         /// <summary>Gets the class's icon, as the bytes of an image.</summary>
-        public Stream Icon { get; internal set; }
+        public MemoryStream Icon { get; internal set; }
 
         public string DefaultPropertyName { get; internal set; }
 
@@ -175,6 +175,8 @@ namespace RalriFen.Client.Advanced
         public ObjectId TemplateId { get; internal set; }
 
         internal ObjectFlags Flags { get; set; }
+
+        public bool IsGroup { get { return (Flags & ObjectFlags.IsGroup) != 0; } }
 
         public ObjectPermissions AccessRights { get; internal set; }
 

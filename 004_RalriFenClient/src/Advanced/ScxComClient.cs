@@ -696,7 +696,7 @@ namespace RalriFen.Client.Advanced
             {
                 int offset;
                 byte[] chunk = this.Stream.GetCurrentChunk(out offset);
-                var bytesToWrite = Math.Min(ChunkedMemoryStream.ChunkSize, bytesRemaining) - offset;
+                var bytesToWrite = Math.Min(ChunkedMemoryStream.ChunkLength, bytesRemaining) - offset;
                 this.secureSocket.Write(chunk, offset, bytesToWrite);
                 this.Stream.Seek(bytesToWrite, SeekOrigin.Current);
                 bytesRemaining -= bytesToWrite;
@@ -709,7 +709,7 @@ namespace RalriFen.Client.Advanced
         private void SendCompressedStream()
         {
             var deflater = new ICSharpCode.SharpZipLib.Zip.Compression.Deflater();
-            byte[] buffer = new byte[ChunkedMemoryStream.ChunkSize];
+            byte[] buffer = new byte[ChunkedMemoryStream.ChunkLength];
             int bytesBuffered = 0;
 
             int bytesRemaining = (int)this.Stream.Length;
@@ -718,7 +718,7 @@ namespace RalriFen.Client.Advanced
             {
                 int offset;
                 byte[] chunk = this.Stream.GetCurrentChunk(out offset);
-                var bytesRead = Math.Min(ChunkedMemoryStream.ChunkSize, bytesRemaining) - offset;
+                var bytesRead = Math.Min(ChunkedMemoryStream.ChunkLength, bytesRemaining) - offset;
                 deflater.SetInput(chunk, offset, bytesRead);
                 this.Stream.Seek(bytesRead, SeekOrigin.Current);
                 bytesRemaining -= bytesRead;
@@ -809,7 +809,7 @@ namespace RalriFen.Client.Advanced
             {
                 int offset;
                 byte[] buffer = this.Stream.GetCurrentChunk(out offset);
-                var bytesToRead = Math.Min(bytesRemaining, ChunkedMemoryStream.ChunkSize - offset);
+                var bytesToRead = Math.Min(bytesRemaining, ChunkedMemoryStream.ChunkLength - offset);
                 this.secureSocket.Read(buffer, offset, bytesToRead);
                 this.Stream.SetLength(this.Stream.Length + bytesToRead);
                 Stream.Seek(bytesToRead, SeekOrigin.Current);
@@ -826,7 +826,7 @@ namespace RalriFen.Client.Advanced
         {
             Stream.SetLength(0L);
             var inflater = new ICSharpCode.SharpZipLib.Zip.Compression.Inflater();
-            var buffer = new byte[ChunkedMemoryStream.ChunkSize];
+            var buffer = new byte[ChunkedMemoryStream.ChunkLength];
 
             while (true)
             {
@@ -850,7 +850,7 @@ namespace RalriFen.Client.Advanced
                     {
                         int offset;
                         var bytes = Stream.GetCurrentChunk(out offset);
-                        var bytesToRead = (ChunkedMemoryStream.ChunkSize - offset);
+                        var bytesToRead = (ChunkedMemoryStream.ChunkLength - offset);
                         var bytesRead = inflater.Inflate(bytes, offset, bytesToRead);
 
                         if (bytesRead == 0)

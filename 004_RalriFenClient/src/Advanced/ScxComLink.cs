@@ -135,7 +135,7 @@ namespace RalriFen.Client.Advanced
             {
                 client.Writer.Write(clientName); // Client Name
             }
-            client.SendRequest(PrivilegeLibraryRequest.Connect);
+            client.SendRequest(CommonMethodCode.SetClientDetails);
             
             // Read access details.
             if (client.PeerVersion.Minor >= 69 && client.PeerVersion.Build >= 3299)

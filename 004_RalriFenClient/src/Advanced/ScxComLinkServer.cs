@@ -86,7 +86,7 @@ namespace RalriFen.Client.Advanced
         /// <param name="isManagerLink">True if the link should be connected as a manager.</param>
         public void Connect( bool isManagerLink )
         {
-            Connect( isManagerLink ? LinkType.Manager : LinkType.Normal );
+            Connect( isManagerLink ? LinkType.ScxManager : LinkType.Scx );
         }
 
         /// <summary>
@@ -99,24 +99,24 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "Event received - eventCode = {0}", eventCode );
             switch ( eventCode )
             {
-                case EventCodes.Advise_ServerShutdown:
+                case ServerEventCode.Shutdown:
                     OnShutdown();
                     break;
 
-                case EventCodes.Advise_StateChanged:
+                case ServerEventCode.StateChanged:
                     OnStateChanged( reader );
                     break;
 
-                case EventCodes.ObjectCreated:
-                case EventCodes.ObjectModified:
-                case EventCodes.ObjectDeleted:
-                case EventCodes.ObjectRenamed:
+                case ServerEventCode.ObjectCreated:
+                case ServerEventCode.ObjectModified:
+                case ServerEventCode.ObjectDeleted:
+                case ServerEventCode.ObjectRenamed:
                     OnObjectUpdated( eventCode, reader );
                     break;
-                case EventCodes.Advise_Property_Updated:
+                case ServerEventCode.PropertyUpdated:
                     OnPropertyUpdated( reader );
                     break;
-                case EventCodes.Advise_Tags_Updated:
+                case ServerEventCode.TagsChanged:
                     OnTagsChanged( reader );
                     break;
             }
@@ -141,19 +141,19 @@ namespace RalriFen.Client.Advanced
 
             switch ( eventCode )
             {
-                case EventCodes.ObjectCreated:
+                case ServerEventCode.ObjectCreated:
                     handler( this, new ObjectUpdateEventArgs( ObjectUpdateType.Created, objectId, objectName, className ) );
                     break;
 
-                case EventCodes.ObjectModified:
+                case ServerEventCode.ObjectModified:
                     handler( this, new ObjectUpdateEventArgs( ObjectUpdateType.Modified, objectId, objectName, className ) );
                     break;
 
-                case EventCodes.ObjectDeleted:
+                case ServerEventCode.ObjectDeleted:
                     handler( this, new ObjectUpdateEventArgs( ObjectUpdateType.Deleted, objectId, objectName, className ) );
                     break;
 
-                case EventCodes.ObjectRenamed:
+                case ServerEventCode.ObjectRenamed:
                     handler( this, new ObjectUpdateEventArgs( ObjectUpdateType.Renamed, objectId, objectName, className ) );
                     break;
             }
@@ -248,7 +248,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)parentId );
             Client.Writer.Write( (int)options );
             Client.Writer.Write( stream, length );
-            Client.SendRequest( RequestCodes.ImportConfiguration );
+            Client.SendRequest( ServerMethodCode.ImportConfig );
 
             ObjectDetails newObject = Client.Reader.ReadObjectDetails();
             warnings = Client.Reader.ReadWarnings();
@@ -506,7 +506,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "AdviseStateChange( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.Advise_StateChange );
+            Client.SendRequest( ServerMethodCode.AdviseStateChange );
 
             LogHelper.LogInfo( this, "AdviseStateChange( [OUT] )" );
 
@@ -532,7 +532,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "UnadviseStateChange( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.Unadvise_StateChange );
+            Client.SendRequest( ServerMethodCode.UnadviseStateChange );
 
             LogHelper.LogInfo( this, "UnadviseStateChange( [OUT] )" );
 
@@ -553,7 +553,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "GetServerState( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.GetState );
+            Client.SendRequest( ServerMethodCode.GetServerState );
 
             ServerStateDetails state = Client.Reader.ReadServerStateDetails();
 
@@ -574,7 +574,7 @@ namespace RalriFen.Client.Advanced
                 throw new ObjectDisposedException( null );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.Poll );
+            Client.SendRequest( CommonMethodCode.Poll );
         }
 
         /// <summary>
@@ -597,7 +597,7 @@ namespace RalriFen.Client.Advanced
 
             // Request the server's public key.
             Client.Reset();
-            Client.SendRequest( RequestCodes.StartSecureSession );
+            Client.SendRequest( CommonMethodCode.InitSecureSession );
 
             byte[] serverNonce1 = new byte[32];
             Client.Reader.Read( serverNonce1, 0, 32 );
@@ -661,7 +661,7 @@ namespace RalriFen.Client.Advanced
             Buffer.BlockCopy( buffer, i, serverIV, 0, SecureIVSize );
 
             // Commit the client to secure mode.
-            Client.SendRequest( RequestCodes.CommitSecureSession );
+            Client.SendRequest( CommonMethodCode.StartSecureSession );
 
             // Start the secure session personality.
             Client.StartSecureSession( serverMacKey, clientMacKey,
@@ -694,7 +694,7 @@ namespace RalriFen.Client.Advanced
 
             // Request that the secure session be ended.
             Client.Reset();
-            Client.SendRequest( RequestCodes.EndSecureSession );
+            Client.SendRequest( CommonMethodCode.EndSecureSession );
 
             // End the secure session.
             Client.EndSecureSession();
@@ -737,7 +737,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( 1 );
             Client.Writer.Write( className );
-            Client.SendRequest( RequestCodes.GetClasses );
+            Client.SendRequest( ServerMethodCode.GetClassMetadata );
 
             ClassMetadata classMetadata = Client.Reader.ReadClassMetadata();
 
@@ -780,7 +780,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( classNames.Length );
             foreach ( string className in classNames )
                 Client.Writer.Write( className );
-            Client.SendRequest( RequestCodes.GetClasses );
+            Client.SendRequest( ServerMethodCode.GetClassMetadata );
 
             ClassMetadata[] classes = new ClassMetadata[classNames.Length];
             for ( int ctr = 0; ctr < classes.Length; ctr++ )
@@ -815,7 +815,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( baseClassName );
-            Client.SendRequest( RequestCodes.ListClasses );
+            Client.SendRequest( ServerMethodCode.ListClassMetadata );
 
             ClassMetadata[] classes = new ClassMetadata[Client.Reader.ReadInt32()];
             for ( int ctr = 0; ctr < classes.Length; ctr++ )
@@ -841,7 +841,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "GetSeverities( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.GetSeverities );
+            Client.SendRequest( ServerMethodCode.GetSeverities );
 
             Severity[] severities = new Severity[Client.Reader.ReadInt32()];
             for ( int ctr = 0; ctr < severities.Length; ctr++ )
@@ -867,7 +867,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "ListQueries( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.ListQueries );
+            Client.SendRequest( ServerMethodCode.ListQueries );
 
             Int32 count = Client.Reader.ReadInt32();
             var queries = new QueryDetails[count];
@@ -902,7 +902,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.LookupObject );
+            Client.SendRequest( ServerMethodCode.LookupObject );
 
             if ( !Client.Reader.ReadBoolean() )
             {
@@ -939,7 +939,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( objectName );
-            Client.SendRequest( RequestCodes.FindObject );
+            Client.SendRequest( ServerMethodCode.FindObject );
 
             if ( !Client.Reader.ReadBoolean() )
             {
@@ -983,7 +983,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( objectNames.Length );
             foreach ( string objectName in objectNames )
                 Client.Writer.Write( objectName );
-            Client.SendRequest( RequestCodes.FindObjects );
+            Client.SendRequest( ServerMethodCode.FindObjects );
 
             var result = new ObjectDetails[objectNames.Length];
             for ( int ctr = 0; ctr < objectNames.Length; ctr++ )
@@ -1030,7 +1030,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( objectNamePattern );
             Client.Writer.Write( (int)parentId );
             Client.Writer.Write( childrenOnly );
-            Client.SendRequest( RequestCodes.ListObjects );
+            Client.SendRequest( ServerMethodCode.ListObjects );
 
             ObjectDetails[] objects = new ObjectDetails[Client.Reader.ReadInt32()];
             for ( int i = 0; i < objects.Length; i++ )
@@ -1061,7 +1061,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetTemplateObject );
+            Client.SendRequest( ServerMethodCode.GetTemplateObject );
 
             if ( !Client.Reader.ReadBoolean() )
             {
@@ -1104,7 +1104,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( className );
             Client.Writer.Write( (int)parentId );
             Client.Writer.Write( objectName );
-            Client.SendRequest( RequestCodes.CreateObject );
+            Client.SendRequest( ServerMethodCode.CreateObject );
 
             ObjectDetails result = Client.Reader.ReadObjectDetails();
 
@@ -1140,7 +1140,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)parentId );
             Client.Writer.Write( (int)templateId );
             Client.Writer.Write( instanceName );
-            Client.SendRequest( RequestCodes.CreateInstance );
+            Client.SendRequest( ServerMethodCode.CreateInstance );
 
             ObjectDetails result = Client.Reader.ReadObjectDetails();
 
@@ -1168,7 +1168,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)objectId );
             Client.Writer.WriteBOOL( forceDeletion );
-            Client.SendRequest( RequestCodes.DeleteObject );
+            Client.SendRequest( ServerMethodCode.DeleteObject );
 
             warnings = Client.Reader.ReadWarnings();
 
@@ -1210,7 +1210,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( objectName );
-            Client.SendRequest( RequestCodes.RenameObject );
+            Client.SendRequest( ServerMethodCode.RenameObject );
 
             ObjectDetails result = Client.Reader.ReadObjectDetails();
 
@@ -1239,7 +1239,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( (int)parentId );
             Client.Writer.WriteBOOL( true );
-            Client.SendRequest( RequestCodes.MoveObject );
+            Client.SendRequest( ServerMethodCode.MoveObject );
 
             ObjectDetails result = Client.Reader.ReadObjectDetails();
             warnings = Client.Reader.ReadWarnings();
@@ -1279,7 +1279,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)parentId );
             Client.Writer.WriteBOOL( false );
             Client.Writer.Write( objectName );
-            Client.SendRequest( RequestCodes.MoveObject );
+            Client.SendRequest( ServerMethodCode.MoveObject );
 
             ObjectDetails newObject = Client.Reader.ReadObjectDetails();
             warnings = Client.Reader.ReadWarnings();
@@ -1306,7 +1306,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetAvailableConversions );
+            Client.SendRequest( ServerMethodCode.GetAvailableConversions );
 
             ConversionDetails[] conversions = new ConversionDetails[Client.Reader.ReadInt32()];
             for ( int ctr = 0; ctr < conversions.Length; ctr++ )
@@ -1343,7 +1343,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( className );
-            Client.SendRequest( RequestCodes.ConvertObject );
+            Client.SendRequest( ServerMethodCode.ConvertObject );
 
             ObjectDetails result = Client.Reader.ReadObjectDetails();
             warnings = Client.Reader.ReadWarnings();
@@ -1376,7 +1376,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)instanceId );
             Client.Writer.Write( (int)templateId );
             Client.Writer.WriteBOOL( forceConversion );
-            Client.SendRequest( RequestCodes.ConvertInstance );
+            Client.SendRequest( ServerMethodCode.ConvertInstance );
 
             warnings = Client.Reader.ReadWarnings();
 
@@ -1426,7 +1426,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)version );
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.ExportConfiguration );
+            Client.SendRequest( ServerMethodCode.ExportConfig );
             Client.Reader.ReadStream( stream ); // It would be better to write directly to the outgoing stream, but the current
                                                 // implementation of the transmission protocol doesn't support this.
 
@@ -1450,7 +1450,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "GetExportVersions( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.GetExportVersions );
+            Client.SendRequest( ServerMethodCode.GetExportVersions );
 
             var list = new Tuple<VersionNumber, string>[Client.Reader.ReadInt32()];
             for ( int i = 0; i < list.Length; i++ )
@@ -1572,7 +1572,7 @@ namespace RalriFen.Client.Advanced
             foreach ( string className in classNames )
                 Client.Writer.Write( className );
             Client.Writer.Write( includeObjectsInTemplates );
-            Client.SendRequest( RequestCodes.Advise_Object );
+            Client.SendRequest( ServerMethodCode.AdviseObjectUpdates );
 
             LogHelper.LogInfo( this, "AdviseObjectUpdates( [OUT] )" );
 
@@ -1599,7 +1599,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "UnadviseObjectUpdates( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.Unadvise_Object );
+            Client.SendRequest( ServerMethodCode.UnadviseObjectUpdates );
 
             LogHelper.LogInfo( this, "UnadviseObjectUpdates( [OUT] )" );
 
@@ -1647,7 +1647,7 @@ namespace RalriFen.Client.Advanced
             }
 
             Client.Writer.Write( 0 );
-            Client.SendRequest( RequestCodes.GetObjectBrowse );
+            Client.SendRequest( ServerMethodCode.GetObjectBrowse );
 
             Client.Reader.ReadInt16();
 
@@ -1679,7 +1679,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "ListDocumentStores( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.ListDocumentStores );
+            Client.SendRequest( ServerMethodCode.GetOperatorDocumentStores );
 
             var objects = new ObjectDetails[Client.Reader.ReadInt32()];
             for ( int ctr = 0; ctr < objects.Length; ctr++ )
@@ -1701,7 +1701,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( 1 ); // Version 1.
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.ValidateConfiguration );
+            Client.SendRequest( ServerMethodCode.ValidateConfig );
 
             Warning[] warnings = Client.Reader.ReadWarnings();
 
@@ -1746,7 +1746,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( propertyName );
-            Client.SendRequest( RequestCodes.GetProperty );
+            Client.SendRequest( ServerMethodCode.GetProperty );
 
             object value = Client.Reader.ReadVariant();
 
@@ -1793,7 +1793,7 @@ namespace RalriFen.Client.Advanced
             {
                 throw new ArgumentException( ExceptionMessages.Argument_UnsupportedType, "value" );
             }
-            Client.SendRequest( RequestCodes.SetProperty );
+            Client.SendRequest( ServerMethodCode.SetProperty );
 
             LogHelper.LogInfo( this, "SetProperty( [OUT] )" );
         }
@@ -1849,7 +1849,7 @@ namespace RalriFen.Client.Advanced
             {
                 throw new ArgumentException( ExceptionMessages.Argument_UnsupportedType, "values" );
             }
-            Client.SendRequest( RequestCodes.SetProperties );
+            Client.SendRequest( ServerMethodCode.SetProperties );
 
             LogHelper.LogInfo( this, "SetProperties( [OUT] )" );
         }
@@ -1883,7 +1883,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( propertyName );
-            Client.SendRequest( RequestCodes.IsPropertyWritable );
+            Client.SendRequest( ServerMethodCode.IsPropertyWritable );
 
             bool isWritable = Client.Reader.ReadBoolean();
 
@@ -1949,7 +1949,7 @@ namespace RalriFen.Client.Advanced
                     throw new ArgumentException( ExceptionMessages.Argument_UnsupportedType, "arguments" );
                 }
             }
-            Client.SendRequest( RequestCodes.InvokeMethod );
+            Client.SendRequest( ServerMethodCode.InvokeMethod );
 
             object result = Client.Reader.ReadVariant();
 
@@ -1990,7 +1990,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( aggregateName );
             Client.Writer.Write( aggregateClass );
-            Client.SendRequest( RequestCodes.SetAggregate );
+            Client.SendRequest( ServerMethodCode.SetAggregate );
 
             AggregateDetails aggregate = Client.Reader.ReadAggregateDetails();
 
@@ -2019,7 +2019,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetSecurity );
+            Client.SendRequest( ServerMethodCode.GetSecurity );
 
             AccessControlList acl = Client.Reader.ReadAccessControlList();
 
@@ -2059,7 +2059,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( security );
             Client.Writer.WriteBOOL( removeSecurityFromDescendants );
-            Client.SendRequest( RequestCodes.SetSecurity );
+            Client.SendRequest( ServerMethodCode.SetSecurity );
 
             warnings = Client.Reader.ReadWarnings();
 
@@ -2076,7 +2076,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetPropertyOverrides );
+            Client.SendRequest( ServerMethodCode.GetPropertyOverrides );
 
             PropertyOverrideCollection propertyOverrides = new PropertyOverrideCollection();
 
@@ -2106,7 +2106,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( propertyOverrides.Count );
             foreach ( string propertyOverride in propertyOverrides )
                 Client.Writer.Write( propertyOverride );
-            Client.SendRequest( RequestCodes.SetPropertyOverrides );
+            Client.SendRequest( ServerMethodCode.SetPropertyOverrides );
 
             LogHelper.LogInfo( this, "SetPropertyOverrides( [OUT] )" );
         }
@@ -2130,7 +2130,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetReferencesFrom );
+            Client.SendRequest( ServerMethodCode.GetReferencesFrom );
 
             ObjectDetails[] result = new ObjectDetails[Client.Reader.ReadInt32()];
             for ( int i = 0; i < result.Length; i++ )
@@ -2160,7 +2160,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetReferencesTo );
+            Client.SendRequest( ServerMethodCode.GetReferencesTo );
 
             ObjectDetails[] result = new ObjectDetails[Client.Reader.ReadInt32()];
             for ( int i = 0; i < result.Length; i++ )
@@ -2199,7 +2199,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( rangeStart.ToFileTime() );
             Client.Writer.Write( rangeEnd.ToFileTime() );
-            Client.SendRequest( RequestCodes.GetEvents );
+            Client.SendRequest( ServerMethodCode.GetEvents );
 
             EventDetails[] events = new EventDetails[Client.Reader.ReadInt32()];
             for ( int ctr = 0; ctr < events.Length; ctr++ )
@@ -2229,7 +2229,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetAlarms );
+            Client.SendRequest( ServerMethodCode.GetAlarms );
 
             AlarmDetails[] alarms = new AlarmDetails[Client.Reader.ReadInt32()];
             for ( int ctr = 0; ctr < alarms.Length; ctr++ )
@@ -2280,7 +2280,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( propertyNames.Length );
             foreach ( string propertyName in propertyNames )
                 Client.Writer.Write( propertyName );
-            Client.SendRequest( RequestCodes.Advise_Property );
+            Client.SendRequest( ServerMethodCode.AdvisePropertyUpdates );
 
             LogHelper.LogInfo( this, "AdvisePropertyUpdates( [OUT] )" );
 
@@ -2310,7 +2310,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.Unadvise_Property );
+            Client.SendRequest( ServerMethodCode.UnadvisePropertyUpdates );
 
             LogHelper.LogInfo( this, "UnadvisePropertyUpdates( [OUT] )" );
 
@@ -2347,7 +2347,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetDocumentContent );
+            Client.SendRequest( ServerMethodCode.GetDocumentContent );
             Client.Reader.ReadStream( stream ); // It would be better to write directly to the outgoing stream, but the current
                                                 // implementation of the transmission protocol doesn't support this.
             version = Client.Reader.ReadInt32();
@@ -2402,7 +2402,7 @@ namespace RalriFen.Client.Advanced
             stream.Position = 0; // It would be better to read directly from the incoming stream, but the current
                                  // implementation of the transmission protocol doesn't support this.
             Client.Writer.Write( stream, (int)stream.Length );
-            Client.SendRequest( RequestCodes.SetDocumentContent );
+            Client.SendRequest( ServerMethodCode.SetDocumentContent );
 
             version = Client.Reader.ReadInt32();
             crc = Client.Reader.ReadInt32();
@@ -2425,7 +2425,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "GetUserProfile( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.GetUserProfile );
+            Client.SendRequest( ServerMethodCode.GetUserProfile );
 
             LogHelper.LogInfo( this, "GetUserProfile( [OUT] )" );
 
@@ -2451,7 +2451,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( (int)options );
-            Client.SendRequest( RequestCodes.GetObjectMenu );
+            Client.SendRequest( ServerMethodCode.GetObjectMenu );
 
             LogHelper.LogInfo( this, "GetObjectMenu( [OUT] )" );
 
@@ -2475,7 +2475,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetObjectMethods );
+            Client.SendRequest( ServerMethodCode.GetObjectMethods );
 
             MethodDetails[] methods = new MethodDetails[Client.Reader.ReadInt32()];
             for ( int ctr = 0; ctr < methods.Length; ctr++ )
@@ -2512,7 +2512,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( methodName );
-            Client.SendRequest( RequestCodes.GetObjectMethod );
+            Client.SendRequest( ServerMethodCode.GetObjectMethod );
 
             MethodDetails details = Client.Reader.ReadMethodDetails();
 
@@ -2538,7 +2538,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.GetObjectStatus );
+            Client.SendRequest( ServerMethodCode.GetObjectStatus );
 
             int count = Client.Reader.ReadInt32();
             ObjectStatusDetails[] details = new ObjectStatusDetails[count];
@@ -2602,7 +2602,7 @@ namespace RalriFen.Client.Advanced
                 }
             }
 
-            Client.SendRequest( RequestCodes.OfflineObjectCreate );
+            Client.SendRequest( ServerMethodCode.OfflineObjectCreate );
 
             ObjectDetails[] result = new ObjectDetails[Client.Reader.ReadInt32()];
             for ( int i = 0; i < result.Length; i++ )
@@ -2630,7 +2630,7 @@ namespace RalriFen.Client.Advanced
             foreach ( var objectId in objects )
                 Client.Writer.Write( (int)objectId );
             Client.Writer.Write( userName );
-            Client.SendRequest( RequestCodes.OfflineObjectAssign );
+            Client.SendRequest( ServerMethodCode.OfflineObjectAssign );
 
             LogHelper.LogInfo( this, "OfflineObjectAssign( [OUT] )" );
         }
@@ -2652,7 +2652,7 @@ namespace RalriFen.Client.Advanced
             foreach ( var objectId in objects )
                 Client.Writer.Write( (int)objectId );
             Client.Writer.Write( deploy );
-            Client.SendRequest( RequestCodes.OfflineObjectSetDeployState );
+            Client.SendRequest( ServerMethodCode.OfflineObjectSetDeployState );
 
             warnings = Client.Reader.ReadWarnings();
 
@@ -2675,7 +2675,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( objects.Length );
             foreach ( var objectId in objects )
                 Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.OfflineObjectCommit );
+            Client.SendRequest( ServerMethodCode.OfflineObjectCommit );
 
             LogHelper.LogInfo( this, "OfflineObjectCommit( [OUT] )" );
         }
@@ -2696,7 +2696,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( objects.Length );
             foreach ( var objectId in objects )
                 Client.Writer.Write( (int)objectId );
-            Client.SendRequest( RequestCodes.OfflineObjectQuery );
+            Client.SendRequest( ServerMethodCode.OfflineObjectQuery );
 
             ObjectChangeDetails[] result = new ObjectChangeDetails[Client.Reader.ReadInt32()];
             for ( int i = 0; i < result.Length; i++ )
@@ -2799,7 +2799,7 @@ namespace RalriFen.Client.Advanced
 
             try
             {
-                Client.SendRequest( RequestCodes.LogOn );
+                Client.SendRequest( ServerMethodCode.LogOn );
 
                 UserId = (ObjectId)Client.Reader.ReadInt32();
                 UserName = userName;
@@ -2839,7 +2839,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "LogOff( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.LogOff );
+            Client.SendRequest( ServerMethodCode.LogOff );
 
             UserId = ObjectId.Null;
             UserName = string.Empty;
@@ -2856,7 +2856,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "InactivityLogOff( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.InactivityLogOff );
+            Client.SendRequest( ServerMethodCode.InactivityLogOff );
 
             UserId = ObjectId.Null;
             UserName = string.Empty;
@@ -2931,7 +2931,7 @@ namespace RalriFen.Client.Advanced
             bool isValid;
             try
             {
-                Client.SendRequest( RequestCodes.ValidatePassword );
+                Client.SendRequest( ServerMethodCode.ValidatePassword );
             }
             catch ( SecureSessionRequiredException )
             {
@@ -3031,7 +3031,7 @@ namespace RalriFen.Client.Advanced
             bool isValid;
             try
             {
-                Client.SendRequest( RequestCodes.ValidateUser );
+                Client.SendRequest( ServerMethodCode.ValidateUser );
             }
             catch ( SecureSessionRequiredException )
             {
@@ -3106,7 +3106,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)options );
             try
             {
-                Client.SendRequest( RequestCodes.ChangePassword );
+                Client.SendRequest( ServerMethodCode.ChangePassword );
                 LogHelper.LogInfo( this, "ChangePassword( [OUT] )" );
             }
             finally
@@ -3159,7 +3159,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( newPin.Length );
             try
             {
-                Client.SendRequest( RequestCodes.ChangeVoicemailPin );
+                Client.SendRequest( ServerMethodCode.ChangeVoicemailPin );
                 LogHelper.LogInfo( this, "ChangeVoicemailPin( [OUT] )" );
             }
             finally
@@ -3178,7 +3178,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "GetServerNonce( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.GetServerNonce );
+            Client.SendRequest( ServerMethodCode.GetServerNonce );
 
             byte[] serverNonce = Client.Reader.ReadBytes( HmacHashNonceSize );
 
@@ -3208,7 +3208,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( (int)areaId );
-            Client.SendRequest( RequestCodes.LookupArea );
+            Client.SendRequest( ServerMethodCode.LookupArea );
 
             if ( !Client.Reader.ReadBoolean() )
             {
@@ -3246,7 +3246,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( areaName );
-            Client.SendRequest( RequestCodes.FindArea );
+            Client.SendRequest( ServerMethodCode.FindArea );
 
             if ( !Client.Reader.ReadBoolean() )
             {
@@ -3289,7 +3289,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( areaNamePattern );
             Client.Writer.Write( (int)parentId );
             Client.Writer.Write( childrenOnly );
-            Client.SendRequest( RequestCodes.ListAreas );
+            Client.SendRequest( ServerMethodCode.ListAreas );
 
             AreaDetails[] result = new AreaDetails[Client.Reader.ReadInt32()];
             for ( int i = 0; i < result.Length; i++ )
@@ -3325,7 +3325,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)parentId );
             Client.Writer.Write( areaName );
-            Client.SendRequest( RequestCodes.CreateArea );
+            Client.SendRequest( ServerMethodCode.CreateArea );
 
             AreaDetails result = Client.Reader.ReadAreaDetails();
 
@@ -3355,7 +3355,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)areaId );
             Client.Writer.WriteBOOL( forceDeletion );
-            Client.SendRequest( RequestCodes.DeleteArea );
+            Client.SendRequest( ServerMethodCode.DeleteArea );
 
             warnings = Client.Reader.ReadWarnings();
 
@@ -3397,7 +3397,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)areaId );
             Client.Writer.Write( areaName );
-            Client.SendRequest( RequestCodes.RenameArea );
+            Client.SendRequest( ServerMethodCode.RenameArea );
 
             AreaDetails result = Client.Reader.ReadAreaDetails();
 
@@ -3426,7 +3426,7 @@ namespace RalriFen.Client.Advanced
             Client.Reset();
             Client.Writer.Write( (int)areaId );
             Client.Writer.Write( (int)parentId );
-            Client.SendRequest( RequestCodes.MoveArea );
+            Client.SendRequest( ServerMethodCode.MoveArea );
 
             AreaDetails result = Client.Reader.ReadAreaDetails();
 
@@ -3462,7 +3462,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)areaId );
             Client.Writer.Write( (int)parentId );
             Client.Writer.Write( areaName );
-            Client.SendRequest( RequestCodes.CopyArea );
+            Client.SendRequest( ServerMethodCode.CopyArea );
 
             AreaDetails result = Client.Reader.ReadAreaDetails();
 
@@ -3512,7 +3512,7 @@ namespace RalriFen.Client.Advanced
                 Client.Writer.Write( tag.Path );
                 Client.Writer.Write( (uint)tag.UpdateRate.TotalMilliseconds );
             }
-            Client.SendRequest( RequestCodes.AddTags );
+            Client.SendRequest( ServerMethodCode.AddTags );
 
             foreach ( var tag in tags )
             {
@@ -3555,7 +3555,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( tagIds.Length );
             foreach ( var tagId in tagIds )
                 Client.Writer.Write( tagId );
-            Client.SendRequest( RequestCodes.RemoveTags );
+            Client.SendRequest( ServerMethodCode.RemoveTags );
 
             if ( Client.Reader.ReadBoolean() )
                 Unadvise();
@@ -3595,7 +3595,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( tags.Length );
             foreach ( string tag in tags )
                 Client.Writer.Write( tag );
-            Client.SendRequest( RequestCodes.ValidateTags );
+            Client.SendRequest( ServerMethodCode.ValidateTags );
 
             var result = new TagDetails[tags.Length];
             for ( int ctr = 0; ctr < tags.Length; ctr++ )
@@ -3630,7 +3630,7 @@ namespace RalriFen.Client.Advanced
             LogHelper.LogInfo( this, "ListTags( [IN] )" );
 
             Client.Reset();
-            Client.SendRequest( RequestCodes.ListTags );
+            Client.SendRequest( ServerMethodCode.ListTags );
 
             var result = new TagDetails[Client.Reader.ReadInt32()];
             for ( int ctr = 0; ctr < result.Length; ctr++ )
@@ -3670,7 +3670,7 @@ namespace RalriFen.Client.Advanced
 
             Client.Reset();
             Client.Writer.Write( tagId );
-            Client.SendRequest( RequestCodes.ReadTagValue );
+            Client.SendRequest( ServerMethodCode.ReadTagValue );
 
             object value = Client.Reader.ReadVariant();
 
@@ -3706,7 +3706,7 @@ namespace RalriFen.Client.Advanced
             {
                 throw new ArgumentException( ExceptionMessages.Argument_UnsupportedType, "value" );
             }
-            Client.SendRequest( RequestCodes.WriteTagValue );
+            Client.SendRequest( ServerMethodCode.WriteTagValue );
 
             LogHelper.LogInfo( this, "WriteTagValue( [OUT] )" );
         }
@@ -3744,7 +3744,7 @@ namespace RalriFen.Client.Advanced
             Client.Writer.Write( (int)objectId );
             Client.Writer.Write( (ushort)varType );
             Client.Writer.Write( (short)rightsFilter );
-            Client.SendRequest( RequestCodes.GetTagBrowse );
+            Client.SendRequest( ServerMethodCode.GetTagBrowse );
 
             Client.Reader.ReadInt16();
 
@@ -3801,7 +3801,7 @@ namespace RalriFen.Client.Advanced
                 Client.Writer.Write( inStream, (int)inStream.Length );
             else
                 Client.Writer.Write( 0 );
-            Client.SendRequest( RequestCodes.Test_DoAction );
+            Client.SendRequest( ServerMethodCode.DoAction );
 
             if ( outStream != null )
                 Client.Reader.ReadStream( outStream );

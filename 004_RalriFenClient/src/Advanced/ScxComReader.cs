@@ -154,7 +154,7 @@ namespace RalriFen.Client.Advanced
         {
             BrowseNode node = new BrowseNode
             {
-                NodeType = ReadBoolean() ? BrowseNodeType.Section : BrowseNodeType.Object,
+                NodeType = ReadBoolean() ? BrowseNodeType.Branch : BrowseNodeType.Leaf,
                 Label = ReadString(),
                 IconType = BrowseIconType.DatabaseObject,
                 ClassName = ReadString(),
