@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Text;
 using RalriFen.Util;
@@ -81,7 +80,7 @@ namespace RalriFen.Client.Advanced
             var array = value as Array;
             if (array != null)
             {
-                VarType elementVt = ClrTypeToVarType(array.GetType().GetElementType());
+                VarType elementVt = VariantHelpers.ClrTypeToVarType(array.GetType().GetElementType());
                 Write((short)(VarType.Array | elementVt));
                 Write(1);
                 Write(0);
@@ -97,7 +96,7 @@ namespace RalriFen.Client.Advanced
                 return;
             }
 
-            VarType vt = value == null ? VarType.Empty : ClrTypeToVarType(value.GetType());
+            VarType vt = value == null ? VarType.Empty : VariantHelpers.ClrTypeToVarType(value.GetType());
             Write((short)vt);
             WriteVariantContent(vt, value);
         }
@@ -121,31 +120,6 @@ namespace RalriFen.Client.Advanced
             Write(chars);
         }
 
-        static VarType ClrTypeToVarType(Type type)
-        {
-            switch (Type.GetTypeCode(type))
-            {
-                case TypeCode.Boolean: return VarType.Boolean;
-                case TypeCode.SByte: return VarType.SByte;
-                case TypeCode.Int16: return VarType.Short;
-                case TypeCode.Int32: return VarType.Int;
-                case TypeCode.Int64: return VarType.Long;
-                case TypeCode.Byte: return VarType.Byte;
-                case TypeCode.UInt16: return VarType.UShort;
-                case TypeCode.UInt32: return VarType.UInt;
-                case TypeCode.UInt64: return VarType.ULong;
-                case TypeCode.Single: return VarType.Float;
-                case TypeCode.Double: return VarType.Double;
-                case TypeCode.DateTime: return VarType.DateTime;
-                case TypeCode.String: return VarType.String;
-            }
-            if (type == typeof(DateTimeOffset))
-                return VarType.DateTime;
-            if (type == typeof(object))
-                return VarType.Variant;
-            throw new NotSupportedException(string.Format(CultureInfo.CurrentUICulture, ExceptionMessages.NotSupported_UnsupportedVarType, type));
-        }
-
         void WriteVariantContent(VarType vt, object value)
         {
             switch (vt)
@@ -162,9 +136,7 @@ namespace RalriFen.Client.Advanced
                 case VarType.ULong: Write((ulong)value); break;
                 case VarType.Float: Write((float)value); break;
                 case VarType.Double: Write((double)value); break;
-                case VarType.DateTime:
-                    Write((value is DateTimeOffset ? ((DateTimeOffset)value).UtcDateTime : (DateTime)value).ToOADate());
-                    break;
+                case VarType.DateTime: Write(((DateTimeOffset)value).UtcDateTime.ToOADate()); break;
                 case VarType.String:
                     var text = (string)value;
                     if (text.Length == 0)
