@@ -1,0 +1,222 @@
+// Example caller of 004: initialises 005's file logging, connects a Connection to HOST PORT,
+// logs on and runs the calls named on the command line, printing what comes back.
+//
+//   RalriFenClientExample.exe HOST PORT USER PASSWORD CALL [CALL ...]
+//   calls:  get OBJECT PROPERTY              set OBJECT PROPERTY int|double|bool|string VALUE
+//           invoke OBJECT METHOD [ARG ...]   find OBJECT|ID
+//           children OBJECT                  descendants OBJECT
+//           watch OBJECT PROPERTY CLASS SECONDS   (updates of the property, and of objects of the class)
+//           create CLASS PARENT NAME         setall OBJECT PROPERTY VALUE [PROPERTY VALUE ...] (string values)
+//           areas                            area-create PARENT|- NAME
+//           area-rename AREA NAME            area-move AREA PARENT      area-delete AREA
+//           state                            poll
+//           monitor HOST:PORT HOST:PORT SECONDS   (ServerSystemMonitor over two nodes)
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using NLog;
+using RalriFen.Client;
+using RalriFen.Client.Simple;
+using RalriFen.Logging;
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        LogHelper.InitializeLogging(Path.Combine(Path.GetTempPath(), "RalriFenClientExample"), 1024 * 1024, 2, 2,
+            new Dictionary<string, LogLevel> { { "*", LogLevel.Info } });
+        var node = new ServerNode(ConnectionType.Standard, args[0], int.Parse(args[1], CultureInfo.InvariantCulture));
+        using (var connection = new Connection("Example"))
+        {
+            try
+            {
+                connection.Connect(node);
+                connection.LogOn(args[2], args[3]);
+                Console.WriteLine("logged on as {0} (user object {1})", connection.UserName, connection.UserObjectId);
+                for (int a = 4; a < args.Length;)
+                    a = Run(connection, args, a);
+                connection.LogOff();
+                Console.WriteLine("logged off");
+            }
+            catch (RalriFenException e)
+            {
+                Console.WriteLine("{0}: {1}", e.GetType().FullName, e.Message);
+                return 1;
+            }
+            catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
+            {
+                Console.WriteLine("{0}: {1}", e.GetType().FullName, e.Message);
+                return 1;
+            }
+        }
+        return 0;
+    }
+
+    private static DBObject Get(Connection connection, string name)
+    {
+        DBObject o = int.TryParse(name, out int id) ? connection.GetObject((ObjectId)id) : connection.GetObject(name);
+        if (o == null)
+            throw new ArgumentException("no object " + name);
+        return o;
+    }
+
+    private static AreaOfInterest Area(Connection connection, string name)
+    {
+        return connection.GetArea(name) ?? throw new ArgumentException("no area " + name);
+    }
+
+    private static void Print(AreaOfInterest area)
+    {
+        Console.WriteLine("  area {0} {1}", (int)area.Id, area.FullName);
+    }
+
+    private static void Print(DBObject o)
+    {
+        Console.WriteLine("  {0} {1}{2}", (int)o.Id, o.FullName, o.IsGroup ? " (group)" : string.Empty);
+    }
+
+    private static int Run(Connection connection, string[] args, int a)
+    {
+        string call = args[a];
+        switch (call)
+        {
+            case "get":
+                Console.WriteLine("{0}.{1} = {2}", args[a + 1], args[a + 2], Get(connection, args[a + 1]).GetProperty(args[a + 2]) ?? "(null)");
+                return a + 3;
+            case "set":
+                Get(connection, args[a + 1]).SetProperty(args[a + 2], Value(args[a + 3], args[a + 4]));
+                Console.WriteLine("{0}.{1} set", args[a + 1], args[a + 2]);
+                return a + 5;
+            case "invoke":
+            {
+                var arguments = new List<object>();
+                int end = a + 3;
+                for (; end < args.Length && !IsCall(args[end]); end++)
+                    arguments.Add(int.TryParse(args[end], out int n) ? (object)n : args[end]);
+                object result = Get(connection, args[a + 1]).InvokeMethod(args[a + 2], arguments.ToArray());
+                Console.WriteLine("{0}.{1}() = {2}", args[a + 1], args[a + 2], result ?? "(null)");
+                return end;
+            }
+            case "find":
+                Print(Get(connection, args[a + 1]));
+                return a + 2;
+            case "children":
+            case "descendants":
+            {
+                DBObject parent = Get(connection, args[a + 1]);
+                DBObjectCollection found = call == "children" ? parent.GetChildren(string.Empty, "*") : parent.GetDescendants(string.Empty, "*");
+                Console.WriteLine("{0} of {1}: {2}", call, args[a + 1], found.Count);
+                foreach (DBObject o in found)
+                    Print(o);
+                return a + 2;
+            }
+            case "watch":
+            {
+                DBObject o = Get(connection, args[a + 1]);
+                o.PropertyUpdated += (s, e) => Console.WriteLine("PropertyUpdated {0} {1}: {2} -> {3}", (int)e.ObjectId, e.Property, e.PreviousValue, e.CurrentValue);
+                connection.ObjectUpdated += (s, e) => Console.WriteLine("ObjectUpdated {0} {1} {2} ({3})", e.UpdateType, (int)e.ObjectId, e.ObjectName, e.ClassName);
+                o.RegisterForPropertyUpdates(args[a + 2]);
+                connection.RegisterForObjectUpdates(args[a + 3]);
+                Console.WriteLine("watching for {0} s", args[a + 4]);
+                Thread.Sleep(TimeSpan.FromSeconds(double.Parse(args[a + 4], CultureInfo.InvariantCulture)));
+                o.UnregisterPropertyUpdates();
+                connection.UnregisterObjectUpdates();
+                return a + 5;
+            }
+            case "create":
+                Print(connection.CreateObject(args[a + 1], Get(connection, args[a + 2]).Id, args[a + 3]));
+                return a + 4;
+            case "setall":
+            {
+                var names = new List<string>();
+                var values = new List<object>();
+                int end = a + 2;
+                for (; end + 1 < args.Length && !IsCall(args[end]); end += 2)
+                {
+                    names.Add(args[end]);
+                    values.Add(args[end + 1]);
+                }
+                Get(connection, args[a + 1]).SetProperties(names.ToArray(), values.ToArray());
+                Console.WriteLine("{0}: {1} set", args[a + 1], string.Join(", ", names));
+                return end;
+            }
+            case "areas":
+                foreach (AreaOfInterest area in connection.GetAreas(string.Empty))
+                    Console.WriteLine("  {0} {1}", (int)area.Id, area.FullName);
+                return a + 1;
+            case "area-create":
+                Print(args[a + 1] == "-" ? connection.CreateArea(AreaOfInterestId.Root, args[a + 2]) : Area(connection, args[a + 1]).CreateArea(args[a + 2]));
+                return a + 3;
+            case "area-rename":
+            {
+                AreaOfInterest area = Area(connection, args[a + 1]);
+                area.Rename(args[a + 2]);
+                Print(area);
+                return a + 3;
+            }
+            case "area-move":
+            {
+                AreaOfInterest area = Area(connection, args[a + 1]);
+                area.MoveTo(Area(connection, args[a + 2]));
+                Print(area);
+                return a + 3;
+            }
+            case "area-delete":
+                Area(connection, args[a + 1]).Delete(false);
+                Console.WriteLine("{0} deleted", args[a + 1]);
+                return a + 2;
+            case "state":
+            {
+                ServerStateDetails state = connection.Server.GetServerState();
+                Console.WriteLine("state {0} '{1}' since {2:u}", state.State, state.StateDescription, state.StateChangeTime);
+                return a + 1;
+            }
+            case "poll":
+                connection.Server.Poll();
+                Console.WriteLine("poll ok");
+                return a + 1;
+            case "monitor":
+                Monitor(args[a + 1], args[a + 2], args[a + 3]);
+                return a + 4;
+            default:
+                throw new ArgumentException("unknown call " + call);
+        }
+    }
+
+    private static void Monitor(string first, string second, string seconds)
+    {
+        var system = new ServerSystem("Example");
+        for (int n = 0; n < 2; n++)
+        {
+            string[] hostPort = (n == 0 ? first : second).Split(':');
+            system.Nodes[n] = new ServerNode(ConnectionType.Standard, hostPort[0], int.Parse(hostPort[1], CultureInfo.InvariantCulture)) { PollInterval = 1000 };
+        }
+        using (var monitor = new ServerSystemMonitor(system))
+        {
+            monitor.NodeAvailable += (s, e) => Console.WriteLine("NodeAvailable {0}", e.Node);
+            monitor.NodeFailed += (s, e) => Console.WriteLine("NodeFailed {0}", e.Node);
+            monitor.NodeShutdown += (s, e) => Console.WriteLine("NodeShutdown {0}", e.Node);
+            monitor.PreferredNodeChanged += (s, e) => Console.WriteLine("PreferredNodeChanged {0}", e.Node);
+            monitor.Start();
+            Console.WriteLine("monitoring for {0} s", seconds);
+            Thread.Sleep(TimeSpan.FromSeconds(double.Parse(seconds, CultureInfo.InvariantCulture)));
+            monitor.Stop();
+        }
+    }
+
+    private static bool IsCall(string word) =>
+        Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor" }, word) >= 0;
+
+    private static object Value(string type, string text)
+    {
+        switch (type)
+        {
+            case "int": return int.Parse(text, CultureInfo.InvariantCulture);
+            case "double": return double.Parse(text, CultureInfo.InvariantCulture);
+            case "bool": return bool.Parse(text);
+            default: return text;
+        }
+    }
+}

@@ -1,0 +1,156 @@
+// One TCP link of the stand-in server: the handshake, requests and replies, and events, in the
+// wire format that 004's ScxComClientTcp, ScxComReader and ScxComWriter define.
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using ICSharpCode.SharpZipLib.Checksum;
+using ICSharpCode.SharpZipLib.Zip.Compression;
+
+namespace RalriFenServer
+{
+    internal sealed class Link
+    {
+        public const int Version = 6 << 24 | 69 << 16 | 3700;   // 6.69.3700: checksums, no nonce, no secure session
+        public const int LinkTypeAdvise = 20;
+
+        private readonly Socket socket;
+        private readonly Crc32 crc = new Crc32();
+        private readonly object writeLock = new object();
+        private uint sendId;
+
+        public Link(Socket socket)
+        {
+            this.socket = socket;
+            int clientVersion = ReadInt();
+            LinkType = ReadInt();
+            ClientId = Encoding.Unicode.GetString(Read(ReadInt() * 2)).TrimEnd('\0');
+            ReadInt();
+            Send(BitConverter.GetBytes(0x00040200));
+            Send(BitConverter.GetBytes(0));
+            Send(BitConverter.GetBytes(Version));
+        }
+
+        public int LinkType { get; private set; }
+
+        public string ClientId { get; private set; }
+
+        /// <summary>Reads a request: its code, and a reader over the rest of its body.</summary>
+        public BinaryReader ReadRequest(out int code)
+        {
+            crc.Reset();
+            ReadInt();
+            ReadInt();
+            CheckCrc();
+            byte[] body = ReadBody();
+            CheckCrc();
+            var reader = new BinaryReader(new MemoryStream(body), Encoding.Unicode);
+            code = reader.ReadInt32();
+            return reader;
+        }
+
+        public void Reply(uint status, byte[] body)
+        {
+            var frame = new MemoryStream();
+            var w = new BinaryWriter(frame);
+            w.Write(status);
+            lock (writeLock)
+            {
+                w.Write(sendId++);
+                Frame(frame, body);
+                Send(frame.ToArray());
+            }
+        }
+
+        public void Event(int linkId, byte[] body)
+        {
+            var frame = new MemoryStream();
+            var w = new BinaryWriter(frame);
+            w.Write(linkId);
+            lock (writeLock)
+            {
+                w.Write(sendId++);
+                Frame(frame, body);
+                Send(frame.ToArray());
+            }
+        }
+
+        public void Close()
+        {
+            socket.Close();
+        }
+
+        private void Frame(MemoryStream frame, byte[] body)
+        {
+            var w = new BinaryWriter(frame);
+            crc.Reset();
+            crc.Update(new ArraySegment<byte>(frame.ToArray()));
+            w.Write((uint)crc.Value);
+            long start = frame.Length;
+            w.Write(body.Length);
+            w.Write(body);
+            crc.Reset();
+            crc.Update(new ArraySegment<byte>(frame.ToArray(), (int)start, (int)(frame.Length - start)));
+            w.Write((uint)crc.Value);
+        }
+
+        private byte[] ReadBody()
+        {
+            int length = ReadInt();
+            if ((length & 0x80000000) == 0)
+                return Read(length);
+
+            var inflater = new Inflater();
+            var body = new MemoryStream();
+            var buffer = new byte[8192];
+            while (true)
+            {
+                inflater.SetInput(Read(length & 0x7FFFFFFF));
+                int inflated;
+                while ((inflated = inflater.Inflate(buffer)) > 0)
+                    body.Write(buffer, 0, inflated);
+                if (inflater.IsFinished)
+                    return body.ToArray();
+                length = ReadInt();
+            }
+        }
+
+        private void CheckCrc()
+        {
+            uint expected = (uint)crc.Value;
+            if (BitConverter.ToUInt32(ReadRaw(4), 0) != expected)
+                throw new InvalidDataException("CRC mismatch from " + ClientId);
+            crc.Reset();
+        }
+
+        private int ReadInt()
+        {
+            return BitConverter.ToInt32(Read(4), 0);
+        }
+
+        private byte[] Read(int count)
+        {
+            byte[] bytes = ReadRaw(count);
+            crc.Update(new ArraySegment<byte>(bytes));
+            return bytes;
+        }
+
+        private byte[] ReadRaw(int count)
+        {
+            var bytes = new byte[count];
+            for (int done = 0; done < count;)
+            {
+                int received = socket.Receive(bytes, done, count - done, SocketFlags.None);
+                if (received == 0)
+                    throw new EndOfStreamException();
+                done += received;
+            }
+            return bytes;
+        }
+
+        private void Send(byte[] bytes)
+        {
+            socket.Send(bytes);
+        }
+    }
+}

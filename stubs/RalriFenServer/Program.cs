@@ -1,0 +1,576 @@
+// Stand-in for the configuration/realtime server that 004_RalriFenClient talks to (the real server
+// is not here). It listens on 127.0.0.1 and answers the requests 004 and 011 send, computed from
+// the object tree of the data file named on its command line (see Tree.cs): log on and off, find
+// and list objects, get and set properties, invoke methods, the server state and poll, and
+// object, property and state updates pushed over each client's advise link.
+//
+//   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace RalriFenServer
+{
+    internal sealed class Program
+    {
+        private const uint S_OK = 0, S_FALSE = 1;
+
+        private readonly Tree tree;
+        private readonly object treeLock = new object();
+        private readonly Dictionary<int, Link> sinks = new Dictionary<int, Link>();
+        private readonly List<Session> sessions = new List<Session>();
+        private int nextSinkId = 1;
+
+        private Program(Tree tree)
+        {
+            this.tree = tree;
+        }
+
+        /// <summary>What one main link has asked for.</summary>
+        private sealed class Session
+        {
+            public Link Link;
+            public int LinkId;
+            public Link Sink;
+            public string User;
+            public bool StateUpdates;
+            public readonly HashSet<string> ObjectClasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            public readonly HashSet<string> Properties = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        }
+
+        private sealed class Fault : Exception
+        {
+            public readonly string Name;
+            public readonly int? Id;
+
+            public Fault(string name, string message, int? id = null) : base(message)
+            {
+                Name = name;
+                Id = id;
+            }
+        }
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 1 || !File.Exists(args[0]))
+            {
+                Console.Error.WriteLine("usage: RalriFenServer.exe DATAFILE [--port P]");
+                return 1;
+            }
+            int port = args.Length > 2 && args[1] == "--port" ? int.Parse(args[2]) : 5481;
+            var program = new Program(new Tree(args[0]));
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Console.WriteLine("Listening on 127.0.0.1:{0}", port);
+            while (true)
+            {
+                Socket socket = listener.AcceptSocket();
+                new Thread(() => program.Serve(socket)) { IsBackground = true }.Start();
+            }
+        }
+
+        private void Serve(Socket socket)
+        {
+            Session session = null;
+            try
+            {
+                var link = new Link(socket);
+                if (link.LinkType == Link.LinkTypeAdvise)
+                {
+                    int sinkId;
+                    lock (treeLock)
+                    {
+                        sinkId = nextSinkId++;
+                        sinks[sinkId] = link;
+                    }
+                    link.Event(-1, Body(w => { w.Write(1); w.Write(sinkId); }));
+                    return;
+                }
+
+                session = new Session { Link = link };
+                lock (treeLock)
+                    sessions.Add(session);
+                while (true)
+                {
+                    BinaryReader request = link.ReadRequest(out int code);
+                    byte[] reply;
+                    uint status = S_OK;
+                    try
+                    {
+                        lock (treeLock)
+                            reply = Answer(session, code, request);
+                    }
+                    catch (Fault fault)
+                    {
+                        status = S_FALSE;
+                        reply = Body(w =>
+                        {
+                            Str(w, fault.Name);
+                            Str(w, fault.Message);
+                            if (fault.Id.HasValue)
+                                w.Write(fault.Id.Value);
+                        });
+                    }
+                    link.Reply(status, reply);
+                }
+            }
+            catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
+            {
+            }
+            finally
+            {
+                if (session != null)
+                    lock (treeLock)
+                        sessions.Remove(session);
+                if (session != null)
+                    socket.Close();
+            }
+        }
+
+        private byte[] Answer(Session session, int code, BinaryReader r)
+        {
+            switch (code)
+            {
+                case 1: // SetClientDetails: the features of the database
+                    return Body(w => w.Write(0));
+                case 2: // Advise: this link's events go to the sink
+                    session.LinkId = r.ReadInt32();
+                    session.Sink = sinks[r.ReadInt32()];
+                    if (session.StateUpdates)
+                        session.Sink.Event(session.LinkId, Body(w => { w.Write(0x65); State(w); }));
+                    return Body(w => { });
+                case 3: // Unadvise
+                    session.Sink = null;
+                    return Body(w => { });
+                case 4: // Poll
+                    return Body(w => { });
+                case 0x64: // AdviseStateChange
+                    session.StateUpdates = true;
+                    return Body(w => w.Write(true));
+                case 0x65: // UnadviseStateChange
+                    session.StateUpdates = false;
+                    return Body(w => { });
+                case 0x66: // GetServerState
+                    return Body(State);
+                case 0x1F4: // LogOn
+                    return LogOn(session, r);
+                case 0x1F5: // LogOff
+                    session.User = null;
+                    return Body(w => { });
+            }
+
+            if (session.User == null)
+                throw new Fault("System.UnauthorizedAccessException", "Not logged on.");
+
+            switch (code)
+            {
+                case 0x12C: // LookupObject
+                    return Found(Lookup(r.ReadInt32()));
+                case 0x12D: // FindObject
+                    return Found(tree.Find(ReadStr(r)));
+                case 0x13C: // FindObjects
+                {
+                    var names = Enumerable.Range(0, r.ReadInt32()).Select(i => ReadStr(r)).ToList();
+                    return Body(w => names.ForEach(n => Found(w, tree.Find(n))));
+                }
+                case 0x12E: // ListObjects
+                {
+                    string className = ReadStr(r);
+                    var pattern = Pattern(ReadStr(r));
+                    int parentId = r.ReadInt32();
+                    bool childrenOnly = r.ReadBoolean();
+                    var found = tree.Nodes.Values.Where(n => n.Id != 0
+                        && (className.Length == 0 || string.Equals(n.ClassName, className, StringComparison.OrdinalIgnoreCase))
+                        && pattern.IsMatch(n.Name)
+                        && (parentId == -1 || (childrenOnly ? n.ParentId == parentId : tree.IsBelow(n, parentId, tree.Nodes)))).ToList();
+                    return Body(w => { w.Write(found.Count); found.ForEach(n => Details(w, n)); });
+                }
+                case 0x130: // CreateObject
+                {
+                    string className = ReadStr(r);
+                    int parentId = r.ReadInt32();
+                    string name = ReadStr(r);
+                    Node parent = Object(parentId == -1 ? 0 : parentId);
+                    if (tree.Find(parent.Id == 0 ? name : parent.FullName + "." + name) != null)
+                        throw new Fault("System.ArgumentException", "An object named " + name + " is already in " + parent.FullName + ".");
+                    Node node = tree.Add(parent.Id, className, name);
+                    ObjectEvent(0xC8, node);
+                    return Body(w => Details(w, node));
+                }
+                case 0x192: // SetProperties
+                {
+                    Node node = Object(r.ReadInt32());
+                    int count = r.ReadInt32();
+                    for (int p = 0; p < count; p++)
+                    {
+                        string name = ReadStr(r);
+                        object value = ReadVariant(r);
+                        if (!node.Properties.ContainsKey(name))
+                            node.Properties[name] = new Property();
+                        Set(node, name, value);
+                    }
+                    return Body(w => { });
+                }
+                case 0x258: // FindArea
+                    return FoundArea(tree.FindArea(ReadStr(r)));
+                case 0x259: // LookupArea
+                {
+                    int id = r.ReadInt32();
+                    return FoundArea(id == 0 ? null : tree.Areas.TryGetValue(id, out Node area) ? area : null);
+                }
+                case 0x25A: // ListAreas
+                {
+                    var pattern = Pattern(ReadStr(r));
+                    int parentId = r.ReadInt32();
+                    bool childrenOnly = r.ReadBoolean();
+                    var found = tree.Areas.Values.Where(a => a.Id != 0 && pattern.IsMatch(a.Name)
+                        && (parentId == -1 || (childrenOnly ? a.ParentId == parentId : tree.IsBelow(a, parentId, tree.Areas)))).ToList();
+                    return Body(w => { w.Write(found.Count); found.ForEach(a => Area(w, a)); });
+                }
+                case 0x25B: // CreateArea
+                {
+                    int parentId = r.ReadInt32();
+                    Node area = tree.AddArea(parentId == -1 ? 0 : Area(parentId).Id, ReadStr(r));
+                    return Body(w => Area(w, area));
+                }
+                case 0x25C: // RenameArea
+                {
+                    Node area = Area(r.ReadInt32());
+                    tree.Rename(area, ReadStr(r));
+                    return Body(w => Area(w, area));
+                }
+                case 0x25D: // DeleteArea
+                {
+                    Node area = Area(r.ReadInt32());
+                    bool force = r.ReadInt32() != 0;
+                    var below = tree.Areas.Values.Where(a => tree.IsBelow(a, area.Id, tree.Areas)).ToList();
+                    if (below.Count > 0 && !force)
+                        throw new Fault("System.InvalidOperationException", "The area " + area.FullName + " holds other areas.");
+                    below.Add(area);
+                    below.ForEach(a => tree.Areas.Remove(a.Id));
+                    return Body(w => w.Write(0));
+                }
+                case 0x25E: // MoveArea
+                {
+                    Node area = Area(r.ReadInt32());
+                    area.ParentId = Area(r.ReadInt32()).Id;
+                    tree.Rename(area, area.Name);
+                    return Body(w => Area(w, area));
+                }
+                case 0x25F: // CopyArea
+                {
+                    Node area = Area(r.ReadInt32());
+                    Node parent = Area(r.ReadInt32());
+                    Node copy = Copy(area, parent.Id, ReadStr(r));
+                    return Body(w => Area(w, copy));
+                }
+                case 0x190: // GetProperty
+                {
+                    Node node = Object(r.ReadInt32());
+                    object value = PropertyOf(node, ReadStr(r)).Value;
+                    return Body(w => Variant(w, value));
+                }
+                case 0x191: // SetProperty
+                {
+                    Node node = Object(r.ReadInt32());
+                    string name = ReadStr(r);
+                    Property property = PropertyOf(node, name);
+                    if (property.ReadOnly)
+                        throw new Fault("RalriFen.Client.Advanced.PropertyNotSettableException", "The property " + name + " of " + node.FullName + " is read-only.");
+                    Set(node, name, ReadVariant(r));
+                    return Body(w => { });
+                }
+                case 0x193: // IsPropertyWritable
+                {
+                    Node node = Object(r.ReadInt32());
+                    bool writable = !PropertyOf(node, ReadStr(r)).ReadOnly;
+                    return Body(w => w.Write(writable));
+                }
+                case 0x194: // InvokeMethod
+                {
+                    Node node = Object(r.ReadInt32());
+                    string name = ReadStr(r);
+                    var arguments = Enumerable.Range(0, r.ReadInt32()).Select(i => ReadVariant(r)).ToArray();
+                    object result = Invoke(node, name, arguments);
+                    return Body(w => Variant(w, result));
+                }
+                case 0x13A: // AdviseObjectUpdates
+                {
+                    int count = r.ReadInt32();
+                    for (int c = 0; c < count; c++)
+                        session.ObjectClasses.Add(ReadStr(r));
+                    return Body(w => w.Write(true));
+                }
+                case 0x13B: // UnadviseObjectUpdates
+                    session.ObjectClasses.Clear();
+                    return Body(w => { });
+                case 0x19E: // AdvisePropertyUpdates
+                {
+                    int id = r.ReadInt32();
+                    int count = r.ReadInt32();
+                    for (int c = 0; c < count; c++)
+                        session.Properties.Add(id + "." + ReadStr(r));
+                    return Body(w => w.Write(true));
+                }
+                case 0x19F: // UnadvisePropertyUpdates
+                {
+                    string prefix = r.ReadInt32() + ".";
+                    bool removed = session.Properties.RemoveWhere(p => p.StartsWith(prefix)) > 0;
+                    return Body(w => w.Write(removed));
+                }
+            }
+            throw new Fault("System.NotSupportedException", "The stand-in server does not answer request " + code + ".");
+        }
+
+        private byte[] LogOn(Session session, BinaryReader r)
+        {
+            string user = ReadStr(r);
+            string password = ReadStr(r);
+            if (!tree.Users.TryGetValue(user, out string known) || Transform(known) != password)
+                throw new Fault("RalriFen.Client.Advanced.InvalidPasswordException", "The user name or password is wrong.");
+            session.User = user;
+            Node userObject = tree.Find("Users." + user);
+            return Body(w => w.Write(userObject == null ? -1 : userObject.Id));
+        }
+
+        /// <summary>The form the client sends a password in: base64 of the MD5 of 64 zero bytes and the password's UTF-16.</summary>
+        private static string Transform(string password)
+        {
+            if (password.Length == 0)
+                return password;
+            byte[] data = new byte[64].Concat(Encoding.Unicode.GetBytes(password)).ToArray();
+            using (var md5 = MD5.Create())
+                return Convert.ToBase64String(md5.ComputeHash(data));
+        }
+
+        private object Invoke(Node node, string name, object[] arguments)
+        {
+            if (!tree.Methods.TryGetValue(node.ClassName + "." + name, out Method method))
+                throw new Fault("RalriFen.Client.Advanced.MethodNotFoundException", "The class " + node.ClassName + " has no method " + name + ".");
+            switch (method.Kind)
+            {
+                case "set":
+                    Set(node, method.Target, method.Value);
+                    return node.Properties[method.Target].Value;
+                case "record":
+                    Node record = tree.Add(node.Id, method.Target, "Record" + (tree.Nodes.Values.Count(n => n.ParentId == node.Id) + 1));
+                    for (int a = 0; a < arguments.Length; a++)
+                        record.Properties["Arg" + a] = new Property { Value = arguments[a] };
+                    ObjectEvent(0xC8, record);
+                    return record.Id;
+                default: // delete
+                    Node child = Object(Convert.ToInt32(arguments[0]));
+                    if (child.ParentId != node.Id)
+                        throw new Fault("InvalidObjectException", "Object " + child.Id + " is not a record of " + node.FullName + ".", child.Id);
+                    tree.Nodes.Remove(child.Id);
+                    ObjectEvent(0xCA, child);
+                    return true;
+            }
+        }
+
+        private void Set(Node node, string name, object value)
+        {
+            Property property = PropertyOf(node, name);
+            object previous = property.Value;
+            property.Value = value;
+            foreach (Session s in sessions.Where(s => s.Sink != null && s.Properties.Contains(node.Id + "." + name)))
+                s.Sink.Event(s.LinkId, Body(w => { w.Write(0x12C); w.Write(1); w.Write(node.Id); Str(w, name); Variant(w, previous); Variant(w, value); }));
+            ObjectEvent(0xC9, node);
+        }
+
+        private void ObjectEvent(int code, Node node)
+        {
+            foreach (Session s in sessions.Where(s => s.Sink != null && (s.ObjectClasses.Count == 0 || s.ObjectClasses.Contains(node.ClassName))))
+                s.Sink.Event(s.LinkId, Body(w => { w.Write(code); Str(w, node.ClassName); w.Write(node.Id); Str(w, node.FullName); }));
+        }
+
+        private Node Lookup(int id)
+        {
+            tree.Nodes.TryGetValue(id, out Node node);
+            return node;
+        }
+
+        private Node Object(int id)
+        {
+            return Lookup(id) ?? throw new Fault("InvalidObjectException", "No object has the id " + id + ".", id);
+        }
+
+        /// <summary>A name pattern with * and ?; an empty one matches every name.</summary>
+        private static Regex Pattern(string pattern)
+        {
+            if (pattern.Length == 0)
+                pattern = "*";
+            return new Regex("^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase);
+        }
+
+        private Node Area(int id)
+        {
+            if (id == 0 || id == -1)
+                return tree.Areas[0];
+            return tree.Areas.TryGetValue(id, out Node area) ? area
+                : throw new Fault("InvalidAreaException", "No area has the id " + id + ".", id);
+        }
+
+        private Node Copy(Node area, int parentId, string name)
+        {
+            Node copy = tree.AddArea(parentId, name);
+            foreach (Node child in tree.Areas.Values.Where(a => a.ParentId == area.Id).ToList())
+                Copy(child, copy.Id, child.Name);
+            return copy;
+        }
+
+        private static byte[] FoundArea(Node area)
+        {
+            return Body(w =>
+            {
+                w.Write(area != null);
+                if (area != null)
+                    Area(w, area);
+            });
+        }
+
+        private static void Area(BinaryWriter w, Node area)
+        {
+            w.Write(area.Id);
+            Str(w, area.Name);
+            w.Write(area.ParentId);
+            Str(w, area.FullName);
+        }
+
+        private static Property PropertyOf(Node node, string name)
+        {
+            if (!node.Properties.TryGetValue(name, out Property property))
+                throw new Fault("System.ArgumentException", "The object " + node.FullName + " has no property " + name + ".");
+            return property;
+        }
+
+        private static byte[] Found(Node node)
+        {
+            return Body(w => Found(w, node));
+        }
+
+        private static void Found(BinaryWriter w, Node node)
+        {
+            w.Write(node != null);
+            if (node != null)
+                Details(w, node);
+        }
+
+        private static void Details(BinaryWriter w, Node node)
+        {
+            w.Write(node.Id);
+            Str(w, node.ClassName);
+            w.Write(node.ParentId);
+            Str(w, node.Name);
+            Str(w, node.FullName);
+            w.Write(-1);                                        // template
+            w.Write(node.ClassName == "CGroup" ? 2 : 0);        // flags: IsGroup
+            w.Write(-1);                                        // access rights: all
+            w.Write(1);                                         // configuration version
+            w.Write(-1);                                        // instance
+            w.Write(0);                                         // aggregates
+            w.Write(node.Properties.Count);                     // configuration checksum
+            w.Write(0);                                         // alarm conditions
+        }
+
+        private static void State(BinaryWriter w)
+        {
+            w.Write(0);
+            w.Write(3);                                         // Main
+            Str(w, "Main");
+            w.Write(0);
+            foreach (string text in new[] { "6.69.3700", Environment.OSVersion.ToString(), "", "", "", "", Environment.MachineName })
+                Str(w, text);
+            w.Write(DateTime.UtcNow.ToFileTimeUtc());
+            w.Write(0);
+            w.Write(0L);
+            w.Write((short)0);
+            Str(w, "");
+        }
+
+        private static byte[] Body(Action<BinaryWriter> write)
+        {
+            var stream = new MemoryStream();
+            var w = new BinaryWriter(stream, Encoding.Unicode);
+            write(w);
+            w.Flush();
+            return stream.ToArray();
+        }
+
+        private static void Str(BinaryWriter w, string text)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                w.Write(0);
+                return;
+            }
+            w.Write(text.Length + 1);
+            w.Write(text.ToCharArray());
+            w.Write('\0');
+        }
+
+        private static string ReadStr(BinaryReader r)
+        {
+            int length = r.ReadInt32();
+            return length == 0 ? string.Empty : new string(r.ReadChars(length), 0, length - 1);
+        }
+
+        private static void Variant(BinaryWriter w, object value)
+        {
+            switch (value)
+            {
+                case null: w.Write((short)0); break;
+                case bool b: w.Write((short)11); w.Write((short)(b ? -1 : 0)); break;
+                case int i: w.Write((short)3); w.Write(i); break;
+                case double d: w.Write((short)5); w.Write(d); break;
+                case DateTime t: w.Write((short)7); w.Write(t.ToOADate()); break;
+                case string s when s.Length == 0: w.Write((short)8); w.Write(-1); break;
+                case string s: w.Write((short)8); w.Write(s.Length); w.Write(s.ToCharArray()); break;
+                default: throw new Fault("System.NotSupportedException", "The stand-in server keeps no " + value.GetType().Name + " values.");
+            }
+        }
+
+        private static object ReadVariant(BinaryReader r)
+        {
+            short vt = r.ReadInt16();
+            if ((vt & 0x2000) != 0)
+            {
+                r.ReadInt32();
+                r.ReadInt32();
+                var items = new object[r.ReadInt32() + 1];
+                short elementVt = r.ReadInt16();
+                for (int i = 0; i < items.Length; i++)
+                    items[i] = elementVt == 12 ? ReadVariant(r) : Content(r, elementVt);
+                return string.Join(",", items);
+            }
+            return Content(r, vt);
+        }
+
+        private static object Content(BinaryReader r, short vt)
+        {
+            switch (vt)
+            {
+                case 0: case 1: return null;
+                case 11: return r.ReadInt16() == -1;
+                case 2: return (int)r.ReadInt16();
+                case 3: return r.ReadInt32();
+                case 20: return (int)r.ReadInt64();
+                case 19: return (int)r.ReadUInt32();
+                case 4: return (double)r.ReadSingle();
+                case 5: return r.ReadDouble();
+                case 7: return DateTime.FromOADate(r.ReadDouble());
+                case 8:
+                    int length = r.ReadInt32();
+                    return length == -1 ? string.Empty : new string(r.ReadChars(length));
+                default: throw new Fault("System.NotSupportedException", "The stand-in server reads no VARTYPE " + vt + ".");
+            }
+        }
+    }
+}
