@@ -1,0 +1,181 @@
+namespace Tests.RalriFenClient
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Threading;
+    using global::RalriFen.Client;
+    using global::RalriFen.Client.Advanced;
+    using global::RalriFen.Client.Simple;
+    using Xunit;
+
+    /// <summary>The client's jobs through <see cref="Connection"/> against the stand-in server.</summary>
+    public class ServerTests : IDisposable
+    {
+        private const string Data =
+            "user Operator secret\nobject Users CGroup\nobject Users.Operator CUser\nobject Plant CGroup\n" +
+            "object Plant.Pump1 CAlarmPoint\nproperty Plant.Pump1 State string Active\nproperty Plant.Pump1 Setpoint double 42.5\n" +
+            "property Plant.Pump1 Severity int 500 readonly\nobject Plant.Area2 CGroup\nobject Plant.Area2.Fan1 CAlarmPoint\n" +
+            "object Journal CJournal\nmethod CAlarmPoint Accept set State string Accepted\nmethod CJournal LoadRecord record CJournalRecord\n" +
+            "area North\narea North.Pumps\n";
+
+        private readonly string _data = Path.GetTempFileName();
+        private readonly Process[] _servers = new Process[2];
+        private readonly int[] _ports = new int[2];
+
+        public ServerTests()
+        {
+            File.WriteAllText(_data, Data);
+            for (int s = 0; s < 2; s++)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                _ports[s] = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalriFenServer.exe");
+                _servers[s] = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{_data}\" --port {_ports[s]}") { UseShellExecute = false, RedirectStandardOutput = true });
+                _servers[s].StandardOutput.ReadLine();
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (Process server in _servers.Where(p => !p.HasExited))
+                server.Kill();
+            File.Delete(_data);
+        }
+
+        private Connection LoggedOn(string user = "Operator")
+        {
+            var connection = new Connection("Tests");
+            connection.Connect(new ServerNode(ConnectionType.Standard, "127.0.0.1", _ports[0]));
+            connection.LogOn(user, "secret");
+            return connection;
+        }
+
+        [Fact]
+        public void LogsOnAndOffAndAWrongPasswordIsTheServersException()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                Assert.True(connection.IsLoggedOn);
+                Assert.Equal("Users.Operator", connection.GetObject(connection.UserObjectId).FullName);
+                connection.LogOff();
+                Assert.False(connection.IsLoggedOn);
+                var error = Assert.Throws<InvalidPasswordException>(() => connection.LogOn("Operator", "wrong"));
+                Assert.Contains("password", error.Message);
+            }
+        }
+
+        [Fact]
+        public void FindsObjectsByIdAndNameAndListsChildrenAndDescendants()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                DBObject plant = connection.GetObject("Plant");
+                Assert.True(plant.IsGroup);
+                Assert.Equal("Plant", connection.GetObject(plant.Id).FullName);
+                Assert.Null(connection.GetObject("Plant.Nothing"));
+                Assert.Equal(new[] { "Plant.Pump1", "Plant.Area2" }, plant.GetChildren(string.Empty, "*").Select(o => o.FullName));
+                Assert.Equal(new[] { "Plant.Pump1", "Plant.Area2", "Plant.Area2.Fan1" }, plant.GetDescendants(string.Empty, "*").Select(o => o.FullName));
+                Assert.Equal(new[] { "Plant.Pump1" }, plant.GetDescendants(string.Empty, "P*").Select(o => o.FullName));
+            }
+        }
+
+        [Fact]
+        public void GetsAndSetsPropertiesAndInvokesMethods()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                DBObject pump = connection.GetObject("Plant.Pump1");
+                pump.SetProperty("Setpoint", 50.0);
+                Assert.Equal(50.0, pump.GetProperty("Setpoint"));
+                Assert.False(pump.IsPropertyWritable("Severity"));
+                Assert.Throws<PropertyNotSettableException>(() => pump.SetProperty("Severity", 1));
+                Assert.Equal(500, pump.GetProperty("Severity"));
+
+                Assert.Equal("Accepted", pump.InvokeMethod("Accept"));
+                Assert.Equal("Accepted", pump.GetProperty("State"));
+                Assert.Throws<MethodNotFoundException>(() => pump.InvokeMethod("Explode"));
+
+                DBObject journal = connection.GetObject("Journal");
+                int record = (int)journal.InvokeMethod("LoadRecord", "Action", 7);
+                Assert.Equal(7, connection.GetObject((ObjectId)record).GetProperty("Arg1"));
+            }
+        }
+
+        [Fact]
+        public void AChangeByAnotherClientArrivesAsPropertyAndObjectUpdates()
+        {
+            using (Connection watcher = LoggedOn())
+            using (Connection other = LoggedOn())
+            {
+                DBObject pump = watcher.GetObject("Plant.Pump1");
+                PropertyUpdateEventArgs property = null;
+                ObjectUpdateEventArgs updated = null;
+                var arrived = new CountdownEvent(2);
+                pump.PropertyUpdated += (s, e) => { property = e; arrived.Signal(); };
+                watcher.ObjectUpdated += (s, e) => { updated = e; arrived.Signal(); };
+                pump.RegisterForPropertyUpdates("Setpoint");
+                watcher.RegisterForObjectUpdates("CAlarmPoint");
+
+                other.GetObject("Plant.Pump1").SetProperty("Setpoint", 61.5);
+
+                Assert.True(arrived.Wait(TimeSpan.FromSeconds(10)));
+                Assert.Equal(42.5, property.PreviousValue);
+                Assert.Equal(61.5, property.CurrentValue);
+                Assert.Equal(ObjectUpdateType.Modified, updated.UpdateType);
+                Assert.Equal("Plant.Pump1", updated.ObjectName);
+                pump.UnregisterPropertyUpdates();
+                watcher.UnregisterObjectUpdates();
+            }
+        }
+
+        [Fact]
+        public void TheMonitorReportsANodeFailingWhenItsServerStops()
+        {
+            using (Connection connection = LoggedOn())
+                Assert.Equal(ServerState.Main, connection.Server.GetServerState().State);
+
+            var system = new ServerSystem("Plant");
+            for (int s = 0; s < 2; s++)
+                system.Nodes[s] = new ServerNode(ConnectionType.Standard, "127.0.0.1", _ports[s]) { PollInterval = 200 };
+            var available = new CountdownEvent(2);
+            var failed = new ManualResetEventSlim();
+            using (var monitor = new ServerSystemMonitor(system))
+            {
+                monitor.NodeAvailable += (s, e) => available.Signal();
+                monitor.NodeFailed += (s, e) => { if (e.Node == system.Nodes[1]) failed.Set(); };
+                monitor.Start();
+                Assert.True(available.Wait(TimeSpan.FromSeconds(10)));
+                _servers[1].Kill();
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(10)));
+                Assert.True(monitor.IsNodeAvailable(system.Nodes[0]));
+                monitor.Stop();
+            }
+        }
+
+        [Fact]
+        public void CreatesObjectsAndKeepsAreas()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                DBObject volume = connection.CreateObject("CHisArchive", connection.GetObject("Plant").Id, "Vol2");
+                volume.SetProperties(new[] { "Path", "InService" }, new object[] { "/tmp/vol2", true });
+                Assert.Equal(true, volume.GetProperty("InService"));
+
+                AreaOfInterest north = connection.GetArea("North");
+                AreaOfInterest west = north.CreateArea("West");
+                west.Rename("East");
+                Assert.Equal("North.East", connection.GetArea(west.Id).FullName);
+                Assert.Equal(new[] { "North", "North.Pumps", "North.East" }, connection.GetAreas(string.Empty).Select(a => a.FullName));
+                Assert.Throws<InvalidOperationException>(() => north.Delete(false));
+                north.Delete(true);
+                Assert.Empty(connection.GetAreas(string.Empty));
+            }
+        }
+    }
+}
