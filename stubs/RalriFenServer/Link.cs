@@ -22,7 +22,7 @@ namespace RalriFenServer
         public Link(Socket socket)
         {
             this.socket = socket;
-            int clientVersion = ReadInt();
+            ReadInt();                                  // the client's version
             LinkType = ReadInt();
             ClientId = Encoding.Unicode.GetString(Read(ReadInt() * 2)).TrimEnd('\0');
             ReadInt();
@@ -51,47 +51,35 @@ namespace RalriFenServer
 
         public void Reply(uint status, byte[] body)
         {
-            var frame = new MemoryStream();
-            var w = new BinaryWriter(frame);
-            w.Write(status);
-            lock (writeLock)
-            {
-                w.Write(sendId++);
-                Frame(frame, body);
-                Send(frame.ToArray());
-            }
+            Send((int)status, body);
         }
 
+        /// <summary>An event on an advise link, for the client's link with the id given.</summary>
         public void Event(int linkId, byte[] body)
         {
+            Send(linkId, body);
+        }
+
+        /// <summary>A reply's status or an event's link id, the send counter, the body, and their checksums.</summary>
+        private void Send(int head, byte[] body)
+        {
             var frame = new MemoryStream();
             var w = new BinaryWriter(frame);
-            w.Write(linkId);
+            w.Write(head);
             lock (writeLock)
             {
                 w.Write(sendId++);
-                Frame(frame, body);
+                var sum = new Crc32();
+                sum.Update(new ArraySegment<byte>(frame.ToArray()));
+                w.Write((uint)sum.Value);
+                long start = frame.Length;
+                w.Write(body.Length);
+                w.Write(body);
+                sum.Reset();
+                sum.Update(new ArraySegment<byte>(frame.ToArray(), (int)start, (int)(frame.Length - start)));
+                w.Write((uint)sum.Value);
                 Send(frame.ToArray());
             }
-        }
-
-        public void Close()
-        {
-            socket.Close();
-        }
-
-        private void Frame(MemoryStream frame, byte[] body)
-        {
-            var w = new BinaryWriter(frame);
-            crc.Reset();
-            crc.Update(new ArraySegment<byte>(frame.ToArray()));
-            w.Write((uint)crc.Value);
-            long start = frame.Length;
-            w.Write(body.Length);
-            w.Write(body);
-            crc.Reset();
-            crc.Update(new ArraySegment<byte>(frame.ToArray(), (int)start, (int)(frame.Length - start)));
-            w.Write((uint)crc.Value);
         }
 
         private byte[] ReadBody()
