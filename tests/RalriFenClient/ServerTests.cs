@@ -96,6 +96,7 @@ namespace Tests.RalriFenClient
                 Assert.False(pump.IsPropertyWritable("Severity"));
                 Assert.Throws<PropertyNotSettableException>(() => pump.SetProperty("Severity", 1));
                 Assert.Equal(500, pump.GetProperty("Severity"));
+                Assert.Throws<ArgumentException>(() => pump.SetProperty("Setpoint", DateTime.Now));
 
                 Assert.Equal("Accepted", pump.InvokeMethod("Accept"));
                 Assert.Equal("Accepted", pump.GetProperty("State"));

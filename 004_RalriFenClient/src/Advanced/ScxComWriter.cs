@@ -80,7 +80,7 @@ namespace RalriFen.Client.Advanced
             var array = value as Array;
             if (array != null)
             {
-                VarType elementVt = VariantHelpers.ClrTypeToVarType(array.GetType().GetElementType());
+                VarType elementVt = VarTypeOf(array.GetType().GetElementType());
                 Write((short)(VarType.Array | elementVt));
                 Write(1);
                 Write(0);
@@ -96,9 +96,25 @@ namespace RalriFen.Client.Advanced
                 return;
             }
 
-            VarType vt = value == null ? VarType.Empty : VariantHelpers.ClrTypeToVarType(value.GetType());
+            VarType vt = value == null ? VarType.Empty : VarTypeOf(value.GetType());
             Write((short)vt);
             WriteVariantContent(vt, value);
+        }
+
+        /// <summary>
+        /// The VARTYPE of a CLR type; a type that has none is not supported, which the callers of
+        /// SetProperty and InvokeMethod report as an argument of an unsupported type.
+        /// </summary>
+        static VarType VarTypeOf(Type type)
+        {
+            try
+            {
+                return VariantHelpers.ClrTypeToVarType(type);
+            }
+            catch (NotImplementedException e)
+            {
+                throw new NotSupportedException(ExceptionMessages.NotSupported_UnsupportedTypeForVariant, e);
+            }
         }
 
         void Write(NativeMethods.SYSTEMTIME time)
