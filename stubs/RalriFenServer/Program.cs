@@ -126,11 +126,13 @@ namespace RalriFenServer
             }
             finally
             {
+                // An advise link stays open for the events; a main link ends here.
                 if (session != null)
+                {
                     lock (treeLock)
                         sessions.Remove(session);
-                if (session != null)
                     socket.Close();
+                }
             }
         }
 
@@ -172,13 +174,13 @@ namespace RalriFenServer
             switch (code)
             {
                 case 0x12C: // LookupObject
-                    return Found(Lookup(r.ReadInt32()));
+                    return Found(Lookup(r.ReadInt32()), Details);
                 case 0x12D: // FindObject
-                    return Found(tree.Find(ReadStr(r)));
+                    return Found(tree.Find(ReadStr(r)), Details);
                 case 0x13C: // FindObjects
                 {
                     var names = Enumerable.Range(0, r.ReadInt32()).Select(i => ReadStr(r)).ToList();
-                    return Body(w => names.ForEach(n => Found(w, tree.Find(n))));
+                    return Body(w => names.ForEach(n => Found(w, tree.Find(n), Details)));
                 }
                 case 0x12E: // ListObjects
                 {
@@ -219,11 +221,11 @@ namespace RalriFenServer
                     return Body(w => { });
                 }
                 case 0x258: // FindArea
-                    return FoundArea(tree.FindArea(ReadStr(r)));
+                    return Found(tree.FindArea(ReadStr(r)), Area);
                 case 0x259: // LookupArea
                 {
                     int id = r.ReadInt32();
-                    return FoundArea(id == 0 ? null : tree.Areas.TryGetValue(id, out Node area) ? area : null);
+                    return Found(id == 0 ? null : tree.Areas.TryGetValue(id, out Node area) ? area : null, Area);
                 }
                 case 0x25A: // ListAreas
                 {
@@ -426,16 +428,6 @@ namespace RalriFenServer
             return copy;
         }
 
-        private static byte[] FoundArea(Node area)
-        {
-            return Body(w =>
-            {
-                w.Write(area != null);
-                if (area != null)
-                    Area(w, area);
-            });
-        }
-
         private static void Area(BinaryWriter w, Node area)
         {
             w.Write(area.Id);
@@ -451,16 +443,17 @@ namespace RalriFenServer
             return property;
         }
 
-        private static byte[] Found(Node node)
+        /// <summary>Whether the object or area was found, then its details.</summary>
+        private static byte[] Found(Node node, Action<BinaryWriter, Node> details)
         {
-            return Body(w => Found(w, node));
+            return Body(w => Found(w, node, details));
         }
 
-        private static void Found(BinaryWriter w, Node node)
+        private static void Found(BinaryWriter w, Node node, Action<BinaryWriter, Node> details)
         {
             w.Write(node != null);
             if (node != null)
-                Details(w, node);
+                details(w, node);
         }
 
         private static void Details(BinaryWriter w, Node node)
