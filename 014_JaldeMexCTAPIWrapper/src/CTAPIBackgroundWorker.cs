@@ -92,6 +92,8 @@ namespace JaldeMex.CTAPIWrapper
                     if (!ctapiTask.Result)
                     {
                         ctapiTask.Error = Marshal.GetLastWin32Error();
+                        // No session was opened, so the next Start opens one.
+                        Interlocked.Exchange(ref _started, 0);
                         return; // Failure
                     }
                 }

@@ -4,8 +4,9 @@
  * the data file that CTAPI_DATA names (format in README.md beside this file) at each ctOpenEx,
  * finds and filters rows, reads their properties, and runs the runtime functions the callers use
  * on those tables (UserInfo, EquipGetProperty, EquipSetProperty, ScheduleItemAdd, ScheduleItemModify,
- * ScheduleItemDelete). Changes live until the next ctOpenEx. A failure sets errno to the
- * runtime's error number plus 0x10000000 (the user-defined Win32 error base).
+ * ScheduleItemSetRepeat, ScheduleItemDelete, and ServerGetProperty for the times of the last change
+ * of the schedules and of the equipment). Changes live until the next ctOpenEx. A failure sets
+ * errno to the runtime's error number plus 0x10000000 (the user-defined Win32 error base).
  */
 #include <ctype.h>
 #include <errno.h>
@@ -13,6 +14,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
+#include <time.h>
 
 #define ERROR_BASE 0x10000000
 #define CT_ERROR_INVALID_ARG 274
@@ -50,6 +52,9 @@ static char users[MAX_USERS][2][MAX_VALUE];
 static int user_count;
 static Table tables[MAX_TABLES];
 static int table_count;
+/* Unix seconds of the last change of the schedules (RDBMemTime) and of the equipment's
+   properties (SchedulingDiskTime); both start at the load. */
+static long long rdb_time, disk_time;
 
 static int fail(int code)
 {
@@ -72,13 +77,25 @@ static char *trim(char *s)
     return s;
 }
 
-/* Splits a comma-separated line in place. */
+/* Splits a comma-separated line in place; an empty cell is an empty value. */
 static int split(char *line, char fields[][MAX_VALUE], int max)
 {
     int n = 0;
-    for (char *field = strtok(line, ","); field && n < max; field = strtok(NULL, ","))
+    for (char *field = line; field && n < max;) {
+        char *comma = strchr(field, ',');
+        if (comma)
+            *comma = 0;
         copy(fields[n++], trim(field), MAX_VALUE);
+        field = comma ? comma + 1 : NULL;
+    }
     return n;
+}
+
+/* A later time than the last, at least a second later. */
+static void touch(long long *when)
+{
+    long long now = time(NULL);
+    *when = now > *when ? now : *when + 1;
 }
 
 static void load(void)
@@ -87,6 +104,7 @@ static void load(void)
         free(tables[t].value);
     table_count = user_count = 0;
     host_name[0] = 0;
+    rdb_time = disk_time = time(NULL);
     const char *path = getenv("CTAPI_DATA");
     FILE *f = path ? fopen(path, "r") : NULL;
     if (!f)
@@ -123,17 +141,27 @@ static void load(void)
     fclose(f);
 }
 
+/* The parts of a table name such as "SCHEDULE","Config",start,seconds, without their quotes. */
+static int name_parts(const char *name, char part[][MAX_VALUE], int max)
+{
+    char line[1024];
+    copy(line, name, sizeof line);
+    int n = split(line, part, max);
+    for (int i = 0; i < n; i++)
+        if (part[i][0] == '"') {
+            memmove(part[i], part[i] + 1, strlen(part[i]));
+            part[i][strcspn(part[i], "\"")] = 0;
+        }
+    return n;
+}
+
 /* A table by name; a name such as "SCHEDULE","Config",... names the table of its first part. */
 static int find_table(const char *name)
 {
-    char wanted[MAX_VALUE];
-    copy(wanted, name, sizeof wanted);
-    if (wanted[0] == '"') {
-        memmove(wanted, wanted + 1, strlen(wanted));
-        wanted[strcspn(wanted, "\"")] = 0;
-    }
+    char part[1][MAX_VALUE];
+    name_parts(name, part, 1);
     for (int t = 0; t < table_count; t++)
-        if (strcasecmp(tables[t].name, wanted) == 0)
+        if (strcasecmp(tables[t].name, part[0]) == 0)
             return t;
     return -1;
 }
@@ -144,6 +172,28 @@ static int find_column(const Table *table, const char *name)
         if (strcasecmp(table->column[c], name) == 0)
             return c;
     return -1;
+}
+
+static const char *cell(const Table *table, int row, const char *column_name)
+{
+    int column = find_column(table, column_name);
+    return column < 0 ? "" : table->value[row][column];
+}
+
+/* Whether a row is in the view that a table name gives: "SCHEDULE","Config",start,seconds holds
+   the schedules that repeat or meet the range (file times); "SCHEDULE","Runtime",equipment,start,
+   seconds those of the equipment too. */
+static int in_view(const Table *table, int row, const char *name)
+{
+    char part[5][MAX_VALUE];
+    int parts = name_parts(name, part, 5);
+    if (parts == 5 && strcasecmp(part[1], "Runtime") == 0 && strcasecmp(cell(table, row, "EQUIPMENT"), part[2]) != 0)
+        return 0;
+    if (parts < 4)
+        return 1;
+    long long from = atoll(part[parts - 2]), to = from + (long long)(atof(part[parts - 1]) * 10000000.0);
+    int frequency = atoi(cell(table, row, "FREQ"));
+    return (frequency != 0 && frequency != -1) || (atoll(cell(table, row, "START")) < to && atoll(cell(table, row, "END")) > from);
 }
 
 /* True when the row meets every FIELD=VALUE condition of the filter (separated by spaces). */
@@ -231,7 +281,7 @@ void *ctFindFirstEx(void *handle, const char *table_name, const char *filter, co
     find->table = t;
     int bad_name = 0;
     for (int r = 0; r < tables[t].rows; r++)
-        if (matches(&tables[t], r, filter, cluster, &bad_name))
+        if (matches(&tables[t], r, filter, cluster, &bad_name) && in_view(&tables[t], r, table_name))
             find->row[find->count++] = r;
     if (find->count == 0) {
         free(find);
@@ -324,6 +374,18 @@ static void set(Table *table, int row, const char *column_name, const char *valu
         copy(table->value[row][column], value, MAX_VALUE);
 }
 
+/* State, start, end and description of a schedule from a call's arguments 2 to 5; its one
+   occurrence is the schedule's own time. */
+static void set_times(Table *table, int row, char args[][MAX_VALUE])
+{
+    set(table, row, "STATE", args[2]);
+    set(table, row, "START", args[3]);
+    set(table, row, "OCCURRENCESTART", args[3]);
+    set(table, row, "END", args[4]);
+    set(table, row, "OCCURRENCEEND", args[4]);
+    set(table, row, "DESC", args[5]);
+}
+
 long ctCicode(void *handle, const char *command, int window, int mode, char *result, int max, void *reserved)
 {
     Client *client = handle;
@@ -350,6 +412,7 @@ long ctCicode(void *handle, const char *command, int window, int mode, char *res
         if (strcasecmp(name, "EquipSetProperty") == 0) {
             copy(tables[equip].value[row][column], args[2], MAX_VALUE);
             copy(out, "0", sizeof out);
+            touch(&disk_time);
         } else {
             copy(out, tables[equip].value[row][column], sizeof out);
         }
@@ -368,12 +431,12 @@ long ctCicode(void *handle, const char *command, int window, int mode, char *res
         snprintf(out, sizeof out, "%d", id + 1);
         set(t, row, "ID", out);
         set(t, row, "CLUSTER", args[0]);
-        set(t, row, "RESOURCE", args[1]);
-        set(t, row, "STATE", args[2]);
-        set(t, row, "START", args[3]);
-        set(t, row, "END", args[4]);
-        set(t, row, "DESCRIPTION", args[5]);
-    } else if (strcasecmp(name, "ScheduleItemModify") == 0 || strcasecmp(name, "ScheduleItemDelete") == 0) {
+        set(t, row, "EQUIPMENT", args[1]);
+        set(t, row, "FREQ", "0");
+        set_times(t, row, args);
+        touch(&rdb_time);
+    } else if (strcasecmp(name, "ScheduleItemModify") == 0 || strcasecmp(name, "ScheduleItemDelete") == 0 ||
+               strcasecmp(name, "ScheduleItemSetRepeat") == 0) {
         int row = schedule < 0 ? -1 : find_row(&tables[schedule], "ID", args[1], args[0]);
         if (row < 0)
             return fail(CT_ERROR_OBJECT_NOT_FOUND);
@@ -381,13 +444,23 @@ long ctCicode(void *handle, const char *command, int window, int mode, char *res
         if (strcasecmp(name, "ScheduleItemDelete") == 0) {
             memmove(t->value[row], t->value[row + 1], (size_t)(t->rows - row - 1) * sizeof t->value[row]);
             t->rows--;
+        } else if (strcasecmp(name, "ScheduleItemSetRepeat") == 0) {
+            static const char *repeat[] = { "FREQ", "INTERVAL", "WEEKDAY", "WEEKDAYMASK", "MAXREC", "RECUNTIL",
+                                            "DAYORD", "DAY", "MONTH", "SPECIALINC", "GROUPIDS" };
+            for (int i = 0; i < 11; i++)
+                set(t, row, repeat[i], args[i + 2]);
         } else {
-            set(t, row, "STATE", args[2]);
-            set(t, row, "START", args[3]);
-            set(t, row, "END", args[4]);
-            set(t, row, "DESCRIPTION", args[5]);
+            set_times(t, row, args);
         }
         copy(out, "0", sizeof out);
+        touch(&rdb_time);
+    } else if (strcasecmp(name, "ServerGetProperty") == 0) {
+        if (strcasecmp(args[1], "RDBMemTime") == 0)
+            snprintf(out, sizeof out, "%lld", rdb_time);
+        else if (strcasecmp(args[1], "SchedulingDiskTime") == 0)
+            snprintf(out, sizeof out, "%lld", (disk_time + 11644473600LL) * 10000000LL);
+        else
+            return fail(CT_ERROR_NAME_NO_EXIST);
     } else {
         return fail(CT_ERROR_INVALID_FUNCTION);
     }

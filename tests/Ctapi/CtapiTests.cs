@@ -52,6 +52,7 @@ namespace Tests.Ctapi
             Assert.False(refused.Result);
             Assert.Equal(CTAPIErrors.CT_ERROR.CT_ERROR_INVALID_PASSWORD, Error(refused));
             Assert.True(Start("secret").Result);
+            Assert.True(Call(new CicodeFunctionDefinition("UserInfo", "1"), new StringBuilder(64)).Result);
         }
 
         [Fact]

@@ -168,6 +168,16 @@ namespace Tests.TorlerenPlatform
         }
 
         [Fact]
+        public void ATimerTaskGivenItsDueTimeAndPeriodRunsFromTheStart()
+        {
+            var ticks = new CountdownEvent(2);
+            using (new TimerTask(0, 20, TaskManager.Default.CreateQueue("timer"), t => { if (ticks.CurrentCount > 0) ticks.Signal(); }))
+            {
+                Assert.True(ticks.Wait(Wait));
+            }
+        }
+
+        [Fact]
         public void LoggerFiltersByPriorityStartedSeverityAndCategory()
         {
             Logger.Stop();

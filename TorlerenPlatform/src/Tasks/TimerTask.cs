@@ -23,7 +23,7 @@ namespace Torleren.Platform.Tasks
             _queue = queue;
             _method = method;
             _period = period;
-            _timer = new Timer(_ => new Task(_queue, _method).Enqueue());
+            _timer = new Timer(_ => new Task(_queue, _method).Enqueue(), null, dueTime, period);
         }
 
         /// <summary>
