@@ -159,7 +159,7 @@ namespace Torleren.Platform.Data
             if (this.MaxExecutionTime < currentTimeSpan)
                 this.MaxExecutionTime = currentTimeSpan;
 
-            if (this.MinExecutionTime > currentTimeSpan)
+            if (this._samplesExecutionTime == 0 || this.MinExecutionTime > currentTimeSpan)
                 this.MinExecutionTime = currentTimeSpan;
 
             // On overflow, the total, the sample count and the average reset together so they stay

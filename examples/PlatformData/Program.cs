@@ -1,7 +1,9 @@
 // Example host of the SQL data manager (002): it does the part of the runtime's script engine and
-// no more. It initialises DataManager with a task queue, opens a connection with the connection
-// string on its command line, and makes the calls that the lines of the statement file name, in
-// order, printing what each call, its buffer and its completion handler return.
+// no more. It starts the log, initialises DataManager with its kernel queue (a thread of its own),
+// opens a connection with the connection string on its command line, and makes the calls that the
+// lines of the statement file name, in order, printing what each call, its buffer and its
+// completion handler return. Each call's buffer carries the connection's trace level, so a traced
+// call writes its lines (the time it took, the rows it fetched) to the log named at the start.
 //
 //   PlatformData.exe "<connection string>" <statement file>
 //
@@ -14,10 +16,12 @@
 //   device append <field>=<value>[,...] | device zap | device close
 //   info <connection|recordset|query> <type> | pages
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Torleren.Platform.Data;
+using Torleren.Platform.Logging;
 using Torleren.Platform.Tasks;
 
 namespace Torleren.Examples.PlatformData
@@ -37,7 +41,9 @@ namespace Torleren.Examples.PlatformData
                 return 2;
             }
 
-            DataManager.Initialize(TaskManager.Default.CreateQueue("Kernel"));
+            Logger.Start(new LogOptions());
+            Console.WriteLine("Trace lines go to " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", Process.GetCurrentProcess().ProcessName + ".log"));
+            DataManager.Initialize(BlockingTaskManager.Default.CreateQueue("Kernel"));
             _manager = DataManager.Instance();
             foreach (string raw in File.ReadAllLines(args[1]))
             {
@@ -49,6 +55,7 @@ namespace Torleren.Examples.PlatformData
             }
 
             DataManager.Release();
+            Logger.Stop();
             return 0;
         }
 
@@ -193,7 +200,8 @@ namespace Torleren.Examples.PlatformData
         private static DataTaskBuffer Call(string function, Func<DataTaskBuffer, int> call)
         {
             var done = new ManualResetEvent(false);
-            var buffer = new DataTaskBuffer(0) { FunctionName = function };
+            int traceError = 0;
+            var buffer = new DataTaskBuffer(0) { FunctionName = function, TraceLevel = _connection != null ? _manager.GetTraceLevel(_connection.Handle, ref traceError) : -1 };
             buffer.UnManagedHandler = b => { done.Set(); return 0; };
             int result = call(buffer);
             if (result == 0 && !buffer.ReturnNotBlockingCall && !done.WaitOne(60000))

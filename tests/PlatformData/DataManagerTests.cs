@@ -36,9 +36,11 @@ namespace Tests.PlatformData
                 Assert.Equal(0, insert.ReturnError);
                 Assert.Equal(1, insert.ReturnRowCount);
                 Assert.Equal("Pump1 2.5", db.Scalar("SELECT name || ' ' || level FROM " + db.Table + " WHERE id = 1"));
-                // The parameters were used up by the statement that took them.
-                Assert.Equal(0, db.Exec("INSERT INTO " + db.Table + " VALUES (2, 'Valve2', NULL)").ReturnError);
-                Assert.Equal("2", db.Scalar("SELECT count(*) FROM " + db.Table));
+                // The parameters stay for the next statement that takes them, until they are cleared.
+                Assert.Equal(1, db.Exec("INSERT INTO " + db.Table + " VALUES (?, ?, ?)").ReturnRowCount);
+                Assert.Equal("2", db.Scalar("SELECT count(*) FROM " + db.Table + " WHERE name = 'Pump1'"));
+                db.Call("SQLParamsClearAll", b => db.Connection.ParameterClearAll(b));
+                Assert.Equal((int)DataErrorCode.eDataErrorDBError, db.Exec("INSERT INTO " + db.Table + " VALUES (?, ?, ?)").ReturnError);
             }
         }
 
@@ -168,8 +170,15 @@ namespace Tests.PlatformData
 
                 Assert.Equal(0, db.Manager.TraceOn(System.IO.Path.GetTempPath(), db.Connection.Handle, (int)DataTraceLevel.eDataTraceBasic));
                 Assert.Equal((int)DataTraceLevel.eDataTraceBasic, db.Manager.GetTraceLevel(db.Connection.Handle, ref error));
+                db.Scalar("SELECT pg_sleep(0.05)");
+                db.Scalar("SELECT 1");
+                // The traced calls are timed: the shortest is the quick one, the longest the slow one.
+                Assert.Equal(2, db.Connection.SamplesExecutionTime);
+                Assert.InRange(db.Connection.MinExecutionTime, double.Epsilon, db.Connection.MaxExecutionTime - 0.04);
                 Assert.Equal(0, db.Manager.TraceOff(db.Connection.Handle));
                 Assert.Equal((int)DataTraceLevel.eDataTraceNoTracing, db.Manager.GetTraceLevel(db.Connection.Handle, ref error));
+                db.Scalar("SELECT 1");
+                Assert.Equal(2, db.Connection.SamplesExecutionTime);
             }
         }
 

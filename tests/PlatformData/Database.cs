@@ -42,7 +42,9 @@ namespace Tests.PlatformData
         public DataTaskBuffer Call(string function, Func<DataTaskBuffer, int> call)
         {
             var done = new ManualResetEvent(false);
-            var buffer = new DataTaskBuffer(0) { FunctionName = function, UnManagedHandler = b => { done.Set(); return 0; } };
+            int error = 0;
+            // As the host does, the buffer carries the connection's trace level.
+            var buffer = new DataTaskBuffer(0) { FunctionName = function, TraceLevel = Manager.GetTraceLevel(Connection.Handle, ref error), UnManagedHandler = b => { done.Set(); return 0; } };
             int result = call(buffer);
             Assert.True(result != 0 || buffer.ReturnNotBlockingCall || done.WaitOne(30000), function + " did not complete");
             if (result != 0)
