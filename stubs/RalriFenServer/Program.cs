@@ -2,11 +2,13 @@
 // is not here). It listens on 127.0.0.1 and answers the requests 004 and 011 send, computed from
 // the object tree of the data file named on its command line (see Tree.cs): log on and off, find
 // and list objects, get and set properties, invoke methods, the server state and poll, and
-// object, property and state updates pushed over each client's advise link.
+// object, property and state updates and the server's shutdown pushed over each client's advise
+// link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -209,14 +211,15 @@ namespace RalriFenServer
                 case 0x192: // SetProperties
                 {
                     Node node = Object(r.ReadInt32());
-                    int count = r.ReadInt32();
-                    for (int p = 0; p < count; p++)
+                    var values = Enumerable.Range(0, r.ReadInt32()).Select(p => new KeyValuePair<string, object>(ReadStr(r), ReadVariant(r))).ToList();
+                    foreach (var value in values)
+                        if (node.Properties.TryGetValue(value.Key, out Property property) && property.ReadOnly)
+                            throw NotSettable(node, value.Key);
+                    foreach (var value in values)
                     {
-                        string name = ReadStr(r);
-                        object value = ReadVariant(r);
-                        if (!node.Properties.ContainsKey(name))
-                            node.Properties[name] = new Property();
-                        Set(node, name, value);
+                        if (!node.Properties.ContainsKey(value.Key))
+                            node.Properties[value.Key] = new Property();
+                        Set(node, value.Key, value.Value);
                     }
                     return Body(w => { });
                 }
@@ -262,7 +265,10 @@ namespace RalriFenServer
                 case 0x25E: // MoveArea
                 {
                     Node area = Area(r.ReadInt32());
-                    area.ParentId = Area(r.ReadInt32()).Id;
+                    Node parent = Area(r.ReadInt32());
+                    if (parent == area || tree.IsBelow(parent, area.Id, tree.Areas))
+                        throw new Fault("System.InvalidOperationException", "The area " + area.FullName + " cannot move below itself.");
+                    area.ParentId = parent.Id;
                     tree.Rename(area, area.Name);
                     return Body(w => Area(w, area));
                 }
@@ -285,7 +291,7 @@ namespace RalriFenServer
                     string name = ReadStr(r);
                     Property property = PropertyOf(node, name);
                     if (property.ReadOnly)
-                        throw new Fault("RalriFen.Client.Advanced.PropertyNotSettableException", "The property " + name + " of " + node.FullName + " is read-only.");
+                        throw NotSettable(node, name);
                     Set(node, name, ReadVariant(r));
                     return Body(w => { });
                 }
@@ -331,6 +337,11 @@ namespace RalriFenServer
             throw new Fault("System.NotSupportedException", "The stand-in server does not answer request " + code + ".");
         }
 
+        private static Fault NotSettable(Node node, string name)
+        {
+            return new Fault("RalriFen.Client.Advanced.PropertyNotSettableException", "The property " + name + " of " + node.FullName + " is read-only.");
+        }
+
         private byte[] LogOn(Session session, BinaryReader r)
         {
             string user = ReadStr(r);
@@ -367,8 +378,17 @@ namespace RalriFenServer
                         record.Properties["Arg" + a] = new Property { Value = arguments[a] };
                     ObjectEvent(0xC8, record);
                     return record.Id;
+                case "state":
+                    tree.State = Tree.StateNumber(method.Target);
+                    tree.StateSince = DateTime.UtcNow;
+                    bool shutdown = tree.State == 6;
+                    foreach (Session s in sessions.Where(s => s.Sink != null && (s.StateUpdates || shutdown)))
+                        s.Sink.Event(s.LinkId, shutdown ? Body(w => w.Write(0x64)) : Body(w => { w.Write(0x65); State(w); }));
+                    return Tree.StateNames[tree.State];
                 default: // delete
-                    Node child = Object(Convert.ToInt32(arguments[0]));
+                    if (arguments.Length == 0 || !int.TryParse(Convert.ToString(arguments[0], CultureInfo.InvariantCulture), out int id))
+                        throw new Fault("System.ArgumentException", "The method " + name + " takes the id of a record.");
+                    Node child = Object(id);
                     if (child.ParentId != node.Id)
                         throw new Fault("InvalidObjectException", "Object " + child.Id + " is not a record of " + node.FullName + ".", child.Id);
                     tree.Nodes.Remove(child.Id);
@@ -473,15 +493,15 @@ namespace RalriFenServer
             w.Write(0);                                         // alarm conditions
         }
 
-        private static void State(BinaryWriter w)
+        private void State(BinaryWriter w)
         {
             w.Write(0);
-            w.Write(3);                                         // Main
-            Str(w, "Main");
+            w.Write(tree.State);
+            Str(w, Tree.StateNames[tree.State]);
             w.Write(0);
             foreach (string text in new[] { "6.69.3700", Environment.OSVersion.ToString(), "", "", "", "", Environment.MachineName })
                 Str(w, text);
-            w.Write(DateTime.UtcNow.ToFileTimeUtc());
+            w.Write(tree.StateSince.ToFileTimeUtc());
             w.Write(0);
             w.Write(0L);
             w.Write((short)0);

@@ -5,6 +5,8 @@
 //   method CLASS METHOD set PROPERTY TYPE VALUE   (sets the property and returns its new value)
 //   method CLASS METHOD record CLASS              (adds a child of that class holding the arguments as Arg0.., returns its id)
 //   method CLASS METHOD delete                    (deletes the child whose id is the first argument, returns true)
+//   method CLASS METHOD state STATE               (puts the server in that state, Shutdown too, and returns its name)
+//   state STATE [SINCE]                           (the server's state, Main by default, since the time given: ISO 8601, UTC)
 //   area FULL.NAME                                (an area of interest; the parent is named as for objects)
 using System;
 using System.Collections.Generic;
@@ -43,6 +45,10 @@ namespace RalriFenServer
         public readonly Dictionary<int, Node> Nodes = new Dictionary<int, Node>();
         public readonly Dictionary<int, Node> Areas = new Dictionary<int, Node>();
         public readonly Dictionary<string, Method> Methods = new Dictionary<string, Method>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The server states by number, as the client's ServerState names them.</summary>
+        public static readonly string[] StateNames = { "None", "Starting", "ConfigurationError", "Main", "Synchronizing", "Standby", "Shutdown", "Initializing", "Loading", "SynchronizingHistoric" };
+        public int State = 3;
+        public DateTime StateSince = DateTime.UtcNow;
         private int nextId = 1;
         private int nextAreaId = 1;
 
@@ -81,9 +87,14 @@ namespace RalriFenServer
                             method.Target = f[4];
                             method.Value = Parse(f[5], Rest(line, 6, false));
                         }
-                        else if (method.Kind == "record")
+                        else if (method.Kind == "record" || method.Kind == "state")
                             method.Target = f[4];
                         Methods[f[1] + "." + f[2]] = method;
+                        break;
+                    case "state":
+                        State = StateNumber(f[1]);
+                        if (f.Length > 2)
+                            StateSince = DateTime.Parse(f[2], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
                         break;
                     default:
                         throw new InvalidDataException("Unknown line: " + line);
@@ -139,6 +150,12 @@ namespace RalriFenServer
                 if (n.ParentId == ancestorId)
                     return true;
             return false;
+        }
+
+        public static int StateNumber(string name)
+        {
+            int state = Array.FindIndex(StateNames, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+            return state >= 0 ? state : throw new InvalidDataException("Unknown state: " + name);
         }
 
         private static string Rest(string line, int field, bool dropLast)

@@ -20,23 +20,25 @@ namespace Tests.RalriFenClient
             "object Plant.Pump1 CAlarmPoint\nproperty Plant.Pump1 State string Active\nproperty Plant.Pump1 Setpoint double 42.5\n" +
             "property Plant.Pump1 Severity int 500 readonly\nobject Plant.Area2 CGroup\nobject Plant.Area2.Fan1 CAlarmPoint\n" +
             "object Journal CJournal\nmethod CAlarmPoint Accept set State string Accepted\nmethod CJournal LoadRecord record CJournalRecord\n" +
-            "area North\narea North.Pumps\n";
+            "area North\narea North.Pumps\nobject Node CServer\nmethod CServer ToMain state Main\nmethod CServer ToStandby state Standby\n" +
+            "method CServer Stop state Shutdown\n";
 
-        private readonly string _data = Path.GetTempFileName();
+        private readonly string[] _data = { Path.GetTempFileName(), Path.GetTempFileName() };
         private readonly Process[] _servers = new Process[2];
         private readonly int[] _ports = new int[2];
 
         public ServerTests()
         {
-            File.WriteAllText(_data, Data);
             for (int s = 0; s < 2; s++)
             {
+                // The first node is the Main one, the second its Standby.
+                File.WriteAllText(_data[s], Data + (s == 1 ? "state Standby\n" : ""));
                 var listener = new TcpListener(IPAddress.Loopback, 0);
                 listener.Start();
                 _ports[s] = ((IPEndPoint)listener.LocalEndpoint).Port;
                 listener.Stop();
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalriFenServer.exe");
-                _servers[s] = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{_data}\" --port {_ports[s]}") { UseShellExecute = false, RedirectStandardOutput = true });
+                _servers[s] = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{_data[s]}\" --port {_ports[s]}") { UseShellExecute = false, RedirectStandardOutput = true });
                 _servers[s].StandardOutput.ReadLine();
             }
         }
@@ -45,13 +47,14 @@ namespace Tests.RalriFenClient
         {
             foreach (Process server in _servers.Where(p => !p.HasExited))
                 server.Kill();
-            File.Delete(_data);
+            foreach (string data in _data)
+                File.Delete(data);
         }
 
-        private Connection LoggedOn(string user = "Operator")
+        private Connection LoggedOn(string user = "Operator", int server = 0)
         {
             var connection = new Connection("Tests");
-            connection.Connect(new ServerNode(ConnectionType.Standard, "127.0.0.1", _ports[0]));
+            connection.Connect(new ServerNode(ConnectionType.Standard, "127.0.0.1", _ports[server]));
             connection.LogOn(user, "secret");
             return connection;
         }
@@ -155,6 +158,47 @@ namespace Tests.RalriFenClient
                 _servers[1].Kill();
                 Assert.True(failed.Wait(TimeSpan.FromSeconds(10)));
                 Assert.True(monitor.IsNodeAvailable(system.Nodes[0]));
+                monitor.Stop();
+            }
+        }
+
+        [Fact]
+        public void TheMonitorPrefersTheMainNodeFollowsItsChangeAndReportsAShutdown()
+        {
+            var system = new ServerSystem("Plant");
+            for (int s = 0; s < 2; s++)
+                system.Nodes[s] = new ServerNode(ConnectionType.Standard, "127.0.0.1", _ports[s]) { PollInterval = 200 };
+            var preferred = new System.Collections.Concurrent.BlockingCollection<ServerNode>();
+            var shutdown = new ManualResetEventSlim();
+            void Preferred(ServerNode node)
+            {
+                ServerNode next;
+                do
+                    Assert.True(preferred.TryTake(out next, TimeSpan.FromSeconds(10)));
+                while (next != node);
+            }
+
+            void Invoke(int server, string method)
+            {
+                using (Connection connection = LoggedOn("Operator", server))
+                    connection.GetObject("Node").InvokeMethod(method);
+            }
+
+            using (var monitor = new ServerSystemMonitor(system))
+            {
+                monitor.PreferredNodeChanged += (s, e) => preferred.Add(e.Node);
+                monitor.NodeShutdown += (s, e) => { if (e.Node == system.Nodes[1]) shutdown.Set(); };
+                monitor.Start();
+                Preferred(system.Nodes[0]);
+
+                Invoke(0, "ToStandby");
+                Invoke(1, "ToMain");
+                Preferred(system.Nodes[1]);
+                Assert.Equal(ServerState.Standby, monitor.GetNodeState(system.Nodes[0]).State);
+
+                Invoke(1, "Stop");
+                Assert.True(shutdown.Wait(TimeSpan.FromSeconds(10)));
+                Preferred(system.Nodes[0]);
                 monitor.Stop();
             }
         }
