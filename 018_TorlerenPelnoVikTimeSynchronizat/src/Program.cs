@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using System.Security.Principal;
@@ -79,6 +81,9 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
             using (var mutex = new Mutex(true, mutexName, out createdNew))
             {
+                // A named mutex does not cross processes under Mono, so there a running copy of
+                // the program is the first instance.
+                createdNew = createdNew && (Environment.OSVersion.Platform == PlatformID.Win32NT || GetProcessesOfProgram().Length == 1);
                 if (createdNew)
                 {
                     StartApplication();
@@ -91,7 +96,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
                     // A second copy brings the first other process of the same name to the front,
                     // restoring its window if needed, and then exits without running.
-                    foreach (Process process in Process.GetProcessesByName(currentProcess.ProcessName))
+                    foreach (Process process in GetProcessesOfProgram())
                     {
                         if (process.Id != currentProcess.Id)
                         {
@@ -177,6 +182,29 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
             }
 
             Application.Run(new FormConfig(settings));
+        }
+
+        /// <summary>
+        /// The running copies of the program, by its process name. Under Mono another program's
+        /// process is named after the runtime, so there a copy is a process whose command line
+        /// names the program's file, from whichever folder.
+        /// </summary>
+        private static Process[] GetProcessesOfProgram()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName);
+            string program = Path.GetFileName(Assembly.GetEntryAssembly().Location);
+            return Process.GetProcesses().Where(p =>
+            {
+                try
+                {
+                    return File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Any(a => Path.GetFileName(a) == program);
+                }
+                catch (IOException)
+                {
+                    return false;   // the process has ended
+                }
+            }).ToArray();
         }
 
         /// <summary>

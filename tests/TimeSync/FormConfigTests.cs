@@ -1,8 +1,11 @@
 namespace Tests.TimeSync
 {
+    using System;
+    using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Runtime.InteropServices;
     using System.Windows.Forms;
     using Torleren.PelnoVik.TimeSynchronization.Configuration;
     using Xunit;
@@ -12,6 +15,70 @@ namespace Tests.TimeSync
         private static T Field<T>(object form, string name)
         {
             return (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        [Fact]
+        public void ApplyStartsDisabledAndAnEditEnablesIt()
+        {
+            Display.Ensure();
+            using (var standIns = new StandIns())
+            {
+                standIns.Install();
+                var settings = new ServiceSettings();
+                settings.LoadRegistrySettings();
+                using (var form = new FormConfig(settings))
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    var apply = Field<Button>(form, "btnApply");
+                    Assert.False(apply.Enabled);
+                    Field<TextBox>(form, "txtPort").Text = (standIns.Port + 1).ToString();
+                    Assert.True(apply.Enabled);
+                }
+            }
+        }
+
+        [DllImport("libtorleren-user32.so")]
+        private static extern IntPtr GetTopWindow(IntPtr window);
+
+        [DllImport("libtorleren-user32.so")]
+        private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
+
+        /// <summary>The process of the topmost window of the display.</summary>
+        private static uint TopProcess()
+        {
+            GetWindowThreadProcessId(GetTopWindow(IntPtr.Zero), out uint process);
+            return process;
+        }
+
+        [Fact]
+        public void ASecondLaunchBringsTheFirstWindowForwardAndEnds()
+        {
+            Display.Ensure();
+            using (var standIns = new StandIns())
+            using (var cover = new Form())
+            {
+                standIns.Install();
+                var launch = new ProcessStartInfo("mono", "\"" + typeof(FormConfig).Assembly.Location + "\"") { UseShellExecute = false };
+                using (Process first = Process.Start(launch))
+                {
+                    try
+                    {
+                        StandIns.WaitFor(() => TopProcess() == first.Id);
+                        cover.Show();
+                        Application.DoEvents();
+                        StandIns.WaitFor(() => TopProcess() != first.Id);
+                        using (Process second = Process.Start(launch))
+                            Assert.True(second.WaitForExit(20000));
+                        Assert.Equal((uint)first.Id, TopProcess());
+                        Assert.False(first.HasExited);
+                    }
+                    finally
+                    {
+                        first.Kill();
+                    }
+                }
+            }
         }
 
         [Fact]
