@@ -61,6 +61,11 @@ namespace JaldeMex.Alarm.Client.Model
             private set { _credential = value; }
         }
 
+        public bool IsGuestUserSession
+        {
+            get { return UserCredential is GuestDBCredential; }
+        }
+
         public virtual IRegisterTaskCallback<ConfigurationChangedEventArgs> ConfigurationChanged
         {
             get { return _configurationChangedProxy; }

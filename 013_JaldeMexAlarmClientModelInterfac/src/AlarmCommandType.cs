@@ -10,6 +10,12 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Enable,
         AddComment,
         Delete,
-        AddEvent
+        AddEvent,
+
+        // The other names the callers use for the same commands.
+        Acknowledge = Ack,
+        Comment = AddComment,
+        DeleteSummaryRecord = Delete,
+        Event = AddEvent
     }
 }

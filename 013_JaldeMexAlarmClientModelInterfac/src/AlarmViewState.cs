@@ -18,6 +18,17 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         /// <summary>
         /// View has received reply to the latest request.
         /// </summary>
-        Ready
+        Ready,
+
+        // The names the views and data accesses use for the same states.
+        Initialising = Initial,
+        Initializing = Initial,
+        Reading = Wait,
+        Loading = Wait,
+        Filtering = Wait,
+        Ok = Ready,
+        Available = Ready,
+        Active = Ready,
+        Idle = Ready
     }
 }

@@ -8,6 +8,11 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Default = -1,
         Display,
         Browse,
-        Query
+        Query,
+
+        // The names the views give themselves for the same types.
+        Unknown = Default,
+        Normal = Display,
+        BrowseView = Browse
     } ;
 }

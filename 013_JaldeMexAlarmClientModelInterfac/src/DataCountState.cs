@@ -10,6 +10,22 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Success,
         PartialSuccess,
         Failure,
-        InvalidFilter
+        InvalidFilter,
+        /// <summary>The count was stopped; it reports no records.</summary>
+        Cancelled,
+        /// <summary>The server is not reached; it reports no records.</summary>
+        Disconnected,
+        /// <summary>The count did not change.</summary>
+        Unknown,
+
+        // The other names the callers use for the same states.
+        NA = Initial,
+        ReceivingNotifications = Incomplete,
+        Complete = Success,
+        Normal = Success,
+        Sync = Success,
+        Failed = Failure,
+        Stopped = Cancelled,
+        ServerUnavailable = Disconnected
     }
 }

@@ -19,6 +19,18 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
 
         Keys,
         AreaFilter,
-        CategoryFilter
+        CategoryFilter,
+
+        // The names the filter link asks a change for, for the same values.
+        TypeChanged = Type,
+        ClusterNamesChanged = ClusterNames,
+        FieldsChanged = FieldNames,
+        RowFilterChanged = RowFilters,
+        OrderbyChanged = OrderbyKeys,
+        OrderByKeys = OrderbyKeys,
+        MaxRowsChanged = MaxRows,
+        KeysChanged = Keys,
+        AreaFilterChanged = AreaFilter,
+        CategoryFilterChanged = CategoryFilter
     }
 }

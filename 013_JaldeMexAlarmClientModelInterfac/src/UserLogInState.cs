@@ -21,6 +21,13 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         /// <summary>
         /// The server asks for a logout, and the client must log out before logging in again.
         /// </summary>
-        logoutRequired
+        logoutRequired,
+
+        // The names the session proxy uses for the same states, in the same order.
+        NoUser = logout,
+        NotLoggedIn = Initialized,
+        LoggedIn = login,
+        /// <summary>A log-out is pending; a log-in before it runs cancels it.</summary>
+        Releasing = logoutRequired
     }
 }

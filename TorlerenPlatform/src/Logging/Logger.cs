@@ -92,6 +92,15 @@ namespace Torleren.Platform.Logging
             LogManager.GetLogger(category ?? string.Empty).Log(ToLevel(severity), message);
         }
 
+        /// <summary>
+        /// Writes a message under a title, the class or method it comes from.
+        /// </summary>
+        public static void Write(string title, string message, int priority, TraceEventType severity, string category)
+        {
+            if (ShouldLog(priority, severity, category))
+                LogManager.GetLogger(category ?? string.Empty).Log(ToLevel(severity), title + ": " + message);
+        }
+
         public static void Write(Exception exception, int priority, TraceEventType severity, string category)
         {
             if (!ShouldLog(priority, severity, category))

@@ -19,7 +19,7 @@ namespace Torleren.Platform.Tasks
             _completed = new CompletionEvent(this);
         }
 
-        public ITaskQueue TaskQueue { get; private set; }
+        public ITaskQueue TaskQueue { get; set; }
 
         public bool CompleteManually { get; set; }
 

@@ -44,7 +44,8 @@ namespace Torleren.Platform.Tasks
 
     public interface ITask
     {
-        ITaskQueue TaskQueue { get; }
+        /// <summary>The queue the task runs on; a task not yet enqueued may be moved to another.</summary>
+        ITaskQueue TaskQueue { get; set; }
 
         /// <summary>While true, the task completes only when <see cref="Complete"/> is called.</summary>
         bool CompleteManually { get; set; }
