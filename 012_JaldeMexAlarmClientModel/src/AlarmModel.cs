@@ -91,6 +91,11 @@ namespace JaldeMex.Alarm.Client.Model
             }
         }
 
+        public string LoggingCategory
+        {
+            get { return "AlarmModel"; }
+        }
+
         /// <summary>
         /// Obtain a read only version of the configuration object.
         /// </summary>

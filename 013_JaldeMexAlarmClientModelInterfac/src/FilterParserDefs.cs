@@ -14,6 +14,11 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         public const string Or = "OR";
         public const string Not = "NOT";
 
+        // The names the model's parser uses for the same tokens.
+        public const string AND = And;
+        public const string OR = Or;
+        public const string NOT = Not;
+
         public const string Eq = "=";
         public const string Neq = "<>";
         public const string Lt = "<";
@@ -54,8 +59,8 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         /// <summary>
         /// Member names mirror the And, Or and Not string constants.
         /// </summary>
-        public enum LogicalOp { AND, OR, NOT }
-        public enum Associativity { Left, Right }
+        public enum LogicalOp { AND, OR, NOT, And = AND, Or = OR, Not = NOT }
+        public enum Associativity { Left, Right, leftAssoc = Left, rightAssoc = Right }
     }
 
     /// <summary>

@@ -12,6 +12,11 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
 
         IAlarmModelConfiguration Configuration { get; }
 
+        /// <summary>
+        /// The category of the model's log messages.
+        /// </summary>
+        string LoggingCategory { get; }
+
         IUserConnectionSessionProxy CreateUserSession(IDBCredential credential);
 
         IAlarmFilter CreateFilter();

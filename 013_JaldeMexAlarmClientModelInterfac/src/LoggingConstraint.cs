@@ -9,6 +9,11 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
     /// </summary>
     public class LoggingConstraint
     {
+        /// <summary>
+        /// The priority of a message of no particular detail category: the most important.
+        /// </summary>
+        public const int NoCategory = 0;
+
         public int Priority { get; internal set; }
         public TraceEventType Severity { get; internal set; }
         public string Category { get; internal set; }
