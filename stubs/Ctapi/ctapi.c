@@ -180,13 +180,11 @@ static const char *cell(const Table *table, int row, const char *column_name)
     return column < 0 ? "" : table->value[row][column];
 }
 
-/* Whether a row is in the view that a table name gives: "SCHEDULE","Config",start,seconds holds
+/* Whether a row is in the view that the parts of a table name give: "SCHEDULE","Config",start,seconds holds
    the schedules that repeat or meet the range (file times); "SCHEDULE","Runtime",equipment,start,
    seconds those of the equipment too. */
-static int in_view(const Table *table, int row, const char *name)
+static int in_view(const Table *table, int row, char part[][MAX_VALUE], int parts)
 {
-    char part[5][MAX_VALUE];
-    int parts = name_parts(name, part, 5);
     if (parts == 5 && strcasecmp(part[1], "Runtime") == 0 && strcasecmp(cell(table, row, "EQUIPMENT"), part[2]) != 0)
         return 0;
     if (parts < 4)
@@ -279,9 +277,10 @@ void *ctFindFirstEx(void *handle, const char *table_name, const char *filter, co
     }
     Find *find = calloc(1, sizeof *find);
     find->table = t;
-    int bad_name = 0;
+    char part[5][MAX_VALUE];
+    int parts = name_parts(table_name, part, 5), bad_name = 0;
     for (int r = 0; r < tables[t].rows; r++)
-        if (matches(&tables[t], r, filter, cluster, &bad_name) && in_view(&tables[t], r, table_name))
+        if (matches(&tables[t], r, filter, cluster, &bad_name) && in_view(&tables[t], r, part, parts))
             find->row[find->count++] = r;
     if (find->count == 0) {
         free(find);

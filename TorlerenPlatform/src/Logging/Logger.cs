@@ -97,8 +97,7 @@ namespace Torleren.Platform.Logging
         /// </summary>
         public static void Write(string title, string message, int priority, TraceEventType severity, string category)
         {
-            if (ShouldLog(priority, severity, category))
-                LogManager.GetLogger(category ?? string.Empty).Log(ToLevel(severity), title + ": " + message);
+            Write(title + ": " + message, priority, severity, category);
         }
 
         public static void Write(Exception exception, int priority, TraceEventType severity, string category)
