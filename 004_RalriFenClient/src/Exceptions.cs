@@ -44,6 +44,12 @@ namespace RalriFen.Client
         }
     }
 
+    /// <summary>The server refused to send the updates asked for.</summary>
+    public class AdviseException : RalriFenException
+    {
+        public AdviseException(string message) : base(message) { }
+    }
+
     /// <summary>No area of interest with the id exists.</summary>
     public class InvalidAreaException : RalriFenException
     {

@@ -1072,7 +1072,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
         /// </summary>
         private static readonly string _detailFields = string.Join(",",
             AlarmFilterConstants.AlarmModelFieldsTypes.Where(
-                kvp => (kvp.Value.FieldInfoTypes & AlarmFilterConstants.FieldInfoType.Detail)
+                kvp => (kvp.Value.FieldInfoTypes & FieldInfoTypes.ConfigDetails)
                     != 0)
                     .Select(kvp => kvp.Key).ToList());
 
@@ -1083,7 +1083,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
         private static readonly string _basicFields = string.Join(",",
             AlarmFilterConstants.AlarmModelFieldsTypes.Where(
                 kvp => (kvp.Value.FieldInfoTypes &
-                    AlarmFilterConstants.FieldInfoType.Basic)
+                    FieldInfoTypes.ConfigBasic)
                     != 0)
                     .Select(kvp => kvp.Key).ToList());
 
@@ -1095,7 +1095,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             AlarmFilterConstants.AlarmModelFieldsTypes.Where(
                 kvp =>
                 (kvp.Value.FieldInfoTypes &
-                    (AlarmFilterConstants.FieldInfoType.Key))
+                    (FieldInfoTypes.ConfigKey))
                     != 0)
                     .Select(kvp => kvp.Key).ToList());
 

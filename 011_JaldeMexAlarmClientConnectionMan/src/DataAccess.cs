@@ -280,7 +280,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                         this.ClearData(ready);
 
                         // we are no longer valid: the data could be stale
-                        Dispose();
+                        Release().Enqueue();
                         yield break;
                     }
                     else

@@ -705,7 +705,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     }
 
                     // Check if any passive to active state changed received 
-                    if (AlarmFilterConstants.GetLogStateType(stateNumeric) == LogStateType.PassiveToActiveStateChanged)
+                    if (AlarmFilterConstants.GetLogStateType(stateNumeric) == AlarmFilterConstants.LogStateType.PassiveToActiveStateChanged)
                     {
                         if(index != -1)
                         {
@@ -713,7 +713,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                             {
                                 DataRow cachedRow = cacheView.View[rowIndex].Row;
 
-                                if (AlarmFilterConstants.GetLogStateType(cachedRow.Field<short>("STATENUMERIC")) == LogStateType.ActiveToPassiveUnAckStateChanged )
+                                if (AlarmFilterConstants.GetLogStateType(cachedRow.Field<short>("STATENUMERIC")) == AlarmFilterConstants.LogStateType.ActiveToPassiveUnAckStateChanged )
                                 {
                                     recordsToAdd.Add(cachedRow);
                                     break;

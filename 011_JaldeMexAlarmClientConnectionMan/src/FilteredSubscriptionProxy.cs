@@ -58,7 +58,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     {
                         // A null query result still produces an empty table, so consumers get a
                         // Reset that clears their rows.
-                        var table = queryTask.Prop1.QueryResult ?? DataAccessCacheHelper.CreateCacheTable();
+                        var table = queryTask.Prop1.QueryResult ?? DataAccessCacheHelper.CreateCacheTable(FilterType.Alarm, true);
                         SubscriptionEventArgs args = new SubscriptionEventArgs
                                                          {
                                                              NotifyType =

@@ -10,7 +10,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
     /// connection, tag cache refresh, security and live data services.
     /// </summary>
     internal interface IRedundancyConnector : IRedundancyConnectorStatus, IConfigurationServices, ILocalizable, IConnectionServices, IAlarmTagCacheRefreshServices,
-            ISecurityServices, IDaSubscriptionProvider
+            ISecurityServices, IDaSubscriptionProvider, IReleasable
     {
         string ClusterName { get; }
         IAlarmTagCache AlarmTagCache { get; }
@@ -65,7 +65,9 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
     {
         Complete,
         Pending,
-        InProgress
+        InProgress,
+        Completed = Complete,
+        Synchronizing = InProgress
     }
 
     /// <summary>

@@ -582,6 +582,20 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             yield break;
         }
 
+        protected override IEnumerator<ITask> SetFilterTasks(ITask<AlarmError> task, IAlarmFilter filter)
+        {
+            // The wrapped subscription answers for the proxy.
+            if (_subscription != null)
+            {
+                ITask<AlarmError> setFilterTask = _subscription.SetFilter(filter);
+                if (setFilterTask != null)
+                {
+                    yield return setFilterTask;
+                    task.Prop1 = setFilterTask.Prop1;
+                }
+            }
+        }
+
         protected override IEnumerator<ITask> ReleaseTasks(ITask task)
         {
             UnhookSubscription();

@@ -107,7 +107,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             // The task result starts false and is only set true inside ConnectTask, so callers see
             // false when no node connected or the instance was released.
             return new Task<bool>(false, TaskQueue,
-                (ITask<bool> connectTask) =>
+                (Task<bool> connectTask) =>
                 {
                     ConnectTask(connectTask, nodes, forceConnect);
                 });

@@ -1161,11 +1161,11 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 if (server != null && server.State == ConnectionState.Open)
                 {
                     // The state advances one enum value for each open server and stops at
-                    // BothClosed. The result therefore depends on the declaration order of
+                    // Redundant. The result therefore depends on the declaration order of
                     // RedundancyConnectorState. No open server leaves AllClosed, one open server
                     // gives the value after it, and so on until the cap.
                     state++;
-                    if (state == RedundancyConnectorState.BothClosed)
+                    if (state == RedundancyConnectorState.Redundant)
                     {
                         break;
                     }

@@ -20,6 +20,8 @@ using Opc.Ae;
 
 namespace JaldeMex.Alarm.Client.Connection.Manager
 {
+    using ISubscription = JaldeMex.Alarm.Client.Model.Interfaces.ISubscription;
+
     /// <summary>
     /// Background worker task for connecting and executing commands against a PelnoVik server.
     /// </summary>
@@ -559,6 +561,14 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
 
                 OnConfigurationChanged();
             }
+        }
+
+        /// <summary>
+        /// Data access is made per cluster by the redundancy connector's data access factory; a single server hands out none.
+        /// </summary>
+        public virtual ITask<IDataAccess> CreateDataAccess(IAlarmFilter alarmFilter)
+        {
+            return null;
         }
 
         public virtual ITask<ISubscription> CreateSubscription(IAlarmFilter filter)

@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Torleren.Platform.Logging;
-using Torleren.Platform.Logging.Interfaces;
 using Torleren.Platform.Tasks;
 using JaldeMex.Alarm.Client.Model.Interfaces;
-using JaldeMex.Alarm.Client.Model.Interfaces.ConnectionManager;
 
 namespace JaldeMex.Alarm.Client.Connection.Manager
 {
@@ -105,7 +103,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             {
                 // The subscription and the count are updated one after the other, and each step
                 // stops if the object was released while it waited.
-                var task = _subscription.SetFilter(Filter);
+                ITask task = _subscription.SetFilter(Filter);
                 if (task!=null)
                 {
                     yield return task;

@@ -59,7 +59,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             {
                 // Only items with a known default are tracked and subscribed. Unknown items are
                 // just logged, and GetItemValue later throws ArgumentException for them.
-                if (AlarmOpcDataDefinitions.TryGetDefaultValue(itemName, ref defaultValue))
+                if (AlarmOpcDataDefinitions.TryGetDefaultValue(itemName, out defaultValue))
                 {
                     this.RegisterItem(itemName, defaultValue);
                 }

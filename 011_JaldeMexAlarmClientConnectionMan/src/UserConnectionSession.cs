@@ -94,6 +94,34 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             return Interlocked.Decrement(ref _refCount);
         }
 
+        public bool IsGuestUserSession
+        {
+            get { return UserCredential is GuestDBCredential; }
+        }
+
+        /// <summary>
+        /// A log-in on this session: the user's locale, then one more reference, as the connection manager's log-in does.
+        /// </summary>
+        public virtual ITask<int> LogIn(int localeId)
+        {
+            return new IterativeTask<int>(_taskQueue, t => LogInTasks(t, localeId));
+        }
+
+        private IEnumerator<ITask> LogInTasks(ITask<int> task, int localeId)
+        {
+            var localeTask = UpdateUserLocale(localeId);
+            if (localeTask != null)
+            {
+                yield return localeTask;
+            }
+            task.Prop1 = AtomicLogIn();
+        }
+
+        public virtual ITask<int> LogOut()
+        {
+            return new Task<int>(_taskQueue, t => t.Prop1 = AtomicLogOut());
+        }
+
         public virtual ITask<IDataAccess> CreateDataAccess(IAlarmFilter alarmFilter)
         {
             // After release each entry point returns null rather than a task, so callers must
@@ -390,7 +418,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                         yield break;
                     }
 
-                    const string selectFields = AlarmFilterConstants.AlarmDefaultFields;
+                    string selectFields = AlarmFilterConstants.AlarmDefaultFields;
                     string rowfilter = filterStr;
                     // Records are searched in ascending RECNO order, so "next" means the next
                     // higher record number that passes the filter.
@@ -481,7 +509,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 {
                     if (connector.State != RedundancyConnectorState.Disconnected)
                     {
-                        const string selectFields = AlarmFilterConstants.AlarmDefaultFields;
+                        string selectFields = AlarmFilterConstants.AlarmDefaultFields;
                         string orderbkeys = "{RECNO," + SortingDirection.ASC.ToString("d") + "}";
                         // One row is enough because the key pins both cluster and record number.
                         int maxrows = 1;

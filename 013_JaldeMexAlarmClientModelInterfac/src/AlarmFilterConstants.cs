@@ -967,6 +967,12 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         /// <summary>ロググループ列挙型</summary>
         public enum LogStateType : int
         {
+            /// <summary>No log state bits set.</summary>
+            Unknown = 0x00,
+            /// <summary>The alarm went from passive to active.</summary>
+            PassiveToActiveStateChanged = 0x10,
+            /// <summary>The alarm went from active to passive while unacknowledged.</summary>
+            ActiveToPassiveUnAckStateChanged = 0x20,
             /// <summary>
             /// Log state values occupy bits 0x00f0 and do not overlap the state value bits or the
             /// extended bits. A masked value that matches none of these members still casts to

@@ -13,5 +13,9 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Timestamped = 6,
         TimestampedDigital = 8,
         TimestampedAnalog = 9,
+
+        // The analog alarms, whose states are the limit and deviation states.
+        Limit = Analog,
+        Deviation = Analog,
     }
 }

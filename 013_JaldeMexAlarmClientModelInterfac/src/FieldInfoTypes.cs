@@ -15,6 +15,15 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Dynamic = 0x8,
         SOE = 0x10,
         Internal = 0x20,
-        CAE = 0x40
+        CAE = 0x40,
+
+        // The groups the tag cache and the redundancy connector ask for.
+        Basic = ConfigBasic,
+        BasicFields = ConfigBasic,
+        Detailed = ConfigDetails,
+        PropertiesFields = ConfigDetails,
+        TimestampsOnly = ConfigKey,
+        AllBasic = ConfigKey | ConfigBasic,
+        AllConfigAndClientState = ConfigKey | ConfigBasic | ConfigDetails | Dynamic
     }
 }

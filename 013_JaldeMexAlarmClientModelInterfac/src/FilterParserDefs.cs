@@ -74,6 +74,17 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
 
         // Identifier, such as column name, or alphanumerics.
         // It is composed of underscore, alphabet or alphanumerics.
-        public static readonly string SpecialChar = "_";                                                              // second wildcard
+        public static readonly string SpecialChar = "_";
+
+        // The tokens and fields the data access parser matches.
+        public const string TrueValue = Operator.Tautology;
+        public const string Equality = Operator.Eq;
+        public const string NotEquality = Operator.Neq;
+        public const string Less = Operator.Lt;
+        public const string LessOrEqual = Operator.Leq;
+        public const string Greater = Operator.Gt;
+        public const string GreaterOrEqual = Operator.Geq;
+        public const string ClusterField = AlarmFilterConstants.Cluster;
+        public const string RecordId = AlarmFilterConstants.RecordId;                                                              // second wildcard
     }
 }

@@ -12,6 +12,12 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
 
         Connected,
 
-        Redundant
+        Redundant,
+
+        // The names the connection manager uses for no open server.
+        Unknown = Disconnected,
+        Disabled = Disconnected,
+        AllClosed = Disconnected,
+        AllDisconnected = Disconnected
     }
 }

@@ -13,6 +13,8 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         /// <summary>
         /// Sorting in ascending ordering
         /// </summary>
-        Ascending
+        Ascending,
+
+        ASC = Ascending
     }
 }

@@ -24,6 +24,17 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         /// Notify that database is unavailable, Client should disable view 
         /// and clears its cache data
         /// </summary>
-        DataOffline
+        DataOffline,
+        Reset,
+        Clear,
+        Timer,
+
+        // The names the subscriptions and data accesses use for the same notifications.
+        Update = DataReady,
+        EndOfRefresh = RefreshCompleted,
+        Refresh = RefreshCompleted,
+        Add = RefreshCompleted,
+        IncrementalRefresh = Refreshing,
+        ClusterCommsStateChange = DataOffline
     }
 }

@@ -10,6 +10,9 @@ namespace JaldeMex.Alarm.Client.Connection.Manager.Status
     /// </summary>
     public static class Command
     {
+        /// <summary>The status of a command the released session can no longer send.</summary>
+        public const CommandStatus SourceArchConnFailure = CommandStatus.ConnectionError;
+
         /// <summary>
         /// Will use the CommandStatus enum statuses to determine the overall status
         /// </summary>

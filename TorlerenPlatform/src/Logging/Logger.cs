@@ -95,9 +95,9 @@ namespace Torleren.Platform.Logging
         /// <summary>
         /// Writes a message under a title, the class or method it comes from.
         /// </summary>
-        public static void Write(string title, string message, int priority, TraceEventType severity, string category)
+        public static void Write(string title, string message, int priority, TraceEventType severity, string category, params object[] args)
         {
-            Write(title + ": " + message, priority, severity, category);
+            Write(title + ": " + message, priority, severity, category, args);
         }
 
         public static void Write(Exception exception, int priority, TraceEventType severity, string category)

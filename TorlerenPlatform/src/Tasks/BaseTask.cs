@@ -156,7 +156,7 @@ namespace Torleren.Platform.Tasks
         }
     }
 
-    public class Task<T> : BaseTask, ITask<T>
+    public class Task<T> : BaseManualCompletionTask, ITask<T>
     {
         private readonly TaskMethod<T> _method;
 

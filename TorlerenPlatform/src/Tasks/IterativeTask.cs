@@ -18,6 +18,13 @@ namespace Torleren.Platform.Tasks
             _start = () => method(this);
         }
 
+        /// <summary>
+        /// A task for a queue that runs it itself, through <see cref="ITaskQueue.Enqueue"/>; its steps go on that queue.
+        /// </summary>
+        public IterativeTask(Func<IterativeTask, IEnumerator<ITask>> method) : this(null, method)
+        {
+        }
+
         protected IterativeTask(ITaskQueue queue) : base(queue)
         {
         }

@@ -41,6 +41,8 @@ namespace Torleren.Platform.Tasks
         {
             var previous = _current;
             _current = this;
+            if (task.TaskQueue == null)
+                task.TaskQueue = this;
             try
             {
                 task.Execute();
