@@ -212,12 +212,15 @@ namespace Opc.Ae
 
 namespace OpcCom.Ae
 {
-    /// <summary>Wraps the events server object a system hands back.</summary>
+    /// <summary>Wraps the events server object a system hands back: the system's in-memory events server.</summary>
     public class Server : Opc.IServer
     {
         public Server(Opc.URL url, object server)
         {
-            EventServer = (OpcRcw.Ae.IOPCEventServer)server;
+            string systemsXml, system;
+            int serverType;
+            ((OpcRcw.Ae.IOPCEventServer)server).GetSystem(out systemsXml, out system, out serverType);
+            EventServer = OpcCom.Ae.EventServer.For(systemsXml, system);
         }
 
         public Opc.Ae.IServer EventServer { get; private set; }

@@ -25,12 +25,18 @@ namespace Opc
     /// <summary>A server address, scheme://host/path.</summary>
     public class URL
     {
+        /// <summary>
+        /// scheme://host/path, or scheme://path for a server on this machine (as 011 writes
+        /// "opcae://" and the server's name, which its factory reads back as the path).
+        /// </summary>
         public URL(string url)
         {
-            var uri = new Uri(url);
-            Scheme = uri.Scheme;
-            HostName = uri.Host;
-            Path = uri.AbsolutePath.Trim('/');
+            int schemeEnd = url.IndexOf("://", StringComparison.Ordinal);
+            Scheme = url.Substring(0, schemeEnd);
+            string rest = url.Substring(schemeEnd + 3);
+            int slash = rest.IndexOf('/');
+            HostName = slash < 0 ? "localhost" : rest.Substring(0, slash);
+            Path = slash < 0 ? rest : rest.Substring(slash + 1);
         }
 
         public string Scheme { get; private set; }
@@ -113,9 +119,17 @@ namespace Opc
 
 namespace OpcRcw.Ae
 {
-    /// <summary>What a system hands back for an alarms-and-events server.</summary>
-    public interface IOPCEventServer : Opc.Ae.IServer
+    using System.Runtime.InteropServices;
+
+    /// <summary>
+    /// The COM object a system hands back for its alarms-and-events server (the DBClient
+    /// stand-in's): it says which system it stands for.
+    /// </summary>
+    [ComImport, Guid("65168851-5783-11D1-84A0-00608CB8A7E9"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IOPCEventServer
     {
+        [PreserveSig]
+        int GetSystem([MarshalAs(UnmanagedType.LPWStr)] out string systemsXml, [MarshalAs(UnmanagedType.LPWStr)] out string system, out int serverType);
     }
 }
 

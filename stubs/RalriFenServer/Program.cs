@@ -1,13 +1,15 @@
 // Stand-in for the configuration/realtime server that 004_RalriFenClient talks to (the real server
 // is not here). It listens on 127.0.0.1 and answers the requests 004 and 011 send, computed from
-// the object tree of the data file named on its command line (see Tree.cs): log on and off, find
-// and list objects, get and set properties, invoke methods, the server state and poll, and
-// object, property and state updates and the server's shutdown pushed over each client's advise
-// link.
+// the object tree of the data file named on its command line (see Tree.cs): log on and off (and a
+// guest's reads, if the data allows them), find and list objects, get and set properties, invoke
+// methods (of objects and their aggregates; some run SQL statements on the database the data file
+// names, through ODBC), the server state and poll, and object, property and state updates and the
+// server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
 using System;
 using System.Collections.Generic;
+using System.Data.Odbc;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -29,6 +31,12 @@ namespace RalriFenServer
         private readonly Dictionary<int, Link> sinks = new Dictionary<int, Link>();
         private readonly List<Session> sessions = new List<Session>();
         private int nextSinkId = 1;
+
+        /// <summary>The requests that change nothing: a guest may make them if the data file allows guests.</summary>
+        private static readonly HashSet<int> GuestRequests = new HashSet<int>
+        {
+            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A
+        };
 
         private Program(Tree tree)
         {
@@ -149,6 +157,13 @@ namespace RalriFenServer
                     session.Sink = sinks[r.ReadInt32()];
                     if (session.StateUpdates)
                         session.Sink.Event(session.LinkId, Body(w => { w.Write(0x65); State(w); }));
+                    foreach (string advised in session.Properties)
+                    {
+                        int dot = advised.IndexOf('.');
+                        Node advisedNode = Lookup(int.Parse(advised.Substring(0, dot), CultureInfo.InvariantCulture));
+                        if (advisedNode != null)
+                            PushLive(session, advisedNode, advised.Substring(dot + 1));
+                    }
                     return Body(w => { });
                 case 3: // Unadvise
                     session.Sink = null;
@@ -170,7 +185,7 @@ namespace RalriFenServer
                     return Body(w => { });
             }
 
-            if (session.User == null)
+            if (session.User == null && !(tree.Guest && GuestRequests.Contains(code)))
                 throw new Fault("System.UnauthorizedAccessException", "Not logged on.");
 
             switch (code)
@@ -306,7 +321,7 @@ namespace RalriFenServer
                     Node node = Object(r.ReadInt32());
                     string name = ReadStr(r);
                     var arguments = Enumerable.Range(0, r.ReadInt32()).Select(i => ReadVariant(r)).ToArray();
-                    object result = Invoke(node, name, arguments);
+                    object result = Invoke(session, node, name, arguments);
                     return Body(w => Variant(w, result));
                 }
                 case 0x13A: // AdviseObjectUpdates
@@ -319,12 +334,17 @@ namespace RalriFenServer
                 case 0x13B: // UnadviseObjectUpdates
                     session.ObjectClasses.Clear();
                     return Body(w => { });
-                case 0x19E: // AdvisePropertyUpdates
+                case 0x19E: // AdvisePropertyUpdates: a live property's value goes at once, if there is a sink yet
                 {
-                    int id = r.ReadInt32();
+                    Node node = Object(r.ReadInt32());
                     int count = r.ReadInt32();
                     for (int c = 0; c < count; c++)
-                        session.Properties.Add(id + "." + ReadStr(r));
+                    {
+                        string name = ReadStr(r);
+                        session.Properties.Add(node.Id + "." + name);
+                        if (session.Sink != null)
+                            PushLive(session, node, name);
+                    }
                     return Body(w => w.Write(true));
                 }
                 case 0x19F: // UnadvisePropertyUpdates
@@ -349,7 +369,8 @@ namespace RalriFenServer
             if (!tree.Users.TryGetValue(user, out string known) || Transform(known) != password)
                 throw new Fault("RalriFen.Client.Advanced.InvalidPasswordException", "The user name or password is wrong.");
             session.User = user;
-            Node userObject = tree.Find("Users." + user);
+            Node userObject = tree.Nodes.Values.FirstOrDefault(n => string.Equals(n.ClassName, "CUser", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(n.Name, user, StringComparison.OrdinalIgnoreCase));
             return Body(w => w.Write(userObject == null ? -1 : userObject.Id));
         }
 
@@ -363,10 +384,18 @@ namespace RalriFenServer
                 return Convert.ToBase64String(md5.ComputeHash(data));
         }
 
-        private object Invoke(Node node, string name, object[] arguments)
+        private object Invoke(Session session, Node node, string name, object[] arguments)
         {
-            if (!tree.Methods.TryGetValue(node.ClassName + "." + name, out Method method))
-                throw new Fault("RalriFen.Client.Advanced.MethodNotFoundException", "The class " + node.ClassName + " has no method " + name + ".");
+            // AGGREGATE.METHOD is a method of the aggregate's class, run on the object.
+            string className = node.ClassName;
+            int dot = name.IndexOf('.');
+            if (dot > 0 && node.Aggregates.TryGetValue(name.Substring(0, dot), out string aggregateClass))
+            {
+                className = aggregateClass;
+                name = name.Substring(dot + 1);
+            }
+            if (!tree.Methods.TryGetValue(className + "." + name, out Method method))
+                throw new Fault("RalriFen.Client.Advanced.MethodNotFoundException", "The class " + className + " has no method " + name + ".");
             switch (method.Kind)
             {
                 case "set":
@@ -385,6 +414,8 @@ namespace RalriFenServer
                     foreach (Session s in sessions.Where(s => s.Sink != null && (s.StateUpdates || shutdown)))
                         s.Sink.Event(s.LinkId, shutdown ? Body(w => w.Write(0x64)) : Body(w => { w.Write(0x65); State(w); }));
                     return Tree.StateNames[tree.State];
+                case "sql":
+                    return RunSql(method, session, node, className + "." + name, arguments);
                 default: // delete
                     if (arguments.Length == 0 || !int.TryParse(Convert.ToString(arguments[0], CultureInfo.InvariantCulture), out int id))
                         throw new Fault("System.ArgumentException", "The method " + name + " takes the id of a record.");
@@ -397,14 +428,100 @@ namespace RalriFenServer
             }
         }
 
+        /// <summary>
+        /// Runs a sql method's statement on the data file's database, its ? bound in order from the
+        /// method's sources, and returns the number of rows it changed. A statement that changes
+        /// none, or that the database refuses, is refused with an exception reply.
+        /// </summary>
+        private int RunSql(Method method, Session session, Node node, string name, object[] arguments)
+        {
+            if (tree.Database == null)
+                throw new Fault("System.InvalidOperationException", "The stand-in server has no database for " + name + ".");
+            try
+            {
+                using (var connection = new OdbcConnection(tree.Database))
+                using (var command = new OdbcCommand(method.Target, connection))
+                {
+                    DateTime now = DateTime.UtcNow;
+                    foreach (string source in method.Sources)
+                        command.Parameters.Add(Parameter(SourceValue(source, session, node, name, arguments, now)));
+                    connection.Open();
+                    int changed = command.ExecuteNonQuery();
+                    if (changed <= 0)
+                        throw new Fault("System.InvalidOperationException", name + " of " + node.FullName + " changed nothing.");
+                    return changed;
+                }
+            }
+            catch (OdbcException e)
+            {
+                throw new Fault("System.InvalidOperationException", name + " of " + node.FullName + " failed: " + e.Message);
+            }
+        }
+
+        private static object SourceValue(string source, Session session, Node node, string name, object[] arguments, DateTime now)
+        {
+            switch (source)
+            {
+                case "id": return node.Id;
+                case "now": return now;
+                case "user": return session.User;
+                default: // argN
+                    int index = int.Parse(source.Substring(3), CultureInfo.InvariantCulture);
+                    if (index >= arguments.Length)
+                        throw new Fault("System.ArgumentException", "The method " + name + " takes " + (index + 1) + " arguments or more.");
+                    return arguments[index];
+            }
+        }
+
+        /// <summary>A statement's parameter holding a value as the wire brings it.</summary>
+        private static OdbcParameter Parameter(object value)
+        {
+            switch (value)
+            {
+                case null: return new OdbcParameter { OdbcType = OdbcType.NVarChar, Value = DBNull.Value };
+                case bool b: return new OdbcParameter { OdbcType = OdbcType.Bit, Value = b };
+                case short h: return new OdbcParameter { OdbcType = OdbcType.SmallInt, Value = h };
+                case int i: return new OdbcParameter { OdbcType = OdbcType.Int, Value = i };
+                case uint u: return new OdbcParameter { OdbcType = OdbcType.BigInt, Value = (long)u };
+                case long l: return new OdbcParameter { OdbcType = OdbcType.BigInt, Value = l };
+                case double d: return new OdbcParameter { OdbcType = OdbcType.Double, Value = d };
+                case DateTime t: return new OdbcParameter { OdbcType = OdbcType.DateTime, Value = t };
+                case string s: return new OdbcParameter { OdbcType = OdbcType.NVarChar, Size = Math.Max(1, s.Length), Value = s };
+                default: throw new Fault("System.NotSupportedException", "The stand-in server binds no " + value.GetType().Name + " values.");
+            }
+        }
+
+        /// <summary>Sets a property, keeping its type, and pushes the change to the clients that advised it.</summary>
         private void Set(Node node, string name, object value)
         {
             Property property = PropertyOf(node, name);
+            name = node.Properties.Keys.First(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase));
             object previous = property.Value;
+            if (previous != null && value != null && value.GetType() != previous.GetType())
+            {
+                try
+                {
+                    value = Convert.ChangeType(value, previous.GetType(), CultureInfo.InvariantCulture);
+                }
+                catch (Exception e) when (e is InvalidCastException || e is FormatException || e is OverflowException)
+                {
+                    throw new Fault("System.ArgumentException", "The property " + name + " of " + node.FullName + " takes a " + previous.GetType().Name + " value.");
+                }
+            }
             property.Value = value;
             foreach (Session s in sessions.Where(s => s.Sink != null && s.Properties.Contains(node.Id + "." + name)))
                 s.Sink.Event(s.LinkId, Body(w => { w.Write(0x12C); w.Write(1); w.Write(node.Id); Str(w, name); Variant(w, previous); Variant(w, value); }));
             ObjectEvent(0xC9, node);
+        }
+
+        /// <summary>A live property's current value, pushed to a client that has just advised it.</summary>
+        private void PushLive(Session session, Node node, string name)
+        {
+            string key = node.Properties.Keys.FirstOrDefault(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase));
+            if (key == null || !node.Properties[key].Live)
+                return;
+            object value = node.Properties[key].Value;
+            session.Sink.Event(session.LinkId, Body(w => { w.Write(0x12C); w.Write(1); w.Write(node.Id); Str(w, key); Variant(w, null); Variant(w, value); }));
         }
 
         private void ObjectEvent(int code, Node node)
@@ -488,7 +605,16 @@ namespace RalriFenServer
             w.Write(-1);                                        // access rights: all
             w.Write(1);                                         // configuration version
             w.Write(-1);                                        // instance
-            w.Write(0);                                         // aggregates
+            w.Write(node.Aggregates.Count);                     // aggregates: name, index of its class, flags, classes, alarm conditions
+            foreach (var aggregate in node.Aggregates)
+            {
+                Str(w, aggregate.Key);
+                w.Write(0);
+                w.Write(0);
+                w.Write(1);
+                Str(w, aggregate.Value);
+                w.Write(0);
+            }
             w.Write(node.Properties.Count);                     // configuration checksum
             w.Write(0);                                         // alarm conditions
         }
@@ -542,6 +668,9 @@ namespace RalriFenServer
                 case null: w.Write((short)0); break;
                 case bool b: w.Write((short)11); w.Write((short)(b ? -1 : 0)); break;
                 case int i: w.Write((short)3); w.Write(i); break;
+                case short h: w.Write((short)2); w.Write(h); break;
+                case uint u: w.Write((short)19); w.Write(u); break;
+                case long l: w.Write((short)20); w.Write(l); break;
                 case double d: w.Write((short)5); w.Write(d); break;
                 case DateTime t: w.Write((short)7); w.Write(t.ToOADate()); break;
                 case string s when s.Length == 0: w.Write((short)8); w.Write(-1); break;
@@ -572,10 +701,10 @@ namespace RalriFenServer
             {
                 case 0: case 1: return null;
                 case 11: return r.ReadInt16() == -1;
-                case 2: return (int)r.ReadInt16();
+                case 2: return r.ReadInt16();
                 case 3: return r.ReadInt32();
-                case 20: return (int)r.ReadInt64();
-                case 19: return (int)r.ReadUInt32();
+                case 20: return r.ReadInt64();
+                case 19: return r.ReadUInt32();
                 case 4: return (double)r.ReadSingle();
                 case 5: return r.ReadDouble();
                 case 7: return DateTime.FromOADate(r.ReadDouble());

@@ -1,18 +1,39 @@
 // The object tree the stand-in server works on, loaded from a data file. Lines:
-//   user NAME PASSWORD
-//   object FULL.NAME CLASS                       (the parent is the object named by the part before the last dot)
-//   property FULL.NAME PROPERTY TYPE VALUE [readonly]   (TYPE: int, double, bool, string; a string value runs to the line's end)
+//   user NAME PASSWORD                          (its user object, if any, is the CUser object of that name)
+//   guest                                       (a client that has not logged on may find objects and areas and
+//                                                read and advise properties, as the server's guest; without it, nothing)
+//   object FULL.NAME CLASS [ID]                 (the parent is the object named by the part before the last dot;
+//                                                the root object is named Root; ID: its id, else the next free one)
+//   property FULL.NAME PROPERTY TYPE VALUE [readonly] [live]
+//                                               (TYPE: int, short, uint, double, bool, string; a string value runs to
+//                                                the line's end, in double quotes if it ends in a flag word; live: a
+//                                                client advising it gets its current value at once, then each change)
+//   class CLASS PROPERTY TYPE VALUE [readonly] [live]
+//                                               (a property each object of the class starts with, those that
+//                                                clients create too)
+//   aggregate FULL.NAME AGGREGATE CLASS         (an aggregate of the object; PROPERTY AGGREGATE.NAME is one of its
+//                                                properties, and AGGREGATE.METHOD runs a method of its class)
 //   method CLASS METHOD set PROPERTY TYPE VALUE   (sets the property and returns its new value)
 //   method CLASS METHOD record CLASS              (adds a child of that class holding the arguments as Arg0.., returns its id)
 //   method CLASS METHOD delete                    (deletes the child whose id is the first argument, returns true)
 //   method CLASS METHOD state STATE               (puts the server in that state, Shutdown too, and returns its name)
+//   method CLASS METHOD sql SOURCES STATEMENT     (runs the SQL statement, to the line's end, against the database and
+//                                                  returns the number of rows it changed; one that changes none is
+//                                                  refused. Its ? placeholders are bound in order from SOURCES, a
+//                                                  comma-separated list of: id (the object's id), arg0, arg1.. (the
+//                                                  method's arguments), now (the time, UTC), user (the user's name);
+//                                                  - for none)
+//   database CONNECTION-STRING                    (the ODBC connection string of the sql methods' database; a relative
+//                                                  SystemsXml= path in it is taken from the data file's folder)
 //   state STATE [SINCE]                           (the server's state, Main by default, since the time given: ISO 8601, UTC)
 //   area FULL.NAME                                (an area of interest; the parent is named as for objects)
+// A name holding spaces is written in double quotes ("Operators Group.Operator").
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace RalriFenServer
 {
@@ -20,6 +41,12 @@ namespace RalriFenServer
     {
         public object Value;
         public bool ReadOnly;
+        public bool Live;
+
+        public Property Copy()
+        {
+            return new Property { Value = Value, ReadOnly = ReadOnly, Live = Live };
+        }
     }
 
     internal sealed class Node
@@ -30,6 +57,8 @@ namespace RalriFenServer
         public string Name;
         public string FullName;
         public readonly Dictionary<string, Property> Properties = new Dictionary<string, Property>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The aggregates by name, each with its class.</summary>
+        public readonly Dictionary<string, string> Aggregates = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
 
     internal sealed class Method
@@ -37,6 +66,8 @@ namespace RalriFenServer
         public string Kind;
         public string Target;
         public object Value;
+        /// <summary>Of a sql method: where each ? of the statement takes its value from, in order.</summary>
+        public string[] Sources;
     }
 
     internal sealed class Tree
@@ -45,51 +76,91 @@ namespace RalriFenServer
         public readonly Dictionary<int, Node> Nodes = new Dictionary<int, Node>();
         public readonly Dictionary<int, Node> Areas = new Dictionary<int, Node>();
         public readonly Dictionary<string, Method> Methods = new Dictionary<string, Method>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The properties each object of a class starts with, by class.</summary>
+        public readonly Dictionary<string, Dictionary<string, Property>> ClassProperties = new Dictionary<string, Dictionary<string, Property>>(StringComparer.OrdinalIgnoreCase);
+        public bool Guest;
+        /// <summary>The ODBC connection string the sql methods run on, if the data file gives one.</summary>
+        public string Database;
         /// <summary>The server states by number, as the client's ServerState names them.</summary>
         public static readonly string[] StateNames = { "None", "Starting", "ConfigurationError", "Main", "Synchronizing", "Standby", "Shutdown", "Initializing", "Loading", "SynchronizingHistoric" };
         public int State = 3;
         public DateTime StateSince = DateTime.UtcNow;
         private int nextId = 1;
+        /// <summary>The ids the data file gives its objects, which no other object may take.</summary>
+        private readonly HashSet<int> givenIds = new HashSet<int>();
         private int nextAreaId = 1;
+        private static readonly Regex Token = new Regex("\"[^\"]*\"|\\S+");
 
         public Tree(string path)
         {
             Nodes[0] = new Node { Id = 0, ParentId = -1, ClassName = "CRoot", Name = "Root", FullName = "Root" };
             Areas[0] = new Node { Id = 0, ParentId = -1, Name = "Root", FullName = "Root" };
-            foreach (string raw in File.ReadAllLines(path))
+            string[] lines = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")).ToArray();
+            foreach (string line in lines)
             {
-                string line = raw.Trim();
-                if (line.Length == 0 || line.StartsWith("#"))
-                    continue;
-                string[] f = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] f = Token.Matches(line).Cast<Match>().Select(m => Unquote(m.Value)).ToArray();
+                if (f[0] == "object" && f.Length > 3 && (int.Parse(f[3], CultureInfo.InvariantCulture) < 1 || !givenIds.Add(int.Parse(f[3], CultureInfo.InvariantCulture))))
+                    throw new InvalidDataException("The id " + f[3] + " is the root's or another object's: " + line);
+            }
+            foreach (string line in lines)
+            {
+                MatchCollection tokens = Token.Matches(line);
+                string[] f = tokens.Cast<Match>().Select(m => Unquote(m.Value)).ToArray();
                 switch (f[0])
                 {
                     case "user":
                         Users[f[1]] = f[2];
                         break;
+                    case "guest":
+                        Guest = true;
+                        break;
                     case "object":
                         int dot = f[1].LastIndexOf('.');
                         Node parent = dot < 0 ? Nodes[0] : Find(f[1].Substring(0, dot));
-                        Add(parent.Id, f[2], f[1].Substring(dot + 1));
+                        Add(parent.Id, f[2], f[1].Substring(dot + 1), f.Length > 3 ? int.Parse(f[3], CultureInfo.InvariantCulture) : (int?)null);
                         break;
                     case "area":
                         int last = f[1].LastIndexOf('.');
                         AddArea(last < 0 ? 0 : FindArea(f[1].Substring(0, last)).Id, f[1].Substring(last + 1));
                         break;
                     case "property":
-                        bool readOnly = f[f.Length - 1] == "readonly";
-                        Find(f[1]).Properties[f[2]] = new Property { Value = Parse(f[3], Rest(line, 4, readOnly)), ReadOnly = readOnly };
+                        Find(f[1]).Properties[f[2]] = ReadProperty(line, tokens, f[3]);
+                        break;
+                    case "class":
+                        if (!ClassProperties.TryGetValue(f[1], out var defaults))
+                            ClassProperties[f[1]] = defaults = new Dictionary<string, Property>(StringComparer.OrdinalIgnoreCase);
+                        defaults[f[2]] = ReadProperty(line, tokens, f[3]);
+                        foreach (Node node in Nodes.Values.Where(n => string.Equals(n.ClassName, f[1], StringComparison.OrdinalIgnoreCase) && !n.Properties.ContainsKey(f[2])))
+                            node.Properties[f[2]] = defaults[f[2]].Copy();
+                        break;
+                    case "aggregate":
+                        Find(f[1]).Aggregates[f[2]] = f[3];
                         break;
                     case "method":
                         var method = new Method { Kind = f[3] };
                         if (method.Kind == "set")
                         {
                             method.Target = f[4];
-                            method.Value = Parse(f[5], Rest(line, 6, false));
+                            method.Value = Parse(f[5], Rest(line, tokens, 6, 0));
                         }
                         else if (method.Kind == "record" || method.Kind == "state")
                             method.Target = f[4];
+                        else if (method.Kind == "sql")
+                        {
+                            method.Sources = f[4] == "-" ? new string[0] : f[4].Split(',');
+                            method.Target = Rest(line, tokens, 5, 0);
+                            if (method.Sources.Any(s => !Regex.IsMatch(s, "^(id|now|user|arg[0-9]+)$")))
+                                throw new InvalidDataException("Unknown source in: " + line);
+                            if (Regex.Replace(method.Target, "'[^']*'", "").Count(c => c == '?') != method.Sources.Length)
+                                throw new InvalidDataException("The statement's ? and the sources differ in number: " + line);
+                        }
                         Methods[f[1] + "." + f[2]] = method;
+                        break;
+                    case "database":
+                        // A relative SystemsXml path is taken from the data file's folder.
+                        string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+                        Database = Regex.Replace(Rest(line, tokens, 1, 0), "(?<=(^|;)\\s*SystemsXml\\s*=\\s*)[^;]*", m =>
+                            Path.IsPathRooted(m.Value.Trim()) ? m.Value : Path.Combine(folder, m.Value.Trim()), RegexOptions.IgnoreCase);
                         break;
                     case "state":
                         State = StateNumber(f[1]);
@@ -102,17 +173,26 @@ namespace RalriFenServer
             }
         }
 
-        public Node Add(int parentId, string className, string name)
+        public Node Add(int parentId, string className, string name, int? id = null)
         {
             Node parent = Nodes[parentId];
+            if (id == null)
+            {
+                while (Nodes.ContainsKey(nextId) || givenIds.Contains(nextId))
+                    nextId++;
+                id = nextId++;
+            }
             var node = new Node
             {
-                Id = nextId++,
+                Id = id.Value,
                 ParentId = parentId,
                 ClassName = className,
                 Name = name,
                 FullName = parentId == 0 ? name : parent.FullName + "." + name
             };
+            if (ClassProperties.TryGetValue(className, out var defaults))
+                foreach (var property in defaults)
+                    node.Properties[property.Key] = property.Value.Copy();
             Nodes[node.Id] = node;
             return node;
         }
@@ -158,10 +238,37 @@ namespace RalriFenServer
             return state >= 0 ? state : throw new InvalidDataException("Unknown state: " + name);
         }
 
-        private static string Rest(string line, int field, bool dropLast)
+        /// <summary>The value and flags of a property or class line, from its TYPE field on.</summary>
+        private static Property ReadProperty(string line, MatchCollection tokens, string type)
         {
-            string[] f = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            return string.Join(" ", f.Skip(field).Take(f.Length - field - (dropLast ? 1 : 0)));
+            var property = new Property();
+            int flags = 0;
+            for (int t = tokens.Count - 1; t > 3; t--, flags++)
+            {
+                if (tokens[t].Value == "readonly")
+                    property.ReadOnly = true;
+                else if (tokens[t].Value == "live")
+                    property.Live = true;
+                else
+                    break;
+            }
+            property.Value = Parse(type, Rest(line, tokens, 4, flags));
+            return property;
+        }
+
+        /// <summary>The line from the field given to the end, less the flags at its end; the quotes round one token are dropped.</summary>
+        private static string Rest(string line, MatchCollection tokens, int field, int flags)
+        {
+            int last = tokens.Count - 1 - flags;
+            if (field > last)
+                return string.Empty;
+            string text = line.Substring(tokens[field].Index, tokens[last].Index + tokens[last].Length - tokens[field].Index);
+            return field == last ? Unquote(text) : text;
+        }
+
+        private static string Unquote(string text)
+        {
+            return text.Length > 1 && text[0] == '"' && text[text.Length - 1] == '"' ? text.Substring(1, text.Length - 2) : text;
         }
 
         private static object Parse(string type, string text)
@@ -169,6 +276,8 @@ namespace RalriFenServer
             switch (type)
             {
                 case "int": return int.Parse(text, CultureInfo.InvariantCulture);
+                case "short": return short.Parse(text, CultureInfo.InvariantCulture);
+                case "uint": return uint.Parse(text, CultureInfo.InvariantCulture);
                 case "double": return double.Parse(text, CultureInfo.InvariantCulture);
                 case "bool": return bool.Parse(text);
                 case "string": return text;

@@ -11,6 +11,7 @@ namespace Torleren.Platform.Tasks
         private readonly CompletionEvent _completed;
         private readonly ManualResetEvent _done = new ManualResetEvent(false);
         private int _enqueued;
+        private ITaskQueue _taskQueue;
         private int _isCompleted;
 
         protected BaseTask(ITaskQueue queue)
@@ -19,7 +20,18 @@ namespace Torleren.Platform.Tasks
             _completed = new CompletionEvent(this);
         }
 
-        public ITaskQueue TaskQueue { get; set; }
+        /// <summary>
+        /// A task given a queue is not yet enqueued there (a sequential queue hands its tasks on to the queue below it this way).
+        /// </summary>
+        public ITaskQueue TaskQueue
+        {
+            get { return _taskQueue; }
+            set
+            {
+                _taskQueue = value;
+                Interlocked.Exchange(ref _enqueued, 0);
+            }
+        }
 
         public bool CompleteManually { get; set; }
 

@@ -1,0 +1,191 @@
+// Example host of the alarm client (013/012/011): it does the graphics host's part and no more. It
+// reads the model's configuration from the first file (lines "systems <systems.xml>", "cluster
+// <name>", "server <cluster> <name> <priority>", "rowlimit <n>", "locale <id>"), starts the model
+// over the connection manager, then makes the calls of the second file, one a line, printing what
+// each returns:
+//
+//   login <user> <password> | guest      a session for the user, logged in
+//   logout
+//   connect | disconnect                  the session's clusters
+//   status                                each cluster's connection and active server
+//   filter <type> <row filter>            parse a filter of a type (FilterType name)
+//   view <display|browse|query> <type> <row filter>[|<fields>|<order keys>]
+//                                         a view of the session for a filter, refreshed and printed
+//   rows                                  the last view's rows again
+//   wait <seconds>
+//
+//   AlarmClient.exe <model file> <call file>
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using JaldeMex.Alarm.Client.Connection.Manager;
+using JaldeMex.Alarm.Client.Model;
+using JaldeMex.Alarm.Client.Model.Interfaces;
+using Torleren.Platform.Logging;
+using Torleren.Platform.Tasks;
+
+namespace Torleren.Examples.AlarmClient
+{
+    public static class Program
+    {
+        private static IAlarmModel _model;
+        private static IUserConnectionSessionProxy _session;
+        private static int _locale = 1033;
+        private static IAlarmView _view;
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.WriteLine("AlarmClient.exe <model file> <call file>");
+                return 2;
+            }
+
+            // The host's log (Logs/AlarmClient.log beside the program).
+            Logger.Start(new LogOptions { Priority = 100 });
+            var configuration = ReadConfiguration(args[0]);
+            ITask start = AlarmModel.InitializeAlarmModel(configuration, ConnectionManager.Instance, TaskManager.Default.CreateQueue("AlarmModel"));
+            start.EnqueueAndWait();
+            Console.WriteLine("start: {0}", start.Exception == null ? "ok" : start.Exception.Message);
+            _model = AlarmModel.Instance;
+
+            foreach (string line in File.ReadAllLines(args[1]).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
+            {
+                Console.WriteLine("> " + line);
+                string[] words = line.Split(new[] { ' ' }, 2);
+                string rest = words.Length > 1 ? words[1] : string.Empty;
+                try
+                {
+                    Call(words[0], rest);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("  error: " + e.Message);
+                }
+            }
+            _model.Release().EnqueueAndWait();
+            return 0;
+        }
+
+        private static IAlarmModelConfiguration ReadConfiguration(string path)
+        {
+            var configuration = new AlarmModelConfiguration { QueryRowLimit = 100, DefaultLocaleId = _locale };
+            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            foreach (string[] words in File.ReadAllLines(path).Select(l => l.Trim().Split(' ')).Where(w => w[0].Length > 0 && !w[0].StartsWith("#")))
+            {
+                switch (words[0])
+                {
+                    case "systems":
+                        configuration.SystemXmlPath = Path.Combine(folder, words[1]);
+                        break;
+                    case "cluster":
+                        configuration.AddCluster(words[1]).IsActive = true;
+                        break;
+                    case "server":
+                        configuration.FindCluster(words[1]).AddServer(words[2], int.Parse(words[3]), 1000, 1000, 10000, true);
+                        break;
+                    case "rowlimit":
+                        configuration.QueryRowLimit = int.Parse(words[1]);
+                        break;
+                    case "locale":
+                        configuration.DefaultLocaleId = _locale = int.Parse(words[1]);
+                        break;
+                }
+            }
+            return configuration;
+        }
+
+        private static void Call(string name, string rest)
+        {
+            string[] words = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            switch (name)
+            {
+                case "login":
+                case "guest":
+                    IDBCredential credential = name == "guest" ? (IDBCredential)new GuestDBCredential() : new PlainTextDBCredential(words[0], words[1]);
+                    _session = _model.CreateUserSession(credential);
+                    var login = _session.LogIn(_locale);
+                    login.EnqueueAndWait();
+                    Console.WriteLine("  logged in: {0}", Describe(login));
+                    break;
+                case "logout":
+                    var logout = _session.LogOut();
+                    logout.EnqueueAndWait();
+                    Console.WriteLine("  logged out: {0}", Describe(logout));
+                    break;
+                case "connect":
+                case "disconnect":
+                    ITask connect = name == "connect" ? _session.Connect(null) : _session.Disconnect(null);
+                    connect.EnqueueAndWait();
+                    Console.WriteLine("  {0}: {1}", name, Describe(connect));
+                    break;
+                case "status":
+                    foreach (var cluster in _model.Configuration.Clusters)
+                    {
+                        var status = _session.ConnectionStatus as IConnectionStatusProxy;
+                        var redundancy = status == null ? null : status.FindRedundancyConnectorStatus(cluster.ClusterName);
+                        Console.WriteLine("  {0}: {1}, active server {2}", cluster.ClusterName,
+                            redundancy == null ? "no status" : redundancy.State.ToString(),
+                            redundancy == null || redundancy.ActiveServer == null ? "none" : redundancy.ActiveServer.Name + " " + redundancy.ActiveServer.State);
+                    }
+                    break;
+                case "filter":
+                    var filterType = (FilterType)Enum.Parse(typeof(FilterType), words[0]);
+                    string text = rest.Substring(words[0].Length).Trim();
+                    var filter = _model.CreateFilter(filterType, text);
+                    Console.WriteLine("  {0}", filter == null ? "not parsed" : "parsed: " + filter.ParsedRowFilter);
+                    string parsed;
+                    Console.WriteLine("  parse: {0} {1}", AlarmFilter.ParseRowFilters(text, out parsed), parsed);
+                    break;
+                case "view":
+                    var viewType = (AlarmViewType)Enum.Parse(typeof(AlarmViewType), words[0], true);
+                    string[] parts = rest.Substring(words[0].Length).Trim().Split(new[] { ' ' }, 2);
+                    string[] filterParts = (parts.Length > 1 ? parts[1] : string.Empty).Split('|');
+                    var viewFilter = _model.CreateFilter((FilterType)Enum.Parse(typeof(FilterType), parts[0]), filterParts[0],
+                        filterParts.Length > 1 ? filterParts[1] : null, filterParts.Length > 2 ? filterParts[2] : null, null);
+                    if (_view != null)
+                        _view.Release().EnqueueAndWait();
+                    _view = _model.CreateView(viewFilter, viewType, _session);
+                    var refresh = _view.Refresh();
+                    refresh.EnqueueAndWait();
+                    Thread.Sleep(2000);
+                    PrintRows();
+                    break;
+                case "rows":
+                    PrintRows();
+                    break;
+                case "wait":
+                    Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[0])));
+                    break;
+                default:
+                    Console.WriteLine("  unknown call");
+                    break;
+            }
+        }
+
+        private static void PrintRows()
+        {
+            bool ready;
+            int available = _view.GetAvailableRecords(out ready);
+            Console.WriteLine("  {0}, {1} records{2}", _view.State, available, ready ? "" : " (not ready)");
+            for (int index = 0; index < _view.Rows.Count; index++)
+            {
+                IAlarmRow row = _view[index];
+                Console.WriteLine("  {0} {1} {2} {3}{4}{5} priority {6}: {7}", row.RecNo, row.Tag, row.State,
+                    row.Active ? "active" : "cleared", row.Acknowledged ? " acknowledged" : "", row.Enabled ? "" : " disabled", row.Priority, row.Description);
+            }
+        }
+
+        private static string Describe(ITask task)
+        {
+            if (task == null)
+                return "not started";
+            if (task.Exception != null)
+                return "failed: " + task.Exception.Message;
+            var result = task.GetType().GetProperty("Prop1");
+            return result == null ? "done" : Convert.ToString(result.GetValue(task, null));
+        }
+    }
+}
