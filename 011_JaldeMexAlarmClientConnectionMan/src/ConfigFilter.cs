@@ -1072,7 +1072,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
         /// </summary>
         private static readonly string _detailFields = string.Join(",",
             AlarmFilterConstants.AlarmModelFieldsTypes.Where(
-                kvp => (kvp.Value.FieldInfoTypes & FieldInfoTypes.ConfigDetails)
+                kvp => (kvp.Value.FieldInfoTypes & AlarmFilterConstants.FieldInfoType.Detail)
                     != 0)
                     .Select(kvp => kvp.Key).ToList());
 
@@ -1083,7 +1083,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
         private static readonly string _basicFields = string.Join(",",
             AlarmFilterConstants.AlarmModelFieldsTypes.Where(
                 kvp => (kvp.Value.FieldInfoTypes &
-                    FieldInfoTypes.ConfigBasic)
+                    AlarmFilterConstants.FieldInfoType.Basic)
                     != 0)
                     .Select(kvp => kvp.Key).ToList());
 
@@ -1095,7 +1095,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             AlarmFilterConstants.AlarmModelFieldsTypes.Where(
                 kvp =>
                 (kvp.Value.FieldInfoTypes &
-                    (FieldInfoTypes.ConfigKey))
+                    (AlarmFilterConstants.FieldInfoType.Key))
                     != 0)
                     .Select(kvp => kvp.Key).ToList());
 

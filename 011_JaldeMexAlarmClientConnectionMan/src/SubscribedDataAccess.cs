@@ -173,7 +173,9 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 }
             }
             // The cache is brought up to date before the view is told, so listeners see the new
-            // table contents.
+            // table contents. On Reset the cached table is dropped entirely instead of patched.
+            if (eventArgs.NotifyType == SubscriptionEventNotifyType.Reset)
+                Table = null;
             ApplyDeltasToCache(ref eventArgs.RemovedEvents, eventArgs.UpdatedEvents);
             NotifyEvent(eventArgs);
         }
@@ -187,8 +189,6 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     OnDataReady(true, eventArgs.UpdatedEvents, eventArgs.RemovedEvents, DataReadyType.Append);
                     break;
                 case SubscriptionEventNotifyType.Reset:
-                    // On Reset the cached table is dropped entirely instead of patched.
-                    Table = null;
                     OnDataReady(true, eventArgs.UpdatedEvents, eventArgs.RemovedEvents, DataReadyType.Reset);
                     break;
                 case SubscriptionEventNotifyType.Update:

@@ -868,6 +868,18 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         /// <summary>
         /// Basic field representation.
         /// </summary>
+        /// <summary>
+        /// The field groups the connection manager's configuration reads ask for: the key fields,
+        /// the basic fields with the alarm's live state (its priority and state come from the
+        /// database too, until the alarms-and-events server reports them), and the details.
+        /// </summary>
+        public static class FieldInfoType
+        {
+            public const FieldInfoTypes Key = FieldInfoTypes.ConfigKey;
+            public const FieldInfoTypes Basic = FieldInfoTypes.ConfigBasic | FieldInfoTypes.Dynamic;
+            public const FieldInfoTypes Detail = FieldInfoTypes.ConfigDetails;
+        }
+
         public class FieldType
         {
             /// <summary>

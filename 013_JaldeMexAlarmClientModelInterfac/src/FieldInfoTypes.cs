@@ -24,6 +24,6 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         PropertiesFields = ConfigDetails,
         TimestampsOnly = ConfigKey,
         AllBasic = ConfigKey | ConfigBasic,
-        AllConfigAndClientState = ConfigKey | ConfigBasic | ConfigDetails | Dynamic
+        AllConfigAndClientState = ConfigKey | ConfigBasic | ConfigDetails
     }
 }

@@ -12,6 +12,14 @@
 //   view <display|browse|query> <type> <row filter>[|<fields>|<order keys>]
 //                                         a view of the session for a filter, refreshed and printed
 //   rows                                  the last view's rows again
+//   page <first|next|previous|last>       a browse view's page
+//   between <tag> <begin> <end>           a query view's tag and time range (UTC), then its rows
+//   ack|enable|disable <type> <row filter> a command on the alarms of a filter
+//   comment <record id> <text> | delete <summary id> | event <tag> <message>
+//   archive <object> | mount <object> <path> | dismount <object>
+//   count <type> <row filter>             records and highest unacknowledged priority, then each change
+//   queue [<type> <row filter>]           the event queue (made on first use): the rows it returns
+//   tag <record number> | recno <tag> | events <tag> <begin> <end>
 //   wait <seconds>
 //
 //   AlarmClient.exe <model file> <call file>
@@ -34,6 +42,7 @@ namespace Torleren.Examples.AlarmClient
         private static IUserConnectionSessionProxy _session;
         private static int _locale = 1033;
         private static IAlarmView _view;
+        private static IEventQueue _queue;
 
         public static int Main(string[] args)
         {
@@ -148,6 +157,9 @@ namespace Torleren.Examples.AlarmClient
                     if (_view != null)
                         _view.Release().EnqueueAndWait();
                     _view = _model.CreateView(viewFilter, viewType, _session);
+                    var display = _view as IDisplayView;
+                    if (display != null)
+                        display.RowCount = 20;
                     var refresh = _view.Refresh();
                     refresh.EnqueueAndWait();
                     Thread.Sleep(2000);
@@ -155,6 +167,82 @@ namespace Torleren.Examples.AlarmClient
                     break;
                 case "rows":
                     PrintRows();
+                    break;
+                case "page":
+                    var browse = (IBrowseResults)_view;
+                    ITask pageTask = words[0] == "first" ? browse.LoadFirstPage() : words[0] == "next" ? browse.LoadNextPage()
+                        : words[0] == "previous" ? browse.LoadPreviousPage() : browse.LoadLastPage();
+                    pageTask.EnqueueAndWait();
+                    Thread.Sleep(1000);
+                    Console.WriteLine("  page {0} of {1}, {2} records", browse.PageIndex, browse.TotalPages, browse.TotalNumberOfRecords);
+                    PrintRows();
+                    break;
+                case "between":
+                    var boundaries = new QueryBoundaries { TagName = words[0], Cluster = Cluster, Begin = DateTime.Parse(words[1]), End = DateTime.Parse(words[2]) };
+                    ((IAlarmQueryBoundaries)_view).SetBoundaries(boundaries).EnqueueAndWait();
+                    _view.Refresh().EnqueueAndWait();
+                    Thread.Sleep(2000);
+                    PrintRows();
+                    break;
+                case "ack":
+                case "enable":
+                case "disable":
+                    var command = _model.CreateCommand(_session);
+                    var target = _model.CreateFilter((FilterType)Enum.Parse(typeof(FilterType), words[0]), rest.Substring(words[0].Length).Trim());
+                    var commandTask = name == "ack" ? command.Acknowledge(target) : name == "enable" ? command.Enable(target) : command.Disable(target);
+                    commandTask.EnqueueAndWait();
+                    Console.WriteLine("  {0}: {1}", name, Describe(commandTask));
+                    break;
+                case "comment":
+                case "delete":
+                case "event":
+                    var recordCommand = _model.CreateCommand(_session);
+                    var all = _model.CreateFilter(FilterType.SOE, null);
+                    string text2 = words.Length > 1 ? rest.Substring(words[0].Length).Trim() : null;
+                    var recordTask = name == "comment" ? recordCommand.AddComment(all, words[0], text2)
+                        : name == "delete" ? recordCommand.Delete(all, long.Parse(words[0]))
+                        : recordCommand.AddEvent(all, DateTimeOffset.UtcNow, text2, words[0]);
+                    recordTask.EnqueueAndWait();
+                    Console.WriteLine("  {0}: {1}", name, Describe(recordTask));
+                    break;
+                case "archive":
+                case "mount":
+                case "dismount":
+                    var archive = _model.CreateArchiveCommand(_session);
+                    var archiveTask = name == "archive" ? archive.Archive(words[0]) : name == "mount" ? archive.Mount(words[0], words[1]) : archive.Dismount(words[0]);
+                    archiveTask.EnqueueAndWait();
+                    Console.WriteLine("  {0}: {1}", name, Describe(archiveTask));
+                    break;
+                case "count":
+                    var countFilter = _model.CreateFilter((FilterType)Enum.Parse(typeof(FilterType), words[0]), rest.Substring(words[0].Length).Trim());
+                    var create = _session.CreateDataCount(countFilter);
+                    create.EnqueueAndWait();
+                    create.Prop1.CountChanged.Register(null, args => Console.WriteLine("  count {0} (was {1}), highest unacknowledged priority {2}, {3}",
+                        args.NewCount, args.OldCount, args.UnackHighestPriority, args.State));
+                    create.Prop1.Initialize(countFilter).EnqueueAndWait();
+                    Thread.Sleep(1000);
+                    break;
+                case "queue":
+                    if (_queue == null)
+                        _queue = _model.CreateEventQueue(_model.CreateFilter((FilterType)Enum.Parse(typeof(FilterType), words[0]), rest.Substring(words[0].Length).Trim()), _session);
+                    for (IAlarmRow row = _queue.Read(); row != null; row = _queue.Read())
+                        Console.WriteLine("  {0} {1} {2}{3}", row.RecNo, row.Tag, row.State, row.Active ? " active" : "");
+                    break;
+                case "tag":
+                    var byRecord = _session.GetTagByRecordNumber(int.Parse(words[0]), Cluster);
+                    byRecord.EnqueueAndWait();
+                    Console.WriteLine("  {0}", byRecord.Prop1 == null ? "none" : byRecord.Prop1.Tag);
+                    break;
+                case "recno":
+                    var byTag = _session.GetRecordNumberByTag(words[0], Cluster);
+                    byTag.EnqueueAndWait();
+                    Console.WriteLine("  {0}", byTag.Prop1);
+                    break;
+                case "events":
+                    var events = _session.GetEvents(Cluster, words[0], DateTime.Parse(words[1]), DateTime.Parse(words[2]));
+                    events.EnqueueAndWait();
+                    foreach (var row in events.Prop1 ?? Enumerable.Empty<System.Data.DataRow>())
+                        Console.WriteLine("  " + string.Join(" | ", row.ItemArray.Where(value => !(value is DBNull))));
                     break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[0])));
@@ -165,12 +253,17 @@ namespace Torleren.Examples.AlarmClient
             }
         }
 
+        private static string Cluster
+        {
+            get { return _model.Configuration.Clusters[0].ClusterName; }
+        }
+
         private static void PrintRows()
         {
             bool ready;
             int available = _view.GetAvailableRecords(out ready);
             Console.WriteLine("  {0}, {1} records{2}", _view.State, available, ready ? "" : " (not ready)");
-            for (int index = 0; index < _view.Rows.Count; index++)
+            for (int index = 0; _view.Rows != null && index < _view.Rows.Count; index++)
             {
                 IAlarmRow row = _view[index];
                 Console.WriteLine("  {0} {1} {2} {3}{4}{5} priority {6}: {7}", row.RecNo, row.Tag, row.State,

@@ -34,9 +34,12 @@ namespace Torleren.Platform.Tasks
             new Task(_queue, _method).Enqueue();
         }
 
+        /// <summary>
+        /// First run after the due time, then each period; a timer made without a period polls each due time.
+        /// </summary>
         public void Start(int dueTime)
         {
-            _timer.Change(dueTime, _period);
+            _timer.Change(dueTime, _period == Timeout.Infinite ? dueTime : _period);
         }
 
         public void Stop()
