@@ -11,6 +11,7 @@ namespace Tests.AlarmClientModel
     /// The alarm model's filters: the row-filter parser over the model's field dictionary, and a
     /// filter's setters raising FilterModified through the task runtime.
     /// </summary>
+    [Collection("AlarmClient")]
     public class FilterTests
     {
         private const int Wait = 10000;
@@ -18,8 +19,8 @@ namespace Tests.AlarmClientModel
 
         static FilterTests()
         {
-            // As the adaptor starts the model; the parser takes the model's translation dictionary.
-            AlarmModel.InitializeAlarmModel(null, null, Queue);
+            // As the host starts the model; the parser takes the model's translation dictionary.
+            Tests.AlarmClient.Node.Start();
         }
 
         [Fact]
