@@ -112,3 +112,18 @@ namespace Tests.AlarmClient
         }
     }
 }
+
+namespace Tests.AlarmClient
+{
+    using Xunit;
+
+    /// <summary>The tests on the alarm model; the node's server stops after them.</summary>
+    [CollectionDefinition("AlarmClient")]
+    public class NodeCollection : ICollectionFixture<NodeCollection>, System.IDisposable
+    {
+        public void Dispose()
+        {
+            Node.StopServer();
+        }
+    }
+}
