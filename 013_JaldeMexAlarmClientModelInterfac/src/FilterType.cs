@@ -26,7 +26,6 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Commented,
         UnCommented,
         Suppressed,
-        Timeline,
         CIDistinct,
         Default,
         Detail,
@@ -64,5 +63,6 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         DisabledAlarms = DisabledAlarm,
         ALARM_SUMMARY = Summary,
         Historical = History,
+        Timeline = SOE,
     }
 }

@@ -13,7 +13,7 @@
 //                                         a view of the session for a filter, refreshed and printed
 //   rows                                  the last view's rows again
 //   page <first|next|previous|last>       a browse view's page
-//   between <tag> <begin> <end>           a query view's tag and time range (UTC), then its rows
+//   query <tag> <begin> <end>             a query view of a tag's events in a time range (UTC), and its rows
 //   ack|enable|disable <type> <row filter> a command on the alarms of a filter
 //   comment <record id> <text> | delete <summary id> | event <tag> <message>
 //   archive <object> | mount <object> <path> | dismount <object>
@@ -177,7 +177,10 @@ namespace Torleren.Examples.AlarmClient
                     Console.WriteLine("  page {0} of {1}, {2} records", browse.PageIndex, browse.TotalPages, browse.TotalNumberOfRecords);
                     PrintRows();
                     break;
-                case "between":
+                case "query":
+                    if (_view != null)
+                        _view.Release().EnqueueAndWait();
+                    _view = _model.CreateView(_model.CreateFilter(FilterType.SOE, null), AlarmViewType.Query, _session);
                     var boundaries = new QueryBoundaries { TagName = words[0], Cluster = Cluster, Begin = DateTime.Parse(words[1]), End = DateTime.Parse(words[2]) };
                     ((IAlarmQueryBoundaries)_view).SetBoundaries(boundaries).EnqueueAndWait();
                     _view.Refresh().EnqueueAndWait();
@@ -266,8 +269,9 @@ namespace Torleren.Examples.AlarmClient
             for (int index = 0; _view.Rows != null && index < _view.Rows.Count; index++)
             {
                 IAlarmRow row = _view[index];
-                Console.WriteLine("  {0} {1} {2} {3}{4}{5} priority {6}: {7}", row.RecNo, row.Tag, row.State,
-                    row.Active ? "active" : "cleared", row.Acknowledged ? " acknowledged" : "", row.Enabled ? "" : " disabled", row.Priority, row.Description);
+                Console.WriteLine("  {0} {1} {2} {3}{4}{5} priority {6}: {7} {8:yyyy-MM-dd HH:mm:ss} {9}", row.RecNo, row.Tag, row.State,
+                    row.Active ? "active" : "cleared", row.Acknowledged ? " acknowledged" : "", row.Enabled ? "" : " disabled", row.Priority, row.Description,
+                    row.RecordTime, row.Message);
             }
         }
 

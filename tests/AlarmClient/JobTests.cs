@@ -148,6 +148,11 @@ namespace Tests.AlarmClient
             var none = Operator.GetRecordNumberByTag("NoSuchTag", Node.Cluster);
             none.EnqueueAndWait();
             Assert.Equal(-1, none.Prop1);
+
+            // Fan1's journal of the day, newest first, and the record before it (none: -1).
+            var events = Operator.GetEvents(Node.Cluster, "Fan1", new DateTime(2026, 12, 1), new DateTime(2026, 12, 2));
+            events.EnqueueAndWait();
+            Assert.Equal(new[] { "J-0006", "J-0005", "J-0004", "-1" }, events.Prop1.Select(row => (string)row["RECORDID"]));
         }
 
         [Fact]
