@@ -7,6 +7,19 @@ namespace JaldeMex.Alarm.Client.Adaptor
 {
     #region Event Args
 
+    /// <summary>
+    /// What a ready event tells: how the data came.
+    /// </summary>
+    public class BaseReadyEventArgs
+    {
+        public BaseReadyEventArgs(DataReadyType status)
+        {
+            Status = status;
+        }
+
+        public DataReadyType Status { get; set; }
+    }
+
     public class DisplayViewReadyEventArgs : BaseReadyEventArgs
     {
         public DisplayViewReadyEventArgs(short hCntl, DataReadyType status) : base(status)
@@ -334,10 +347,14 @@ namespace JaldeMex.Alarm.Client.Adaptor
     public class CommitFilterArgs : DependentTaskArgs<AlarmError>, ICommitFilterArgs
     {
         /// <summary>
-        /// Write-only: the result is read back through Value.
+        /// The result, kept as Value.
         /// </summary>
         public virtual AlarmError Result
         {
+            get
+            {
+                return Value;
+            }
             set
             {
                 Value = value;

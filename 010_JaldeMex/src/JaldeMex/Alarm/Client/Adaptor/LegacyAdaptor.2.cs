@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 using Torleren.Platform.Logging;
 using Torleren.Platform.Tasks;
-using Torleren.PelnoVik.Kernel.KernelTaskQueue;
+using Torleren.PelnoVik.Kernel;
 
 using JaldeMex.Alarm.Client.Connection.Manager;
 using JaldeMex.Alarm.Client.Model;

@@ -55,7 +55,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
                         IAlarmView alarmView = m_alarmViews.Find(hCode);
                         if (null != alarmView)
                         {
-                            if (AlarmView.ViewTypes.Display == alarmView.ViewType)
+                            if (AlarmViewType.Display == alarmView.ViewType)
                             {
                                 if (alarmView.Session == userSession)
                                 {
@@ -227,7 +227,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
             // ParseRowFilters.
             if ( true == bUseDefaultParser)
             {
-                parseFilterStatus = AlarmFilter.ParseRowFilters(filterString, ref convertedFilterString);
+                parseFilterStatus = AlarmFilter.ParseRowFilters(filterString, out convertedFilterString);
             }
             else
             {
@@ -236,7 +236,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
                 {
                     m_filterParser = new AlarmClientFilterParser(AlarmModel.Instance.TranslationDictionary, null);
                 }
-                parseFilterStatus = AlarmFilter.ParseRowFilters(filterString, ref convertedFilterString, m_filterParser);
+                parseFilterStatus = AlarmFilter.ParseRowFilters(filterString, out convertedFilterString, m_filterParser);
             }
             
             // On a parse error, null is returned and no filter is created in the model.

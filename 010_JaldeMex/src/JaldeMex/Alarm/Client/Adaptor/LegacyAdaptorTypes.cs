@@ -16,6 +16,15 @@ namespace JaldeMex.Alarm.Client.Adaptor
     public delegate bool[] RuntimeCallbackForGetBooleanArray();
 
     /// <summary>
+    /// The kinds of view the adaptor tells apart: a context view follows the user's session (the
+    /// live display views).
+    /// </summary>
+    public static class ViewType
+    {
+        public const AlarmViewType ContextView = AlarmViewType.Display;
+    }
+
+    /// <summary>
     /// This enumeration describes record variable context.
     /// </summary>
     public enum RecVarContext
