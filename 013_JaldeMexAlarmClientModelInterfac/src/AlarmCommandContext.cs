@@ -6,6 +6,10 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
     public enum AlarmCommandContext
     {
         Category,
-        Priority
+        Priority,
+
+        // The names the adaptor uses for the same fields.
+        ByCategory = Category,
+        ByPriority = Priority
     }
 }

@@ -22,6 +22,9 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Off,
         HardwareOn,
         HardwareOff,
-        SOE
+        SOE,
+
+        // The name the adaptor uses for the same type.
+        AlarmDisplayType_INVALID = Unknown
     }
 }

@@ -27,13 +27,7 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         UnCommented,
         Suppressed,
         CIDistinct,
-        Default,
-        Detail,
-        ComputedFilter,
         RealtimeFilter,
-        RowList,
-        DisableRowList,
-        EnableRowList,
         RtnAlarms,
         NormAlarms,
         RaiseRtnAlarm,
@@ -64,5 +58,13 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         ALARM_SUMMARY = Summary,
         Historical = History,
         Timeline = SOE,
+        // The journal and the summary, as the adaptor's comments ask for them.
+        Default = SOE,
+        Detail = Summary,
+        // The adaptor's command filters pick their alarms by their row filter or keys alone.
+        ComputedFilter = AllAlarms,
+        RowList = AllAlarms,
+        DisableRowList = AllAlarms,
+        EnableRowList = AllAlarms,
     }
 }

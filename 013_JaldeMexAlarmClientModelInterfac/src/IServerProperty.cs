@@ -25,6 +25,10 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
     {
         SyncStatus,
 
-        SyncProgress
+        SyncProgress,
+
+        // The names the adaptor uses for the same properties.
+        Status = SyncStatus,
+        Progress = SyncProgress
     }
 }

@@ -22,12 +22,30 @@
 //   tag <record number> | recno <tag> | events <tag> <begin> <end>
 //   wait <seconds>
 //
+// and the runtime's alarm functions (003) through the legacy adaptor (010) over the same model:
+//
+//   adaptor <user> <password>             start the adaptor and log the user in
+//   afilter <display type> <row filter>   a filter handle (AlarmDisplayType name)
+//   aview <filter> <display|browse|query> a view handle of the filter, refreshed
+//   arows <view> | amove <view> <row>     the view's rows, or the row moved to
+//   apage <view> <first|next|previous|last>
+//   aupdate <filter> <view> <display type> <row filter>
+//   adelete <view> <filter>
+//   aack|aenable|adisable rows <view> <row> <count> | category|priority <n> | record <n>   (aack also: tag <tag>)
+//   adeleterows <view> <row> <count> | acomment <view> <row> <text> | aevent <tag> <message>
+//   aarchive | amount <path> | adismount
+//   asession <filter> <part> <part>...    a filter edit session on the filter, built in parts and committed
+//   anamed <name>                         a named filter made, found and destroyed
+//   acount <display type> <row filter>    a count by handle, read
+//   astatus | alogout
+//
 //   AlarmClient.exe <model file> <call file>
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using JaldeMex.Alarm.Client.Adaptor;
 using JaldeMex.Alarm.Client.Connection.Manager;
 using JaldeMex.Alarm.Client.Model;
 using JaldeMex.Alarm.Client.Model.Interfaces;
@@ -43,6 +61,7 @@ namespace Torleren.Examples.AlarmClient
         private static int _locale = 1033;
         private static IAlarmView _view;
         private static IEventQueue _queue;
+        private static short _code;
 
         public static int Main(string[] args)
         {
@@ -247,6 +266,112 @@ namespace Torleren.Examples.AlarmClient
                     foreach (var row in events.Prop1 ?? Enumerable.Empty<System.Data.DataRow>())
                         Console.WriteLine("  " + string.Join(" | ", row.ItemArray.Where(value => !(value is DBNull))));
                     break;
+                case "adaptor":
+                    LegacyAdaptor.Initialize(_model, TaskManager.Default.CreateQueue("Adaptor"));
+                    LegacyAdaptor.Instance.CommandCompleted.Register(null, args => Console.WriteLine("  command {0}: {1}", args.CommandHandle, args.Result));
+                    LegacyAdaptor.Instance.LoginUser(new PlainTextDBCredential(words[0], words[1]), _locale).EnqueueAndWait();
+                    LegacyAdaptor.Instance.Connect(Cluster);
+                    Thread.Sleep(3000);
+                    break;
+                case "afilter":
+                    Console.WriteLine("  filter {0}", LegacyAdaptor.Instance.CreateFilterHnd((AlarmDisplayType)Enum.Parse(typeof(AlarmDisplayType), words[0]),
+                        rest.Substring(words[0].Length).Trim(), null, null, null));
+                    break;
+                case "aview":
+                    var adaptorViewType = (AlarmViewType)Enum.Parse(typeof(AlarmViewType), words[1], true);
+                    short view = LegacyAdaptor.Instance.CreateViewHnd(1, adaptorViewType, short.Parse(words[0]));
+                    if (adaptorViewType == AlarmViewType.Display)
+                        LegacyAdaptor.Instance.SetDisplayViewRowCount(view, 20);
+                    LegacyAdaptor.Instance.RefreshView(view);
+                    Thread.Sleep(2000);
+                    Console.WriteLine("  view {0}", view);
+                    PrintAdaptorRows(view);
+                    break;
+                case "arows":
+                    PrintAdaptorRows(short.Parse(words[0]));
+                    break;
+                case "amove":
+                    Console.WriteLine("  moved: {0}", LegacyAdaptor.Instance.MoveTo(short.Parse(words[0]), int.Parse(words[1])));
+                    PrintAdaptorRow(LegacyAdaptor.Instance.GetCurrentRow(short.Parse(words[0])));
+                    break;
+                case "apage":
+                    short paged = short.Parse(words[0]);
+                    short pageResult = words[1] == "first" ? LegacyAdaptor.Instance.PageFirst(paged) : words[1] == "next" ? LegacyAdaptor.Instance.PageNext(paged)
+                        : words[1] == "previous" ? LegacyAdaptor.Instance.PagePrevious(paged) : LegacyAdaptor.Instance.PageLast(paged);
+                    Thread.Sleep(1000);
+                    Console.WriteLine("  page {0} of {1} ({2}), {3} records", LegacyAdaptor.Instance.PageIndex(paged), LegacyAdaptor.Instance.TotalPages(paged),
+                        pageResult, LegacyAdaptor.Instance.TotalNumberOfRecords(paged));
+                    break;
+                case "aupdate":
+                    string updateFilter = rest.Substring(words[0].Length + words[1].Length + words[2].Length + 3).Trim();
+                    Console.WriteLine("  updated: {0}", LegacyAdaptor.Instance.UpdateFilterAndView(short.Parse(words[0]), short.Parse(words[1]),
+                        (AlarmDisplayType)Enum.Parse(typeof(AlarmDisplayType), words[2]), updateFilter, null, null, null));
+                    LegacyAdaptor.Instance.RefreshView(short.Parse(words[1]));
+                    Thread.Sleep(2000);
+                    PrintAdaptorRows(short.Parse(words[1]));
+                    break;
+                case "adelete":
+                    Console.WriteLine("  deleted: {0} {1}", LegacyAdaptor.Instance.DeleteViewHnd(short.Parse(words[0])), LegacyAdaptor.Instance.DeleteFilterHnd(short.Parse(words[1])));
+                    break;
+                case "aack":
+                case "aenable":
+                case "adisable":
+                    Console.WriteLine("  {0} {1}: {2}", name, ++_code, AdaptorCommand(name, words));
+                    Thread.Sleep(3000);
+                    break;
+                case "adeleterows":
+                    Console.WriteLine("  {0} {1}: {2}", name, ++_code, LegacyAdaptor.Instance.DeleteRows(short.Parse(words[0]), int.Parse(words[1]), int.Parse(words[2]), _code));
+                    Thread.Sleep(2000);
+                    break;
+                case "acomment":
+                    string comment = rest.Substring(words[0].Length + words[1].Length + 2).Trim();
+                    Console.WriteLine("  {0} {1}: {2}", name, ++_code, LegacyAdaptor.Instance.AddComment(short.Parse(words[0]), int.Parse(words[1]), comment, _code));
+                    Thread.Sleep(2000);
+                    break;
+                case "aevent":
+                    Console.WriteLine("  {0} {1}: {2}", name, ++_code, LegacyAdaptor.Instance.AddEvent((ulong)DateTime.UtcNow.ToFileTimeUtc(), rest.Substring(words[0].Length).Trim(), words[0], Cluster, _code));
+                    Thread.Sleep(2000);
+                    break;
+                case "aarchive":
+                case "amount":
+                case "adismount":
+                    ++_code;
+                    bool archived = name == "aarchive" ? LegacyAdaptor.Instance.Archive(_code) : name == "amount" ? LegacyAdaptor.Instance.Mount(words[0], _code) : LegacyAdaptor.Instance.Dismount(_code);
+                    Console.WriteLine("  {0} {1}: {2}", name, _code, archived);
+                    Thread.Sleep(2000);
+                    break;
+                case "asession":
+                    short sessionHandle = short.Parse(words[0]);
+                    var created = LegacyAdaptor.Instance.AddFilterSession(sessionHandle, words.Length - 1, ++_code);
+                    Thread.Sleep(500);
+                    var builder = LegacyAdaptor.Instance.GetFilterSession(sessionHandle).Builder;
+                    builder.SetPartialFilter(words[1]);
+                    foreach (string part in words.Skip(2))
+                        builder.AddPartialFilter(part);
+                    Console.WriteLine("  session {0}: committed {1}", created.Value, LegacyAdaptor.Instance.CommitFilterEditSession(sessionHandle, ++_code));
+                    Thread.Sleep(1000);
+                    Console.WriteLine("  row filter: {0}", LegacyAdaptor.Instance.HasRowFilter(sessionHandle));
+                    break;
+                case "anamed":
+                    Console.WriteLine("  created {0}, exists {1}, found {2}", LegacyAdaptor.Instance.NamedAlarmFilterCreate(words[0]),
+                        LegacyAdaptor.Instance.NamedAlarmFilterExists(words[0]), LegacyAdaptor.Instance.NamedAlarmFilterFind(words[0]) != null);
+                    Console.WriteLine("  destroyed {0}, exists {1}", LegacyAdaptor.Instance.NamedAlarmFilterDestroy(words[0], ++_code), LegacyAdaptor.Instance.NamedAlarmFilterExists(words[0]));
+                    break;
+                case "acount":
+                    int countId = LegacyAdaptor.Instance.AlarmCountCreate((short)(AlarmDisplayType)Enum.Parse(typeof(AlarmDisplayType), words[0]),
+                        rest.Substring(words[0].Length).Trim(), "", "", "", 60000, AlarmCountType.Count);
+                    Thread.Sleep(2000);
+                    bool countReady = false;
+                    var results = LegacyAdaptor.Instance.AlarmCountRead(countId, ref countReady);
+                    Console.WriteLine("  count {0}: {1} records, ready {2}", countId, results == null ? -1 : results.RecordCount, countReady);
+                    break;
+                case "astatus":
+                    var clusterStatus = LegacyAdaptor.Instance.FindClusterStatus(Cluster, null);
+                    Console.WriteLine("  {0}: {1}", Cluster, clusterStatus == null ? "no status" : clusterStatus.State.ToString());
+                    break;
+                case "alogout":
+                    Console.WriteLine("  logged out: {0}", LegacyAdaptor.Instance.LogoutUser());
+                    break;
                 case "wait":
                     Thread.Sleep(TimeSpan.FromSeconds(double.Parse(words[0])));
                     break;
@@ -254,6 +379,43 @@ namespace Torleren.Examples.AlarmClient
                     Console.WriteLine("  unknown call");
                     break;
             }
+        }
+
+        private static bool AdaptorCommand(string name, string[] words)
+        {
+            var adaptor = LegacyAdaptor.Instance;
+            switch (words[0])
+            {
+                case "rows":
+                    short view = short.Parse(words[1]);
+                    int row = int.Parse(words[2]), count = int.Parse(words[3]);
+                    return name == "aack" ? adaptor.AcknowledgeRows(view, row, count, _code) : name == "aenable" ? adaptor.EnableRows(view, row, count, _code) : adaptor.DisableRows(view, row, count, _code);
+                case "category":
+                case "priority":
+                    var list = new List<int> { int.Parse(words[1]) };
+                    if (words[0] == "category")
+                        return name == "aack" ? adaptor.AcknowledgeCategory(Cluster, list, _code) : name == "aenable" ? adaptor.EnableCategory(Cluster, list, _code) : adaptor.DisableCategory(Cluster, list, _code);
+                    return name == "aack" ? adaptor.AcknowledgePriority(Cluster, list, _code) : name == "aenable" ? adaptor.EnablePriority(Cluster, list, _code) : adaptor.DisablePriority(Cluster, list, _code);
+                case "record":
+                    int record = int.Parse(words[1]);
+                    return name == "aack" ? adaptor.AcknowledgeRecordNumber(Cluster, record, _code) : name == "aenable" ? adaptor.EnableRecordNumber(Cluster, record, _code) : adaptor.DisableRecordNumber(Cluster, record, _code);
+                default:
+                    return adaptor.AcknowledgeTag(Cluster, words[1], _code);
+            }
+        }
+
+        private static void PrintAdaptorRows(short view)
+        {
+            var adaptor = LegacyAdaptor.Instance;
+            Console.WriteLine("  {0} records", adaptor.GetNoRecords(view));
+            for (bool more = adaptor.MoveFirst(view); more; more = adaptor.MoveNext(view))
+                PrintAdaptorRow(adaptor.GetCurrentRow(view));
+        }
+
+        private static void PrintAdaptorRow(AlarmData data)
+        {
+            if (data != null)
+                Console.WriteLine("  {0} {1} {2} {3}", data.Tag, data.State, data.Active ? "active" : "cleared", data.sDesc);
         }
 
         private static string Cluster

@@ -16,6 +16,11 @@ namespace Tests.AlarmClient
     {
         private static readonly IUserConnectionSessionProxy Operator = Node.Session("Operator", "secret");
 
+        static JobTests()
+        {
+            Node.WaitFor(() => Node.Status(Operator) != null && Node.Status(Operator).State == RedundancyConnectorState.Connected);
+        }
+
         private static IAlarmView DisplayView(string rowFilter)
         {
             var view = Node.Model.CreateView(Node.Model.CreateFilter(FilterType.Alarm, rowFilter), AlarmViewType.Display, Operator);
@@ -32,20 +37,6 @@ namespace Tests.AlarmClient
                     return view[index];
             }
             return null;
-        }
-
-        /// <summary>What the field does: an alarm's state changes in the alarm server's database.</summary>
-        private static void SetState(string tag, short state)
-        {
-            using (var connection = new OdbcConnection(Node.Odbc))
-            using (var command = new OdbcCommand("UPDATE CIAlarmObject SET StateNumeric = ?, AlarmLastUpdateTime = ? WHERE AlarmSource = ?", connection))
-            {
-                connection.Open();
-                command.Parameters.AddWithValue("state", state);
-                command.Parameters.AddWithValue("time", DateTime.UtcNow);
-                command.Parameters.AddWithValue("tag", tag);
-                Assert.Equal(1, command.ExecuteNonQuery());
-            }
         }
 
         private static CommandStatus Run(Torleren.Platform.Tasks.ITask<CommandStatus> task)
@@ -73,7 +64,7 @@ namespace Tests.AlarmClient
             Assert.Null(Row(view, "Fan1"));
 
             // Fan1 comes on, unacknowledged.
-            SetState("Fan1", 0x101);
+            Node.SetState("Fan1", 0x101);
             Assert.True(Node.WaitFor(() => Row(view, "Fan1") != null && Row(view, "Fan1").Active && !Row(view, "Fan1").Acknowledged));
             view.Release().EnqueueAndWait();
         }
@@ -139,9 +130,13 @@ namespace Tests.AlarmClient
         [Fact]
         public void RecordNumbersAndTagsLookEachOtherUp()
         {
-            var byTag = Operator.GetRecordNumberByTag("Valve1", Node.Cluster);
-            byTag.EnqueueAndWait();
-            Assert.Equal(4, byTag.Prop1);
+            // Once the tag cache holds the configuration.
+            Assert.True(Node.WaitFor(() =>
+            {
+                var byTag = Operator.GetRecordNumberByTag("Valve1", Node.Cluster);
+                byTag.EnqueueAndWait();
+                return byTag.Prop1 == 4;
+            }));
             var byRecord = Operator.GetTagByRecordNumber(3, Node.Cluster);
             byRecord.EnqueueAndWait();
             Assert.Equal("Fan1", byRecord.Prop1.Tag);

@@ -1,6 +1,7 @@
 namespace Tests.AlarmClient
 {
     using System;
+    using System.Data.Odbc;
     using System.Diagnostics;
     using System.IO;
     using System.Net;
@@ -71,8 +72,19 @@ namespace Tests.AlarmClient
         public static void StartServer()
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalriFenServer.exe");
-            _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{Path.Combine(Folder, "node.txt")}\" --port {_port}") { UseShellExecute = false, RedirectStandardOutput = true });
-            _server.StandardOutput.ReadLine();
+            _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{Path.Combine(Folder, "node.txt")}\" --port {_port}") { UseShellExecute = false });
+            WaitFor(() =>
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", _port))
+                        return true;
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+            });
         }
 
         public static void StopServer()
@@ -92,6 +104,31 @@ namespace Tests.AlarmClient
             session.LogIn(1033).EnqueueAndWait();
             session.Connect(null).EnqueueAndWait();
             return session;
+        }
+
+        /// <summary>What the field does: an alarm's state changes in the alarm server's database.</summary>
+        public static void SetState(string tag, short state)
+        {
+            using (var connection = new OdbcConnection(Odbc))
+            using (var command = new OdbcCommand("UPDATE CIAlarmObject SET StateNumeric = ?, AlarmLastUpdateTime = ? WHERE AlarmSource = ?", connection))
+            {
+                connection.Open();
+                command.Parameters.AddWithValue("state", state);
+                command.Parameters.AddWithValue("time", DateTime.UtcNow);
+                command.Parameters.AddWithValue("tag", tag);
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public static short State(string tag)
+        {
+            using (var connection = new OdbcConnection(Odbc))
+            using (var command = new OdbcCommand("SELECT StateNumeric FROM CIAlarmObject WHERE AlarmSource = ?", connection))
+            {
+                connection.Open();
+                command.Parameters.AddWithValue("tag", tag);
+                return Convert.ToInt16(command.ExecuteScalar());
+            }
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds = 15)

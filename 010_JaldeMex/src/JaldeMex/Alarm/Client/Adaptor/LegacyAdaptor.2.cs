@@ -315,6 +315,32 @@ namespace JaldeMex.Alarm.Client.Adaptor
 			}
 		}
 
+		/*============================================================================
+		 * FUNCTION:    AlarmCountCreate
+		 * DESCRIPTION: Creates the count session for a filter, under the identity and
+		 *              the request alias GetAlarmCount gave, and returns its ID.
+		 *============================================================================*/
+		private int AlarmCountCreate(IAlarmFilter filter, int iKeepAliveMilliseconds, string request, string identityString, AlarmCountType countType)
+		{
+			LegacyAdaptorAlarmCount alarmCount = null;
+
+			// No session comes back for a null filter or identity, an identity already in use,
+			// or when no ID is free; -1 then tells the runtime no count was made.
+			alarmCount = AlarmCountFactoryCreate(filter, identityString, countType);
+
+			if (null == alarmCount)
+			{
+				return -1;
+			}
+
+			alarmCount.KeepAlive = iKeepAliveMilliseconds;
+
+			// The alias leads the next request written the same way straight to this count.
+			m_alarmCountManager.AddAlias(request, alarmCount);
+
+			return alarmCount.ID;
+		}
+
 		public IAlarmCountResults AlarmCountRead(int hCountSession, ref bool bReady)
 		{
 			IAlarmCountResults countResults = null;
@@ -330,7 +356,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 
 			countResults = null;
 
-			if (TryGetByID(hCountSession, out alarmCount))
+			if (TryGetByID(hCountSession, ref alarmCount))
 			{
 				// Reading refreshes the access time, which keeps a polled session from expiring in
 				// GarbageCollect.
@@ -372,7 +398,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 
 			if (null != alarmView)
 			{
-				nCount = alarmView.GetAvailableRecords(ref bReady);
+				nCount = alarmView.GetAvailableRecords(out bReady);
 			}
 
 			LoggingHelper.WriteLog(
@@ -388,7 +414,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 		{
 			LegacyAdaptorAlarmCount alarmCount = null;
 
-			if (TryGetByID(nCountID, out alarmCount))
+			if (TryGetByID(nCountID, ref alarmCount))
 			{
 				//
 				// Saving the blocked cicode handle here...
@@ -576,7 +602,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 
 				if (null != pagingView)
 				{
-					nRet = pagingView.TotalNumberOfRecords;
+					nRet = (int)pagingView.TotalNumberOfRecords;
 				}
 				else
 				{

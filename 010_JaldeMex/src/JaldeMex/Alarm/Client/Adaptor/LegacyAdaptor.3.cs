@@ -6,6 +6,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 	using System.Collections;
 	using System.Collections.Generic;
 
+	using Torleren.Platform.Logging;
 	using Torleren.Platform.Tasks;
 	using JaldeMex.Alarm.Client.Model;
 	using JaldeMex.Alarm.Client.Model.Interfaces;

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 
+using Torleren.Platform.Logging;
 using Torleren.Platform.Tasks;
 
 using JaldeMex.Alarm.Client.Model.Interfaces;

@@ -242,6 +242,16 @@ namespace JaldeMex.Alarm.Client.Adaptor
             m_AlarmClientGetShowSummaryCategories = callback;
         }
 
+        /// <summary>
+        /// Releases what the adaptor holds, when it is disposed. m_isValid is cleared first, so
+        /// callbacks still in flight return early instead of reaching the released members.
+        /// </summary>
+        private void ReleaseResources()
+        {
+            m_isValid = false;
+            ReleaseManagedResources();
+        }
+
         private void ReleaseManagedResources()
         {
             // Each member is disposed only if it implements IDisposable, and is always set to
@@ -510,6 +520,19 @@ namespace JaldeMex.Alarm.Client.Adaptor
         }
 
         /// <summary>
+        /// Adds one entry to the field translation table: the legacy field name and the model
+        /// field it stands for. Each legacy name is added once, and Add throws on a second one;
+        /// a model name may be the target of several legacy names.
+        /// </summary>
+        /// <param name="table">the field translation table</param>
+        /// <param name="legacyName">field name of the legacy alarm functions, e.g. SUMDESC</param>
+        /// <param name="modelName">field name of the alarm model, e.g. DESCRIPTION</param>
+        private static void FeldTranslion_Add(Dictionary<string, string> table, string legacyName, string modelName)
+        {
+            table.Add(legacyName, modelName);
+        }
+
+        /// <summary>
         /// Execute commands on alarm records specified by the rowNo and count
         /// </summary>
         /// <param name="viewHandle">handle to view containing the rows</param>
@@ -613,6 +636,39 @@ namespace JaldeMex.Alarm.Client.Adaptor
             // True means the command was queued, not that it has finished. The final result comes
             // through CommandCompleted.
             return (status == CommandStatus.Success);
+        }
+
+        /// <summary>
+        /// Execute commands on the alarms of a cluster whose category, or priority, is in the list
+        /// </summary>
+        /// <param name="context">whether the list holds category or priority numbers</param>
+        /// <param name="cluster">cluster of the alarms</param>
+        /// <param name="list">the category or priority numbers</param>
+        /// <param name="commandType">type of alarm command to execute on the alarms</param>
+        /// <param name="hCommandCode">handle to command code array to report on command completion</param>
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool CommandContext(AlarmCommandContext context, string cluster, List<int> list, AlarmCommandType commandType, short hCommandCode)
+        {
+            string filterStr = null;
+
+            // The list becomes a filter string, e.g. [2, 5] by category gives "CATEGORY = 2 OR
+            // CATEGORY = 5", and the command runs through CommandByFilter like the commands by tag
+            // and record number. A null or empty list gives an empty filter, which takes every
+            // alarm of the cluster; the runtime sends one for category 0, meaning all.
+            switch (context)
+            {
+                case AlarmCommandContext.ByCategory:
+                    filterStr = CreateCategoryFilter(cluster, list);
+                    break;
+                case AlarmCommandContext.ByPriority:
+                    filterStr = CreatePriorityFilter(cluster, list);
+                    break;
+                // Any other context commands nothing, rather than every alarm.
+                default:
+                    return false;
+            }
+
+            return CommandByFilter(commandType, cluster, filterStr, hCommandCode);
         }
 
         /// <summary>

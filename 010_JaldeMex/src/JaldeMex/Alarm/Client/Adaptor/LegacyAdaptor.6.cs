@@ -189,9 +189,9 @@ namespace JaldeMex.Alarm.Client.Adaptor
 
             command = m_alarmModel.CreateCommand((IUserConnectionSession)m_userSession);
             // The user's default area filter is passed along with the caller's filter string when
-            // the computed filter is built.
+            // the computed filter is built; it gets no category filter.
             defaultFilters = GetDefaultUserAreaFilterString();
-            filter = m_alarmModel.CreateFilter(FilterType.ComputedFilter, filterStr, null, null, cluster, -1, defaultFilters);
+            filter = m_alarmModel.CreateFilter(FilterType.ComputedFilter, filterStr, null, null, cluster, -1, defaultFilters, null);
 
             // A null filter, or one carrying an error, stops here before any command task exists.
             if (filter == null || filter.ErrorStatus != AlarmError.None)
@@ -537,6 +537,38 @@ namespace JaldeMex.Alarm.Client.Adaptor
         }
 
         /// <summary>
+        /// Unblocks the Cicode waiting on a filter edit session commit, with the commit's outcome
+        /// </summary>
+        /// <param name="task">Commit task that completed</param>
+        private void CommitFilterEditSessionCallback(ITask task)
+        {
+            ITask<ICommitFilterArgs> commitTask = null;
+
+            if (!m_isValid)
+            {
+                return;
+            }
+
+            commitTask = task as ITask<ICommitFilterArgs>;
+
+            if (null != commitTask)
+            {
+                LoggingHelper.WriteLog(LoggingConstraint.Create(30, TraceEventType.Information, "AlarmClient"), FormattedMethodName("LegacyAdaptor::CommitFilterEditSessionCallback"), FormatHelper.Create(" result={0}", commitTask.Prop1.Result));
+
+                // A filter that parsed reports 0 as both result and error. Any other result
+                // reports 269 (ERR_ALM_FILTEREDIT), the error the runtime gives a rejected filter
+                // edit. UnblockCicode finds the Cicode handle CommitFilterEditSession stored
+                // against this task.
+                short error = (AlarmError.NoError == commitTask.Prop1.Result) ? (short)0 : (short)269;
+                UnblockCicode(task, error, error, false);
+            }
+            else
+            {
+                LoggingHelper.WriteLog(LoggingConstraint.Create(0, TraceEventType.Warning, "AlarmClient"), FormattedMethodName("LegacyAdaptor::CommitFilterEditSessionCallback"), FormatHelper.Create(" Task {0} returned was not of correct type", task));
+            }
+        }
+
+        /// <summary>
         /// Generates a new handle and then adds the session with the new handle to the filter session hash
         /// </summary>
         /// <param name="instance">Instance to be stored</param>
@@ -589,6 +621,65 @@ namespace JaldeMex.Alarm.Client.Adaptor
             }
 
             return outcome;
+        }
+
+        /// <summary>
+        /// Gets the filter type that selects the alarms of a runtime display type
+        /// </summary>
+        /// <param name="displayType">Display type of the runtime's alarm functions</param>
+        /// <returns>The filter type, or FilterType.Unknown (-1) for a display type that has none</returns>
+        private FilterType DisplayTypeToFilterType(AlarmDisplayType displayType)
+        {
+            FilterType filterType = FilterType.Unknown;
+
+            // Each type lands on the member the model and the connection manager act on: Active
+            // on the live alarm type, Disabled on DisabledAlarm, Configured on ConfigAlarm (the
+            // configuration fields, order and rows), SOE on SOE (the event journal), not on Soe.
+            // A hardware type takes the type of its non-hardware counterpart. The types the counts
+            // use all have primary keys in AlarmFilterConstants.PrimaryKeysByType.
+            switch (displayType)
+            {
+                case AlarmDisplayType.Active:
+                case AlarmDisplayType.HardwareActive:
+                    filterType = FilterType.Alarm;
+                    break;
+                case AlarmDisplayType.Unacknowledged:
+                case AlarmDisplayType.HardwareUnacknowledged:
+                    filterType = FilterType.Unacknowledged;
+                    break;
+                case AlarmDisplayType.Acknowledged:
+                case AlarmDisplayType.HardwareAcknowledgedOn:
+                    filterType = FilterType.Acknowledged;
+                    break;
+                case AlarmDisplayType.Disabled:
+                case AlarmDisplayType.HardwareDisabled:
+                    filterType = FilterType.DisabledAlarm;
+                    break;
+                case AlarmDisplayType.Configured:
+                case AlarmDisplayType.HardwareConfigured:
+                    filterType = FilterType.ConfigAlarm;
+                    break;
+                case AlarmDisplayType.Summary:
+                    filterType = FilterType.Summary;
+                    break;
+                case AlarmDisplayType.On:
+                case AlarmDisplayType.HardwareOn:
+                    filterType = FilterType.On;
+                    break;
+                case AlarmDisplayType.Off:
+                case AlarmDisplayType.HardwareOff:
+                    filterType = FilterType.Off;
+                    break;
+                case AlarmDisplayType.SOE:
+                    filterType = FilterType.SOE;
+                    break;
+                // Unknown (-1) and any value outside the enum keep Unknown, which callers test as
+                // -1 and the filter builder leaves unapplied.
+                default:
+                    break;
+            }
+
+            return filterType;
         }
 
         /// <summary>

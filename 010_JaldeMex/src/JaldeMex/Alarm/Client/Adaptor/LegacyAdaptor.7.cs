@@ -194,6 +194,27 @@ namespace JaldeMex.Alarm.Client.Adaptor
         }
 
         /// <summary>
+        /// Issues the next free AlarmCount ID
+        /// </summary>
+        /// <returns>an ID no count session holds, or -1 if every ID is in use</returns>
+        private int AlarmCountNextID()
+        {
+            // IDs follow the last one issued and wrap from Int16.MaxValue back to 0, because the
+            // runtime keeps a count ID in a short. An ID still held by a count session is skipped;
+            // after one full round without a free ID, -1 is returned.
+            for (int tried = 0; tried <= Int16.MaxValue; ++tried)
+            {
+                m_countIDLast = (m_countIDLast >= Int16.MaxValue) ? 0 : m_countIDLast + 1;
+                if (IsAvailableAlarmCountHandle(this, m_countIDLast))
+                {
+                    return m_countIDLast;
+                }
+            }
+
+            return -1;
+        }
+
+        /// <summary>
         /// This function will create a filter based on the input paramters
         /// it is here because it removes dependencies on the High level
         /// interface of the alarm model from the C code that calls.
@@ -259,6 +280,45 @@ namespace JaldeMex.Alarm.Client.Adaptor
                 true);
 
             return alarmFilter;
+        }
+
+        /// <summary>
+        /// Finds the count already made for a count request
+        /// </summary>
+        /// <param name="filterString">selection filter string of the request</param>
+        /// <param name="filterType">type of filter</param>
+        /// <param name="countType">type of the count</param>
+        /// <param name="request">receives the alias of the request</param>
+        /// <param name="identity">receives the identity of the count, when it is looked up by identity</param>
+        /// <param name="filter">receives the count filter made to find the identity, or null</param>
+        /// <returns>the count, or null if none serves the request yet</returns>
+        private LegacyAdaptorAlarmCount GetAlarmCount(string filterString, FilterType filterType, AlarmCountType countType, ref string request, ref string identity, out IAlarmFilter filter)
+        {
+            LegacyAdaptorAlarmCount alarmCount = null;
+
+            filter = null;
+
+            // The alias names the request as the caller wrote it, so a repeated request finds its
+            // count without a filter being made.
+            request = BuildAlarmCountAlias(filterString, filterType, countType);
+            alarmCount = m_alarmCountManager.LocateByAlias(request);
+
+            if (null == alarmCount)
+            {
+                // The identity names the count by its parsed filter, so requests written
+                // differently for the same alarms share one count; the alias is then added for
+                // the next time. Text the default parser rejects gives no filter and keeps the
+                // alias as identity, and the caller builds the filter itself.
+                filter = AlarmCreateCountFilter(filterType, filterString);
+                identity = (null != filter) ? BuildAlarmCountAlias(filter.RowFiltersAsString, filter.Type, countType) : request;
+                alarmCount = m_alarmCountManager.LocateByIdentity(identity);
+                if (null != alarmCount)
+                {
+                    m_alarmCountManager.AddAlias(request, alarmCount);
+                }
+            }
+
+            return alarmCount;
         }
 
         private bool TryGetByID( int nCountID, ref LegacyAdaptorAlarmCount alarmCount )

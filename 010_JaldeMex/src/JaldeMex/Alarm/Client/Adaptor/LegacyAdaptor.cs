@@ -439,6 +439,15 @@ namespace JaldeMex.Alarm.Client.Adaptor
         /// <returns>
         /// <c>true</c> if all goes well
         /// </returns>
+        /// <summary>
+        /// Makes a filter of a display type and gives it a handle that views and updates use; -1 when the filter does not parse.
+        /// </summary>
+        public short CreateFilterHnd(AlarmDisplayType displayType, string filters, string fields, string orderKeys, string clusterNames)
+        {
+            IAlarmFilter filter = AlarmCreateFilter(DisplayTypeToFilterType(displayType), filters, fields, orderKeys, clusterNames, true);
+            return null == filter ? (short)-1 : this.m_alarmFilters.Add(filter);
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public bool DeleteFilterHnd(short handle)
         {
