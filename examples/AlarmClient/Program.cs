@@ -37,6 +37,7 @@
 //   asession <filter> <part> <part>...    a filter edit session on the filter, built in parts and committed
 //   anamed <name>                         a named filter made, found and destroyed
 //   acount <display type> <row filter>    a count by handle, read
+//   acredential <user> <password>         the session's credential
 //   astatus | alogout
 //
 //   AlarmClient.exe <model file> <call file>
@@ -364,6 +365,12 @@ namespace Torleren.Examples.AlarmClient
                     bool countReady = false;
                     var results = LegacyAdaptor.Instance.AlarmCountRead(countId, ref countReady);
                     Console.WriteLine("  count {0}: {1} records, ready {2}", countId, results == null ? -1 : results.RecordCount, countReady);
+                    break;
+                case "acredential":
+                    var credentialTask = LegacyAdaptor.Instance.SetCredential(new PlainTextDBCredential(words[0], words[1]));
+                    if (credentialTask != null)
+                        credentialTask.EnqueueAndWait();
+                    Console.WriteLine("  credential: {0}", credentialTask == null ? "not set" : Describe(credentialTask));
                     break;
                 case "astatus":
                     var clusterStatus = LegacyAdaptor.Instance.FindClusterStatus(Cluster, null);

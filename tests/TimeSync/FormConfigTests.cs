@@ -66,8 +66,12 @@ namespace Tests.TimeSync
                     {
                         StandIns.WaitFor(() => TopProcess() == first.Id);
                         cover.Show();
-                        Application.DoEvents();
-                        StandIns.WaitFor(() => TopProcess() != first.Id);
+                        // The cover's window goes up as this thread handles its messages.
+                        StandIns.WaitFor(() =>
+                        {
+                            Application.DoEvents();
+                            return TopProcess() != first.Id;
+                        });
                         using (Process second = Process.Start(launch))
                             Assert.True(second.WaitForExit(20000));
                         Assert.Equal((uint)first.Id, TopProcess());
