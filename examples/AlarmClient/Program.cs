@@ -370,7 +370,7 @@ namespace Torleren.Examples.AlarmClient
                     var credentialTask = LegacyAdaptor.Instance.SetCredential(new PlainTextDBCredential(words[0], words[1]));
                     if (credentialTask != null)
                         credentialTask.EnqueueAndWait();
-                    Console.WriteLine("  credential: {0}", credentialTask == null ? "not set" : Describe(credentialTask));
+                    Console.WriteLine("  credential: {0}", credentialTask == null ? "no change" : Describe(credentialTask));
                     break;
                 case "astatus":
                     var clusterStatus = LegacyAdaptor.Instance.FindClusterStatus(Cluster, null);
