@@ -3,7 +3,6 @@ using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces;
 using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces.Da300;
 using MELSALIO.SCADA.OPC.DaServer.Interfaces;
 using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces.Da205;
-using MELSALIO.SCADA.OPC.DaServer.Interfaces.ServerConfiguration;
 
 namespace MELSALIO.SCADA.OPC.DaServer
 {

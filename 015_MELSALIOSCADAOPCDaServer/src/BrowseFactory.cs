@@ -4,7 +4,6 @@ using Torleren.Platform.Tasks;
 using MELSALIO.SCADA.OPC.DaServer.Interfaces;
 using Torleren.Platform.PSI.Client.Interfaces;
 using Torleren.Platform.PSI.Client;
-using MELSALIO.SCADA.OPC.DaServer.Interfaces.ServerConfiguration;
 
 namespace MELSALIO.SCADA.OPC.DaServer
 {

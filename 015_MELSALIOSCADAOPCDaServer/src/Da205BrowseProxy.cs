@@ -8,7 +8,6 @@ using Torleren.Platform.PSI.Client.Interfaces;
 using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces;
 using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces.Da205;
 using MELSALIO.SCADA.OPC.DaServer.Interfaces;
-using MELSALIO.SCADA.OPC.DaServer.Utils;
 
 namespace MELSALIO.SCADA.OPC.DaServer
 {
@@ -927,7 +926,7 @@ namespace MELSALIO.SCADA.OPC.DaServer
 				if (error == OpcError.S_OK)
 				{
 					HierarchyNode node = hierarchy.FindNodeByHierarchyName(_browsePosition);
-					if (node != null && node.Type == HierarchyNodeType.Branch)
+					if (node != null && node.Type == HierarchyNode.NodeType.Branch)
 					{
 						BranchNode branch = (BranchNode)node;
 						// The name is looked up only among the direct child branches of the
@@ -1013,7 +1012,7 @@ namespace MELSALIO.SCADA.OPC.DaServer
 					// Unlike moving down, the target is a fully qualified name searched across the
 					// whole hierarchy, and it must name a branch, not a leaf.
 					HierarchyNode node = hierarchy.FindNodeByFullyQualifiedName(branchName);
-					if (node != null && node.Type == HierarchyNodeType.Branch)
+					if (node != null && node.Type == HierarchyNode.NodeType.Branch)
 					{
 						_browsePosition = node.HierarchyName;
 						changeBrowsePositionTask.Prop1 = OpcError.S_OK;
@@ -1080,7 +1079,7 @@ namespace MELSALIO.SCADA.OPC.DaServer
 				if (error == OpcError.S_OK)
 				{
 					HierarchyNode node = hierarchy.FindNodeByHierarchyName(_browsePosition);
-					if (node != null && node.Type == HierarchyNodeType.Branch)
+					if (node != null && node.Type == HierarchyNode.NodeType.Branch)
 					{
 						//parent node will be null or the branch node
 						HierarchyNode parent = node.Parent;

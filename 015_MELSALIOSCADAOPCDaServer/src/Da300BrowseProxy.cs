@@ -7,7 +7,6 @@ using Torleren.Platform.Tasks;
 using Torleren.Platform.PSI.Client;
 using Torleren.Platform.PSI.Client.Interfaces;
 
-using MELSALIO.SCADA.OPC.DaServer.Controllers;
 using MELSALIO.SCADA.OPC.DaServer.Interfaces;
 using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces;
 using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces.Da300;

@@ -49,6 +49,11 @@ namespace MELSALIO.SCADA.OPC.DaServer
         OPC_E_INVALIDCONTINUATIONPOINT = 0xC0040403,
         OPC_S_DATAQUEUEOVERFLOW = 0x00040404,
         OPC_E_RATENOTSET = 0xC0040405,
-        OPC_E_NOTSUPPORTED = 0xC0040406
+        OPC_E_NOTSUPPORTED = 0xC0040406,
+
+        /// <summary>
+        /// The tag database behind the browse is not open (yet): HRESULT_FROM_WIN32(ERROR_NOT_READY).
+        /// </summary>
+        FACILITY_NOT_AVAILABLE = 0x80070015
     };
 }

@@ -18,7 +18,7 @@ namespace MELSALIO.SCADA.OPC.DaServer
 			{ VarEnum.VT_I2, (psiValue, dataType) => psiValue.GetAsInt16() },
 			{ VarEnum.VT_I4, (psiValue, dataType) => psiValue.GetAsInt32() },
 			{ VarEnum.VT_R8, (psiValue, dataType) => psiValue.GetAsDouble() },
-			{ VarEnum.VT_VARIANT, (psiValue, dataType) => PsiOpcConverter.PsiValueToVariant(psiValue) }
+			{ VarEnum.VT_VARIANT, (psiValue, dataType) => PsiOpcConverter.PsiValueToVariant(psiValue, null) }
 		};
 
 		/// <summary>
