@@ -233,11 +233,13 @@ namespace MELSALIO.SCADA.OPC.DaServer
 
         private IEnumerator<ITask> IterativeDirectRead(IterativeTask<OpcItemState> parentTask)
         {
-            // Reads the whole tag; the item index is not applied on this path.
+            // Reads the whole tag; an indexed item takes its one element, as in ValueChangedHandler.
             var readtask = _tagProxy.TagRead("");
             yield return readtask;
 
             var tagValue = readtask.Prop1; 
+            if (_itemIndex >= 0 && tagValue.Value != null && tagValue.Value.IsArray && _itemIndex < tagValue.Value.ArraySize)
+                tagValue = new TagValue(tagValue.Value.GetAsIPSIValue(_itemIndex), tagValue.Quality, tagValue.Timestamp, tagValue.QualityTimestamp, tagValue.ValueTimestamp);
             var response = GetItemStateFromTagValue(tagValue);
             response.Error = _psiConvertor.GetOpcErrorFromQuality(tagValue.Quality);
 

@@ -45,6 +45,14 @@ public class COpcDaKernelPage
 
 	public void RefreshData()
 	{
+		// A collection that has finished becomes what the page shows, and the next one may start.
+		if (m_dataReady)
+		{
+			m_currentEntries = m_newEntries ?? new OpcServerDiagnostics[0];
+			m_newEntries = null;
+			m_dataReady = false;
+		}
+
 		// Starts a collection only when none is running and no result is waiting, so repeated
 		// refreshes queue at most one request.
 		if (!m_dataReady && !m_dataCollectionPending)
