@@ -8,13 +8,18 @@
 //   status                          IOPCServer::GetStatus
 //   clientname NAME                 IOPCCommon::SetClientName / GetClientName
 //   locale                          IOPCCommon::GetLocaleID, QueryAvailableLocaleIDs
-//   addgroup NAME RATE [DEADBAND]   IOPCServer::AddGroup (active; its data callback is printed)
+//   errorstring CODE                IOPCServer::GetErrorString (CODE in hex, e.g. C0040007)
+//   addgroup NAME|- RATE [DEADBAND] IOPCServer::AddGroup (- for an empty name; active; its data callback is printed)
 //   additems GROUP ID...            IOPCItemMgt::AddItems (native type, active)
 //   read GROUP device|cache         IOPCSyncIO::Read of all the group's items
 //   write GROUP ID VALUE            IOPCSyncIO::Write of one item (the value as text: the item's type converts it)
 //   asyncwrite GROUP ID VALUE       IOPCAsyncIO2::Write
 //   serverread ID...                IOPCItemIO::Read
 //   removegroup GROUP               IOPCServer::RemoveGroup
+//   groupstate GROUP RATE on|off    IOPCGroupStateMgt::SetState, then GetState
+//   rename GROUP NEWNAME | clone GROUP NEWNAME   IOPCGroupStateMgt::SetName / CloneGroup
+//   removeitems GROUP ID... | activate GROUP on|off ID... | deadband GROUP PERCENT ID...
+//                                   IOPCItemMgt::RemoveItems / SetActiveState, IOPCItemDeadbandMgt
 //   browse flat|hierarchy           a new browse object over a configuration of that layout
 //   organization                    IOPCBrowseServerAddressSpace::QueryOrganization
 //   browse205                       DA 2.05: the whole address space (flat list, or walked branch by branch)
@@ -156,13 +161,66 @@ namespace Torleren.Examples.OpcDaServer
                 case "status": Status(); break;
                 case "clientname": ClientName(w[1]); break;
                 case "locale": Locale(); break;
-                case "addgroup": AddGroup(w[1], uint.Parse(w[2]), w.Length > 3 ? (float?)float.Parse(w[3], CultureInfo.InvariantCulture) : null); break;
+                case "errorstring":
+                    string text;
+                    var errorResult = _server.GetErrorString(uint.Parse(w[1], NumberStyles.HexNumber), out text);
+                    Print("  {0}: {1}", errorResult, text);
+                    break;
+                case "addgroup": AddGroup(w[1] == "-" ? "" : w[1], uint.Parse(w[2]), w.Length > 3 ? (float?)float.Parse(w[3], CultureInfo.InvariantCulture) : null); break;
                 case "additems": AddItems(_groups[w[1]], w.Skip(2).ToArray()); break;
                 case "read": Read(_groups[w[1]], w[2]); break;
                 case "write": Write(_groups[w[1]], w[2], string.Join(" ", w.Skip(3)), false); break;
                 case "asyncwrite": Write(_groups[w[1]], w[2], string.Join(" ", w.Skip(3)), true); break;
                 case "serverread": ServerRead(w.Skip(1).ToArray()); break;
                 case "removegroup": RemoveGroup(w[1]); break;
+                case "groupstate":
+                    {
+                        uint revisedRate, rate, clientHandle, serverHandle;
+                        bool refresh, active;
+                        string name;
+                        int bias, locale;
+                        float deadband;
+                        var g = _groups[w[1]].Group;
+                        Print("  set {0}, revised rate {1}", Err(g.SetState(uint.Parse(w[2]), out revisedRate, w[3] == "on", null, null, null, null, out refresh)), revisedRate);
+                        Print("  get {0}: \"{1}\" rate {2} active {3}", Err(g.GetState(out rate, out active, out name, out bias, out deadband, out locale, out clientHandle, out serverHandle)), name, rate, active);
+                    }
+                    break;
+                case "rename":
+                    Print("  {0}: now \"{1}\"", Err(_groups[w[1]].Group.SetName(w[2])), _groups[w[1]].Group.Name);
+                    _groups[w[2]] = _groups[w[1]];
+                    break;
+                case "clone":
+                    {
+                        IGroup cloned;
+                        uint handle = _nextGroupHandle++;
+                        Print("  {0}: \"{1}\" server handle {2}", Err(_groups[w[1]].Group.CloneGroup(w[2], handle, out cloned)), cloned == null ? "-" : cloned.Name, handle);
+                        if (cloned != null)
+                            _groups[w[2]] = new GroupEntry { Group = cloned, ServerHandle = handle };
+                    }
+                    break;
+                case "removeitems":
+                case "activate":
+                case "deadband":
+                    {
+                        var entry = _groups[w[1]];
+                        var ids = w.Skip(w[0] == "removeitems" ? 2 : 3).ToArray();
+                        uint[] handles = ids.Select(id => entry.ItemHandles[entry.ItemIds.IndexOf(id)]).ToArray();
+                        OpcError[] errors;
+                        OpcError e = w[0] == "removeitems" ? entry.Group.RemoveItems(handles, out errors)
+                            : w[0] == "activate" ? entry.Group.SetActiveState(handles, w[2] == "on", out errors)
+                            : entry.Group.SetItemDeadband(handles, ids.Select(id => float.Parse(w[2], CultureInfo.InvariantCulture)).ToArray(), out errors);
+                        Print("  {0}: {1}", Err(e), string.Join(", ", ids.Select((id, i) => id + " " + Err(errors[i]))));
+                        if (w[0] == "removeitems")
+                        {
+                            foreach (string id in ids)
+                            {
+                                int at = entry.ItemIds.IndexOf(id);
+                                entry.ItemIds.RemoveAt(at);
+                                entry.ItemHandles.RemoveAt(at);
+                            }
+                        }
+                    }
+                    break;
                 case "browse": NewBrowse(w[1]); break;
                 case "organization": Print("  {0}", (OpcNamespaceType)_browse.QueryOrganization()); break;
                 case "browse205": Browse205(); break;
