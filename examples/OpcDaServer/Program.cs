@@ -11,7 +11,9 @@
 //   errorstring CODE                IOPCServer::GetErrorString (CODE in hex, e.g. C0040007)
 //   addgroup NAME|- RATE [DEADBAND] IOPCServer::AddGroup (- for an empty name; active; its data callback is printed)
 //   additems GROUP ID...            IOPCItemMgt::AddItems (native type, active)
-//   read GROUP device|cache         IOPCSyncIO::Read of all the group's items
+//   read GROUP device|cache|MS      IOPCSyncIO::Read of all the group's items (MS: IOPCSyncIO2::ReadMaxAge)
+//   keepalive GROUP MS              IOPCGroupStateMgt2::SetKeepAlive (the keep-alive callbacks are printed)
+//   refresh GROUP                   IOPCAsyncIO3::RefreshMaxAge from the device (the refresh callback is printed)
 //   write GROUP ID VALUE            IOPCSyncIO::Write of one item (the value as text: the item's type converts it)
 //   asyncwrite GROUP ID VALUE       IOPCAsyncIO2::Write
 //   serverread ID...                IOPCItemIO::Read
@@ -173,6 +175,18 @@ namespace Torleren.Examples.OpcDaServer
                 case "asyncwrite": Write(_groups[w[1]], w[2], string.Join(" ", w.Skip(3)), true); break;
                 case "serverread": ServerRead(w.Skip(1).ToArray()); break;
                 case "removegroup": RemoveGroup(w[1]); break;
+                case "keepalive":
+                    {
+                        uint revisedKeepAlive;
+                        Print("  {0}, revised {1} ms", Err(_groups[w[1]].Group.SetKeepAliveTime(uint.Parse(w[2]), out revisedKeepAlive)), revisedKeepAlive);
+                    }
+                    break;
+                case "refresh":
+                    {
+                        uint cancelId;
+                        Print("  {0}, cancel id {1}", Err(_groups[w[1]].Group.Refresh(0, 77, false, out cancelId)), cancelId);
+                    }
+                    break;
                 case "groupstate":
                     {
                         uint revisedRate, rate, clientHandle, serverHandle;
@@ -318,7 +332,10 @@ namespace Torleren.Examples.OpcDaServer
         {
             OpcItemState[] states;
             OpcError[] errors;
-            var e = entry.Group.SyncRead(source == "device" ? MaxAge.ReadFromDevice : MaxAge.ReadFromCache, entry.ItemHandles.ToArray(), out states, out errors);
+            uint maxAge;
+            var e = uint.TryParse(source, out maxAge)
+                ? entry.Group.SyncReadMaxAge(entry.ItemHandles.Select(h => maxAge).ToArray(), entry.ItemHandles.ToArray(), out states, out errors)
+                : entry.Group.SyncRead(source == "device" ? MaxAge.ReadFromDevice : MaxAge.ReadFromCache, entry.ItemHandles.ToArray(), out states, out errors);
             Print("  {0}", Err(e));
             for (int i = 0; i < entry.ItemIds.Count; i++)
             {
