@@ -180,6 +180,12 @@ namespace MELSALIO.SCADA.OPC.DaServer
                             destination = ConvertCase(pattern[patternIndex++], caseSensitive);
                         }
 
+                        // A class that ends the pattern ran out at its ']' without a match.
+                        if (patternIndex >= pattern.Length && destination == ']')
+                        {
+                            return false;
+                        }
+
                         // The rest of the bracket expression, up to its closing ']', is skipped so
                         // that matching resumes after the class.
                         while (patternIndex < pattern.Length)
@@ -234,9 +240,9 @@ namespace MELSALIO.SCADA.OPC.DaServer
                 continue;
             }
 
-            // Leaving the loop counts as a match even if pattern characters remain unread or the
-            // target is not fully consumed.
-            return true;
+            // The target matches when it runs out with the pattern; pattern characters left over
+            // must all be '*'.
+            return source >= target.Length && pattern.Substring(patternIndex).TrimStart('*').Length == 0;
         }
 
         private static char ConvertCase(char c, bool caseSensitive)

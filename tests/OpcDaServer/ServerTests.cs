@@ -334,6 +334,11 @@ namespace Tests.OpcDaServer
             Assert.True(like("Pump1", "P[!a-t]mp1", true));
             Assert.False(like("Pump1", "P[!a-u]mp1", true));
             Assert.False(like("Pump1", "*2", true));
+            // A class or '#' that ends the pattern takes one character, and nothing may follow.
+            Assert.True(like("Pump1", "Pump[0-2]", true));
+            Assert.False(like("Pump5", "Pump[0-2]", true));
+            Assert.False(like("Pump12", "Pump#", true));
+            Assert.False(like("Pump1x", "Pump1", true));
         }
 
         [Fact]
