@@ -39,6 +39,20 @@
         protected string Tag { get; set; }
         protected string Name { get; set; }
         protected string Desc { get; set; }
+
+        /// <summary>The search the adaptor started for the next record; null when none could be started.</summary>
+        public ITask<JaldeMex.Alarm.Client.Model.Interfaces.GetNextRecordNumberArgs> Search { get; private set; }
+
+        public override void Callback(ITask task)
+        {
+            Status = 0;
+            Search = LegacyAdaptor.Instance.GetNextRecordNumberByTag(CurrentRec, Tag, Name, Desc, Cluster, Cicode);
+            if (Search == null)
+            {
+                // 537: the same code the other record tasks give when the server call fails.
+                Status = 537;
+            }
+        }
     }
 
     // Find alarm record by category/priority/area/type
@@ -57,6 +71,14 @@
         protected short Priority { get; set; }
         protected short Area { get; set; }
         protected short Type { get; set; }
+
+        public override void Callback(ITask task)
+        {
+            // The adaptor offers a record search by tag, name and description only; a search by
+            // category, priority, area and type has no server call to go through, so it fails as a
+            // failed server call does.
+            Status = 537;
+        }
     }
 
     // Execute command
@@ -72,6 +94,15 @@
         public delegate bool CommandHandler(string cluster, int record, short cicode);
 
         protected CommandHandler PerformCommand { get; set; }
+
+        public override void Callback(ITask task)
+        {
+            Status = 0;
+            if (PerformCommand == null || !PerformCommand(Cluster, CurrentRec, Cicode))
+            {
+                Status = 537;
+            }
+        }
     }
 
     // Set record variable
@@ -82,6 +113,17 @@
             : base(_cicode, _cluster, _record) 
         {
             Vars = _vars;
+        }
+
+        public override void Callback(ITask task)
+        {
+            Status = 0;
+            // The set goes through the same record request as a get: the adaptor's callback writes
+            // the values Vars carries once it has the record.
+            if (!LegacyAdaptor.Instance.GetTagByRecordNumber(CurrentRec, Cluster, Vars))
+            {
+                Status = 537;
+            }
         }
     }
 
@@ -120,6 +162,12 @@
     {
         public AlarmRecGetFieldCallback(short _cicode, string _cluster, int _record, RecVars _vars)
             : base(_cicode, _cluster, _record, _vars) { }
+
+        /// <summary>As the script function does when its record request fails: the error goes to the error trap.</summary>
+        protected override void HandleError()
+        {
+            Module1.UsrErrTrap(Status, 0);
+        }
     }
 
     // Get record variable delay
@@ -127,6 +175,12 @@
     {
         public AlarmRecGetDelayCallback(short _cicode, string _cluster, int _record, RecVars _vars)
             : base(_cicode, _cluster, _record, _vars) { }
+
+        /// <summary>As the script function does when its record request fails: the error goes to the error trap.</summary>
+        protected override void HandleError()
+        {
+            Module1.UsrErrTrap(Status, 0);
+        }
     }
 
     // Get record variable threshold
@@ -134,4 +188,10 @@
     {
         public AlarmRecGetThresholdCallback(short _cicode, string _cluster, int _record, RecVars _vars)
             : base(_cicode, _cluster, _record, _vars) { }
+
+        /// <summary>As the script function does when its record request fails: the error goes to the error trap.</summary>
+        protected override void HandleError()
+        {
+            Module1.UsrErrTrap(Status, 0);
+        }
     }

@@ -102,12 +102,12 @@ internal partial class Module1
     /// With ThisCall the first pointer is passed as the object instance. Swapping the two arguments
     /// changes which object is modified and returned.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern unsafe static CiPoint* CombinePoints(CiPoint* p0, CiPoint* p1);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern unsafe static CiDimension* CombineDimensions(CiDimension* p0, CiDimension* p1);
@@ -116,17 +116,17 @@ internal partial class Module1
     /// ThisCall means the single argument is the instance itself. The returned pointer refers to
     /// native memory owned by the caller's object, not to a managed copy.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern unsafe static CiRect* NormalizeRect(CiRect* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern unsafe static CiRect* UnionRect(CiRect* p0, CiRect* p1);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern unsafe static CiRect* IntersectRect(CiRect* p0, CiRect* p1);
@@ -135,7 +135,7 @@ internal partial class Module1
     /// The second argument is a pointer to a pointer, which the native side reads and updates as
     /// its position in the list. Pass the same variable on each call to keep the walk consistent.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern unsafe static void* _SList_GetNext(SLIST* p0, void** p1);
@@ -167,7 +167,7 @@ internal partial class Module1
     /// Success returns null. Failure returns the original handle, with the reason available through
     /// the saved last error, so a non-null result means the memory was not released.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void* LocalFree(void* p0);
@@ -181,12 +181,12 @@ internal partial class Module1
     /// ThisCall have the callee pop them. On 32-bit x86 a mismatch corrupts the stack pointer on
     /// return, so each convention must match the native export exactly.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static int __CxxQueryExceptionSize();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int __CxxDetectRethrow(void* p0);
@@ -196,7 +196,7 @@ internal partial class Module1
     /// destination is left as an empty string and a nonzero error code is returned instead of
     /// truncating silently.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int strncpy_s(sbyte* p0, uint p1, sbyte* p2, uint p3);
@@ -213,7 +213,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* ClusterServiceTypeToComponentString(ClusterServiceType p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static SLIST* SList_Create();
@@ -246,7 +246,7 @@ internal partial class Module1
     /// This call raises a native exception and never returns normally. No code placed after it in
     /// the same path will run.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
@@ -291,7 +291,7 @@ internal partial class Module1
     /// Case-insensitive comparison. It returns less than, equal to or greater than zero, like
     /// strcmp. Only zero means equal.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int stricmp(sbyte* p0, sbyte* p1);
@@ -340,7 +340,7 @@ internal partial class Module1
     /// Every object registered with __CxxRegisterExceptionObject must be unregistered through this
     /// call exactly once on the same path, or the native exception bookkeeping is left unbalanced.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void __CxxUnregisterExceptionObject(void* p0, int p1);
@@ -358,7 +358,7 @@ internal partial class Module1
     /// Read it through Marshal.GetLastWin32Error, because calling GetLastError later may see a
     /// value overwritten by the runtime.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static uint GetThreadLocale();
@@ -379,7 +379,7 @@ internal partial class Module1
     /// A nonzero return means success. The locale applies only to the calling thread, so save the
     /// value from GetThreadLocale first and restore it on the same thread.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static int SetThreadLocale(uint p0);
@@ -397,7 +397,7 @@ internal partial class Module1
     /// copying "ABCD" needs a size of at least 5, and a smaller size makes the copy fail rather
     /// than write past the buffer.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
@@ -406,7 +406,7 @@ internal partial class Module1
     /// Success returns nonzero. Deleting a region still selected into a device context fails, so
     /// regions from CreateRectRgn must be deselected first and deleted exactly once.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int DeleteObject(void* p0);
@@ -419,7 +419,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static short GetEnvShortRangeDef(sbyte* p0, sbyte* p1, short p2, short p3, short p4);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
@@ -440,7 +440,7 @@ internal partial class Module1
     /// The fill value is passed as an int, but only its low byte is used. For example, 0x1FF fills
     /// each byte with 0xFF.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void* memset(void* p0, int p1, uint p2);
@@ -449,7 +449,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static QUETBL* GetQueBase();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* strRscLoad(uint p0);
@@ -463,7 +463,7 @@ internal partial class Module1
     /// then terminate the buffer itself, for example by writing zero at index count minus 1 in a
     /// buffer of count bytes.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* strncpy(sbyte* p0, sbyte* p1, uint p2);
@@ -480,7 +480,7 @@ internal partial class Module1
     /// The destination region must already exist, for example from CreateRectRgn. The return value
     /// is the type of the resulting region, and zero means the combine failed.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int CombineRgn(RegionHandle* p0, RegionHandle* p1, RegionHandle* p2, int p3);
@@ -493,7 +493,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static short GetEnvShort(sbyte* p0, sbyte* p1, short p2);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void SList_Destroy(SLIST* p0);
@@ -523,7 +523,7 @@ internal partial class Module1
     /// the terminator too. An output size of zero makes the call return the required byte count
     /// without writing, which is the usual way to size the buffer first.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
@@ -533,7 +533,7 @@ internal partial class Module1
     /// VariantCopy clears the old contents first, so uninitialised memory would be treated as a
     /// value to release.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void VariantInit(tagVARIANT* p0);
@@ -554,7 +554,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* ClientGetUserNameForAlarmClient(short p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int __CxxRegisterExceptionObject(void* p0, void* p1);
@@ -564,7 +564,7 @@ internal partial class Module1
     /// about 49.7 days. Measure intervals with unsigned subtraction, for example (now - start),
     /// which stays correct across one wrap.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static uint GetTickCount();
@@ -577,7 +577,7 @@ internal partial class Module1
     /// The destination is cleared before copying. A failed copy still returns an error code in the
     /// HRESULT, so check that value before using the destination.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int VariantCopy(tagVARIANT* p0, tagVARIANT* p1);
@@ -586,7 +586,7 @@ internal partial class Module1
     /// There is no bound on the length. The destination must hold the whole source plus its
     /// terminator.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* strcpy(sbyte* p0, sbyte* p1);
@@ -615,7 +615,7 @@ internal partial class Module1
     /// Radix may be 2 to 36. A base-10 int needs up to 12 bytes, as in "-2147483648" plus the
     /// terminator. A base-2 int needs up to 33 bytes.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* itoa(int p0, sbyte* p1, int p2);
@@ -623,7 +623,7 @@ internal partial class Module1
     /// <summary>
     /// The count excludes the terminator. For example, "ABC" gives 3, so a copy needs 4 bytes.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static uint strlen(sbyte* p0);
@@ -632,7 +632,7 @@ internal partial class Module1
     /// The right and bottom edges are not included in the region. For example, (0, 0, 10, 10)
     /// covers pixels 0 to 9 on each axis.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static RegionHandle* CreateRectRgn(int p0, int p1, int p2, int p3);
@@ -649,7 +649,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal extern static short ClearLoginHash(short p0, short p1);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void* SList_AddHead(SLIST* p0, void* p1);
@@ -658,7 +658,7 @@ internal partial class Module1
     /// The result is the value after incrementing, not before. The target must be 32-bit aligned
     /// for the operation to be atomic.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int InterlockedIncrement(int* p0);
@@ -695,17 +695,17 @@ internal partial class Module1
     /// The first argument is the destination and the second is the source. Swapping them overwrites
     /// the captured exception.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void __ExceptionPtrCopy(void* p0, void* p1);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void ReportError(sbyte* p0);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void ReportWarning(sbyte* p0);
@@ -714,12 +714,12 @@ internal partial class Module1
     /// With ThisCall the first pointer is the object being assigned to, and it is also the returned
     /// pointer.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static exception* AssignException(exception* p0, exception* p1);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static exception* ConstructExceptionFromMessage(exception* p0, sbyte** p1);
@@ -728,7 +728,7 @@ internal partial class Module1
     /// This runs the destructor only and does not free the memory. The storage must still be
     /// released by whoever allocated it.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void DestroyException(exception* p0);
@@ -744,7 +744,7 @@ internal partial class Module1
     /// <summary>
     /// This is a Cdecl export, unlike the native methods around it that carry no DllImport.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static short StrLengthCopy(sbyte* p0, sbyte* p1, short p2);
@@ -913,7 +913,7 @@ internal partial class Module1
     /// This compares at most the given number of bytes and stops early at a terminator. A count of
     /// zero always returns zero.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int strncmp(sbyte* p0, sbyte* p1, uint p2);
@@ -945,7 +945,7 @@ internal partial class Module1
     /// <summary>
     /// The source and destination must not overlap. Use memmove for overlapping ranges.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void* memcpy(void* p0, void* p1, uint p2);
@@ -961,7 +961,7 @@ internal partial class Module1
     /// <summary>
     /// The destination must already be null-terminated and hold both strings plus one terminator.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* strcat(sbyte* p0, sbyte* p1);
@@ -1013,12 +1013,12 @@ internal partial class Module1
     /// <summary>
     /// Same radix and buffer rules as itoa.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* _itoa(int p0, sbyte* p1, int p2);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void ReleaseLocaleFacet(locale.facet* p0);
@@ -1035,7 +1035,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal extern static short ClusterGetCount();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static uint GetCurrentProcessId();
@@ -1044,7 +1044,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static short ClusterGet(ClusterServiceType p0, sbyte* p1, short* p2);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static uint GetCurrentThreadId();
@@ -1053,7 +1053,7 @@ internal partial class Module1
     /// No thread may own or wait on the critical section when it is deleted, and it must not be
     /// used again afterwards unless it is initialised anew.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void DeleteCriticalSection(_RTL_CRITICAL_SECTION* p0);
@@ -1062,7 +1062,7 @@ internal partial class Module1
     /// An unparsable input returns 0.0, which cannot be told apart from a real zero. Use a parser
     /// that reports the end position when that difference matters.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static double atof(sbyte* p0);
@@ -1075,7 +1075,7 @@ internal partial class Module1
     /// The result is a byte count without the terminator. For a string built from 6 characters
     /// through the wide APIs it is 12.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static uint SysStringByteLen(char* p0);
@@ -1093,7 +1093,7 @@ internal partial class Module1
     /// nonzero error code is returned. For example, copying 8 bytes into a 4-byte destination
     /// fails.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int memcpy_s(void* p0, uint p1, void* p2, uint p3);
@@ -1111,7 +1111,7 @@ internal partial class Module1
     /// afterwards, and do not interleave two tokenizations on one thread. The input buffer is
     /// modified in place.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* strtok(sbyte* p0, sbyte* p1);
@@ -1136,7 +1136,7 @@ internal partial class Module1
     /// The second argument receives the first unparsed position. If it equals the input, nothing
     /// was converted. Values out of range are clamped to the int limits.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int strtol(sbyte* p0, sbyte** p1, int p2);
@@ -1149,7 +1149,7 @@ internal partial class Module1
     /// Non-numeric input yields 0, so "0" and "abc" give the same result. Use strtol where that
     /// difference matters.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int atoi(sbyte* p0);
@@ -1162,12 +1162,12 @@ internal partial class Module1
     /// A null source allocates the requested length without initialising it. The result must be
     /// freed with SysFreeString, never with the C runtime allocators.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static char* SysAllocStringByteLen(sbyte* p0, uint p1);
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static uint multiLanguageGetForeignCodePage();
@@ -1187,7 +1187,7 @@ internal partial class Module1
     /// <summary>
     /// Overlapping ranges are copied correctly, at the cost of possibly being slower than memcpy.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void* memmove(void* p0, void* p1, uint p2);
@@ -1203,7 +1203,7 @@ internal partial class Module1
     /// <summary>
     /// Same contract as stricmp above.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int _stricmp(sbyte* p0, sbyte* p1);
@@ -1219,7 +1219,7 @@ internal partial class Module1
     /// <summary>
     /// Same radix and buffer rules as itoa, for a 32-bit int.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* ltoa(int p0, sbyte* p1, int p2);
@@ -1260,7 +1260,7 @@ internal partial class Module1
     /// A base-10 value needs up to 21 bytes, as in "-9223372036854775808" plus the terminator. A
     /// base-2 value needs up to 65 bytes.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static sbyte* _i64toa(long p0, sbyte* p1, int p2);
@@ -1269,7 +1269,7 @@ internal partial class Module1
     /// The buffer size includes the terminator. A buffer that is too small returns a nonzero error
     /// code instead of overflowing.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int _ltoa_s(int p0, sbyte* p1, uint p2, int p3);
@@ -1346,7 +1346,7 @@ internal partial class Module1
     /// The result is ordered, not just an equality flag. Only zero means the strings match,
     /// including case.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int strcmp(sbyte* p0, sbyte* p1);
@@ -1354,7 +1354,7 @@ internal partial class Module1
     /// <summary>
     /// Same zero-on-failure behaviour as atoi.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int atol(sbyte* p0);
@@ -1367,7 +1367,7 @@ internal partial class Module1
     /// This is case-insensitive and compares at most the given count. A count of zero always
     /// returns zero.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int strnicmp(sbyte* p0, sbyte* p1, uint p2);
@@ -1439,7 +1439,7 @@ internal partial class Module1
     /// <summary>
     /// This ends the process with the given message code and does not return.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static void _amsg_exit(int p0);
@@ -1451,7 +1451,7 @@ internal partial class Module1
     /// <summary>
     /// A value of zero gives up the rest of the time slice without a real delay.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static void Sleep(uint p0);
@@ -1460,12 +1460,12 @@ internal partial class Module1
     /// This runs the registered exit and termination handlers but leaves the process running.
     /// Calling it twice runs the handlers twice.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static void _cexit();
 
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
@@ -1473,7 +1473,7 @@ internal partial class Module1
     /// <summary>
     /// This does not return, and it ends the process without unwinding managed frames.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal extern static void terminate();
@@ -1482,7 +1482,7 @@ internal partial class Module1
     /// With ThisCall the argument is the instance. This call tears down the container base but does
     /// not free its storage.
     /// </summary>
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+    [DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static void DestroyContainerBase(_Container_base0* p0);

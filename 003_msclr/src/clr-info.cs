@@ -1,1 +1,1 @@
-[assembly: System.Runtime.CompilerServices.AssemblyVersion("0.0.0.0")]
+[assembly: System.Reflection.AssemblyVersion("0.0.0.0")]
