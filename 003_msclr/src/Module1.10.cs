@@ -35,7 +35,7 @@ using Torleren.PelnoVik.Kernel;
                                          ? (_EVENT*)0 : (_EVENT*)(alarm->pObj));
             if ((pEvent != null) && (pEvent->hOperMsg != 0))
             {
-                StrLengthCopy(pDst, (sbyte*)LangDBLocalText((int)pEvent->hOperMsg), width);
+                StrLengthCopy(pDst, (sbyte*)LangDBLocalText((sbyte*)pEvent->hOperMsg), width);
                 return (width);
             }
 
@@ -241,7 +241,7 @@ using Torleren.PelnoVik.Kernel;
 
             if (pEvent != null && pEvent->dwMetaHandle != 0)
             {
-                StrLengthCopy(pDst, (sbyte*)LangDBNativeText((int)pEvent->dwMetaHandle), width);
+                StrLengthCopy(pDst, (sbyte*)LangDBNativeText((sbyte*)pEvent->dwMetaHandle), width);
                 return (width);
             }
 
@@ -343,7 +343,7 @@ using Torleren.PelnoVik.Kernel;
         {
             // Priority is a ushort, so it uses the unsigned formatter; a null record returns 0 and
             // leaves the buffer as the caller gave it.
-            var ret = (data != null) ? FmtUShortToStr(data.Priority, (sbyte*)bufferPtr, width) : (0);
+            var ret = (data != null) ? FmtUShortToStr(data.Priority, (sbyte*)bufferPtr, width) : (short)0;
             return ret;
         }
 

@@ -553,7 +553,7 @@ internal partial class Module1
 
 	internal static unsafe byte cacheClear([In] short hCluster)
 	{
-		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, hCluster);
+		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, (void*)hCluster);
 		byte result;
 		if (ptr != null)
 		{
@@ -585,7 +585,7 @@ internal partial class Module1
 
 	internal static unsafe void cacheUpdateAreas([In] short hCluster, [In] byte* ActiveArray)
 	{
-		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, hCluster);
+		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, (void*)hCluster);
 		if (ptr != null && ActiveArray != null)
 		{
 			// ActiveArray must hold at least 96 bytes. Bytes 0-31 go to offset 8, bytes 32-63 to
@@ -599,7 +599,7 @@ internal partial class Module1
 
 	internal static unsafe byte cacheGetActiveFlag(short hCluster)
 	{
-		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, hCluster);
+		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, (void*)hCluster);
 		byte result;
 		if (ptr != null)
 		{
@@ -617,7 +617,7 @@ internal partial class Module1
 
 	internal static unsafe byte cacheGetUnAckFlag(short hCluster)
 	{
-		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, hCluster);
+		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, (void*)hCluster);
 		byte result;
 		if (ptr != null)
 		{
@@ -632,7 +632,7 @@ internal partial class Module1
 
 	internal static unsafe byte cacheGetDisabledFlag(short hCluster)
 	{
-		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, hCluster);
+		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, (void*)hCluster);
 		byte result;
 		if (ptr != null)
 		{
@@ -647,7 +647,7 @@ internal partial class Module1
 
 	internal static unsafe void cacheUpdateAreasUnackPriorities(short hCluster, byte* priorites)
 	{
-		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, hCluster);
+		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, (void*)hCluster);
 		if (ptr != null && priorites != null)
 		{
 			// priorites must hold 256 bytes. They fill offsets 104 to 359, ending just before the
@@ -658,7 +658,7 @@ internal partial class Module1
 
 	internal static unsafe short cacheGetUnackPriority(short hCluster)
 	{
-		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, hCluster);
+		ALM_CACHE* ptr = (ALM_CACHE*)Module1.SymSearch(Module1.AlarmCacheTable, (void*)hCluster);
 		short result;
 		// Returns -1 when the cluster has no cache or its flag byte at 361 is zero. Otherwise it
 		// returns the 16-bit value at offset 363, just past the three flag bytes at 360 to 362.

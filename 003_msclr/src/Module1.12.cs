@@ -492,7 +492,7 @@ internal partial class Module1
       }
       else
       {
-        TranWrite(hTran, 61, (void*) pSet, 18, 0);
+        TranWrite(hTran, 61, (void*) pSet, 18, null);
       }
     }
     else
@@ -632,7 +632,7 @@ internal partial class Module1
         *(ushort*) ((byte*) request + 10) = *(ushort*) ((byte*) pCLIDs + i * 6 + 4);
         *(short*) ((byte*) request + 4) = 1;
         short hTran = ClusterGetClientTranHnd(hCluster, ClusterServiceType.Alarm);
-        TranWrite(hTran, nMessage, (void*) request, 12, 0);
+        TranWrite(hTran, nMessage, (void*) request, 12, null);
       }
     }
   }
@@ -1195,7 +1195,7 @@ internal partial class Module1
             UsrGrpToStrLength(hGroup, (sbyte*) request + 72, 6144);
             // The sent length is the header plus the text without its terminator. For example, a
             // three-character group string gives 3 + 73 = 76 bytes.
-            TranWrite(hTran, nMessage, (void*) request, (int) strlen((sbyte*) request + 72) + 73, 0);
+            TranWrite(hTran, nMessage, (void*) request, (int) strlen((sbyte*) request + 72) + 73, null);
           }
           else
           {

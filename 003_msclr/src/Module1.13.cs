@@ -179,7 +179,7 @@ internal partial class Module1
                             ptr->Value = Priority;
                             // The length passed to TranWrite must match the 18 bytes taken from
                             // StackGet.
-                            TranWrite(clientTranHnd, 59, ptr, 18, 0);
+                            TranWrite(clientTranHnd, 59, ptr, 18, null);
                         }
                         result = 0;
                     }
@@ -217,7 +217,7 @@ internal partial class Module1
         int result = 0;
         // When RedirectCurrentCicodeCall returns nonzero, the local summary is not read and -1 is
         // returned.
-        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? (-1) : AlarmSumNext(index));
+        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? (-1) : AlarmSumNext(index));
         return result;
     }
 
@@ -225,7 +225,7 @@ internal partial class Module1
     {
         *StrReg = 0;
         // StrReg is cleared first, so a redirected call returns an empty string.
-        sbyte* result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? StrReg : AlarmSumGet(Index, sField));
+        sbyte* result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? StrReg : AlarmSumGet(Index, sField));
         return result;
     }
 
@@ -233,7 +233,7 @@ internal partial class Module1
     {
         short result = 0;
         // A redirected set returns 0, the same value as a local success.
-        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? (short)0 : AlarmSumSet(Index, sField, sData, bRedundant));
+        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? (short)0 : AlarmSumSet(Index, sField, sData, bRedundant));
         return result;
     }
 
@@ -284,28 +284,28 @@ internal partial class Module1
     internal static unsafe int UsrAlarmSumSplit(int Index, sbyte* sCluster, int onTime, uint onMilli, byte bRedundant)
     {
         int result = 0;
-        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? (-1) : AlarmSumSplit(Index, onTime, onMilli, bRedundant));
+        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? (-1) : AlarmSumSplit(Index, onTime, onMilli, bRedundant));
         return result;
     }
 
     internal static unsafe short UsrAlarmSumCommit(int Index, sbyte* sCluster)
     {
         short result = 0;
-        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? (short)0 : EventCommit(Index));
+        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? (short)0 : EventCommit(Index));
         return result;
     }
 
     internal static unsafe short UsrAlarmSumDelete(int Index, sbyte* sCluster)
     {
         short result = 0;
-        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? (short)0 : AlarmSumDelete(Index));
+        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? (short)0 : AlarmSumDelete(Index));
         return result;
     }
 
     internal static unsafe int UsrAlarmSumAppend(sbyte* sTag, sbyte* sCluster, int onTime, uint onMilli, byte bRedundant)
     {
         int result = 0;
-        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? (-1) : AlarmSumAppend(sTag, (uint)onTime, onMilli, bRedundant));
+        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? (-1) : AlarmSumAppend(sTag, (uint)onTime, onMilli, bRedundant));
         return result;
     }
 
@@ -318,7 +318,7 @@ internal partial class Module1
     internal static unsafe int UsrAlarmSumPrev(int index, sbyte* sCluster)
     {
         int result = 0;
-        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? (-1) : AlarmSumPrev(index));
+        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? (-1) : AlarmSumPrev(index));
         return result;
     }
 
@@ -326,7 +326,7 @@ internal partial class Module1
     {
         int result = 0;
         short num = 0;
-        if (RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0)
+        if (RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0)
         {
             result = -1;
         }
@@ -364,7 +364,7 @@ internal partial class Module1
     {
         int result = 0;
         short num = 0;
-        if (RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0)
+        if (RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0)
         {
             result = -1;
         }
@@ -400,7 +400,7 @@ internal partial class Module1
     internal static unsafe short UsrAlarmSumType(int index, sbyte* sCluster)
     {
         short result = 0;
-        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, 0) != 0) ? ((short)(-1)) : AlarmSumType(index));
+        result = ((RedirectCurrentCicodeCall(ClusterServiceType.CLUSTER_BLACK, sCluster, null) != 0) ? ((short)(-1)) : AlarmSumType(index));
         return result;
     }
 

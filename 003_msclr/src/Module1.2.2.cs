@@ -62,7 +62,7 @@ using System.Runtime.InteropServices;
                             }
 
                             // Runs the code stored at offset 28 of category 255 after each raise.
-                            CodeExecEx(Marshal.ReadInt32((IntPtr)GetCategory(255), 28), -1);
+                            CodeExecEx((byte*)Marshal.ReadInt32((IntPtr)GetCategory(255), 28), -1);
                         }
                     }
                     else
@@ -166,7 +166,7 @@ using System.Runtime.InteropServices;
                                     SetAlarmTransition(pInstance, 1);
                                 }
 
-                                CodeExecEx(Marshal.ReadInt32((IntPtr)GetCategory(255), 28), -1);
+                                CodeExecEx((byte*)Marshal.ReadInt32((IntPtr)GetCategory(255), 28), -1);
                             }
                             else
                             {

@@ -49,7 +49,7 @@ using System.Runtime.InteropServices;
                             SetAlarmTransition(pInstance, 4);
                             // Runs the code stored at offset 44 of category 255 after each
                             // acknowledge.
-                            CodeExecEx(Marshal.ReadInt32((IntPtr)GetCategory(255), 44), -1);
+                            CodeExecEx((byte*)Marshal.ReadInt32((IntPtr)GetCategory(255), 44), -1);
                         }
                     }
                 }

@@ -518,7 +518,7 @@ internal partial class Module1
                         *(short*)((byte*)uvReqInfo + 2) = 12;
                         // Sends the two bytes at offset 5 of the control block as the payload of
                         // transaction type 208.
-                        if (TranWrite(hTran, 208, (void*)((byte*)pCntl + 5), sizeof(short), 0) == 0)
+                        if (TranWrite(hTran, 208, (void*)((byte*)pCntl + 5), sizeof(short), null) == 0)
                         {
                             *(short*)((byte*)uvReqInfo + 2) = 2;
                         }

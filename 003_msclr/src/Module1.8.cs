@@ -635,7 +635,7 @@ internal partial class Module1
             pArg = &pArg[6];
             *(int*)pArg = (int)(entry);
 
-            Val = atoi(CodeExecStrEx(*(int*)pCode, -1));
+            Val = atoi(CodeExecStrEx((byte*)*(int*)pCode, -1));
 
             // Only bit 0 of the integer result decides visibility, so any odd result shows the row
             // and any even result hides it.

@@ -3,6 +3,8 @@
 
 // The tree iterator goes by two names; std.cf is the type.
 global using TreeIterator = std.cf;
+// TreeContainer is std.cu under its other name.
+global using TreeContainer = std.cu;
 // Names of std types used without their namespace.
 global using ByteBuffer = std.ByteBuffer;
 global using BrowseRecordBlock = std.BrowseRecordBlock;
@@ -56,7 +58,6 @@ internal struct CiRect { }
 internal struct CiRegion { }
 internal struct CiString { }
 internal struct CLID_V { }
-internal struct ClusterServiceType { }
 internal struct DATA_BROWSE_OPEN { }
 internal struct HARDALMRUNTIME { }
 internal struct HARDDEVICE { }
@@ -71,9 +72,7 @@ internal struct RegionHandle { }
 internal struct SlidPair { }
 internal struct SLIST { }
 internal struct SYMFIND { }
-internal struct TABLE { }
 internal struct tagVARIANT { }
-internal struct TreeContainer { }
 internal struct TreeMap { }
 internal struct UintCachePair { }
 internal struct UintPair { }
