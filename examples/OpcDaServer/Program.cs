@@ -47,8 +47,8 @@ namespace Torleren.Examples.OpcDaServer
     using Torleren.Platform.Tasks;
     using Torleren.Stubs.PsiServer;
 
-    /// <summary>The host's configuration, with plain values; only the browse layout varies.</summary>
-    internal class HostConfiguration : IServerConfiguration
+    /// <summary>The host's configuration, with plain values; only the browse layout varies (the tests use it too).</summary>
+    public class HostConfiguration : IServerConfiguration
     {
         public HostConfiguration(ScadaBrowseHierarchy hierarchy) { BrowseHierarchy = hierarchy; }
         public ScadaBrowseHierarchy BrowseHierarchy { get; private set; }

@@ -13,22 +13,9 @@ namespace Tests.OpcDaServer
     using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces.Da205;
     using MELSALIO.SCADA.OPC.DaServer.ExternalInterfaces.Da300;
     using Torleren.Platform.Tasks;
+    using Torleren.Examples.OpcDaServer;
     using Torleren.Stubs.PsiServer;
     using Xunit;
-
-    /// <summary>The host's configuration from examples/OpcDaServer, with plain values.</summary>
-    internal class HostConfiguration : IServerConfiguration
-    {
-        public HostConfiguration(ScadaBrowseHierarchy hierarchy) { BrowseHierarchy = hierarchy; }
-        public ScadaBrowseHierarchy BrowseHierarchy { get; private set; }
-        public bool FieldValue { get { return true; } }
-        public bool ValidValue { get { return true; } }
-        public bool OverrideMode { get { return false; } }
-        public bool ControlMode { get { return false; } }
-        public bool Status { get { return false; } }
-        public bool Override { get { return false; } }
-        public uint MinimumUpdateInterval { get { return 100; } }
-    }
 
     /// <summary>The host's setup: the stand-in I/O server over a tag file, the factories, one server.</summary>
     internal sealed class Host : IDisposable
