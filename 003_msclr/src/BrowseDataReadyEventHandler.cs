@@ -74,6 +74,25 @@ public class BrowseDataReadyEventHandler : IDisposable
     #region public functions
 
     /// <summary>
+    /// Hands the data-ready events of view <paramref name="viewHandle"/> on to the native browse
+    /// request <paramref name="pClientCall"/>, on <paramref name="queue"/>. The handler is found
+    /// again by its <see cref="ID"/>, which the browse wrapper keeps.
+    /// </summary>
+    internal unsafe BrowseDataReadyEventHandler(AlarmBrowseWrapper* pClientCall, Int16 viewHandle, Torleren.Platform.Tasks.ITaskQueue queue)
+    {
+        m_pClientCall = pClientCall;
+        m_viewHandle = viewHandle;
+        m_instances[ID] = this;
+        LegacyAdaptor.Instance.RegisterViewCallBack(viewHandle, queue, OnDataReady);
+    }
+
+    /// <summary>The key the handler is kept under, which ReleaseEventHandler takes as its hash code.</summary>
+    public int ID
+    {
+        get { return GetHashCode(); }
+    }
+
+    /// <summary>
     /// An unknown ID is ignored without error.
     /// </summary>
     public static void SetRequestInformation(int ID, int RequestCode, int Cookie, short errorOnFailure)

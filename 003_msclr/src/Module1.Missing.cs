@@ -115,6 +115,128 @@ internal unsafe partial class Module1
             return null;
         return new DynamicHashedDBCredential(new string(userName), new string(hash), string.Empty, string.Empty);
     }
+
+    /// <summary>A copier of one alarm field from an AlarmData record into a native text buffer.</summary>
+    internal delegate short AlarmDataCopier(AlarmData data, int localeId, void* bufferPtr, short width, byte regionalFormat);
+
+    /// <summary>
+    /// The symbols of an AlarmData record (bsr): the copier of each format field, by the field names
+    /// the adaptor translates. The raw-record symbols (bss) are the native half's; an AlarmData is a
+    /// managed object, so its copiers are found here.
+    /// </summary>
+    internal static readonly System.Collections.Generic.Dictionary<string, AlarmDataCopier> AlarmDataFields =
+        new System.Collections.Generic.Dictionary<string, AlarmDataCopier>(StringComparer.OrdinalIgnoreCase)
+    {
+        ["TAG"] = (d, l, b, w, r) => CopyTag(d, l, b, w), ["TAGEX"] = (d, l, b, w, r) => CopyTagEx(d, l, b, w),
+        ["NAME"] = (d, l, b, w, r) => CopyName(d, l, b, w), ["NATIVE_NAME"] = (d, l, b, w, r) => CopyDefaultName(d, l, b, w),
+        ["DESC"] = (d, l, b, w, r) => FormatDescription2(d, l, b, w), ["SUMDESC"] = (d, l, b, w, r) => FormatDescription2(d, l, b, w),
+        ["NATIVE_DESC"] = (d, l, b, w, r) => FormatDescriptionAlt(d, l, b, w), ["NATIVE_SUMDESC"] = (d, l, b, w, r) => FormatDescriptionAlt(d, l, b, w),
+        ["HELP"] = (d, l, b, w, r) => FormatHelpText(d, l, b, w), ["COMMENT"] = (d, l, b, w, r) => CopyComment(d, l, b, w),
+        ["ALMCOMMENT"] = (d, l, b, w, r) => CopyAlmComment(d, l, b, w), ["NATIVE_COMMENT"] = (d, l, b, w, r) => FormatNativeComment(d, l, b, w),
+        ["LOGSTATE"] = (d, l, b, w, r) => CopyLogState(d, l, b, w), ["USERNAME"] = (d, l, b, w, r) => CopyUserName(d, l, b, w),
+        ["USERDESC"] = (d, l, b, w, r) => CopyUserDescription(d, l, b, w), ["USERLOCATION"] = (d, l, b, w, r) => CopyUserLocation(d, l, b, w),
+        ["FULLNAME"] = (d, l, b, w, r) => FormatUserFullName(d, l, b, w), ["PRIORITY"] = (d, l, b, w, r) => CopyPriority(d, l, b, w),
+        ["EQUIPMENT"] = (d, l, b, w, r) => CopyEquipment(d, l, b, w), ["ITEM"] = (d, l, b, w, r) => CopyItem(d, l, b, w),
+        ["CLUSTER"] = (d, l, b, w, r) => CopyCluster(d, l, b, w), ["ALARMTYPE"] = (d, l, b, w, r) => CopyAlarmType(d, l, b, w),
+        ["TYPENUM"] = (d, l, b, w, r) => CopyTypeNum(d, l, b, w), ["CATEGORY"] = (d, l, b, w, r) => CopyCategory(d, l, b, w),
+        ["CLASSIFICATION"] = (d, l, b, w, r) => CopyClassification(d, l, b, w), ["AREA"] = (d, l, b, w, r) => CopyArea(d, l, b, w),
+        ["PRIV"] = (d, l, b, w, r) => CopyPrivilege(d, l, b, w), ["DELAY"] = (d, l, b, w, r) => CopyDelay(d, l, b, w),
+        ["FORMAT"] = (d, l, b, w, r) => CopyFormat(d, l, b, w), ["HIGH"] = CopyHigh, ["HIGHHIGH"] = CopyHighHigh,
+        ["LOW"] = CopyLow, ["LOWLOW"] = CopyLowLow, ["RATE"] = CopyRate, ["DEVIATION"] = CopyDeviation, ["DEADBAND"] = CopyDeadband,
+        ["RECNO"] = (d, l, b, w, r) => FormatRecordId(d, l, b, w), ["PAGING"] = (d, l, b, w, r) => FormatPaging(d, l, b, w),
+        ["PAGINGGROUP"] = (d, l, b, w, r) => FormatPagingGroup(d, l, b, w), ["STATE"] = (d, l, b, w, r) => FormatState(d, l, b, w),
+        ["SUMSTATE"] = (d, l, b, w, r) => FormatSumState(d, l, b, w), ["QUALITY"] = (d, l, b, w, r) => FormatQuality(d, l, b, w),
+        ["ACQERROR"] = (d, l, b, w, r) => FormatAcqError(d, l, b, w), ["ERRDESC"] = (d, l, b, w, r) => FormatAcqError(d, l, b, w),
+        ["OLD_DESC"] = (d, l, b, w, r) => FormatOldStateDesc(d, l, b, w), ["GROUP"] = (d, l, b, w, r) => FormatSupressionGroup(d, l, b, w),
+        ["LEVEL"] = (d, l, b, w, r) => FormatSupressionLevel(d, l, b, w),
+        ["CUSTOM1"] = (d, l, b, w, r) => FormatFirstField(d, l, b, w), ["CUSTOM2"] = (d, l, b, w, r) => FormatSecondField(d, l, b, w),
+        ["CUSTOM3"] = (d, l, b, w, r) => FormatThirdField(d, l, b, w), ["CUSTOM4"] = (d, l, b, w, r) => FormatFourthField(d, l, b, w),
+        ["CUSTOM5"] = (d, l, b, w, r) => FormatFifthField(d, l, b, w), ["CUSTOM6"] = (d, l, b, w, r) => FormatSixthField(d, l, b, w),
+        ["CUSTOM7"] = (d, l, b, w, r) => FormatSeventhField(d, l, b, w), ["CUSTOM8"] = (d, l, b, w, r) => FormatEighthField(d, l, b, w),
+        ["TIME"] = (d, l, b, w, r) => CopyTimeShort(d, l, b, w), ["TIMEDATE"] = (d, l, b, w, r) => CopyTime(d, l, b, w),
+        ["RECEIPTTIME"] = (d, l, b, w, r) => CopyRecTimeShort(d, l, b, w), ["DELTATIME"] = (d, l, b, w, r) => FormatElapsedTime(d, l, b, w),
+        ["ONTIME"] = (d, l, b, w, r) => FormatActiveTimeShort(d, l, b, w), ["ONDATE"] = (d, l, b, w, r) => FormatActiveTime(d, l, b, w),
+        ["ONTIMEDATE"] = (d, l, b, w, r) => FormatActiveTimeLong(d, l, b, w), ["OFFTIME"] = (d, l, b, w, r) => FormatOffTimeShort(d, l, b, w),
+        ["OFFDATE"] = (d, l, b, w, r) => FormatOffTime(d, l, b, w), ["OFFTIMEDATE"] = (d, l, b, w, r) => FormatOffTimeLong(d, l, b, w),
+        ["ACKTIME"] = (d, l, b, w, r) => FormatAckTimeShort(d, l, b, w), ["ACKDATE"] = (d, l, b, w, r) => FormatAckTime(d, l, b, w),
+        ["ACKTIMEDATE"] = (d, l, b, w, r) => FormatAckTimeLong(d, l, b, w),
+    };
+
+    /// <summary>
+    /// Copies the field named <paramref name="sField"/> of <paramref name="data"/> into
+    /// <paramref name="pStr"/>, as wide as format <paramref name="hFmt"/> makes that field. The
+    /// buffer is left empty when there is no record, the format has no such field or no copier
+    /// serves it. Returns the copier's result, 0 otherwise.
+    /// </summary>
+    internal static short AlarmDataFmtGetField(short hFmt, AlarmData data, int localeId, sbyte* sField, sbyte* pStr, byte regionalFormat)
+    {
+        AlarmDataCopier copier;
+        *pStr = 0;
+        short field = FmtFieldHnd(hFmt, sField);
+        if (data == null || field < 0 || !AlarmDataFields.TryGetValue(new string(sField), out copier))
+            return 0;
+        return copier(data, localeId, pStr, FmtFieldWidth(hFmt, field), regionalFormat);
+    }
+
+    /// <summary>
+    /// Fills every field of format <paramref name="hFmt"/> from <paramref name="data"/>, as
+    /// FmtSymToFmt fills them from a raw record through a symbol table; <paramref name="hSym"/> is
+    /// bsr, whose symbols are <see cref="AlarmDataFields"/>. The fields are read until the format
+    /// names no more. Returns the number of fields filled.
+    /// </summary>
+    internal static short dhp(short hFmt, short hSym, AlarmData data, int localeId)
+    {
+        short filled = 0;
+        for (short field = 0; FmtFieldName(hFmt, field) != null; field++)
+        {
+            if (AlarmDataFmtGetField(hFmt, data, localeId, FmtFieldName(hFmt, field), FmtFieldDataHnd(hFmt, field), 0) > 0)
+                filled++;
+        }
+        return filled;
+    }
+
+    /// <summary>
+    /// Fills the alarm model's configuration from the native cluster layer: every cluster with an
+    /// alarm service, active when its alarm client is, with its primary (priority 0) and standby
+    /// (priority 1) alarm servers at the connector's default timings; this process's cluster and
+    /// the default locale.
+    /// </summary>
+    internal static void cml(IAlarmModelConfiguration configuration)
+    {
+        for (short hCluster = ClusterFirst(); hCluster != -1; hCluster = ClusterNext(hCluster))
+        {
+            if (ClusterHasService(hCluster, ClusterServiceType.Alarm) == 0)
+                continue;
+            IAlarmClusterConfiguration cluster = configuration.AddCluster(new string(ClusterGetName(hCluster)));
+            cluster.IsActive = ClusterClientIsActive(hCluster) != 0;
+            for (byte server = 0; server < 2; server++)
+            {
+                sbyte* name = ClusterGetServerName(hCluster, ClusterServiceType.Alarm, server);
+                if (name != null && *name != 0)
+                    cluster.AddServer(new string(name), server, 1000, 1000, 5000L, true);
+            }
+        }
+        sbyte* thisCluster = ServiceGetThisServiceCluster();
+        configuration.CurrentProcessCluster = thisCluster != null ? new string(thisCluster) : null;
+        configuration.DefaultLocaleId = (int)LanguageGetDefaultLocaleID();
+    }
+
+    /// <summary>
+    /// Writes <paramref name="Value"/> to the threshold tag of the alarm in <paramref name="data"/>
+    /// that <paramref name="Type"/> names (for example "Pump1.HIGH"), through the runtime's tag write.
+    /// </summary>
+    internal static void SetThresholdValue(short Type, sbyte* Value, AlarmData data)
+    {
+        IntPtr tag = Marshal.StringToHGlobalAnsi(FormatThresholdName(Type, data).ToString());
+        try
+        {
+            UsrTagWrite((sbyte*)tag, Value);
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(tag);
+        }
+    }
 }
 
 /// <summary>The cluster services the code asks the native cluster layer about (numbering is the native half's, not known here).</summary>

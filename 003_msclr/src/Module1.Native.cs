@@ -111,6 +111,7 @@ internal unsafe partial class Module1
     [DllImport(NativeLibrary)] internal static extern void AlarmDspGetFieldLocal(AlarmControlBlock* p0, short p1, sbyte* p2);
     [DllImport(NativeLibrary)] internal static extern void AlarmSetPriority(AlarmControlBlock* p0, short p1, short p2);
     [DllImport(NativeLibrary)] internal static extern void AlarmSetThreshold(AlarmControlBlock* p0, short p1, short p2, sbyte* p3);
+    [DllImport(NativeLibrary)] internal static extern short UsrTagWrite(sbyte* p0, sbyte* p1);
     [DllImport(NativeLibrary)] internal static extern void AlarmViewListDisplayPost(AlarmControlBlock* p0);
     [DllImport(NativeLibrary)] internal static extern void AlmDevOutGrp(short p0, int p1, HARDALMRUNTIME* p2);
     [DllImport(NativeLibrary)] internal static extern void AlmHardMsg(short p0);

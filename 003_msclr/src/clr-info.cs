@@ -1,1 +1,2 @@
 [assembly: System.Reflection.AssemblyVersion("0.0.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]

@@ -15,6 +15,7 @@ namespace Tests.AlarmClient
     public class AdaptorTests
     {
         private static readonly BlockingCollection<CommandCompletedArgs> Completed = new BlockingCollection<CommandCompletedArgs>();
+        private static readonly BlockingCollection<UnblockCicodeArgs> Unblocked = new BlockingCollection<UnblockCicodeArgs>();
         private static short _code = 100;
 
         static AdaptorTests()
@@ -22,6 +23,7 @@ namespace Tests.AlarmClient
             Node.Start();
             LegacyAdaptor.Initialize(Node.Model, TaskManager.Default.CreateQueue("Adaptor"));
             LegacyAdaptor.Instance.CommandCompleted.Register(null, Completed.Add);
+            LegacyAdaptor.Instance.BlockedCicodeCompleted.Register(null, Unblocked.Add);
             LegacyAdaptor.Instance.LoginUser(new PlainTextDBCredential("Operator", "secret"), 1033).EnqueueAndWait();
             LegacyAdaptor.Instance.Connect(Node.Cluster);
         }
@@ -129,8 +131,44 @@ namespace Tests.AlarmClient
             Assert.True(Adaptor.NamedAlarmFilterCreate("Pumps"));
             Assert.False(Adaptor.NamedAlarmFilterCreate("PUMPS"));
             Assert.NotNull(Adaptor.NamedAlarmFilterFind("Pumps"));
+            // A view linked to the named filter (the runtime's link function) unblocks its caller when linked.
+            view = DisplayView("TAG=Fan1");
+            Assert.Equal(274, Adaptor.NamedAlarmFilterLink(view, "NoSuchFilter", ++_code));
+            Assert.Equal(0, Adaptor.NamedAlarmFilterLink(view, "Pumps", ++_code));
+            UnblockCicodeArgs unblocked;
+            while (Unblocked.TryTake(out unblocked, 15000) && unblocked.CicodeHandle != _code)
+            {
+            }
+            Assert.Equal(_code, unblocked.CicodeHandle);
+            Assert.Equal(0, unblocked.Error);
+            Adaptor.DeleteViewHnd(view);
             Assert.True(Adaptor.NamedAlarmFilterDestroy("Pumps", ++_code));
             Assert.False(Adaptor.NamedAlarmFilterExists("Pumps"));
+        }
+
+        [Fact]
+        public unsafe void ABrowseRequestIsHandedTheViewsRowsWhenTheViewIsReady()
+        {
+            // 003's browse wrapper (in the native half's memory): the view handle at byte 8, the
+            // record count at 59 and the valid flag at 58.
+            byte* wrapper = (byte*)System.Runtime.InteropServices.Marshal.AllocHGlobal(64);
+            for (int i = 0; i < 64; i++)
+                wrapper[i] = 0;
+            short view = DisplayView("TAG=Pump*");
+            *(short*)(wrapper + 8) = view;
+            var handler = new BrowseDataReadyEventHandler((AlarmBrowseWrapper*)wrapper, view, TaskManager.Default.CreateQueue("Browse"));
+            BrowseDataReadyEventHandler.SetRequestInformation(handler.ID, 17, 1, 412);
+            Adaptor.RefreshView(view);
+            // The rows and the cursor on the first of them are handed on before the native half is
+            // told (which is absent here).
+            Assert.True(Node.WaitFor(() => *(int*)(wrapper + 59) > 0 && wrapper[58] == 1));
+            BrowseDataReadyEventHandler.ReleaseEventHandler(handler.ID);
+            *(int*)(wrapper + 59) = -1;
+            Adaptor.RefreshView(view);
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(-1, *(int*)(wrapper + 59));
+            Adaptor.DeleteViewHnd(view);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal((System.IntPtr)wrapper);
         }
 
         [Fact]

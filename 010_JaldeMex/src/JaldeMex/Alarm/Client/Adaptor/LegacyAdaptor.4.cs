@@ -529,6 +529,37 @@ namespace JaldeMex.Alarm.Client.Adaptor
             }
             return null;
         }
+
+        /// <summary>
+        /// Links the filter of view <paramref name="hView"/> to the named filter, so the view follows
+        /// the rows it selects (row filters, areas and categories) and keeps its own type,
+        /// fields and order. A null name unlinks the view. The link runs as a task; when it completes,
+        /// NamedAlarmFilterLinkCallback unblocks the Cicode task <paramref name="hCicode"/>.
+        /// </summary>
+        /// <returns>0 when the link was started; 274 for an unknown view or filter name.</returns>
+        public short NamedAlarmFilterLink(short hView, string alarmFilterName, short hCicode)
+        {
+            IAlarmView alarmView = GetView(hView);
+            IAlarmFilter namedFilter = NamedAlarmFilterFind(alarmFilterName);
+            ITask<bool> task = null;
+            if ((null != alarmView) && ((null == alarmFilterName) || (null != namedFilter)))
+            {
+                task = alarmView.Filter.LinkTo(namedFilter, new FilterModifiedEventFlags(FilterModifiedEventType.RowFilters,
+                    FilterModifiedEventType.AreaFilter, FilterModifiedEventType.CategoryFilter));
+            }
+            if (null == task)
+            {
+                return 274;
+            }
+            if (null != alarmFilterName)
+            {
+                m_linkedNamedFilters[alarmFilterName] = hView;
+            }
+            m_blockedCicodeTasks.Add(task, hCicode);
+            task.Completed.Register(m_callbackTaskQueue, NamedAlarmFilterLinkCallback);
+            task.Enqueue();
+            return 0;
+        }
         #endregion
 
         #region Probe methods 

@@ -68,7 +68,10 @@ namespace JaldeMex.Alarm.Client.Adaptor
         HighestPriUnack     = 1,
 
         /// <summary>Alarm exist - true or false.</summary>
-        AlarmsExist         = 2
+        AlarmsExist         = 2,
+
+        /// <summary>Record count of the view the runtime's alarm count function asks for.</summary>
+        DataView            = 3
     }
 
     /// <summary>
