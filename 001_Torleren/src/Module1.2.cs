@@ -27,23 +27,23 @@ internal partial class Module1
 		std.pa._Node* _Pnode;
 		while (true)
 		{
-			_Pnode = *(int*)jwt(*(int*)iterator);
+			_Pnode = (std.pa._Node*)*(int*)jwt(*(int*)iterator);
 
 			if (*jwr(_Pnode) != 0 || *(int*)iterator != *(int*)jwu(_Pnode))
 			{
 				break;
 			}
 
-			*(int*)iterator = _Pnode;
+			*(int*)iterator = (int)_Pnode;
 		}
-		*(int*)iterator = _Pnode;
+		*(int*)iterator = (int)_Pnode;
 		return iterator;
 	}
 
 
 	internal static unsafe std.TagResetBase* ConstructTagResetIterator(std.TagResetBase* iterator, std.pd._Node* _Pnode, std.DeviceTagTreeBase* _Plist)
 	{
-		*(int*)iterator = _Pnode;
+		*(int*)iterator = (int)_Pnode;
 		BindIteratorContainer((std._Iterator_base0*)iterator, (void*)_Plist);
 		return iterator;
 	}
@@ -68,23 +68,23 @@ internal partial class Module1
 		std.pd._Node* _Pnode;
 		while (true)
 		{
-			_Pnode = *(int*)jxh(*(int*)iterator);
+			_Pnode = (std.pd._Node*)*(int*)jxh(*(int*)iterator);
 
 			if (*jxf(_Pnode) != 0 || *(int*)iterator != *(int*)jxi(_Pnode))
 			{
 				break;
 			}
 
-			*(int*)iterator = _Pnode;
+			*(int*)iterator = (int)_Pnode;
 		}
-		*(int*)iterator = _Pnode;
+		*(int*)iterator = (int)_Pnode;
 		return iterator;
 	}
 
 
 	internal static unsafe std.RuntimeResetBase* ConstructRuntimeResetIterator(std.RuntimeResetBase* iterator, std.ph._Node* _Pnode, std.RuntimeTreeBase* _Plist)
 	{
-		*(int*)iterator = _Pnode;
+		*(int*)iterator = (int)_Pnode;
 		BindIteratorContainer((std._Iterator_base0*)iterator, (void*)_Plist);
 		return iterator;
 	}
@@ -109,16 +109,16 @@ internal partial class Module1
 		std.ph._Node* _Pnode;
 		while (true)
 		{
-			_Pnode = *(int*)jxv(*(int*)iterator);
+			_Pnode = (std.ph._Node*)*(int*)jxv(*(int*)iterator);
 
 			if (*jxt(_Pnode) != 0 || *(int*)iterator != *(int*)jxw(_Pnode))
 			{
 				break;
 			}
 
-			*(int*)iterator = _Pnode;
+			*(int*)iterator = (int)_Pnode;
 		}
-		*(int*)iterator = _Pnode;
+		*(int*)iterator = (int)_Pnode;
 		return iterator;
 	}
 
@@ -523,7 +523,7 @@ internal partial class Module1
 
 	internal static unsafe PolledDeviceSubscription** DereferenceSubscriptionIterator(std.mn* iterator)
 	{
-		return *(int*)iterator;
+		return (PolledDeviceSubscription**)*(int*)iterator;
 	}
 
 	/// <summary>
@@ -825,16 +825,16 @@ internal partial class Module1
 		std.SetKeyNode._Node* _Pnode;
 		while (true)
 		{
-			_Pnode = *(int*)SetNodeParent(*(int*)iterator);
+			_Pnode = (std.SetKeyNode._Node*)*(int*)SetNodeParent(*(int*)iterator);
 
 			if (*SetNodeIsNil(_Pnode) != 0 || *(int*)iterator != *(int*)SetNodeRight(_Pnode))
 			{
 				break;
 			}
 
-			*(int*)iterator = _Pnode;
+			*(int*)iterator = (int)_Pnode;
 		}
-		*(int*)iterator = _Pnode;
+		*(int*)iterator = (int)_Pnode;
 		return iterator;
 	}
 
@@ -865,7 +865,7 @@ internal partial class Module1
 	{
 		while (*SetNodeIsNil(*(int*)SetNodeLeft(_Pnode)) == 0)
 		{
-			_Pnode = *(int*)SetNodeLeft(_Pnode);
+			_Pnode = (std.SetKeyNode._Node*)*(int*)SetNodeLeft(_Pnode);
 		}
 		std.SetKeyNode._Node* result = _Pnode;
 		return result;
@@ -873,7 +873,7 @@ internal partial class Module1
 
 	internal static unsafe std.sg* BindUintSetIterator(std.sg* iterator, std.SetKeyNode._Node* _Pnode, std.sf* _Plist)
 	{
-		*(int*)iterator = _Pnode;
+		*(int*)iterator = (int)_Pnode;
 		BindIteratorContainer((std._Iterator_base0*)iterator, (void*)_Plist);
 		return iterator;
 	}
@@ -902,7 +902,7 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe ALMRUNTIME* GetAlarmRuntime(AlarmRuntimeObject* runtimeObject)
 	{
-		return *(int*)((byte*)runtimeObject + 4);
+		return (ALMRUNTIME*)*(int*)((byte*)runtimeObject + 4);
 	}
 
 	/// <summary>
@@ -969,8 +969,8 @@ internal partial class Module1
 	{
 		sbyte* text = null;
 		short length = 0;
-		AlarmDatabase* alarmDb = *(int*)((byte*)pAlarmRT + 35);
-		byte* ptr = *(int*)((byte*)alarmDb + 30);
+		AlarmDatabase* alarmDb = (AlarmDatabase*)*(int*)((byte*)pAlarmRT + 35);
+		byte* ptr = (byte*)*(int*)((byte*)alarmDb + 30);
 		if (IsLiteralCicode(ptr) == 0)
 		{
 			// The address of the code field is passed, not the pointer value read from it.
@@ -1101,14 +1101,14 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void ClearElementList(std.tn* list)
 	{
-		std.un._Node* ptr = *(int*)knu(*(int*)list);
+		std.un._Node* ptr = (std.un._Node*)*(int*)knu(*(int*)list);
 		*(int*)knu(*(int*)list) = *(int*)list;
 		*(int*)knv(*(int*)list) = *(int*)list;
 		*(int*)((byte*)list + 4) = 0;
 		// The walk ends when it comes back to the head. An empty list frees nothing.
 		while ((int)ptr != *(int*)list)
 		{
-			std.un._Node* next = *(int*)knu(ptr);
+			std.un._Node* next = (std.un._Node*)*(int*)knu(ptr);
 			kqn((std.uo*)((byte*)list + 8), ptr);
 			knx((std.uo*)((byte*)list + 8), ptr, 1u);
 			ptr = next;
@@ -1246,7 +1246,7 @@ internal partial class Module1
 
 	internal static unsafe std.uc._Node* UintMapIteratorNode(std.ue* iterator)
 	{
-		std.uc._Node* result = *(int*)iterator;
+		std.uc._Node* result = (std.uc._Node*)*(int*)iterator;
 		return result;
 	}
 

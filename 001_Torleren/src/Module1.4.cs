@@ -250,7 +250,7 @@ internal partial class Module1
 
 	unsafe internal static std.CopyTarget* CopyFpRange(std.FpSourceValue* source, std.CopyTarget* result)
 	{
-		InitTreeIteratorFrom(result, *GetNodeForwardLink(*(std.FpSource._Node**)source), (std.FpSource*)source);
+		InitTreeIteratorFrom(result, *GetNodeForwardLink(*(std.ListBase._Node**)source), (std.FpSource*)source);
 		std.CopyTarget* local = result;
 		return local;
 	}
@@ -526,13 +526,13 @@ internal partial class Module1
 
 	unsafe internal static DeviceTag** GetDeviceTagFromIterator(std.DeviceTagIterator* iterator)
 	{
-		DeviceTag** local = GetNodeDeviceSlot(*(std.FpSource._Node**)iterator);
+		DeviceTag** local = GetNodeDeviceSlot(*(std.ListBase._Node**)iterator);
 		return local;
 	}
 
 	unsafe internal static std.DeviceTagIterator* AdvanceDeviceTagIterator(std.DeviceTagIterator* iterator)
 	{
-		*(std.FpSource._Node**)iterator = *GetNodeForwardLink(*(std.FpSource._Node**)iterator);
+		*(std.ListBase._Node**)iterator = *GetNodeForwardLink(*(std.ListBase._Node**)iterator);
 		std.DeviceTagIterator* local = iterator;
 		return local;
 	}

@@ -387,11 +387,6 @@ internal partial class Module1
 		return a;
 	}
 
-	internal static unsafe std.StringBuffer* ForwardStringBuffer(std.StringBuffer* _Arg)
-	{
-		return _Arg;
-	}
-
 	internal static unsafe DeviceTag** ForwardDeviceTag(DeviceTag** _Arg)
 	{
 		return _Arg;
@@ -495,15 +490,15 @@ internal partial class Module1
 		return GetWideStringData(a);
 	}
 
-	internal static unsafe std.StringMapNodeTree._Node** GetStringMapLeftmost(std.StringMapBase* a)
+	internal static unsafe std.StringNodeTree._Node** GetStringMapLeftmost(std.StringMapBase* a)
 	{
 		// The head node is read from offset 4. Its link, as read here, holds the leftmost element.
-		return GetLeftLinkSlot(*(std.StringMapNodeTree._Node**)((nint)a + 4));
+		return GetLeftLinkSlot(*(std.StringNodeTree._Node**)((nint)a + 4));
 	}
 
 	internal static unsafe void FreeStringMapHead(std.StringMapList* a)
 	{
-		DeallocateStringNode((std.StringNodeAllocator*)((nint)a + 12), *(std.StringMapNodeTree._Node**)((nint)a + 4), 1u);
+		DeallocateStringNode((std.StringNodeAllocator*)((nint)a + 12), *(std.StringNodeTree._Node**)((nint)a + 4), 1u);
 	}
 
 	internal static unsafe std.StringMapAllocator* InitStringMapAllocator(std.StringMapAllocator* a)
@@ -594,7 +589,7 @@ internal partial class Module1
 		return a;
 	}
 
-	internal static unsafe void DeallocateStringNode(std.StringNodeAllocator* a, std.StringMapNodeTree._Node* _Ptr, uint count)
+	internal static unsafe void DeallocateStringNode(std.StringNodeAllocator* a, std.StringNodeTree._Node* _Ptr, uint count)
 	{
 		delete((void*)_Ptr);
 	}
@@ -619,16 +614,16 @@ internal partial class Module1
 		// head node stored at offset 4, and the count at offset 8 goes to zero, giving an empty
 		// map.
 		EraseStringSubtree(a, *GetHeadLinkSlot(a));
-		*GetHeadLinkSlot(a) = *(std.StringMapNodeTree._Node**)((nint)a + 4);
-		*GetStringMapLeftmost(a) = *(std.StringMapNodeTree._Node**)((nint)a + 4);
-		*GetStringMapRightmost(a) = *(std.StringMapNodeTree._Node**)((nint)a + 4);
+		*GetHeadLinkSlot(a) = *(std.StringNodeTree._Node**)((nint)a + 4);
+		*GetStringMapLeftmost(a) = *(std.StringNodeTree._Node**)((nint)a + 4);
+		*GetStringMapRightmost(a) = *(std.StringNodeTree._Node**)((nint)a + 4);
 		*(int*)((nint)a + 8) = 0;
 	}
 
 	/// <summary>
 	/// The node colour is the byte at offset 48.
 	/// </summary>
-	internal static unsafe sbyte* GetStringNodeColor(std.StringMapNodeTree._Node* _Pnode)
+	internal static unsafe sbyte* GetStringNodeColor(std.StringNodeTree._Node* _Pnode)
 	{
 		return (sbyte*)((nint)_Pnode + 48);
 	}
@@ -641,7 +636,7 @@ internal partial class Module1
 		return a;
 	}
 
-	internal static unsafe std.StringMapNodeTree._Node* AllocateStringNodes(std.StringNodeAllocator* a, uint _Count)
+	internal static unsafe std.StringNodeTree._Node* AllocateStringNodes(std.StringNodeAllocator* a, uint _Count)
 	{
 		return AllocateStringNodesCore(_Count, null);
 	}
@@ -721,11 +716,11 @@ internal partial class Module1
 		return true;
 	}
 
-	internal static unsafe void EraseStringSubtree(std.StringMapBase* a, std.StringMapNodeTree._Node* _Rootnode)
+	internal static unsafe void EraseStringSubtree(std.StringMapBase* a, std.StringNodeTree._Node* _Rootnode)
 	{
 		// Recurses on one child and loops on the other, so stack depth follows one side of the
 		// tree only. Each node's value is destroyed before the node itself is freed.
-		std.StringMapNodeTree._Node* node = _Rootnode;
+		std.StringNodeTree._Node* node = _Rootnode;
 		while (*GetStringNodeNilFlag(node) == 0)
 		{
 			EraseStringSubtree(a, *GetStringNodeLeftSlot(node));
@@ -738,12 +733,12 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void RotateStringMapLeft(std.StringMapBase* a, std.StringMapNodeTree._Node* _Wherenode)
+	internal static unsafe void RotateStringMapLeft(std.StringMapBase* a, std.StringNodeTree._Node* _Wherenode)
 	{
 		// The pivot is the child found through GetStringNodeLeftSlot, and the parent link is found
 		// through GetStringNodeRightSlot, as these accessors are named. The pivot's inner subtree
 		// moves under the rotated node before the pivot takes its place.
-		std.StringMapNodeTree._Node* pivot = *GetStringNodeLeftSlot(_Wherenode);
+		std.StringNodeTree._Node* pivot = *GetStringNodeLeftSlot(_Wherenode);
 		*GetStringNodeLeftSlot(_Wherenode) = *GetLeftLinkSlot(pivot);
 		if (*GetStringNodeNilFlag(*GetLeftLinkSlot(pivot)) == 0)
 		{
@@ -768,15 +763,15 @@ internal partial class Module1
 		*GetStringNodeRightSlot(_Wherenode) = pivot;
 	}
 
-	internal static unsafe std.StringMapNodeTree._Node** GetStringMapRightmost(std.StringMapBase* a)
+	internal static unsafe std.StringNodeTree._Node** GetStringMapRightmost(std.StringMapBase* a)
 	{
-		return GetStringNodeLeftSlot(*(std.StringMapNodeTree._Node**)((nint)a + 4));
+		return GetStringNodeLeftSlot(*(std.StringNodeTree._Node**)((nint)a + 4));
 	}
 
-	internal static unsafe void RotateStringMapRight(std.StringMapBase* a, std.StringMapNodeTree._Node* _Wherenode)
+	internal static unsafe void RotateStringMapRight(std.StringMapBase* a, std.StringNodeTree._Node* _Wherenode)
 	{
 		// Mirrors RotateStringMapLeft with the two child accessors swapped.
-		std.StringMapNodeTree._Node* pivot = *GetLeftLinkSlot(_Wherenode);
+		std.StringNodeTree._Node* pivot = *GetLeftLinkSlot(_Wherenode);
 		*GetLeftLinkSlot(_Wherenode) = *GetStringNodeLeftSlot(pivot);
 		if (*GetStringNodeNilFlag(*GetStringNodeLeftSlot(pivot)) == 0)
 		{
@@ -799,7 +794,7 @@ internal partial class Module1
 		*GetStringNodeRightSlot(_Wherenode) = pivot;
 	}
 
-	internal static unsafe std.StringMapNodeTree._Node* GetStringSubtreeMax(std.StringMapNodeTree._Node* _Pnode)
+	internal static unsafe std.StringNodeTree._Node* GetStringSubtreeMax(std.StringNodeTree._Node* _Pnode)
 	{
 		while (*GetStringNodeNilFlag(*GetStringNodeLeftSlot(_Pnode)) == 0)
 		{
@@ -808,7 +803,7 @@ internal partial class Module1
 		return _Pnode;
 	}
 
-	internal static unsafe std.StringMapNodeTree._Node* GetStringSubtreeMin(std.StringMapNodeTree._Node* _Pnode)
+	internal static unsafe std.StringNodeTree._Node* GetStringSubtreeMin(std.StringNodeTree._Node* _Pnode)
 	{
 		while (*GetStringNodeNilFlag(*GetLeftLinkSlot(_Pnode)) == 0)
 		{
@@ -876,7 +871,7 @@ internal partial class Module1
 	internal static unsafe std.StringMapIterator* IncrementStringIterator(std.StringMapIterator* a)
 	{
 		// Steps to the in-order successor. At the nil head the position stays where it is.
-		std.StringMapNodeTree._Node** current = (std.StringMapNodeTree._Node**)a;
+		std.StringNodeTree._Node** current = (std.StringNodeTree._Node**)a;
 		if (*GetStringNodeNilFlag(*current) == 0)
 		{
 			if (*GetStringNodeNilFlag(*GetStringNodeLeftSlot(*current)) == 0)
@@ -885,7 +880,7 @@ internal partial class Module1
 			}
 			else
 			{
-				std.StringMapNodeTree._Node* parent;
+				std.StringNodeTree._Node* parent;
 				while (true)
 				{
 					// Climbs while the current node sits in the slot tested here; the first other
@@ -996,7 +991,7 @@ internal partial class Module1
 
 	internal static unsafe std.StringMapIterator* DecrementStringIterator(std.StringMapIterator* a)
 	{
-		std.StringMapNodeTree._Node** current = (std.StringMapNodeTree._Node**)a;
+		std.StringNodeTree._Node** current = (std.StringNodeTree._Node**)a;
 		// Steps to the predecessor. From the head it moves to the link that GetStringMapRightmost
 		// also reads, so decrementing the end position gives the last element.
 		if (*GetStringNodeNilFlag(*current) != 0)
@@ -1009,7 +1004,7 @@ internal partial class Module1
 		}
 		else
 		{
-			std.StringMapNodeTree._Node* parent;
+			std.StringNodeTree._Node* parent;
 			while (true)
 			{
 				parent = *GetStringNodeRightSlot(*current);
@@ -1071,14 +1066,14 @@ internal partial class Module1
 		return (void*)a;
 	}
 
-	internal static unsafe std.StringMapNodeTree._Node* BuyStringHeadNode(std.StringMapList* a)
+	internal static unsafe std.StringNodeTree._Node* BuyStringHeadNode(std.StringMapList* a)
 	{
 		// A new head node links to itself in all three directions, through the pointer at offset
 		// 4. Its nil flag is written as 0 here.
-		std.StringMapNodeTree._Node* node = AllocateStringNodes((std.StringNodeAllocator*)((nint)a + 12), 1u);
-		*GetLeftLinkSlot(node) = *(std.StringMapNodeTree._Node**)((nint)a + 4);
-		*GetStringNodeRightSlot(node) = *(std.StringMapNodeTree._Node**)((nint)a + 4);
-		*GetStringNodeLeftSlot(node) = *(std.StringMapNodeTree._Node**)((nint)a + 4);
+		std.StringNodeTree._Node* node = AllocateStringNodes((std.StringNodeAllocator*)((nint)a + 12), 1u);
+		*GetLeftLinkSlot(node) = *(std.StringNodeTree._Node**)((nint)a + 4);
+		*GetStringNodeRightSlot(node) = *(std.StringNodeTree._Node**)((nint)a + 4);
+		*GetStringNodeLeftSlot(node) = *(std.StringNodeTree._Node**)((nint)a + 4);
 		*GetStringNodeColor(node) = 0;
 		*GetStringNodeNilFlag(node) = 0;
 		return node;
@@ -1175,6 +1170,6 @@ internal partial class Module1
 
 	internal static unsafe std.KeyedMapValue* GetMemoryBlockValueCore(std.MemoryBlock* a)
 	{
-		return GetIteratorHead((std.Allocator*)a);
+		return (std.KeyedMapValue*)GetIteratorHead((std.Allocator*)a);
 	}
 }

@@ -7,25 +7,25 @@ using c;
 
 partial class Module1 {
     
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
+    [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void delete(void* p0);
     
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
+    [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int stricmp(sbyte* p0, sbyte* p1);
     
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
+    [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
     internal static extern unsafe QUETBL* GetQueBase();
     
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
+    [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void QueWrite(short p0, void* p1);
     
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
+    [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* QueDelete(void* p0);
     
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
+    [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
     internal static extern byte ClientCheckPriv(short p0, short p1);
     
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
+    [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl, SetLastError = true), SuppressUnmanagedCodeSecurity]
     internal static extern unsafe short AlmFmtGetField(short p0, void* p1, sbyte* p2, sbyte* p3);
     
     internal static unsafe ListNodeHead* InitIteratorAtNode(ListNodeHead* self, ListTree._Node* _Pnode, NodeList2* _Plist) {

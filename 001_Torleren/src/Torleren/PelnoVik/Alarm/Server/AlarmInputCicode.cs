@@ -3,15 +3,6 @@ using Torleren.Diagnostics;
 
 namespace Torleren.PelnoVik.Alarm.Server
 {
-    /// <summary>
-    /// Inputs that are evaluated on a poll interval, not by push notification.
-    /// </summary>
-    interface IAlarmInputPolled
-    {
-        void Subscribe(int pollTime, double deadBand);
-        void Unsubscribe();
-    }
-
     public partial class AlarmInputCicode : IAlarmInput, IAlarmInputPolled, IDisposable
     {
         private unsafe CICODE* m_pCicode;

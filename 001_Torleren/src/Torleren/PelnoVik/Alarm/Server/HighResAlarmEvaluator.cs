@@ -12,6 +12,7 @@ using Torleren.PelnoVik.Client;
 using Torleren.PelnoVik.CC;
 using Torleren.PelnoVik.Alarm.Client.Contract;
 using Torleren.Platform.Collections.Pools;
+using static Module1;
 
 namespace Torleren.PelnoVik.Alarm.Server
 {

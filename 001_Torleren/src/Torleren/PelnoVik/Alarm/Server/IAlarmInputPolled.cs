@@ -1,5 +1,8 @@
 namespace Torleren.PelnoVik.Alarm.Server
 {
+    /// <summary>
+    /// Inputs that are evaluated on a poll interval, not by push notification.
+    /// </summary>
     public interface IAlarmInputPolled
     {
         /// <summary>
