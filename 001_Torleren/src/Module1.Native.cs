@@ -628,6 +628,20 @@ internal unsafe partial class Module1
     [DllImport(NativeLibrary)] internal static extern void delete(void* p0, uint p1);
     [DllImport(NativeLibrary)] internal static extern std.NarrowString* AssignNarrowString(std.NarrowString* p0, sbyte* p1, uint p2);
     [DllImport(NativeLibrary)] internal static extern void DestroyTreeValue(std.ListCoreAlt* p0, void* p1);
+
+    // The native half's tag, expression and element services that the alarm inputs and
+    // evaluators use.
+    [DllImport(NativeLibrary)] internal static extern void* @new(uint p0);
+    [DllImport(NativeLibrary)] internal static extern ELEMENT* ElementNew();
+    [DllImport(NativeLibrary)] internal static extern void ElementFromNotification(ELEMENT* p0, ALM_NOTIFY_VAR_MSG_EX* p1);
+    [DllImport(NativeLibrary)] internal static extern TAGREF* TagRefNew(TAGREF* p0);
+    [DllImport(NativeLibrary)] internal static extern int TagRefSubscribe(TAGREF* p0, int p1, double p2);
+    [DllImport(NativeLibrary)] internal static extern void TagRefUnsubscribe(TAGREF* p0);
+    [DllImport(NativeLibrary)] internal static extern sbyte* TagRefGetName(TAGREF* p0);
+    [DllImport(NativeLibrary)] internal static extern sbyte* TagRefGetCluster(TAGREF* p0);
+    [DllImport(NativeLibrary)] internal static extern void CicodeSubscribe(CICODE* p0, int p1, double p2, Torleren.PelnoVik.Alarm.Server.AlarmInputCicodeSubscribedWrapper* p3);
+    [DllImport(NativeLibrary)] internal static extern void CicodeUnsubscribe(CICODE* p0, Torleren.PelnoVik.Alarm.Server.AlarmInputCicodeSubscribedWrapper* p1);
+    [DllImport(NativeLibrary)] internal static extern int CicodeGetValueAsElement(CICODE* p0, ELEMENT* p1, sbyte p2);
 }
 
 /// <summary>The native start-up state of the module (the CRT's).</summary>

@@ -77,10 +77,14 @@ public unsafe struct HRESALMRUNTIME
     [FieldOffset(98)] public byte Init;
 }
 
-/// <summary>A tag reference: the subscription handle of the tag (-1: not subscribed).</summary>
+/// <summary>
+/// A tag reference: the tag's handle in the tag table (-1: the source names no tag) and its
+/// subscription handle (-1: not subscribed).
+/// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 public struct TAGREF
 {
+    public int hTag;
     public int hSubsTag;
 }
 
@@ -208,7 +212,7 @@ public struct ARGANARDB
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 public struct ARGDIGDB
 {
-    public short Group;
+    public ushort Group;
     public short Threshold;
 }
 
@@ -253,10 +257,12 @@ public unsafe struct ELEMENT
 
 /// <summary>A variable-change notification from a device: its guid and time stamp.</summary>
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
-public struct ALM_NOTIFY_VAR_MSG_EX
+public unsafe struct ALM_NOTIFY_VAR_MSG_EX
 {
     public int guid;
     public ulong stTimeStamp;
+    public fixed sbyte szCluster[65];
+    public fixed sbyte szTag[255];
 }
 
 /// <summary>The progress of a long alarm server operation.</summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Torleren.PelnoVik.Alarm.Server
 {
-    public class AlarmVarNotification : IDisposable
+    public partial class AlarmVarNotification : IDisposable
     {
         private unsafe ALM_NOTIFY_VAR_MSG_EX* m_pNotifyMsg;
         private unsafe sbyte* m_cluster;

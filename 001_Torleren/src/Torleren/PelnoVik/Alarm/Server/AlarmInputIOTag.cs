@@ -4,7 +4,7 @@ using Torleren.Diagnostics;
 
 namespace Torleren.PelnoVik.Alarm.Server
 {
-    public class AlarmInputIOTag : IAlarmInput, IDisposable
+    public partial class AlarmInputIOTag : IAlarmInput, IDisposable
     {
         private unsafe TAGREF* m_pTagRef;
         private byte m_bNot;
@@ -30,6 +30,7 @@ namespace Torleren.PelnoVik.Alarm.Server
             m_bWriteLocal = false;
             m_bMustCount = false;
             m_scaleMode = default(ScaleMode);
+            m_subsToInputMap = new Dictionary<int, AlarmInputIOTag>();
         }
 
         public virtual event IAlarmInput.StateChangedHandler StateChanged;

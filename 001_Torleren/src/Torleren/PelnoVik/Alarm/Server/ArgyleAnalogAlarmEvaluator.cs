@@ -5,7 +5,7 @@ using Torleren.Diagnostics;
 
 namespace Torleren.PelnoVik.Alarm.Server
 {
-    public class ArgyleAnalogAlarmEvaluator : BatelviBexEvaluator
+    public partial class ArgyleAnalogAlarmEvaluator : BatelviBexEvaluator
     {
         private const int AlarmClassMask = 63;
         private const short AlarmClassDeviationHigh = 8;

@@ -16,7 +16,7 @@ using static Module1;
 
 namespace Torleren.PelnoVik.Alarm.Server
 {
-	public class HighResAlarmEvaluator : BatelviBexEvaluator
+	public partial class HighResAlarmEvaluator : BatelviBexEvaluator
 	{
 		/// <summary>Alarm Input variable</summary>
 		private IAlarmInput m_Var = null;

@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Generic;
+
+namespace Torleren.PelnoVik.Alarm.Server
+{
+    public abstract partial class BatelviBexEvaluator
+    {
+        /// <summary>The quality an evaluation starts from before its inputs' qualities fold in: good.</summary>
+        protected const ulong GoodQuality = QUALITY_CAT_GOOD;
+
+        /// <summary>
+        /// The value of an analog input, folded into the time stamp and quality as
+        /// GetAlarmTagValueAsDigital does; only a good value is read.
+        /// </summary>
+        unsafe protected static Int16 GetAlarmTagValueAsReal(IAlarmInput variableTag, float* fVal, ulong* alarmTS, ulong* quality)
+        {
+            ELEMENT* element;
+            if (variableTag == null)
+            {
+                return ERR_TAGNOTFOUND;
+            }
+            element = variableTag.GetElement();
+            if (element == null || (element->ilQuality0 & QUALITY_CAT_MASK) != QUALITY_CAT_GOOD)
+            {
+                return ERR_ELEMENT_NOT_GOOD;
+            }
+            switch (element->ivType)
+            {
+                case TYPE_INTEGER:
+                case TYPE_DIGITAL:
+                    (*fVal) = *(int*)element->pvPrimitive;
+                    break;
+                case TYPE_REAL:
+                    (*fVal) = (float)(*(double*)element->pvPrimitive);
+                    break;
+                default:
+                    return ERR_TYPEMISMATCH;
+            }
+            (*alarmTS) = ((*alarmTS) > element->iTime0) ? (*alarmTS) : element->iTime0;
+            (*quality) = GetWorstQuality((*quality), element->ilQuality0);
+            return 0;
+        }
+
+        /// <summary>
+        /// Whether a condition that became true at <paramref name="since"/> (a raw tick, 0 while
+        /// false) has held for <paramref name="delay"/> ms; if not, a refresh is queued for when it
+        /// will have.
+        /// </summary>
+        protected bool DelayElapsed(int since, int delay)
+        {
+            int held = (int)NativeFunctions.KerRawTime() - since;
+            if (delay <= 0 || held >= delay)
+            {
+                return true;
+            }
+            Enqueue(delay - held);
+            return false;
+        }
+    }
+
+    public partial class DigitalAlarmEvaluator
+    {
+        /// <summary>The raw tick since when the alarm's condition has held, 0 while it does not.</summary>
+        private int m_conditionSince;
+
+        /// <summary>
+        /// The alarm is on while A holds and, when the alarm has a B, B holds too (each after its
+        /// NOT flag); it turns on only after the delay. An input without a good value leaves the
+        /// alarm as it is.
+        /// </summary>
+        public override unsafe void Evaluate()
+        {
+            byte bA = 0;
+            byte bB = 1;
+            ulong alarmTS = 0;
+            ulong quality = GoodQuality;
+
+            if (!Subscribed || GetAlarmTagValueAsDigital(m_VarA, &bA, &alarmTS, &quality) != 0
+                || (m_VarB != null && GetAlarmTagValueAsDigital(m_VarB, &bB, &alarmTS, &quality) != 0))
+            {
+                return;
+            }
+
+            bool condition = bA != 0 && bB != 0;
+            if (!condition)
+            {
+                m_conditionSince = 0;
+            }
+            else if (m_conditionSince == 0)
+            {
+                m_conditionSince = (int)NativeFunctions.KerRawTime();
+            }
+            bool on = condition && DelayElapsed(m_conditionSince, m_Delay != null ? m_Delay->iDelay : 0);
+            if (condition && !on)
+            {
+                return;
+            }
+            SetAlarmState((short)((m_pAlarmRT->iState & ~(int)INT.ON) | (on ? (int)INT.ON : 0)), quality);
+        }
+    }
+
+    public partial class AnalogAlarmEvaluator
+    {
+        // The analog alarm's state bits: one per limit.
+        private const int STATE_HIGH = 0x01;
+        private const int STATE_HIGHHIGH = 0x02;
+        private const int STATE_LOW = 0x04;
+        private const int STATE_LOWLOW = 0x08;
+        private const int STATE_DEVIATION = 0x10;
+        private const int STATE_RATE = 0x20;
+        private const int STATE_LIMITS = 0x3F;
+
+        private float m_lastValue;
+        private float m_lastSetpoint;
+        private int m_lastTick;
+
+        /// <summary>
+        /// Whether one limit holds: it turns on past its threshold and, once on, stays on until
+        /// the value is back past the threshold by the dead band. A threshold of 0 is not set.
+        /// </summary>
+        private bool Limit(int active, int bit, float threshold, float value, bool above)
+        {
+            if (threshold == 0)
+            {
+                return false;
+            }
+            float release = (active & bit) != 0 ? (above ? -DeadBand : DeadBand) : 0;
+            return above ? value > threshold + release : value < threshold + release;
+        }
+
+        /// <summary>
+        /// Evaluates the high-high, high, low, low-low, deviation (from the setpoint) and rate of
+        /// change (units per second) limits; a limit that has a delay turns on only once it has
+        /// held that long. An input without a good value leaves the alarm as it is.
+        /// </summary>
+        public override unsafe void Evaluate()
+        {
+            float value;
+            float setpoint = 0;
+            ulong alarmTS = 0;
+            ulong quality = GoodQuality;
+
+            if (!Subscribed || GetAlarmTagValueAsReal(m_Var, &value, &alarmTS, &quality) != 0
+                || (m_SetPoint != null && GetAlarmTagValueAsReal(m_SetPoint, &setpoint, &alarmTS, &quality) != 0))
+            {
+                return;
+            }
+
+            int tick = (int)NativeFunctions.KerRawTime();
+            int active = m_pAlarmRT->iState & STATE_LIMITS;
+            int held = 0;
+            if (Limit(active, STATE_HIGHHIGH, HighHigh, value, true)) held |= STATE_HIGHHIGH;
+            if (Limit(active, STATE_HIGH, High, value, true)) held |= STATE_HIGH;
+            if (Limit(active, STATE_LOW, Low, value, false)) held |= STATE_LOW;
+            if (Limit(active, STATE_LOWLOW, LowLow, value, false)) held |= STATE_LOWLOW;
+            if (Limit(active, STATE_DEVIATION, Deviation, Math.Abs(value - setpoint), true)) held |= STATE_DEVIATION;
+            if (Rate != 0 && m_lastTick != 0 && tick != m_lastTick
+                && Math.Abs(value - m_lastValue) * 1000f / (tick - m_lastTick) > Rate)
+            {
+                held |= STATE_RATE;
+            }
+
+            // Limits that newly hold wait for their delay; the pending ones and the tick they
+            // began at are kept in pCurrentDelay.
+            int rising = held & ~active;
+            if (rising != pCurrentDelay->iDelay)
+            {
+                pCurrentDelay->iDelay = rising;
+                pCurrentDelay->iStart = tick;
+            }
+            int newActive = held & active;
+            int[] bits = { STATE_HIGHHIGH, STATE_HIGH, STATE_LOW, STATE_LOWLOW, STATE_DEVIATION, STATE_RATE };
+            SYNC*[] delays = { pHighHighDelay, pHighDelay, pLowDelay, pLowLowDelay, pDeviationDelay, null };
+            for (int i = 0; i < bits.Length; i++)
+            {
+                if ((rising & bits[i]) != 0 && DelayElapsed(pCurrentDelay->iStart, delays[i] != null ? delays[i]->iDelay : 0))
+                {
+                    newActive |= bits[i];
+                }
+            }
+
+            bool valueChanged = value != m_lastValue;
+            bool setpointChanged = setpoint != m_lastSetpoint;
+            m_lastValue = value;
+            m_lastSetpoint = setpoint;
+            m_lastTick = tick;
+            SetAlarmState((short)((m_pAlarmRT->iState & ~STATE_LIMITS) | newActive), value, valueChanged, setpoint, setpointChanged, quality);
+        }
+    }
+
+    public partial class MultiStateDigitalEvaluator
+    {
+        /// <summary>The evaluator of the multi-state alarm whose runtime block is <paramref name="pArgDigAlmRT"/>, or null.</summary>
+        private static unsafe MultiStateDigitalEvaluator FindEvaluator(ARGDIGRUNTIME* pArgDigAlmRT)
+        {
+            if (m_groups != null)
+            {
+                foreach (SuppressionGroup group in m_groups.Values)
+                {
+                    foreach (MultiStateDigitalEvaluator evaluator in group.AlarmsInGroup)
+                    {
+                        if (evaluator.m_pAlarmRT == (ALMRUNTIME*)pArgDigAlmRT)
+                        {
+                            return evaluator;
+                        }
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The inputs A, B and C (after their NOT flags) make the state bits 1, 2 and 4. A state
+        /// the Resend table raises turns the alarm on unless an active alarm of its group has a
+        /// higher priority (a lower level) than this alarm's level, which suppresses it; a state
+        /// it does not raise turns the alarm off and lets the group's suppressed alarms raise.
+        /// </summary>
+        private unsafe void Evaluate(SuppressionGroup group)
+        {
+            ARGDIGRUNTIME* pArgDigAlmRT = (ARGDIGRUNTIME*)m_pAlarmRT;
+            byte bA = 0, bB = 0, bC = 0;
+            ulong alarmTS = 0;
+            ulong quality = GoodQuality;
+
+            if ((m_VarA != null && GetAlarmTagValueAsDigital(m_VarA, &bA, &alarmTS, &quality) != 0)
+                || (m_VarB != null && GetAlarmTagValueAsDigital(m_VarB, &bB, &alarmTS, &quality) != 0)
+                || (m_VarC != null && GetAlarmTagValueAsDigital(m_VarC, &bC, &alarmTS, &quality) != 0))
+            {
+                return;
+            }
+
+            short bits = (short)(bA | (bB << 1) | (bC << 2));
+            if (bits == (pArgDigAlmRT->State & (int)INT.BIT_MASK) && pArgDigAlmRT->EvaluateOnce == 0)
+            {
+                return;
+            }
+            pArgDigAlmRT->EvaluateOnce = 0;
+            short state = (short)((pArgDigAlmRT->State & ~(int)INT.BIT_MASK) | bits);
+            short cutOff = (group.ActiveAlarm != null && group.ActiveAlarm != this) ? group.ActiveAlarm.GetSuppressionLevel() : LOWEST_PRIORITY;
+
+            byte bSuppressed = 0;
+            if (IsTransitionOn(state, cutOff, &bSuppressed))
+            {
+                group.ActiveAlarm = this;
+                SetAlarmState((short)(state | (int)INT.ON), quality);
+            }
+            else if (bSuppressed != 0 || !IsTransitionOff(state))
+            {
+                SetAlarmState((short)(state & ~(int)INT.ON), quality);
+            }
+            else
+            {
+                SetAlarmState((short)(state & ~(int)INT.ON), quality);
+                if (group.ActiveAlarm == this)
+                {
+                    group.ActiveAlarm = null;
+                    EvaluateGroup(group, 0);
+                }
+            }
+        }
+    }
+}
