@@ -384,11 +384,11 @@ namespace std
     }
 }
 
-/// <summary>The bits of an alarm's state word.</summary>
+/// <summary>The bits of an alarm's state word: the input states (BIT_MASK), on, the status bits, acknowledged, update.</summary>
 internal enum INT
 {
-    ON = 0x0001,
     BIT_MASK = 0x0007,
+    ON = 0x0008,
     OS_STS = 0x0010,
     OATS_STS = 0x0020,
     STS_MASK = 0x0030,

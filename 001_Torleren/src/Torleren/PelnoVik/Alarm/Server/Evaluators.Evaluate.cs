@@ -212,8 +212,9 @@ namespace Torleren.PelnoVik.Alarm.Server
         /// <summary>
         /// The inputs A, B and C (after their NOT flags) make the state bits 1, 2 and 4. A state
         /// the Resend table raises turns the alarm on unless an active alarm of its group has a
-        /// higher priority (a lower level) than this alarm's level, which suppresses it; a state
-        /// it does not raise turns the alarm off and lets the group's suppressed alarms raise.
+        /// higher priority (a lower level) than this alarm's level, which suppresses it (the state is
+        /// then left unrecorded); a state it does not raise turns the alarm off and lets the group's
+        /// suppressed alarms raise.
         /// </summary>
         private unsafe void Evaluate(SuppressionGroup group)
         {
@@ -244,7 +245,12 @@ namespace Torleren.PelnoVik.Alarm.Server
                 group.ActiveAlarm = this;
                 SetAlarmState((short)(state | (int)INT.ON), quality);
             }
-            else if (bSuppressed != 0 || !IsTransitionOff(state))
+            else if (bSuppressed != 0)
+            {
+                // Not recorded, so the group's next evaluation still sees the state as new.
+                return;
+            }
+            else if (!IsTransitionOff(state))
             {
                 SetAlarmState((short)(state & ~(int)INT.ON), quality);
             }
