@@ -14,7 +14,7 @@ using Torleren.PelnoVik.ZalvoTo;
 
 internal partial class Module1 
 {
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe  extern static int DllGetBrandInfo(a.c* p0, a.c* p1);
@@ -39,7 +39,7 @@ internal partial class Module1
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe extern static HWND__* SetParent(HWND__* p0, HWND__* p1);
 	
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe extern static SByte* strRscLoad(uint p0);
@@ -59,7 +59,7 @@ internal partial class Module1
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal extern static void Sleep(uint p0);
 	
-	[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport(NativeLibrary, SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal unsafe extern static void DllGetVersionLabel(uint p0, uint p1, uint p2, uint p3, byte p4, byte p5, a.c* p6);
