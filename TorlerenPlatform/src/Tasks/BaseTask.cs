@@ -146,7 +146,7 @@ namespace Torleren.Platform.Tasks
         }
     }
 
-    public class Task : BaseTask
+    public class Task : BaseManualCompletionTask
     {
         private readonly TaskMethod _method;
 

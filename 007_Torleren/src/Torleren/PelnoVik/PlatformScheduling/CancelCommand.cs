@@ -11,7 +11,7 @@ namespace Torleren.PelnoVik.PlatformScheduling
         public virtual ITask Run()
         {
             // Wraps this Run in a task on _taskQueue; the work happens only when that task is run.
-            ITask task = new Task(this._taskQueue, new TaskMethod(this.Run));
+            ITask task = new Task(this._taskQueue, new TaskMethod(t => this.Run()));
             return task;
         }
 

@@ -11,7 +11,7 @@ namespace Torleren.PelnoVik.PlatformScheduling
     /// Base for the browsers that page through scheduling records for native callers. m_listIndex
     /// is the cursor into m_browsableFields.
     /// </summary>
-    public unsafe class PlatformSchedulerBrowser : IDisposable
+    public unsafe partial class PlatformSchedulerBrowser : IDisposable
     {
         // Methods
         private void FreeAllFields()
