@@ -1140,7 +1140,7 @@ internal partial class Module1
 				// The stored type wins over the argument's type. Writing a string into an integer
 				// value converts it, so a parse or range failure surfaces as one of the exceptions
 				// caught below.
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
 				return 0;
 			}
 			if (iPSIValue.IsArray)
@@ -1154,7 +1154,7 @@ internal partial class Module1
 				// CreatePSIValueArray is given the old array and returns a new value stored back
 				// under the same handle. Other holders of the previous TagValue do not see the
 				// change.
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValueArray(iPSIValue, indices, IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValueArray(iPSIValue, indices, PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
 				return 0;
 			}
 			Logger.Write("CSATagValueCache::ValueSetAs<T>() - Invalid Argument", 0, TraceEventType.Warning, "CSAToPSI");
@@ -1207,7 +1207,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp = value.QualityTimestamp;
 				Timestamp timestamp2 = value.Timestamp;
 				Quality quality = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
 				return 0;
 			}
 			if (iPSIValue.IsArray)
@@ -1217,7 +1217,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp2 = value.QualityTimestamp;
 				Timestamp timestamp3 = value.Timestamp;
 				Quality quality2 = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValueArray(iPSIValue, indices, IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValueArray(iPSIValue, indices, PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
 				return 0;
 			}
 			Logger.Write("CSATagValueCache::ValueSetAs<T>() - Invalid Argument", 0, TraceEventType.Warning, "CSAToPSI");
@@ -1270,7 +1270,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp = value.QualityTimestamp;
 				Timestamp timestamp2 = value.Timestamp;
 				Quality quality = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
 				return 0;
 			}
 			if (iPSIValue.IsArray)
@@ -1280,7 +1280,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp2 = value.QualityTimestamp;
 				Timestamp timestamp3 = value.Timestamp;
 				Quality quality2 = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValueArray(iPSIValue, indices, IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValueArray(iPSIValue, indices, PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
 				return 0;
 			}
 			Logger.Write("CSATagValueCache::ValueSetAs<T>() - Invalid Argument", 0, TraceEventType.Warning, "CSAToPSI");
@@ -1333,7 +1333,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp = value.QualityTimestamp;
 				Timestamp timestamp2 = value.Timestamp;
 				Quality quality = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
 				return 0;
 			}
 			if (iPSIValue.IsArray)
@@ -1343,7 +1343,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp2 = value.QualityTimestamp;
 				Timestamp timestamp3 = value.Timestamp;
 				Quality quality2 = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValueArray(iPSIValue, indices, IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValueArray(iPSIValue, indices, PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
 				return 0;
 			}
 			Logger.Write("CSATagValueCache::ValueSetAs<T>() - Invalid Argument", 0, TraceEventType.Warning, "CSAToPSI");
@@ -1396,7 +1396,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp = value.QualityTimestamp;
 				Timestamp timestamp2 = value.Timestamp;
 				Quality quality = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
 				return 0;
 			}
 			if (iPSIValue.IsArray)
@@ -1406,7 +1406,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp2 = value.QualityTimestamp;
 				Timestamp timestamp3 = value.Timestamp;
 				Quality quality2 = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValueArray(iPSIValue, indices, IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValueArray(iPSIValue, indices, PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
 				return 0;
 			}
 			Logger.Write("CSATagValueCache::ValueSetAs<T>() - Invalid Argument", 0, TraceEventType.Warning, "CSAToPSI");
@@ -1459,7 +1459,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp = value.QualityTimestamp;
 				Timestamp timestamp2 = value.Timestamp;
 				Quality quality = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val), quality, timestamp2, qualityTimestamp, valueTimestamp));
 				return 0;
 			}
 			if (iPSIValue.IsArray)
@@ -1469,7 +1469,7 @@ internal partial class Module1
 				Timestamp qualityTimestamp2 = value.QualityTimestamp;
 				Timestamp timestamp3 = value.Timestamp;
 				Quality quality2 = value.Quality;
-				Module1.ValueStore(r, hVal, new TagValue(IPSIValue.CreatePSIValueArray(iPSIValue, indices, IPSIValue.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
+				Module1.ValueStore(r, hVal, new TagValue(PSIValueFactory.CreatePSIValueArray(iPSIValue, indices, PSIValueFactory.CreatePSIValue(iPSIValue.TypeInformation, val)), quality2, timestamp3, qualityTimestamp2, valueTimestamp2));
 				return 0;
 			}
 			Logger.Write("CSATagValueCache::ValueSetAs<T>() - Invalid Argument", 0, TraceEventType.Warning, "CSAToPSI");
@@ -1773,7 +1773,7 @@ internal partial class Module1
 		short status;
 		if (Module1.TagBrowseSessionMapRootGet((TagBrowseSessionMapRoot*)((byte*)r + 60)).TryGetValue(sessionHandle, out value))
 		{
-			*result = value.RecordCount;
+			*result = value.RecordCount();
 			status = (short)((*result == TagBrowseSession.InvalidRecordCount) ? 256 : 0);
 		}
 		else
@@ -1806,7 +1806,7 @@ internal partial class Module1
 			else
 			{
 				num2 = 0;
-				TagBrowseError field = value2.GetField(value3, ref value);
+				TagBrowseError field = Module1.TagBrowseErrorOf(value2.GetField(value3, out value));
 				num2 = Module1.TagBrowseErrorToCode(field);
 				if (num2 == 0)
 				{
