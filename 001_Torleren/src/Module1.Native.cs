@@ -146,7 +146,6 @@ internal unsafe partial class Module1
     [DllImport(NativeLibrary)] internal static extern std.OpTree._Node** OpNodeRight(std.OpTree._Node* p0);
     [DllImport(NativeLibrary)] internal static extern void ProcessNotifyLocal(short p0, void* p1, short p2, int p3);
     [DllImport(NativeLibrary)] internal static extern void QueClose(short p0);
-    [DllImport(NativeLibrary)] internal static extern void QueClose(int p0);
     [DllImport(NativeLibrary)] internal static extern void QueInsert(short p0, void* p1, void* p2);
     [DllImport(NativeLibrary)] internal static extern void RegisterPropSet(int p0, void* p1, int p2, short p3, ALMRUNTIME* p4, short p5);
     [DllImport(NativeLibrary)] internal static extern void ReleaseComPointerBase(ATL.ComPointerBase* p0);
@@ -518,9 +517,7 @@ internal unsafe partial class Module1
     [DllImport(NativeLibrary)] internal static extern ALMRUNTIME** CastToRuntimeValue(void* p0);
     [DllImport(NativeLibrary)] internal static extern uint* CastToSetKey(void* p0);
     [DllImport(NativeLibrary)] internal static extern void* ClientGetCurr();
-    [DllImport(NativeLibrary)] internal static extern void ClusterCloseRedund(short p0, void* p1, int p2);
     [DllImport(NativeLibrary)] internal static extern void ClusterCloseRedund(short p0, ClusterServiceType p1, int p2);
-    [DllImport(NativeLibrary)] internal static extern void ClusterCloseServer(short p0, void* p1);
     [DllImport(NativeLibrary)] internal static extern void ClusterCloseServer(short p0, ClusterServiceType p1);
     [DllImport(NativeLibrary)] internal static extern void* CreateDeviceTagNode(std.DeviceTagTreeBase* p0, std.AlarmTagKey* p1);
     [DllImport(NativeLibrary)] internal static extern void* CreateOpNode(std.OpTreeBase* p0, std.AlarmPropKey* p1);
@@ -555,12 +552,8 @@ internal unsafe partial class Module1
     [DllImport(NativeLibrary)] internal static extern void* MoveBool(bool* p0);
     [DllImport(NativeLibrary)] internal static extern void* PolledItemBuyNode(std.PolledItemTreeBase* p0, AlarmDevicePolledItem** p1);
     [DllImport(NativeLibrary)] internal static extern void PolledItemInsertNoHint(std.PolledItemTree* p0, std.PolledItemInsertResult* p1, void* p2, [MarshalAs(UnmanagedType.U1)] bool p3);
-    [DllImport(NativeLibrary)] internal static extern void StatBegin(void* p0);
     [DllImport(NativeLibrary)] internal static extern void StatBegin(short p0);
-    [DllImport(NativeLibrary)] internal static extern void StatBegin(int p0);
-    [DllImport(NativeLibrary)] internal static extern void StatEnd(void* p0);
     [DllImport(NativeLibrary)] internal static extern void StatEnd(short p0);
-    [DllImport(NativeLibrary)] internal static extern void StatEnd(int p0);
     [DllImport(NativeLibrary)] internal static extern char* SysAllocStringByteLen(sbyte* p0, void* p1);
     [DllImport(NativeLibrary)] internal static extern void* SysStringByteLen(char* p0);
     [DllImport(NativeLibrary)] internal static extern void* ToTreeValue(std.NodeValue* p0);
@@ -596,16 +589,15 @@ internal unsafe partial class Module1
     [DllImport(NativeLibrary)] internal static extern void* qfh(std.WideStringHelper* p0, std.WideStringElement* p1);
     [DllImport(NativeLibrary)] internal static extern void* qfk(std.ByteStringHelper* p0, std.NarrowStringElement* p1);
     [DllImport(NativeLibrary)] internal static extern void qvk(std.ElementAllocator* p0, std.ElementPointer* p1, void* p2);
-    [DllImport(NativeLibrary)] internal static extern void strcpy_s(sbyte* p0, uint p1, void* p2);
-    [DllImport(NativeLibrary)] internal static extern void strcpy_s(sbyte* p0, uint p1, int p2);
+    [DllImport(NativeLibrary)] internal static extern void strcpy_s(sbyte* p0, uint p1, sbyte* p2);
     internal static __enative_startup_state __native_startup_state;
     internal static int HresTimeType;
     internal static short gkh;
-    internal static int gkj;
+    internal static short gkj;
     internal static short hAlarmPrimaryHeart;
     internal static short hPropSetStbyTask;
     internal static short hPropSetTask;
-    internal static int pszAlarmServerName;
+    internal static sbyte* pszAlarmServerName;
 
     // Natives that share a name with a managed helper above and are called in another form.
     [DllImport(NativeLibrary)] internal static extern std.AlarmRuntimeKey* GetRuntimeNodeValue(std.RuntimeNodeTree._Node* p0);
