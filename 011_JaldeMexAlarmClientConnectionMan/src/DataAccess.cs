@@ -265,7 +265,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 {
                     Logger.Write(
                         "Exception", 
-                        "An error occurred whilst refreshing data", 
+                        "An error occurred whilst refreshing data with {0}: {1}", 
                         0, 
                         TraceEventType.Error, 
                         "ConnectionManager", 

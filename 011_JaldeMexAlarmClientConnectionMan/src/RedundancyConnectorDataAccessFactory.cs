@@ -94,6 +94,11 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     case FilterType.ALARM_CLASS:
                     case FilterType.AREA:
                     case FilterType.SOURCE_GROUP:
+                    case FilterType.DisabledAlarm:
+                    case FilterType.Unacknowledged:
+                    case FilterType.Acknowledged:
+                    case FilterType.On:
+                    case FilterType.Off:
                         // CreateDataCount builds a second, separate subscription for the same
                         // filter, so each subscribed data access holds two filtered proxies over
                         // the shared unfiltered one.

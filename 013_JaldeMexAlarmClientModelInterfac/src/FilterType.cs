@@ -17,7 +17,6 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Off,
         Configuration,
         ALARM_SUMMARY,
-        Soe,
         ConfigCurrentAlarms,
         ConfigAlarmEvent,
         RecentAlarm,
@@ -27,11 +26,6 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         UnCommented,
         Suppressed,
         CIDistinct,
-        RealtimeFilter,
-        RtnAlarms,
-        NormAlarms,
-        RaiseRtnAlarm,
-        ValidAlarms,
         AllAlarms,
         AllAlarmsHb,
         PORT,
@@ -50,6 +44,7 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         ALARM = ActiveAlarm,
         ActiveAlarms = ActiveAlarm,
         Config = ConfigAlarm,
+        // The configuration filter's type until one is set: its reads go to the configuration tables.
         None = ConfigAlarm,
         ConfigAlarms = ConfigAlarm,
         CurrentAlarms = CAE,
@@ -58,6 +53,12 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         DisabledAlarms = DisabledAlarm,
         Historical = History,
         Timeline = SOE,
+        Soe = SOE,
+        // The filter engine's names for the alarm states of the runtime's display types.
+        ValidAlarms = Unacknowledged,
+        RaiseRtnAlarm = Acknowledged,
+        NormAlarms = On,
+        RtnAlarms = Off,
         // The journal and the summary, as the adaptor's comments ask for them.
         Default = SOE,
         Detail = Summary,
@@ -66,5 +67,7 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         RowList = AllAlarms,
         DisableRowList = AllAlarms,
         EnableRowList = AllAlarms,
+        // The adaptor's event queue takes every alarm its row filter picks, whatever its state.
+        RealtimeFilter = AllAlarms,
     }
 }

@@ -1,5 +1,6 @@
 namespace Tests.AlarmClient
 {
+    using System;
     using System.Collections.Concurrent;
     using System.Collections.Generic;
     using JaldeMex.Alarm.Client.Adaptor;
@@ -44,9 +45,9 @@ namespace Tests.AlarmClient
             return CommandStatus.Unknown;
         }
 
-        private static short DisplayView(string rowFilter)
+        private static short DisplayView(string rowFilter, AlarmDisplayType type = AlarmDisplayType.Active)
         {
-            short filter = Adaptor.CreateFilterHnd(AlarmDisplayType.Active, rowFilter, null, null, null);
+            short filter = Adaptor.CreateFilterHnd(type, rowFilter, null, null, null);
             short view = Adaptor.CreateViewHnd(1, AlarmViewType.Display, filter);
             Adaptor.SetDisplayViewRowCount(view, 20);
             Adaptor.RefreshView(view);
@@ -108,6 +109,27 @@ namespace Tests.AlarmClient
             finally
             {
                 Node.SetState("Fan1", 0);
+            }
+        }
+
+        [Fact]
+        public void DisabledAndUnacknowledgedViewsListTheirAlarms()
+        {
+            short disabled = DisplayView("TAG=Fan1", AlarmDisplayType.Disabled);
+            short unacknowledged = DisplayView("TAG=Fan1", AlarmDisplayType.Unacknowledged);
+            Func<short, bool> listsFan1 = view => Adaptor.GetNoRecords(view) == 1 && Adaptor.MoveTo(view, 0) && Adaptor.GetCurrentRow(view).Tag == "Fan1";
+            try
+            {
+                Node.SetState("Fan1", 0x201);
+                Assert.True(Node.WaitFor(() => listsFan1(disabled) && Adaptor.GetNoRecords(unacknowledged) == 0));
+                Node.SetState("Fan1", 0x101);
+                Assert.True(Node.WaitFor(() => listsFan1(unacknowledged) && Adaptor.GetNoRecords(disabled) == 0));
+            }
+            finally
+            {
+                Node.SetState("Fan1", 0);
+                Adaptor.DeleteViewHnd(disabled);
+                Adaptor.DeleteViewHnd(unacknowledged);
             }
         }
 

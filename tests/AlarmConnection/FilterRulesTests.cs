@@ -79,10 +79,13 @@ namespace Tests.AlarmConnection
             engine.FilterRows(table.Rows.Cast<DataRow>(), out kept, out removed);
             Assert.Equal(new[] { "Pump3", "Pump4", "Pump1", "Pump2" }, kept.Select(row => (string)row["TAG"]));
 
-            // A type the engine does not know matches no row.
-            Assert.Equal(AlarmError.None, engine.TrySetFilter(Filter(FilterType.CAE, "Pump*")));
+            // The display types' states: unacknowledged, and cleared, of the enabled alarms.
+            Assert.Equal(AlarmError.None, engine.TrySetFilter(Filter(FilterType.Unacknowledged, "Pump*")));
             engine.FilterRows(table.Rows.Cast<DataRow>(), out kept, out removed);
-            Assert.Empty(kept);
+            Assert.Equal(new[] { "Pump1", "Pump3" }, kept.Select(row => (string)row["TAG"]));
+            Assert.Equal(AlarmError.None, engine.TrySetFilter(Filter(FilterType.Off, "Pump*")));
+            engine.FilterRows(table.Rows.Cast<DataRow>(), out kept, out removed);
+            Assert.Equal(new[] { "Pump4" }, kept.Select(row => (string)row["TAG"]));
         }
 
         [Fact]

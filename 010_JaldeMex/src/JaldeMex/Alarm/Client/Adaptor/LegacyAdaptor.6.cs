@@ -634,7 +634,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 
             // Each type lands on the member the model and the connection manager act on: Active
             // on the live alarm type, Disabled on DisabledAlarm, Configured on ConfigAlarm (the
-            // configuration fields, order and rows), SOE on SOE (the event journal), not on Soe.
+            // configuration fields, order and rows), SOE on SOE (the event journal).
             // A hardware type takes the type of its non-hardware counterpart. The types the counts
             // use all have primary keys in AlarmFilterConstants.PrimaryKeysByType.
             switch (displayType)
