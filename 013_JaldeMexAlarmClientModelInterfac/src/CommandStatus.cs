@@ -14,14 +14,9 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Began,
         /// <summary>Nothing was there to run the command on.</summary>
         Ignored,
-        /// <summary>The server could not be reached.</summary>
-        ConnectionError,
         NotSupported,
         /// <summary>The same command is already running.</summary>
         RedundantCommand,
-        Unknown,
-        InternalError,
-        Abort,
 
         // The other names the callers use for the same statuses.
         Success = Succeeded,
@@ -29,6 +24,12 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Fail = Failed,
         Error = Failed,
         ErrFailed = Failed,
+        // A command that did not run: the server could not be reached, the command's objects were
+        // gone, or the adaptor could not queue it.
+        ConnectionError = Failed,
+        Unknown = Failed,
+        InternalError = Failed,
+        Abort = Failed,
         PartialSuccess = PartiallySucceeded,
         Begin = Began
     }

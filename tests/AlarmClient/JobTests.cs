@@ -157,8 +157,9 @@ namespace Tests.AlarmClient
             Node.StopServer();
             try
             {
-                Assert.NotEqual(CommandStatus.Succeeded, Run(Node.Model.CreateArchiveCommand(Operator).Archive("Archive.Vol1")));
                 Assert.True(Node.WaitFor(() => Node.Status(Operator).State != RedundancyConnectorState.Connected, 20));
+                Assert.Equal(CommandStatus.Failed, Run(Node.Model.CreateArchiveCommand(Operator).Archive("Archive.Vol1")));
+                Assert.Equal(CommandStatus.Failed, Run(Node.Model.CreateCommand(Operator).Acknowledge(Node.Model.CreateFilter(FilterType.Alarm, "*"))));
             }
             finally
             {
