@@ -10,7 +10,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
     /// <summary>
     /// Sums alarm counts from several single-cluster counters into one total. It also keeps the
     /// lowest nonzero unacknowledged priority across clusters and one merged success state. Each
-    /// counter's value in the dictionary is the last positive priority it reported.
+    /// counter's value in the dictionary is the last priority it reported, 0 for none.
     /// </summary>
     internal class MultipleClusterAlarmCount : BaseDataCount
     {
@@ -223,14 +223,10 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             // Delta update. If a cluster goes from 5 to 8 while the total is 20, the total becomes
             // 23. This relies on each cluster's OldCount matching what it last reported.
             _totalCount += args.NewCount - args.OldCount;
-            // Only positive priorities are stored, so a report of zero or less leaves the
-            // cluster's previous value in place.
-            if (args.UnackHighestPriority > 0)
-            {
-                // If Sender is not an ISingleClusterDataCount, the cast gives null and the
-                // dictionary indexer throws ArgumentNullException.
-                _singleClusterAlarmCountsWithPriority[args.Sender as ISingleClusterDataCount] = args.UnackHighestPriority;
-            }
+            // A report of zero or less (no unacknowledged alarm) is stored as 0, which the
+            // minimum below skips. If Sender is not an ISingleClusterDataCount, the cast gives
+            // null and the dictionary indexer throws ArgumentNullException.
+            _singleClusterAlarmCountsWithPriority[args.Sender as ISingleClusterDataCount] = Math.Max(args.UnackHighestPriority, 0);
             // we need to choose the min recorded highest unack priority among this cluster and the rest, when there are no unacks, we set it to -1
             _unackHighestPriority = (from row in _singleClusterAlarmCountsWithPriority.AsEnumerable()
                                      where row.Value != 0

@@ -17,8 +17,8 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
         private ISubscription _subscription;
 
         /// <summary>
-        /// Key is RECNO, value is PRIORITY. Re-sending a record overwrites its entry, so duplicate
-        /// updates never inflate the count.
+        /// Key is RECNO, value is PRIORITY, or 0 once the alarm is acknowledged. Re-sending a
+        /// record overwrites its entry, so duplicate updates never inflate the count.
         /// </summary>
         private readonly Dictionary<int, int> _recordIdsWithPriority = new Dictionary<int, int>();
 
@@ -310,7 +310,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     // Rows with a null PRIORITY are skipped and neither add nor change an entry.
                     if (!DBNull.Value.Equals(row["PRIORITY"]))
                     {
-                        _recordIdsWithPriority[row.Field<int>("RECNO")] = row.Field<int>("PRIORITY");
+                        _recordIdsWithPriority[row.Field<int>("RECNO")] = row.Field<bool>("ACKNOWLEDGED") ? 0 : row.Field<int>("PRIORITY");
                     }
                 }
             }

@@ -11,10 +11,6 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         PartialSuccess,
         Failure,
         InvalidFilter,
-        /// <summary>The count was stopped; it reports no records.</summary>
-        Cancelled,
-        /// <summary>The server is not reached; it reports no records.</summary>
-        Disconnected,
         /// <summary>The count did not change.</summary>
         Unknown,
 
@@ -25,6 +21,9 @@ namespace JaldeMex.Alarm.Client.Model.Interfaces
         Normal = Success,
         Sync = Success,
         Failed = Failure,
+        // A count that was stopped, or whose server is not reached, failed: it reports no records.
+        Cancelled = Failure,
+        Disconnected = Failure,
         Stopped = Cancelled,
         ServerUnavailable = Disconnected
     }

@@ -61,7 +61,8 @@ namespace Tests.AlarmClient
         {
             var view = DisplayView("*");
             Assert.True(Node.WaitFor(() => Row(view, "Pump2") != null));
-            Assert.Null(Row(view, "Fan1"));
+            // Fan1 is cleared (another test may have just cleared it).
+            Assert.True(Node.WaitFor(() => Row(view, "Fan1") == null));
 
             // Fan1 comes on, unacknowledged.
             Node.SetState("Fan1", 0x101);
@@ -125,6 +126,40 @@ namespace Tests.AlarmClient
             var command = Node.Model.CreateCommand(Operator);
             Assert.Equal(CommandStatus.Succeeded, Run(command.Enable(filter)));
             Assert.True(Node.WaitFor(() => count == 0));
+        }
+
+        [Fact]
+        public void ACountOfUnacknowledgedAlarmsFollowsAnAcknowledge()
+        {
+            // Pump2 (priority 2) and Fan1 (priority 3) come on, unacknowledged.
+            Node.SetState("Pump2", 0x101);
+            Node.SetState("Fan1", 0x101);
+            try
+            {
+                var counts = new System.Collections.Concurrent.ConcurrentDictionary<FilterType, IDataCountChangedEventArgs>();
+                foreach (var type in new[] { FilterType.Unacknowledged, FilterType.Alarm })
+                {
+                    var filter = Node.Model.CreateFilter(type, "TAG=Pump2 OR TAG=Fan1");
+                    var create = Operator.CreateDataCount(filter);
+                    create.EnqueueAndWait();
+                    create.Prop1.CountChanged.Register(null, args => counts[type] = args);
+                    create.Prop1.Initialize(filter).EnqueueAndWait();
+                }
+                Func<FilterType, int, int, bool> count = (type, records, priority) =>
+                    counts.ContainsKey(type) && counts[type].NewCount == records && counts[type].UnackHighestPriority == priority;
+                Assert.True(Node.WaitFor(() => count(FilterType.Unacknowledged, 2, 2) && count(FilterType.Alarm, 2, 2)));
+
+                var command = Node.Model.CreateCommand(Operator);
+                Assert.Equal(CommandStatus.Succeeded, Run(command.Acknowledge(Node.Model.CreateFilter(FilterType.Alarm, "TAG=Pump2"))));
+                Assert.True(Node.WaitFor(() => count(FilterType.Unacknowledged, 1, 3) && count(FilterType.Alarm, 2, 3)));
+                Assert.Equal(CommandStatus.Succeeded, Run(command.Acknowledge(Node.Model.CreateFilter(FilterType.Alarm, "TAG=Fan1"))));
+                Assert.True(Node.WaitFor(() => count(FilterType.Unacknowledged, 0, -1) && count(FilterType.Alarm, 2, -1)));
+            }
+            finally
+            {
+                Node.SetState("Pump2", 177);
+                Node.SetState("Fan1", 0);
+            }
         }
 
         [Fact]

@@ -100,6 +100,36 @@ namespace Tests.AlarmConnection
             Assert.Equal(AlarmError.Argument_Null, error.AlarmError);
         }
 
+        private class ClusterCount : BaseDataCount, ISingleClusterDataCount
+        {
+            public ClusterCount() : base(Queue) { }
+            public string ClusterName { get { return "C1"; } }
+            public void Report(int count, DataCountState state) { OnCountChanged(count, 0, 1, state); }
+            public override ITask Initialize(IAlarmFilter filter) { return new Task(Queue, t => { }); }
+            public override ITask SetFilter(IAlarmFilter filter) { return null; }
+            public override ITask Refresh() { return null; }
+            public override ITask Release() { return null; }
+            protected override FormatHelper LoggedInternals() { return FormatHelper.Create(""); }
+        }
+
+        [Fact]
+        public void ACountOverClustersMergesACancelledOne()
+        {
+            var clusters = new[] { new ClusterCount(), new ClusterCount() };
+            var count = new MultipleClusterAlarmCount(Queue, clusters);
+            var changes = new System.Collections.Concurrent.BlockingCollection<IDataCountChangedEventArgs>();
+            count.CountChanged.Register(null, changes.Add);
+            count.Initialize(null).EnqueueAndWait();
+            clusters[0].Report(2, DataCountState.Normal);
+            clusters[1].Report(0, DataCountState.Cancelled);
+            IDataCountChangedEventArgs change = null;
+            while (changes.TryTake(out change, 5000) && change.State != DataCountState.PartialSuccess)
+            {
+            }
+            Assert.Equal(DataCountState.PartialSuccess, change?.State);
+            Assert.Equal(2, change.NewCount);
+        }
+
         [Fact]
         public void OverallStatusOfACommand()
         {
