@@ -712,6 +712,8 @@ namespace JaldeMex.Alarm.Client.Model
                     // releases pages far from it. The current page can then be refetched with the
                     // reduced key list.
                     PageIndex = _currentPageIndex;
+                    // The pages held still show the deleted rows; they go, so the page is fetched anew.
+                    _pages.Clear();
 
                     var bindTask = new IterativeTask<IList>(TaskQueue, FetchCompletedPage);
                     yield return bindTask;
