@@ -34,7 +34,7 @@
 //   aack|aenable|adisable rows <view> <row> <count> | category|priority <n> | record <n>   (aack also: tag <tag>)
 //   adeleterows <view> <row> <count> | acomment <view> <row> <text> | aevent <tag> <message>
 //   aarchive | amount <path> | adismount
-//   asession <filter> <part> <part>...    a filter edit session on the filter, built in parts and committed
+//   asession <view> <filter> <part>...   an edit session on the view's filter (its handle), built in parts and committed
 //   anamed <name>                         a named filter made, found and destroyed
 //   acount <display type> <row filter>    a count by handle, read
 //   acredential <user> <password>         the session's credential
@@ -342,16 +342,15 @@ namespace Torleren.Examples.AlarmClient
                     Thread.Sleep(2000);
                     break;
                 case "asession":
-                    short sessionHandle = short.Parse(words[0]);
-                    var created = LegacyAdaptor.Instance.AddFilterSession(sessionHandle, words.Length - 1, ++_code);
+                    var created = LegacyAdaptor.Instance.AddFilterSession(short.Parse(words[0]), words.Length - 2, ++_code);
                     Thread.Sleep(500);
-                    var builder = LegacyAdaptor.Instance.GetFilterSession(sessionHandle).Builder;
-                    builder.SetPartialFilter(words[1]);
-                    foreach (string part in words.Skip(2))
+                    var builder = LegacyAdaptor.Instance.GetFilterSession(created.Value).Builder;
+                    builder.SetPartialFilter(words[2]);
+                    foreach (string part in words.Skip(3))
                         builder.AddPartialFilter(part);
-                    Console.WriteLine("  session {0}: committed {1}", created.Value, LegacyAdaptor.Instance.CommitFilterEditSession(sessionHandle, ++_code));
+                    Console.WriteLine("  session {0}: committed {1}", created.Value, LegacyAdaptor.Instance.CommitFilterEditSession(created.Value, ++_code));
                     Thread.Sleep(1000);
-                    Console.WriteLine("  row filter: {0}", LegacyAdaptor.Instance.HasRowFilter(sessionHandle));
+                    Console.WriteLine("  row filter: {0}", LegacyAdaptor.Instance.HasRowFilter(short.Parse(words[1])));
                     break;
                 case "anamed":
                     Console.WriteLine("  created {0}, exists {1}, found {2}", LegacyAdaptor.Instance.NamedAlarmFilterCreate(words[0]),

@@ -143,7 +143,7 @@ namespace Tests.AlarmClient
             var created = Adaptor.AddFilterSession(view, 2, ++_code);
             Assert.True(Node.WaitFor(() => created.Value > 0 && Adaptor.GetFilterSession(created.Value) != null));
             var builder = Adaptor.GetFilterSession(created.Value).Builder;
-            builder.SetPartialFilter("TAG=Pump1");
+            builder.SetPartialFilter("TAG=Pump1;");
             builder.AddPartialFilter("PRIORITY<3");
             Assert.True(Adaptor.CommitFilterEditSession(created.Value, ++_code));
             Assert.True(Node.WaitFor(() => Adaptor.HasRowFilter(filter)));

@@ -433,13 +433,6 @@ namespace JaldeMex.Alarm.Client.Adaptor
         }
 
         /// <summary>
-        /// Delete a filter
-        /// </summary>
-        /// <param name="handle">AlarmFilter handle</param>
-        /// <returns>
-        /// <c>true</c> if all goes well
-        /// </returns>
-        /// <summary>
         /// Makes a filter of a display type and gives it a handle that views and updates use; -1 when the filter does not parse.
         /// </summary>
         public short CreateFilterHnd(AlarmDisplayType displayType, string filters, string fields, string orderKeys, string clusterNames)
@@ -448,6 +441,13 @@ namespace JaldeMex.Alarm.Client.Adaptor
             return null == filter ? (short)-1 : this.m_alarmFilters.Add(filter);
         }
 
+        /// <summary>
+        /// Delete a filter
+        /// </summary>
+        /// <param name="handle">AlarmFilter handle</param>
+        /// <returns>
+        /// <c>true</c> if all goes well
+        /// </returns>
         [return: MarshalAs(UnmanagedType.U1)]
         public bool DeleteFilterHnd(short handle)
         {
