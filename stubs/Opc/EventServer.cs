@@ -80,14 +80,19 @@ namespace OpcCom.Ae
             return new StatusInfo { ServerState = ServerState.running };
         }
 
-        /// <summary>The database refuses a user whose password does not match.</summary>
+        /// <summary>A user whom the database's users do not hold with this password is refused.</summary>
         public void Logon(string userName, string password)
         {
             try
             {
-                using (var connection = new OdbcConnection(_connectionString + "UID=" + userName + ";PWD=" + password + ";"))
+                using (var connection = new OdbcConnection(_connectionString))
+                using (var command = new OdbcCommand("SELECT COUNT(*) FROM USERS WHERE UPPER(NAME) = UPPER(?) AND PASSWORD = ?", connection))
                 {
+                    command.Parameters.AddWithValue("name", userName);
+                    command.Parameters.AddWithValue("password", password);
                     connection.Open();
+                    if (Convert.ToInt64(command.ExecuteScalar()) == 0)
+                        throw new ResultIDException(ResultID.E_FAIL, "login failed for user '" + userName + "'");
                 }
                 _user = userName;
             }
