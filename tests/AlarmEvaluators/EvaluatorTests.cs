@@ -35,20 +35,19 @@ namespace Tests.AlarmEvaluators
         }
 
         [Fact]
-        public void AnAnalogAlarmCrossesItsLimitsHeldByTheDeadBandAndItsDelay()
+        public void AnAnalogAlarmReportsItsHighestConditionHeldByTheDeadBandAndItsDelay()
         {
-            var changes = Add("Tank", "analog", "var=100 setpoint=101 high=80 highhigh=90 low=20 deviation=30 deadband=2 highhighdelay=300");
+            var changes = Add("Tank", "analog", "var=100 setpoint=101 high=80 highhigh=90 low=20 deviation=30 deadband=2 highhighdelay=500");
             Set(101, 50);
-            Set(100, 85);
-            Assert.Equal(0x11, changes[0].State);            // high and deviation
-            Set(100, 95);
+            Set(100, 95);                                     // from normal: high and deviation high
+            Assert.Equal(12, changes[0].State);               // high outranks deviation high (8)
             Assert.Single(changes);                           // high-high waits for its delay
-            Program.Run("wait 400");
-            Assert.Equal(0x13, changes[1].State);
+            Program.Run("wait 600");                          // its delay, not twice it
+            Assert.Equal(14, changes[1].State);
             Set(100, 79);                                     // inside the dead band: high holds
-            Assert.Equal(0x11, changes[2].State);
+            Assert.Equal(12, changes[2].State);
             Set(100, 15);
-            Assert.Equal(0x14, changes[3].State);             // low and deviation
+            Assert.Equal(11, changes[3].State);               // low outranks deviation low (9)
             Assert.Equal(15f, ((IAlarmEvaluator.AnalogStateChangedArgs)changes[3]).Value);
         }
 

@@ -101,36 +101,37 @@ namespace Torleren.PelnoVik.Alarm.Server
 
     public partial class AnalogAlarmEvaluator
     {
-        // The analog alarm's state bits: one per limit.
-        private const int STATE_HIGH = 0x01;
-        private const int STATE_HIGHHIGH = 0x02;
-        private const int STATE_LOW = 0x04;
-        private const int STATE_LOWLOW = 0x08;
-        private const int STATE_DEVIATION = 0x10;
-        private const int STATE_RATE = 0x20;
-        private const int STATE_LIMITS = 0x3F;
+        // The analog alarm's conditions, reported in the state's low four bits as the second
+        // analog kind reports them (013's AlarmStates); the highest that holds is reported.
+        private const int STATE_MASK = 0x0F;
+        private const int ConditionDeviationHigh = 8;
+        private const int ConditionDeviationLow = 9;
+        private const int ConditionRate = 10;
+        private const int ConditionLow = 11;
+        private const int ConditionHigh = 12;
+        private const int ConditionLowLow = 13;
+        private const int ConditionHighHigh = 14;
 
         private float m_lastValue;
         private float m_lastSetpoint;
         private int m_lastTick;
+        // The conditions (bit 1 << condition) that hold and have waited their delays.
+        private int m_active;
 
         /// <summary>
-        /// Whether one limit holds: it turns on past its threshold and, once on, stays on until
-        /// the value is back past the threshold by the dead band. A threshold of 0 is not set.
+        /// The condition's bit while its limit holds: past the threshold and, once on, until the
+        /// value is back past the threshold by the dead band; else 0.
         /// </summary>
-        private bool Limit(int active, int bit, float threshold, float value, bool above)
+        private int Limit(int condition, float threshold, float value, bool above)
         {
-            if (threshold == 0)
-            {
-                return false;
-            }
-            float release = (active & bit) != 0 ? (above ? -DeadBand : DeadBand) : 0;
-            return above ? value > threshold + release : value < threshold + release;
+            float release = (m_active & (1 << condition)) != 0 ? (above ? -DeadBand : DeadBand) : 0;
+            return (above ? value > threshold + release : value < threshold + release) ? 1 << condition : 0;
         }
 
         /// <summary>
-        /// Evaluates the high-high, high, low, low-low, deviation (from the setpoint) and rate of
-        /// change (units per second) limits; a limit that has a delay turns on only once it has
+        /// Evaluates the deviation (from the setpoint, high or low), rate of change, low, high,
+        /// low-low and high-high limits, as the second analog kind does: a limit of 0 is a limit,
+        /// a deviation or rate of 0 is none. A condition that has a delay is on only once it has
         /// held that long. An input without a good value leaves the alarm as it is.
         /// </summary>
         public override unsafe void Evaluate()
@@ -147,44 +148,42 @@ namespace Torleren.PelnoVik.Alarm.Server
             }
 
             int tick = (int)NativeFunctions.KerRawTime();
-            int active = m_pAlarmRT->iState & STATE_LIMITS;
-            int held = 0;
-            if (Limit(active, STATE_HIGHHIGH, HighHigh, value, true)) held |= STATE_HIGHHIGH;
-            if (Limit(active, STATE_HIGH, High, value, true)) held |= STATE_HIGH;
-            if (Limit(active, STATE_LOW, Low, value, false)) held |= STATE_LOW;
-            if (Limit(active, STATE_LOWLOW, LowLow, value, false)) held |= STATE_LOWLOW;
-            if (Limit(active, STATE_DEVIATION, Deviation, Math.Abs(value - setpoint), true)) held |= STATE_DEVIATION;
-            if (Rate != 0 && m_lastTick != 0 && tick != m_lastTick
-                && Math.Abs(value - m_lastValue) * 1000f / (tick - m_lastTick) > Rate)
-            {
-                held |= STATE_RATE;
-            }
+            int delta = tick - m_lastTick;
+            int held = (Deviation > 0 ? Limit(ConditionDeviationHigh, setpoint + Deviation, value, true) | Limit(ConditionDeviationLow, setpoint - Deviation, value, false) : 0)
+                | (Rate > 0 && delta >= 0 && Rate < Math.Abs((m_lastValue - value) * 1000 * NativeFunctions.AnalogPeriod / delta) ? 1 << ConditionRate : 0)
+                | Limit(ConditionLow, Low, value, false) | Limit(ConditionHigh, High, value, true)
+                | Limit(ConditionLowLow, LowLow, value, false) | Limit(ConditionHighHigh, HighHigh, value, true);
 
-            // Limits that newly hold wait for their delay; the pending ones and the tick they
-            // began at are kept in pCurrentDelay.
-            int rising = held & ~active;
-            if (rising != pCurrentDelay->iDelay)
+            // The conditions that newly hold wait for their delays, counted from the tick kept in
+            // pCurrentDelay, which restarts when one joins those waiting (kept in iDelay).
+            int waiting = held & ~m_active;
+            if ((waiting & ~pCurrentDelay->iDelay) != 0)
             {
-                pCurrentDelay->iDelay = rising;
                 pCurrentDelay->iStart = tick;
             }
-            int newActive = held & active;
-            int[] bits = { STATE_HIGHHIGH, STATE_HIGH, STATE_LOW, STATE_LOWLOW, STATE_DEVIATION, STATE_RATE };
-            SYNC*[] delays = { pHighHighDelay, pHighDelay, pLowDelay, pLowLowDelay, pDeviationDelay, null };
-            for (int i = 0; i < bits.Length; i++)
+            m_active &= held;
+            int condition = 0;
+            SYNC*[] delays = { pDeviationDelay, pDeviationDelay, null, pLowDelay, pHighDelay, pLowLowDelay, pHighHighDelay };
+            for (int c = ConditionDeviationHigh; c <= ConditionHighHigh; c++)
             {
-                if ((rising & bits[i]) != 0 && DelayElapsed(pCurrentDelay->iStart, delays[i] != null ? delays[i]->iDelay : 0))
+                SYNC* delay = delays[c - ConditionDeviationHigh];
+                if ((waiting & (1 << c)) != 0 && DelayElapsed(pCurrentDelay->iStart, delay != null ? delay->iDelay : 0))
                 {
-                    newActive |= bits[i];
+                    m_active |= 1 << c;
+                }
+                if ((m_active & (1 << c)) != 0)
+                {
+                    condition = c;
                 }
             }
+            pCurrentDelay->iDelay = held & ~m_active;
 
             bool valueChanged = value != m_lastValue;
             bool setpointChanged = setpoint != m_lastSetpoint;
             m_lastValue = value;
             m_lastSetpoint = setpoint;
             m_lastTick = tick;
-            SetAlarmState((short)((m_pAlarmRT->iState & ~STATE_LIMITS) | newActive), value, valueChanged, setpoint, setpointChanged, quality);
+            SetAlarmState((short)((m_pAlarmRT->iState & ~STATE_MASK) | condition), value, valueChanged, setpoint, setpointChanged, quality);
         }
     }
 
