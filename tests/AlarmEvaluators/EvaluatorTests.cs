@@ -123,6 +123,7 @@ namespace Tests.AlarmEvaluators
             Set(tag, 17, type: 0);                             // on and out of service: asks the timer
             Set(tag + 1, timer, type: 0);
             Assert.Equal(0x18, changes[0].State);
+            Assert.Equal(6, evaluator.AlarmRuntime->iClass);   // the factory's class of the high-resolution evaluator
             uint on, onMs, off, offMs;
             AlmRuntimeGetTimes(evaluator.AlarmRuntime, &on, &onMs, &off, &offMs);
             Assert.Equal(52250u, on % 86400);
