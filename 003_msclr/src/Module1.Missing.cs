@@ -248,15 +248,16 @@ internal enum ClusterServiceType
 }
 
 /// <summary>
-/// The kinds of alarm record that ALMRUNTIME.wType tells apart. Log is 7: the raw readers treat
-/// wType 7 as the record without an event, as the named readers treat Log. The other values are
-/// the native half's and not known here.
+/// The kinds of alarm record that ALMRUNTIME.wType tells apart, by the alarm's class: the
+/// threshold copiers read the analog record for AlarmPri (1), the second analog kind's for
+/// AlarmPid (4) and the time-stamped analog's for Trend (9). Log is 7: the raw readers treat
+/// wType 7 as the record without an event, as the named readers treat Log.
 /// </summary>
 internal enum AlarmType : ushort
 {
-    AlarmPri,
-    AlarmPid,
-    Trend,
+    AlarmPri = 1,
+    AlarmPid = 4,
+    Trend = 9,
     Log = 7,
 }
 
