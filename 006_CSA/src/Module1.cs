@@ -1773,7 +1773,7 @@ internal partial class Module1
 		short status;
 		if (Module1.TagBrowseSessionMapRootGet((TagBrowseSessionMapRoot*)((byte*)r + 60)).TryGetValue(sessionHandle, out value))
 		{
-			*result = value.RecordCount();
+			*result = value.RecordCount;
 			status = (short)((*result == TagBrowseSession.InvalidRecordCount) ? 256 : 0);
 		}
 		else

@@ -148,6 +148,12 @@ namespace Torleren.Platform.PSI.Client
 
         public int Handle { get; private set; }
 
+        /// <summary>
+        /// The number of records of the open session, counted through the client's cursor at open
+        /// (which is then back on the first record); -1 while no session is open.
+        /// </summary>
+        public int RecordCount { get; private set; } = -1;
+
         public Task<TagBrowseOpenInputData, TagBrowseError> Open(TagBrowseOpenInputData input)
         {
             return new Task<TagBrowseOpenInputData, TagBrowseError>(input, _taskQueue, task =>
@@ -159,8 +165,14 @@ namespace Torleren.Platform.PSI.Client
                 }
                 int session;
                 task.Prop2 = _client.BrowseOpen(task.Prop1, out session);
-                if (task.Prop2 == TagBrowseError.OK)
-                    _session = session;
+                if (task.Prop2 != TagBrowseError.OK)
+                    return;
+                _session = session;
+                int count = 0;
+                for (TagBrowseError error = _client.BrowseFirst(session); error == TagBrowseError.OK; error = _client.BrowseNext(session))
+                    count++;
+                _client.BrowseFirst(session);
+                RecordCount = count;
             });
         }
 
@@ -185,6 +197,7 @@ namespace Torleren.Platform.PSI.Client
                 }
                 task.Prop1 = _client.BrowseClose(_session);
                 _session = NoSession;
+                RecordCount = -1;
             });
         }
 
