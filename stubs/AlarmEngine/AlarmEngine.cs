@@ -1,6 +1,7 @@
 // Stand-in for the alarm engine of the native alarm process (001's host, not here), as 001's
 // evaluators and inputs call it back: it runs the refreshes they ask for and polls the polled
 // inputs, on one task queue, and nothing more.
+using System;
 using System.Collections.Generic;
 using Torleren.PelnoVik.Alarm.Server;
 using Torleren.Platform.Tasks;
@@ -26,11 +27,12 @@ namespace Torleren.PelnoVik.Alarm.Engine
 
         public unsafe bool AddAlarm(ALMRUNTIME* pAlarmRT)
         {
-            return true;
+            throw new NotSupportedException();
         }
 
         public unsafe void DeleteAlarm(ALMRUNTIME* pAlarmRT)
         {
+            throw new NotSupportedException();
         }
 
         public void AddPolledInput(IAlarmInputPolled input)
@@ -56,6 +58,7 @@ namespace Torleren.PelnoVik.Alarm.Engine
 
         public unsafe void RefreshAlarm(ALMRUNTIME* pAlarmRT, int delay)
         {
+            throw new NotSupportedException();
         }
 
         public unsafe void SwapRDB(ALMRUNTIME* pAlarmRT, AlarmDatabase* pNewAlarmRDB)
