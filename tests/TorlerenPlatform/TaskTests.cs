@@ -36,7 +36,7 @@ namespace Tests.TorlerenPlatform
                     order.Add(n);
                     Interlocked.Decrement(ref running);
                 });
-                last.Enqueue();
+                if (n < 49) last.Enqueue();
             }
 
             last.EnqueueAndWait();
