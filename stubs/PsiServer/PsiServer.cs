@@ -24,9 +24,11 @@
 //   ValueTypesDoNotMatch, an array of another size (or a single value to an array) gives
 //   ValueIsOutOfRange, the server down gives IOServerNotAvailable. Written values are kept, read
 //   back and pushed to the tag's subscriptions, as is a value set with SetValue (the field side).
-// - Subscriptions get the current value at once, then each change: a value change of a single
+// - Subscriptions get the current value, then each change: a value change of a single
 //   numeric value within the subscription's absolute DeadBand attribute is not pushed; a quality
-//   change always is. (No cyclic sampling: values are pushed on change only.)
+//   change always is. (No cyclic sampling: values are pushed on change only.) Values are pushed
+//   from the server's own queue, in order; the first once the caller's task that subscribed (on a
+//   task queue of the platform) is over, as a server's answer comes after the request has gone.
 // - SetServerState(false) makes every value bad (comms failure), pushes that to the
 //   subscriptions, refuses writes and browse opens (DATABASE_NOT_OPEN) and raises IOStateChanged
 //   (Offline); SetServerState(true) brings the values back good and raises Online.
@@ -43,6 +45,7 @@ namespace Torleren.Stubs.PsiServer
     using System.Linq;
     using Torleren.Platform.PSI;
     using Torleren.Platform.PSI.Client;
+    using Torleren.Platform.Tasks;
 
     /// <summary>One tag of the data file, with its live value.</summary>
     public class PsiTag
@@ -81,6 +84,9 @@ namespace Torleren.Stubs.PsiServer
 
         private static readonly HashSet<string> _valueElements = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "", "Field", "Value", "Valid" };
 
+        /// <summary>The queue the values are pushed from.</summary>
+        private static readonly TaskQueue _pushes = new TaskQueue("PsiServer", true);
+
         private readonly object _lock = new object();
         private readonly List<PsiTag> _tags = new List<PsiTag>();
         private readonly List<Subscription> _subscriptions = new List<Subscription>();
@@ -95,11 +101,6 @@ namespace Torleren.Stubs.PsiServer
 
         /// <summary>The name the IOStateChanged events carry.</summary>
         public string IOServerName { get; private set; }
-
-        public bool IsOnline
-        {
-            get { lock (_lock) return _online; }
-        }
 
         public event IOStateChangedHandler IOStateChanged;
 
@@ -286,7 +287,6 @@ namespace Torleren.Stubs.PsiServer
 
         public OperationStatus Write(TagElementReference tagRef, TagValue value)
         {
-            List<Action> pushes;
             lock (_lock)
             {
                 var tag = FindTag(tagRef);
@@ -314,9 +314,8 @@ namespace Torleren.Stubs.PsiServer
                         return OperationStatus.ValueIsOutOfRange;
                     newValue = value.Value;
                 }
-                pushes = Change(tag, newValue, tag.Quality);
+                Change(tag, newValue, tag.Quality);
             }
-            pushes.ForEach(p => p());
             return OperationStatus.Success;
         }
 
@@ -326,35 +325,24 @@ namespace Torleren.Stubs.PsiServer
         /// </summary>
         public bool SetValue(string fullTagName, string valueText)
         {
-            List<Action> pushes;
             lock (_lock)
             {
                 var tag = FindTag(TagReference.TryCreateFromFullName(fullTagName));
                 if (tag == null)
                     return false;
-                pushes = Change(tag, ParseValue(tag.Type, tag.ArraySize, valueText), Quality.GoodGeneral);
+                Change(tag, ParseValue(tag.Type, tag.ArraySize, valueText), Quality.GoodGeneral);
             }
-            pushes.ForEach(p => p());
             return true;
         }
 
-        /// <summary>The current value of a tag (for the host and tests); null when not there.</summary>
-        public IPSIValue GetValue(string fullTagName)
-        {
-            lock (_lock)
-            {
-                var tag = FindTag(TagReference.TryCreateFromFullName(fullTagName));
-                return tag == null ? null : tag.Value;
-            }
-        }
-
-        /// <summary>Under the lock: stores the value, returns the pushes to make outside it.</summary>
-        private List<Action> Change(PsiTag tag, IPSIValue value, Quality quality)
+        /// <summary>Under the lock: stores the value and offers it to the tag's subscriptions.</summary>
+        private void Change(PsiTag tag, IPSIValue value, Quality quality)
         {
             tag.Value = value;
             tag.Quality = quality;
             tag.Timestamp = Timestamp.Now;
-            return _subscriptions.Where(s => s.Tag == tag).Select(s => s.Offer(CurrentValue(tag, s.Index))).Where(p => p != null).ToList();
+            foreach (var s in _subscriptions.Where(s => s.Tag == tag))
+                s.Offer(CurrentValue(tag, s.Index));
         }
 
         public IDictionary<PropertyId, TagProperty> GetProperties(TagReference tagRef)
@@ -366,11 +354,8 @@ namespace Torleren.Stubs.PsiServer
                     return null;
                 var properties = new Dictionary<PropertyId, TagProperty>();
                 // The native type is told by the type of the value the property holds (its default).
-                properties[PropertyId.NativeDataType] = new TagProperty(PropertyId.NativeDataType, MakeValue(tag.Type, new[] { tag.Type == TypeCode.String ? (object)string.Empty : Convert.ChangeType(0, tag.Type, CultureInfo.InvariantCulture) }, false));
-                properties[PropertyId.ArraySize] = new TagProperty(PropertyId.ArraySize, new PSIValue<int>(tag.ArraySize));
-                properties[PropertyId.EngineeringUnits] = new TagProperty(PropertyId.EngineeringUnits, new PSIValue<string>(tag.Units));
-                properties[PropertyId.Comment] = new TagProperty(PropertyId.Comment, new PSIValue<string>(tag.Comment));
-                properties[PropertyId.Equipment] = new TagProperty(PropertyId.Equipment, new PSIValue<string>(tag.Equipment));
+                properties[PropertyId.NativeDataType] = new TagProperty(MakeValue(tag.Type, new[] { tag.Type == TypeCode.String ? (object)string.Empty : Convert.ChangeType(0, tag.Type, CultureInfo.InvariantCulture) }, false));
+                properties[PropertyId.ArraySize] = new TagProperty(new PSIValue<int>(tag.ArraySize));
                 return properties;
             }
         }
@@ -388,15 +373,15 @@ namespace Torleren.Stubs.PsiServer
             public TagValue LastSent;
             public bool Sent;
 
-            /// <summary>Under the server's lock: the push to make for the value, or null.</summary>
-            public Action Offer(TagValue value)
+            /// <summary>Under the server's lock: pushes the value unless the dead band holds it back.</summary>
+            public void Offer(TagValue value)
             {
                 if (Sent && value.Quality == LastSent.Quality && DeadBand > 0 && WithinDeadBand(value))
-                    return null;
+                    return;
                 Sent = true;
                 LastSent = value;
                 var callback = Callback;
-                return () => callback(value);
+                _pushes.Enqueue(new Task(t => callback(value)));
             }
 
             private bool WithinDeadBand(TagValue value)
@@ -415,41 +400,30 @@ namespace Torleren.Stubs.PsiServer
 
         public object Subscribe(TagElementReference tagRef, IList<PSIAttribute> attributes, Action<TagValue> valueChanged)
         {
-            Action first;
-            Subscription subscription;
             lock (_lock)
             {
                 var tag = FindTag(tagRef);
-                subscription = new Subscription { Tag = tag, Index = tagRef.Index, Callback = valueChanged };
+                var subscription = new Subscription { Tag = tag, Index = tagRef.Index, Callback = valueChanged };
                 var deadBand = attributes == null ? null : attributes.FirstOrDefault(a => a.Id == AttributeId.DeadBand);
                 if (deadBand != null && deadBand.Value != null)
                     subscription.DeadBand = deadBand.Value.GetAsDouble();
-                if (tag == null)
-                {
-                    // A tag that is not there: one bad value, nothing more.
-                    var bad = new TagValue(null, Quality.BadTagNotFound, Timestamp.Now);
-                    first = () => valueChanged(bad);
-                }
-                else
-                {
+                if (tag != null)
                     _subscriptions.Add(subscription);
-                    first = subscription.Offer(CurrentValue(tag, tagRef.Index));
-                }
+                // The server answers with the current value once the caller's task that subscribed
+                // is over (a tag that is not there: one bad value, nothing more).
+                (BaseTaskQueue.Current ?? _pushes).Enqueue(new Task(t =>
+                {
+                    lock (_lock)
+                        subscription.Offer(tag == null ? new TagValue(null, Quality.BadTagNotFound, Timestamp.Now) : CurrentValue(tag, tagRef.Index));
+                }));
+                return subscription;
             }
-            if (first != null)
-                first();
-            return subscription;
         }
 
         public void Unsubscribe(object subscriptionHandle)
         {
             lock (_lock)
                 _subscriptions.Remove(subscriptionHandle as Subscription);
-        }
-
-        public int SubscriptionCount
-        {
-            get { lock (_lock) return _subscriptions.Count; }
         }
 
         #endregion
@@ -459,15 +433,14 @@ namespace Torleren.Stubs.PsiServer
         /// <summary>Takes the I/O server down (false) or up (true), as the runtime would report it.</summary>
         public void SetServerState(bool online)
         {
-            List<Action> pushes;
             lock (_lock)
             {
                 if (_online == online)
                     return;
                 _online = online;
-                pushes = _subscriptions.Where(s => s.Tag != null).Select(s => s.Offer(CurrentValue(s.Tag, s.Index))).Where(p => p != null).ToList();
+                foreach (var s in _subscriptions.Where(s => s.Tag != null))
+                    s.Offer(CurrentValue(s.Tag, s.Index));
             }
-            pushes.ForEach(p => p());
             var handler = IOStateChanged;
             if (handler != null)
                 handler(IOServerName, online ? IOServerStateChange.Online : IOServerStateChange.Offline);
@@ -571,11 +544,6 @@ namespace Torleren.Stubs.PsiServer
         {
             lock (_lock)
                 return _sessions.Remove(session) ? TagBrowseError.OK : TagBrowseError.PARAMETER;
-        }
-
-        public int OpenBrowseSessions
-        {
-            get { lock (_lock) return _sessions.Count; }
         }
 
         public TagBrowseError BrowseGetField(int session, TagBrowseFieldId field, out IPSIValue value)

@@ -224,7 +224,7 @@ namespace Tests.OpcDaServer
         }
 
         [Fact]
-        public void AChangeInTheIoServerReachesTheDataCallback()
+        public void TheFirstValueAndAChangeInTheIoServerReachTheDataCallback()
         {
             using (var host = new Host())
             {
@@ -232,6 +232,7 @@ namespace Tests.OpcDaServer
                 var updates = new List<OpcItemState>();
                 group.ItemUpdateCallback += (g, states, t, type) => { lock (updates) updates.AddRange(states); };
                 Host.AddItems(group, "Utility.Pump1");
+                Assert.True(WaitFor(() => { lock (updates) return updates.Any(s => s.ClientHandle == 1 && Equals(s.Value.Value, 1450)); }));
                 Assert.True(host.Io.SetValue("Utility.Pump1", "1600"));
                 Assert.True(WaitFor(() => { lock (updates) return updates.Any(s => s.ClientHandle == 1 && Equals(s.Value.Value, 1600)); }));
             }

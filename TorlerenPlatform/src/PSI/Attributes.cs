@@ -19,22 +19,16 @@ namespace Torleren.Platform.PSI
     /// </summary>
     public enum SamplerType : byte
     {
-        Exception = 0,
-        Cyclic = 1,
         ExceptionOrCyclic = 2
     }
 
     public enum PSIPriority : byte
     {
-        Low = 0,
-        BelowNormal = 1,
-        Normal = 2,
-        AboveNormal = 3,
-        High = 4
+        BelowNormal = 1
     }
 
     /// <summary>
-    /// One subscription setting; a mandatory one the I/O server must honour or refuse.
+    /// One subscription setting (the flag, whether it is mandatory, is not kept).
     /// </summary>
     public class PSIAttribute
     {
@@ -42,19 +36,11 @@ namespace Torleren.Platform.PSI
         {
             Id = id;
             Value = value;
-            Mandatory = mandatory;
         }
 
         public AttributeId Id { get; private set; }
 
         public IPSIValue Value { get; private set; }
-
-        public bool Mandatory { get; private set; }
-
-        public override string ToString()
-        {
-            return string.Format("{0}={1}", Id, Value);
-        }
     }
 
     /// <summary>
@@ -63,21 +49,15 @@ namespace Torleren.Platform.PSI
     public enum PropertyId
     {
         NativeDataType,
-        ArraySize,
-        EngineeringUnits,
-        Comment,
-        Equipment
+        ArraySize
     }
 
     public class TagProperty
     {
-        public TagProperty(PropertyId id, IPSIValue value)
+        public TagProperty(IPSIValue value)
         {
-            Id = id;
             Value = value;
         }
-
-        public PropertyId Id { get; private set; }
 
         public IPSIValue Value { get; private set; }
     }

@@ -26,15 +26,11 @@ namespace Torleren.Platform.PSI
         private const ushort StatusUncertain = 0x40;
 
         public static readonly Quality GoodGeneral = new Quality(0xC0);
-        public static readonly Quality BadGeneral = new Quality(0x00);
         public static readonly Quality BadConfigurationError = new Quality(0x04);
-        public static readonly Quality BadNotConnected = new Quality(0x08);
-        public static readonly Quality BadDeviceFailure = new Quality(0x0C);
         public static readonly Quality BadCommsFailure = new Quality(0x18, QualityExtendedSubstatus.CommsFailure);
         public static readonly Quality BadOutOfService = new Quality(0x1C);
         public static readonly Quality BadWaitingForInitialData = new Quality(0x20);
         public static readonly Quality BadTagNotFound = new Quality(0x04, QualityExtendedSubstatus.TagNotFound);
-        public static readonly Quality BadTagNameNotValid = new Quality(0x04, QualityExtendedSubstatus.TagNameNotValid);
 
         private readonly ulong _value;
 
