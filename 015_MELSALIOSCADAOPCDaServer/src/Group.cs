@@ -371,9 +371,9 @@ namespace MELSALIO.SCADA.OPC.DaServer
             {
                 if (requestedUpdateRate != null)
                 {
-                    // The requested rate is accepted without revision, and items with an
-                    // individual update rate keep it.
-                    _updateRate = (uint)requestedUpdateRate;
+                    // A rate of 0 is revised to the server's minimum, as in AddGroup; items
+                    // with an individual update rate keep theirs.
+                    _updateRate = requestedUpdateRate == 0 ? _groupStateManager.MinimumUpdateInterval : (uint)requestedUpdateRate;
                     _updaterTimer.Period = (int)_updateRate;
                     // set updateRate on all items not already overridden
                     foreach (var item in _items.Values.Where(item => !_updateRateOverriddenItems.Contains(item)))
@@ -1082,10 +1082,7 @@ namespace MELSALIO.SCADA.OPC.DaServer
                 yield break;
             }
 
-            // maxAgeValue is in milliseconds but is subtracted from a FILETIME count (100 ns
-            // ticks), so the cut-off is maxAgeValue ten-thousandths of the intended span earlier;
-            // for example, 1000 here moves back only 0.1 ms.
-            var pastTime = DateTime.Now.ToFileTimeUtc() - maxAgeValue;
+            var pastTime = DateTime.Now.ToFileTimeUtc() - maxAgeValue * 10000L;
             
             var opcState = item.State;
             // A cached value is accepted only once initial data has arrived and it is either young

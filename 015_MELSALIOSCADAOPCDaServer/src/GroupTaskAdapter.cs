@@ -151,6 +151,10 @@ namespace MELSALIO.SCADA.OPC.DaServer
 					try
 					{
 						_group.SetState(requestedUpdateRate, out localRevisedUpdateRate, isActive, timeBias, locale, percentDeadband, clientGroupHandle, out localRefreshRequired);
+						if (requestedUpdateRate != null && localRevisedUpdateRate != requestedUpdateRate)
+						{
+							error = OpcError.OPC_S_UNSUPPORTEDRATE;
+						}
 					}
 					catch (OpcDaServerException ex)
 					{

@@ -96,6 +96,9 @@ namespace MELSALIO.SCADA.OPC.DaServer
         }
 
         public string Name { get; private set; }
+
+        public uint MinimumUpdateInterval { get { return _serverConfiguration.MinimumUpdateInterval; } }
+
         public IGroupInternal AddGroup(string groupName, bool isActive, uint requestedUpdateRate, uint clientGroupHandle, int? timeBias, float? percentDeadband, int locale, uint serverGroupHandle, out uint revisedUpdateRate)
         {
             // Validate the Name and serverGroupHandle
@@ -296,6 +299,8 @@ namespace MELSALIO.SCADA.OPC.DaServer
             var name = ValidateAndSetGroupName(newName);
             ValidateserverGroupHandle(serverGroupHandle);
 
+            // The clone's items are registered as it is made, so its group is known to the diagnostics first.
+            _serverDiagnostics.AddGroup(_serverHandle, serverGroupHandle, name, (ulong)DateTime.Now.ToFileTimeUtc(), false);
             var newGroup = groupCloner.Clone(name, serverGroupHandle);
             AddGroup(newGroup);
 

@@ -76,6 +76,13 @@ namespace Tests.OpcDaServer
             return states.Select(s => s.Value.Value).ToArray();
         }
 
+        public OpcServerDiagnostics Diagnostics()
+        {
+            var task = Factory.ServerDiagnostics.GetServerEntries();
+            task.EnqueueAndWait();
+            return Assert.Single(task.Prop1);
+        }
+
         public IBrowse Browse(ScadaBrowseHierarchy hierarchy)
         {
             var browse = BrowseFactory.CreateOpcDaBrowseFactory(Io, Tasks, new HostConfiguration(hierarchy)).CreateOpcDaBrowse(1);
@@ -150,6 +157,8 @@ namespace Tests.OpcDaServer
                 Assert.Equal(OpcError.OPC_E_DUPLICATENAME, host.Server.AddGroup("B", true, 100, 11, null, null, 0, 9, out revised, out duplicate));
 
                 bool refresh;
+                Assert.Equal(OpcError.OPC_S_UNSUPPORTEDRATE, group.SetState(0, out revised, null, null, null, null, null, out refresh));
+                Assert.Equal(100u, revised);
                 Assert.Equal(OpcError.S_OK, group.SetState(500, out revised, false, null, null, null, null, out refresh));
                 uint rate, clientHandle, serverHandle; bool active; string name; int bias, locale; float deadband;
                 group.GetState(out rate, out active, out name, out bias, out deadband, out locale, out clientHandle, out serverHandle);
@@ -224,6 +233,27 @@ namespace Tests.OpcDaServer
         }
 
         [Fact]
+        public void AReadWithAMaximumAgeTakesAYoungEnoughValueFromTheCache()
+        {
+            using (var host = new Host())
+            {
+                var group = host.AddGroup("G");
+                var first = new ManualResetEventSlim();
+                group.ItemUpdateCallback += (g, states, t, type) => first.Set();
+                var h = Host.AddItems(group, "Plant.Level");
+                Assert.True(first.Wait(5000));
+                foreach (var maxAge in new uint[] { 60000, 0 })
+                {
+                    OpcItemState[] states; OpcError[] errors;
+                    Assert.Equal(OpcError.S_OK, group.SyncReadMaxAge(new[] { maxAge }, h, out states, out errors));
+                    Assert.Equal(12.5, states[0].Value.Value);
+                }
+                // Only the read with a maximum age of 0 went to the device.
+                Assert.Equal(1ul, host.Diagnostics().ReadCount);
+            }
+        }
+
+        [Fact]
         public void TheFirstValueAndAChangeInTheIoServerReachTheDataCallback()
         {
             using (var host = new Host())
@@ -293,12 +323,13 @@ namespace Tests.OpcDaServer
                 Host.Read(group, MaxAge.ReadFromDevice, h);
                 OpcError[] errors;
                 group.SyncWrite(new[] { h[0] }, new[] { new OpcItemVQT { Value = "1" } }, out errors);
+                IGroup clone;
+                group.CloneGroup("C", 9, out clone);
 
-                var task = host.Factory.ServerDiagnostics.GetServerEntries();
-                task.EnqueueAndWait();
-                var d = Assert.Single(task.Prop1);
+                var d = host.Diagnostics();
                 Assert.Equal(1u, d.ServerHandle);
-                Assert.Equal(new object[] { 1, 1, 2u, 2ul, 1ul }, new object[] { d.GroupCount, d.ActiveGroupCount, d.ItemCount, d.ReadCount, d.WriteCount });
+                // The clone (inactive) counts with its two items.
+                Assert.Equal(new object[] { 2, 1, 4u, 2ul, 1ul }, new object[] { d.GroupCount, d.ActiveGroupCount, d.ItemCount, d.ReadCount, d.WriteCount });
             }
         }
 
