@@ -629,11 +629,6 @@ namespace MELSALIO.SCADA.OPC.DaServer
                                                      _percentDeadband, itemDefinition.Active);
 
             yield return createItemTask;
-            if (createItemTask.Exception != null)
-            {
-                parentTask.Prop1 = new AddItemResult { Error = ItemFactory.CreateItemError(createItemTask.Exception), Index = index };
-                yield break;
-            }
 
             // The group may have been disposed while the item was being created; in that case the
             // new item is disposed and no result is set.

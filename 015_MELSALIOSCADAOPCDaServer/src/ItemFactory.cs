@@ -36,13 +36,6 @@ namespace MELSALIO.SCADA.OPC.DaServer
             return new IterativeTask<IItem>(taskQueue, x => IterativeCreateItem(x, taskQueue, itemId, clientHandle, serverGroupHandle, variantType, itemType, locale, updateRate, percentDeadband, active));
         }
 
-        /// <summary>The OPC error of a CreateItem task that failed with the exception.</summary>
-        internal static OpcError CreateItemError(Exception e)
-        {
-            var status = e as OperationStatusException;
-            return e is OpcDaServerException ? ((OpcDaServerException)e).Error : status == null ? OpcError.E_FAIL : status.Status == OperationStatus.TagNotFound ? OpcError.OPC_E_UNKNOWNITEMID : OpcError.OPC_E_INVALIDITEMID;
-        }
-
         private IEnumerator<ITask> IterativeCreateItem(IterativeTask<IItem> parentTask, ITaskQueue taskQueue, string itemId, uint clientHandle, uint serverGroupHandle, VarEnum variantType, TypeCode itemType, int locale, uint updateRate, float percentDeadband, bool active)
         {
             var itemIndex = -1;
@@ -58,8 +51,6 @@ namespace MELSALIO.SCADA.OPC.DaServer
             // reference.
             var createTagReferenceTask = _client.CreateTagReferenceFromTagName(itemIdNoIndex);
             yield return createTagReferenceTask;
-            if (createTagReferenceTask.Exception != null)
-                throw createTagReferenceTask.Exception;
             var tagReference = createTagReferenceTask.Prop1; 
 
             // Each item gets its own tag proxy and subscription factory.

@@ -450,11 +450,6 @@ namespace MELSALIO.SCADA.OPC.DaServer
                 // Create Item
                 var getNewItemTask = _itemFactory.CreateItem(parentTask.TaskQueue, itemIdentifier, 0, 0, System.Runtime.InteropServices.VarEnum.VT_VARIANT, TypeCode.Object, _currentLocale, 0, 0, false);
                 yield return getNewItemTask;
-                if (getNewItemTask.Exception != null)
-                {
-                    parentTask.Prop1 = new ReadItemResult { Error = ItemFactory.CreateItemError(getNewItemTask.Exception), Index = index };
-                    yield break;
-                }
                 var newItem = getNewItemTask.Prop1;
 
                 // Read Item
@@ -484,11 +479,6 @@ namespace MELSALIO.SCADA.OPC.DaServer
                 // Create Item
                 var getNewItemTask = _itemFactory.CreateItem(parentTask.TaskQueue, itemIdentifier, 0, 0, System.Runtime.InteropServices.VarEnum.VT_VARIANT, TypeCode.Object, _currentLocale, 0, 0, false);
                 yield return getNewItemTask;
-                if (getNewItemTask.Exception != null)
-                {
-                    parentTask.Prop1 = new ServerWriteItemResult { Error = ItemFactory.CreateItemError(getNewItemTask.Exception), Index = index };
-                    yield break;
-                }
                 var newItem = getNewItemTask.Prop1;
 
                 // Write Item

@@ -17,9 +17,10 @@
 //               (missing elements are the type's default). DIGITAL takes 0/1/true/false.
 //
 // Behaviour:
-// - Names compare without regard to case. A name without a cluster resolves when exactly one
-//   cluster has the tag. Elements: "" / Field / Value / Valid name the tag's value; others are not
-//   found.
+// - Names compare without regard to case. A name without a cluster names a tag when exactly one
+//   cluster has it. Elements: "" / Field / Value / Valid name the tag's value; others are not
+//   found. A valid name resolves even when it names no tag: its reads and subscriptions then
+//   answer bad quality, tag not found (the quality that 015 and 006 turn into their errors).
 // - Write: a missing tag gives TagNotFound, a value of another type than the tag's gives
 //   ValueTypesDoNotMatch, an array of another size (or a single value to an array) gives
 //   ValueIsOutOfRange, the server down gives IOServerNotAvailable. Written values are kept, read
@@ -251,15 +252,15 @@ namespace Torleren.Stubs.PsiServer
 
         public OperationStatus ResolveTagName(string fullTagName, out TagReference tagReference)
         {
-            tagReference = null;
             var parsed = TagReference.TryCreateFromFullName(fullTagName);
+            tagReference = parsed;
             if (parsed == null)
                 return OperationStatus.TagNameNotValid;
             lock (_lock)
             {
                 var tag = FindTag(parsed);
                 if (tag == null)
-                    return OperationStatus.TagNotFound;
+                    return OperationStatus.Success;
                 if (parsed.Index >= tag.ArraySize || (parsed.Index >= 0 && tag.ArraySize == 1))
                     return OperationStatus.ValueIsOutOfRange;
                 var element = parsed as TagElementReference;

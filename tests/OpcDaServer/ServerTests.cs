@@ -189,7 +189,12 @@ namespace Tests.OpcDaServer
                 uint[] handles;
                 OpcError[] errors;
                 Assert.Equal(OpcError.S_FALSE, Host.AddItems(group, new[] { "Plant.Level", "Plant.Temps[2]", "Plant.NoSuchTag", "Bad-Name" }, out handles, out errors));
-                Assert.Equal(new[] { OpcError.S_OK, OpcError.S_OK, OpcError.OPC_E_UNKNOWNITEMID, OpcError.OPC_E_INVALIDITEMID }, errors);
+                Assert.Equal(new[] { OpcError.S_OK, OpcError.S_OK, OpcError.S_OK, OpcError.OPC_E_INVALIDITEMID }, errors);
+                // A tag the I/O server does not have answers through its quality.
+                OpcItemState[] states;
+                group.SyncRead(MaxAge.ReadFromDevice, new[] { handles[2] }, out states, out errors);
+                Assert.Equal(OpcError.OPC_E_UNKNOWNITEMID, errors[0]);
+                Assert.Equal(OpcError.S_OK, group.RemoveItems(new[] { handles[2] }, out errors));
 
                 Assert.Equal(OpcError.S_OK, group.SetActiveState(new[] { handles[0] }, false, out errors));
                 Assert.Equal(OpcError.S_OK, group.RemoveItems(new[] { handles[1] }, out errors));

@@ -78,7 +78,7 @@ namespace Tests.TorlerenPlatform
             IEnumerator<ITask> Steps()
             {
                 yield return failing;
-                throw failing.Exception;
+                throw new InvalidOperationException("resumed after a failed task");
             }
 
             var iterative = new IterativeTask(queue, t => Steps());

@@ -6,7 +6,8 @@ namespace Torleren.Platform.Tasks
     /// <summary>
     /// Runs an iterator on its queue: each task the iterator yields is enqueued (unless it already
     /// was), and the iterator resumes on this task's queue once that task has completed. The
-    /// iterative task completes when the iterator ends or throws.
+    /// iterative task completes when the iterator ends or throws, or with the exception of a
+    /// yielded task that failed.
     /// </summary>
     public class IterativeTask : BaseTask
     {
@@ -43,12 +44,14 @@ namespace Torleren.Platform.Tasks
 
         private void Step(ITask finished)
         {
+            if (finished != null)
+                Exception = finished.Exception;
             while (true)
             {
                 bool more;
                 try
                 {
-                    more = !IsCanceled && _steps.MoveNext();
+                    more = Exception == null && !IsCanceled && _steps.MoveNext();
                 }
                 catch (Exception e)
                 {
