@@ -9,7 +9,7 @@
 //   clientname NAME                 IOPCCommon::SetClientName / GetClientName
 //   locale                          IOPCCommon::GetLocaleID, QueryAvailableLocaleIDs
 //   errorstring CODE                IOPCServer::GetErrorString (CODE in hex, e.g. C0040007)
-//   addgroup NAME|- RATE [DEADBAND] IOPCServer::AddGroup (- for an empty name; active; its data callback is printed)
+//   addgroup NAME|- RATE [DEADBAND] IOPCServer::AddGroup (- for an empty name, then called by the name the server gives; active; its data callback is printed)
 //   additems GROUP ID...            IOPCItemMgt::AddItems (native type, active)
 //   read GROUP device|cache|MS      IOPCSyncIO::Read of all the group's items (MS: IOPCSyncIO2::ReadMaxAge)
 //   keepalive GROUP MS              IOPCGroupStateMgt2::SetKeepAlive (the keep-alive callbacks are printed)
@@ -93,8 +93,10 @@ namespace Torleren.Examples.OpcDaServer
             Print("I/O server stand-in: {0} tags from {1}", _io.Tags.Count, args[0]);
             _io.IOStateChanged += (name, change) => Print("  [I/O state] {0}: {1}", name, change);
 
-            // The host's part: the factories over the client, then one server per connection.
-            _taskManager = new TaskManager();
+            // The host's part: the factories over the client, then one server per connection. Its
+            // queues have threads of their own, as the host's do: a pooled queue asks the thread pool
+            // for a worker up to the last call, and Mono's exit waits out a worker started then.
+            _taskManager = new BlockingTaskManager();
             _serverFactory = ServerFactory.CreateOpcDaServerFactory(_io, _taskManager, DateTime.UtcNow.ToFileTimeUtc(), 1, 0, 7, "Torleren OPC DA example", new HostConfiguration(ScadaBrowseHierarchy.Flat));
             _server = _serverFactory.CreateOpcDaServer(ServerHandle);
             Print("server {0}", _server.Name);
@@ -200,8 +202,12 @@ namespace Torleren.Examples.OpcDaServer
                     }
                     break;
                 case "rename":
-                    Print("  {0}: now \"{1}\"", Err(_groups[w[1]].Group.SetName(w[2])), _groups[w[1]].Group.Name);
-                    _groups[w[2]] = _groups[w[1]];
+                    {
+                        var e = _groups[w[1]].Group.SetName(w[2]);
+                        Print("  {0}: now \"{1}\"", Err(e), _groups[w[1]].Group.Name);
+                        if (e == OpcError.S_OK)
+                            _groups[w[2]] = _groups[w[1]];
+                    }
                     break;
                 case "clone":
                     {
@@ -209,7 +215,7 @@ namespace Torleren.Examples.OpcDaServer
                         uint handle = _nextGroupHandle++;
                         Print("  {0}: \"{1}\" server handle {2}", Err(_groups[w[1]].Group.CloneGroup(w[2], handle, out cloned)), cloned == null ? "-" : cloned.Name, handle);
                         if (cloned != null)
-                            _groups[w[2]] = new GroupEntry { Group = cloned, ServerHandle = handle };
+                            Watch(_groups[cloned.Name] = new GroupEntry { Group = cloned, ServerHandle = handle });
                     }
                     break;
                 case "removeitems":
@@ -281,18 +287,22 @@ namespace Torleren.Examples.OpcDaServer
             Print("  {0}: group \"{1}\" server handle {2}, revised rate {3}", Err(e), group == null ? "-" : group.Name, group == null ? 0 : group.ServerGroupHandle, revised);
             if (group == null)
                 return;
-            var entry = new GroupEntry { Group = group, ServerHandle = group.ServerGroupHandle };
-            _groups[name] = entry;
-            group.ItemUpdateCallback += (clientGroup, states, transaction, type) =>
+            Watch(_groups[group.Name] = new GroupEntry { Group = group, ServerHandle = group.ServerGroupHandle });
+        }
+
+        /// <summary>Prints the group's data and write-complete callbacks.</summary>
+        private static void Watch(GroupEntry entry)
+        {
+            entry.Group.ItemUpdateCallback += (clientGroup, states, transaction, type) =>
             {
                 lock (_print)
                 {
-                    Console.WriteLine("  [data callback {0}] group {1}, transaction {2}, {3} item(s)", type, clientGroup, transaction, states.Length);
+                    Console.WriteLine("  [data callback {0}] group {1} \"{4}\", transaction {2}, {3} item(s)", type, clientGroup, transaction, states.Length, entry.Group.Name);
                     foreach (var s in states)
                         Console.WriteLine("    client handle {0}: {1} quality 0x{2:X2} at {3} {4}", s.ClientHandle, Show(s.Value.Value), s.Value.Quality, Time(s.Value.TimeStamp), Err(s.Error));
                 }
             };
-            group.ItemWriteCompletedCallback += (clientGroup, results, transaction) =>
+            entry.Group.ItemWriteCompletedCallback += (clientGroup, results, transaction) =>
             {
                 lock (_print)
                 {
