@@ -228,8 +228,12 @@ namespace RalriFenServer
                     Node node = Object(r.ReadInt32());
                     var values = Enumerable.Range(0, r.ReadInt32()).Select(p => new KeyValuePair<string, object>(ReadStr(r), ReadVariant(r))).ToList();
                     foreach (var value in values)
+                    {
                         if (node.Properties.TryGetValue(value.Key, out Property property) && property.ReadOnly)
                             throw NotSettable(node, value.Key);
+                        if (property != null)
+                            Converted(node, value.Key, property, value.Value);
+                    }
                     foreach (var value in values)
                     {
                         if (!node.Properties.ContainsKey(value.Key))
@@ -291,6 +295,8 @@ namespace RalriFenServer
                 {
                     Node area = Area(r.ReadInt32());
                     Node parent = Area(r.ReadInt32());
+                    if (parent == area || tree.IsBelow(parent, area.Id, tree.Areas))
+                        throw new Fault("System.InvalidOperationException", "The area " + area.FullName + " cannot be copied below itself.");
                     Node copy = Copy(area, parent.Id, ReadStr(r));
                     return Body(w => Area(w, copy));
                 }
@@ -422,8 +428,7 @@ namespace RalriFenServer
                     Node child = Object(id);
                     if (child.ParentId != node.Id)
                         throw new Fault("InvalidObjectException", "Object " + child.Id + " is not a record of " + node.FullName + ".", child.Id);
-                    tree.Nodes.Remove(child.Id);
-                    ObjectEvent(0xCA, child);
+                    Remove(child);
                     return true;
             }
         }
@@ -497,21 +502,39 @@ namespace RalriFenServer
             Property property = PropertyOf(node, name);
             name = node.Properties.Keys.First(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase));
             object previous = property.Value;
-            if (previous != null && value != null && value.GetType() != previous.GetType())
-            {
-                try
-                {
-                    value = Convert.ChangeType(value, previous.GetType(), CultureInfo.InvariantCulture);
-                }
-                catch (Exception e) when (e is InvalidCastException || e is FormatException || e is OverflowException)
-                {
-                    throw new Fault("System.ArgumentException", "The property " + name + " of " + node.FullName + " takes a " + previous.GetType().Name + " value.");
-                }
-            }
+            value = Converted(node, name, property, value);
             property.Value = value;
             foreach (Session s in sessions.Where(s => s.Sink != null && s.Properties.Contains(node.Id + "." + name)))
                 s.Sink.Event(s.LinkId, Body(w => { w.Write(0x12C); w.Write(1); w.Write(node.Id); Str(w, name); Variant(w, previous); Variant(w, value); }));
             ObjectEvent(0xC9, node);
+        }
+
+        /// <summary>The value in the type the property keeps, or an exception reply if it does not convert.</summary>
+        private static object Converted(Node node, string name, Property property, object value)
+        {
+            object previous = property.Value;
+            if (previous == null || value == null || value.GetType() == previous.GetType())
+                return value;
+            try
+            {
+                return Convert.ChangeType(value, previous.GetType(), CultureInfo.InvariantCulture);
+            }
+            catch (Exception e) when (e is InvalidCastException || e is FormatException || e is OverflowException)
+            {
+                throw new Fault("System.ArgumentException", "The property " + name + " of " + node.FullName + " takes a " + previous.GetType().Name + " value.");
+            }
+        }
+
+        /// <summary>Removes an object and the objects below it, telling advised clients of each.</summary>
+        private void Remove(Node node)
+        {
+            var gone = tree.Nodes.Values.Where(n => tree.IsBelow(n, node.Id, tree.Nodes)).ToList();
+            gone.Add(node);
+            foreach (Node n in gone)
+            {
+                tree.Nodes.Remove(n.Id);
+                ObjectEvent(0xCA, n);
+            }
         }
 
         /// <summary>A live property's current value, pushed to a client that has just advised it.</summary>

@@ -15,8 +15,10 @@
 //                                                properties, and AGGREGATE.METHOD runs a method of its class)
 //   method CLASS METHOD set PROPERTY TYPE VALUE   (sets the property and returns its new value)
 //   method CLASS METHOD record CLASS              (adds a child of that class holding the arguments as Arg0.., returns its id)
-//   method CLASS METHOD delete                    (deletes the child whose id is the first argument, returns true)
-//   method CLASS METHOD state STATE               (puts the server in that state, Shutdown too, and returns its name)
+//   method CLASS METHOD delete                    (deletes the child whose id is the first argument, and the objects
+//                                                  below it, returns true)
+//   method CLASS METHOD state STATE               (puts the server in that state, Shutdown too, and returns its name;
+//                                                  an unknown state is refused as the file is read)
 //   method CLASS METHOD sql SOURCES STATEMENT     (runs the SQL statement, to the line's end, against the database and
 //                                                  returns the number of rows it changed; one that changes none is
 //                                                  refused. Its ? placeholders are bound in order from SOURCES, a
@@ -144,7 +146,7 @@ namespace RalriFenServer
                             method.Value = Parse(f[5], Rest(line, tokens, 6, 0));
                         }
                         else if (method.Kind == "record" || method.Kind == "state")
-                            method.Target = f[4];
+                            method.Target = method.Kind == "state" ? StateNames[StateNumber(f[4])] : f[4];
                         else if (method.Kind == "sql")
                         {
                             method.Sources = f[4] == "-" ? new string[0] : f[4].Split(',');

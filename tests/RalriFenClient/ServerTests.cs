@@ -20,6 +20,7 @@ namespace Tests.RalriFenClient
             "object Plant.Pump1 CAlarmPoint\nproperty Plant.Pump1 State string Active\nproperty Plant.Pump1 Setpoint double 42.5\n" +
             "property Plant.Pump1 Severity int 500 readonly\nobject Plant.Area2 CGroup\nobject Plant.Area2.Fan1 CAlarmPoint\n" +
             "object Journal CJournal\nmethod CAlarmPoint Accept set State string Accepted\nmethod CJournal LoadRecord record CJournalRecord\n" +
+            "method CJournal DeleteRecord delete\n" +
             "area North\narea North.Pumps\nobject Node CServer\nmethod CServer ToMain state Main\nmethod CServer ToStandby state Standby\n" +
             "method CServer Stop state Shutdown\n";
 
@@ -220,6 +221,35 @@ namespace Tests.RalriFenClient
                 Assert.Throws<InvalidOperationException>(() => north.Delete(false));
                 north.Delete(true);
                 Assert.Empty(connection.GetAreas(string.Empty));
+            }
+        }
+
+        [Fact]
+        public void TheServerRefusesWithoutChangingAnythingOrEnding()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                DBObject pump = connection.GetObject("Plant.Pump1");
+                Assert.Throws<ArgumentException>(() => pump.SetProperties(new[] { "State", "Setpoint" }, new object[] { "Changed", "high" }));
+                Assert.Equal("Active", pump.GetProperty("State"));
+
+                DBObject journal = connection.GetObject("Journal");
+                int record = (int)journal.InvokeMethod("LoadRecord", "Action");
+                connection.CreateObject("CJournalComment", (ObjectId)record, "Comment1");
+                Assert.Equal(true, journal.InvokeMethod("DeleteRecord", record));
+                Assert.Empty(journal.GetDescendants(string.Empty, "*"));
+
+                AreaOfInterest north = connection.GetArea("North");
+                Assert.Throws<InvalidOperationException>(() => north.CopyTo(connection.GetArea("North.Pumps"), "Copy"));
+                Assert.Equal(new[] { "North", "North.Pumps" }, connection.GetAreas(string.Empty).Select(a => a.FullName));
+            }
+
+            File.WriteAllText(_data[1], Data + "method CServer Fly state Flying\n");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalriFenServer.exe");
+            using (Process refused = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{_data[1]}\" --port 0") { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                Assert.Contains("Unknown state: Flying", refused.StandardError.ReadToEnd());
+                Assert.True(refused.WaitForExit(10000));
             }
         }
     }
