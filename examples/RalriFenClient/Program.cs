@@ -11,6 +11,10 @@
 //           area-rename AREA NAME            area-move AREA PARENT      area-delete AREA
 //           state                            poll
 //           monitor HOST:PORT HOST:PORT SECONDS   (ServerSystemMonitor over two nodes)
+//   object edits:  instance TEMPLATE PARENT NAME   delete OBJECT force|keep   rename OBJECT NAME
+//           move OBJECT PARENT   copy OBJECT PARENT NAME   convert OBJECT CLASS (prints the conversions first)
+//           convert-instance INSTANCE TEMPLATE force|keep   aggregate OBJECT AGGREGATE CLASS|- (-: disable)
+// A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,6 +22,7 @@ using System.IO;
 using System.Threading;
 using NLog;
 using RalriFen.Client;
+using RalriFen.Client.Advanced;
 using RalriFen.Client.Simple;
 using RalriFen.Logging;
 
@@ -28,6 +33,7 @@ internal static class Program
         LogHelper.InitializeLogging(Path.Combine(Path.GetTempPath(), "RalriFenClientExample"), 1024 * 1024, 2, 2,
             new Dictionary<string, LogLevel> { { "*", LogLevel.Info } });
         var node = new ServerNode(ConnectionType.Standard, args[0], int.Parse(args[1], CultureInfo.InvariantCulture));
+        bool failed = false;
         using (var connection = new Connection("Example"))
         {
             try
@@ -36,7 +42,21 @@ internal static class Program
                 connection.LogOn(args[2], args[3]);
                 Console.WriteLine("logged on as {0} (user object {1})", connection.UserName, connection.UserObjectId);
                 for (int a = 4; a < args.Length;)
-                    a = Run(connection, args, a);
+                {
+                    int next = a + 1;
+                    while (next < args.Length && !IsCall(args[next]))
+                        next++;
+                    try
+                    {
+                        a = Run(connection, args, a);
+                    }
+                    catch (Exception e) when (e is RalriFenException || e is ArgumentException || e is InvalidOperationException)
+                    {
+                        Console.WriteLine("{0} failed: {1}: {2}", args[a], e.GetType().FullName, e.Message);
+                        failed = true;
+                        a = next;
+                    }
+                }
                 connection.LogOff();
                 Console.WriteLine("logged off");
             }
@@ -51,7 +71,7 @@ internal static class Program
                 return 1;
             }
         }
-        return 0;
+        return failed ? 1 : 0;
     }
 
     private static DBObject Get(Connection connection, string name)
@@ -180,6 +200,59 @@ internal static class Program
             case "monitor":
                 Monitor(args[a + 1], args[a + 2], args[a + 3]);
                 return a + 4;
+            case "instance":
+            {
+                DBObject instance = Get(connection, args[a + 2]).CreateInstance(Get(connection, args[a + 1]), args[a + 3]);
+                Print(instance);
+                Console.WriteLine("  template {0}, descendants {1}", instance.TemplateObject.FullName, instance.GetDescendants(string.Empty, "*").Count);
+                return a + 4;
+            }
+            case "delete":
+                Get(connection, args[a + 1]).Delete(args[a + 2] == "force");
+                Console.WriteLine("{0} deleted", args[a + 1]);
+                return a + 3;
+            case "rename":
+            case "move":
+            {
+                DBObject o = Get(connection, args[a + 1]);
+                if (call == "rename")
+                    o.Rename(args[a + 2]);
+                else
+                    o.MoveTo(Get(connection, args[a + 2]));
+                Print(o);
+                return a + 3;
+            }
+            case "copy":
+            {
+                DBObject copy = Get(connection, args[a + 1]).CopyTo(Get(connection, args[a + 2]), args[a + 3]);
+                Print(copy);
+                foreach (DBObject o in copy.GetDescendants(string.Empty, "*"))
+                    Print(o);
+                return a + 4;
+            }
+            case "convert":
+            {
+                DBObject o = Get(connection, args[a + 1]);
+                Console.WriteLine("{0} converts to: {1}", args[a + 1], string.Join(", ", Array.ConvertAll(connection.Server.GetAvailableConversions(o.Id), c => c.Name)));
+                o.Convert(args[a + 2]);
+                Console.WriteLine("{0} is a {1}", o.FullName, connection.Server.LookupObject(o.Id).ClassName);
+                return a + 3;
+            }
+            case "convert-instance":
+            {
+                DBObject instance = Get(connection, args[a + 1]);
+                connection.ConvertInstance(instance.Id, Get(connection, args[a + 2]).Id, args[a + 3] == "force");
+                Console.WriteLine("{0}: template {1}", instance.FullName, instance.TemplateObject.FullName);
+                foreach (DBObject o in instance.GetDescendants(string.Empty, "*"))
+                    Print(o);
+                return a + 4;
+            }
+            case "aggregate":
+            {
+                AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
+                Console.WriteLine("{0}.{1}: {2}; its classes: {3}", args[a + 1], aggregate.Name, aggregate.Index == -1 ? "disabled" : aggregate.Classes[aggregate.Index], string.Join(", ", aggregate.Classes));
+                return a + 4;
+            }
             default:
                 throw new ArgumentException("unknown call " + call);
         }
@@ -207,7 +280,8 @@ internal static class Program
     }
 
     private static bool IsCall(string word) =>
-        Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor" }, word) >= 0;
+        Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor",
+            "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

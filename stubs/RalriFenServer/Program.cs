@@ -3,7 +3,8 @@
 // the object tree of the data file named on its command line (see Tree.cs): log on and off (and a
 // guest's reads, if the data allows them), find and list objects, get and set properties, invoke
 // methods (of objects and their aggregates; some run SQL statements on the database the data file
-// names, through ODBC), the server state and poll, and object, property and state updates and the
+// names, through ODBC), the server state and poll, object edits (instances of templates, delete,
+// rename, move, copy, conversions, aggregates), and object, property and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -22,7 +23,7 @@ using System.Threading;
 
 namespace RalriFenServer
 {
-    internal sealed class Program
+    internal sealed partial class Program
     {
         private const uint S_OK = 0, S_FALSE = 1;
 
@@ -35,7 +36,7 @@ namespace RalriFenServer
         /// <summary>The requests that change nothing: a guest may make them if the data file allows guests.</summary>
         private static readonly HashSet<int> GuestRequests = new HashSet<int>
         {
-            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A
+            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135
         };
 
         private Program(Tree tree)
@@ -216,13 +217,33 @@ namespace RalriFenServer
                     string className = ReadStr(r);
                     int parentId = r.ReadInt32();
                     string name = ReadStr(r);
-                    Node parent = Object(parentId == -1 ? 0 : parentId);
-                    if (tree.Find(parent.Id == 0 ? name : parent.FullName + "." + name) != null)
-                        throw new Fault("System.ArgumentException", "An object named " + name + " is already in " + parent.FullName + ".");
+                    Node parent = Parent(parentId);
+                    Free(parent, name);
                     Node node = tree.Add(parent.Id, className, name);
                     ObjectEvent(0xC8, node);
                     return Body(w => Details(w, node));
                 }
+                case 0x12F: // GetTemplateObject
+                    return TemplateOf(r);
+                case 0x131: // CreateInstance
+                    return CreateInstance(r);
+                case 0x132: // DeleteObject
+                    return Delete(r);
+                case 0x133: // RenameObject
+                    return Rename(r);
+                case 0x134: // MoveObject and CopyObject: one code, told apart by the flag after the parent
+                    return MoveOrCopy(r);
+                case 0x135: // GetAvailableConversions
+                {
+                    var classes = Conversions(Object(r.ReadInt32()));
+                    return Body(w => { w.Write(classes.Count); classes.ForEach(c => { Str(w, c); Str(w, c); Str(w, ""); w.Write(0); }); });
+                }
+                case 0x136: // ConvertObject
+                    return ConvertObject(r);
+                case 0x137: // ConvertInstance
+                    return ConvertInstance(r);
+                case 0x195: // SetAggregate
+                    return SetAggregate(r);
                 case 0x192: // SetProperties
                 {
                     Node node = Object(r.ReadInt32());
@@ -267,7 +288,7 @@ namespace RalriFenServer
                 case 0x25C: // RenameArea
                 {
                     Node area = Area(r.ReadInt32());
-                    tree.Rename(area, ReadStr(r));
+                    tree.Rename(area, ReadStr(r), tree.Areas);
                     return Body(w => Area(w, area));
                 }
                 case 0x25D: // DeleteArea
@@ -288,7 +309,7 @@ namespace RalriFenServer
                     if (parent == area || tree.IsBelow(parent, area.Id, tree.Areas))
                         throw new Fault("System.InvalidOperationException", "The area " + area.FullName + " cannot move below itself.");
                     area.ParentId = parent.Id;
-                    tree.Rename(area, area.Name);
+                    tree.Rename(area, area.Name, tree.Areas);
                     return Body(w => Area(w, area));
                 }
                 case 0x25F: // CopyArea
@@ -616,28 +637,21 @@ namespace RalriFenServer
                 details(w, node);
         }
 
-        private static void Details(BinaryWriter w, Node node)
+        private void Details(BinaryWriter w, Node node)
         {
             w.Write(node.Id);
             Str(w, node.ClassName);
             w.Write(node.ParentId);
             Str(w, node.Name);
             Str(w, node.FullName);
-            w.Write(-1);                                        // template
-            w.Write(node.ClassName == "CGroup" ? 2 : 0);        // flags: IsGroup
+            w.Write(node.TemplateId);                           // template
+            w.Write((node.ClassName == "CGroup" ? 2 : 0) | (node.TemplateId != -1 ? 4 : 0));   // flags: IsGroup, IsInstance
             w.Write(-1);                                        // access rights: all
             w.Write(1);                                         // configuration version
             w.Write(-1);                                        // instance
-            w.Write(node.Aggregates.Count);                     // aggregates: name, index of its class, flags, classes, alarm conditions
-            foreach (var aggregate in node.Aggregates)
-            {
-                Str(w, aggregate.Key);
-                w.Write(0);
-                w.Write(0);
-                w.Write(1);
-                Str(w, aggregate.Value);
-                w.Write(0);
-            }
+            w.Write(node.Aggregates.Count);
+            foreach (string aggregate in node.Aggregates.Keys)
+                AggregateDetails(w, node, aggregate);
             w.Write(node.Properties.Count);                     // configuration checksum
             w.Write(0);                                         // alarm conditions
         }

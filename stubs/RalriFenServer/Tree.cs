@@ -29,6 +29,8 @@
 //                                                  SystemsXml= path in it is taken from the data file's folder)
 //   state STATE [SINCE]                           (the server's state, Main by default, since the time given: ISO 8601, UTC)
 //   area FULL.NAME                                (an area of interest; the parent is named as for objects)
+//   base CLASS BASECLASS                          (the class derives from the base class; an object converts to the
+//                                                  classes that share its class's base)
 // A name holding spaces is written in double quotes ("Operators Group.Operator").
 using System;
 using System.Collections.Generic;
@@ -59,8 +61,12 @@ namespace RalriFenServer
         public string Name;
         public string FullName;
         public readonly Dictionary<string, Property> Properties = new Dictionary<string, Property>(StringComparer.OrdinalIgnoreCase);
-        /// <summary>The aggregates by name, each with its class.</summary>
+        /// <summary>The aggregates by name, each with its class (empty when disabled).</summary>
         public readonly Dictionary<string, string> Aggregates = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>Of an instance: the template it was made from.</summary>
+        public int TemplateId = -1;
+        /// <summary>Of an instance: the properties that keep their own values when it takes another template's.</summary>
+        public readonly List<string> Overrides = new List<string>();
     }
 
     internal sealed class Method
@@ -78,6 +84,8 @@ namespace RalriFenServer
         public readonly Dictionary<int, Node> Nodes = new Dictionary<int, Node>();
         public readonly Dictionary<int, Node> Areas = new Dictionary<int, Node>();
         public readonly Dictionary<string, Method> Methods = new Dictionary<string, Method>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The base class of each class that has one.</summary>
+        public readonly Dictionary<string, string> Bases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The properties each object of a class starts with, by class.</summary>
         public readonly Dictionary<string, Dictionary<string, Property>> ClassProperties = new Dictionary<string, Dictionary<string, Property>>(StringComparer.OrdinalIgnoreCase);
         public bool Guest;
@@ -164,6 +172,9 @@ namespace RalriFenServer
                         Database = Regex.Replace(Rest(line, tokens, 1, 0), "(?<=(^|;)\\s*SystemsXml\\s*=\\s*)[^;]*", m =>
                             Path.IsPathRooted(m.Value.Trim()) ? m.Value : Path.Combine(folder, m.Value.Trim()), RegexOptions.IgnoreCase);
                         break;
+                    case "base":
+                        Bases[f[1]] = f[2];
+                        break;
                     case "state":
                         State = StateNumber(f[1]);
                         if (f.Length > 2)
@@ -192,28 +203,41 @@ namespace RalriFenServer
                 Name = name,
                 FullName = parentId == 0 ? name : parent.FullName + "." + name
             };
-            if (ClassProperties.TryGetValue(className, out var defaults))
-                foreach (var property in defaults)
-                    node.Properties[property.Key] = property.Value.Copy();
+            TakeDefaults(node);
             Nodes[node.Id] = node;
             return node;
+        }
+
+        /// <summary>Gives the object the properties of its class that it lacks.</summary>
+        public void TakeDefaults(Node node)
+        {
+            if (ClassProperties.TryGetValue(node.ClassName, out var defaults))
+                foreach (var property in defaults.Where(p => !node.Properties.ContainsKey(p.Key)))
+                    node.Properties[property.Key] = property.Value.Copy();
         }
 
         public Node AddArea(int parentId, string name)
         {
             var area = new Node { Id = nextAreaId++, ParentId = parentId, Name = name };
             Areas[area.Id] = area;
-            Rename(area, name);
+            Rename(area, name, Areas);
             return area;
         }
 
-        /// <summary>Names an area and renames the areas below it to match.</summary>
-        public void Rename(Node area, string name)
+        /// <summary>Names an object or area and renames those below it to match.</summary>
+        public void Rename(Node node, string name, Dictionary<int, Node> nodes)
         {
-            area.Name = name;
-            area.FullName = area.ParentId == 0 ? name : Areas[area.ParentId].FullName + "." + name;
-            foreach (Node child in Areas.Values.Where(a => a.ParentId == area.Id).ToList())
-                Rename(child, child.Name);
+            node.Name = name;
+            node.FullName = node.ParentId == 0 ? name : nodes[node.ParentId].FullName + "." + name;
+            foreach (Node child in nodes.Values.Where(a => a.ParentId == node.Id).ToList())
+                Rename(child, child.Name, nodes);
+        }
+
+        /// <summary>The classes the file names: of objects, properties, methods and bases.</summary>
+        public List<string> Classes()
+        {
+            return Nodes.Values.Select(n => n.ClassName).Concat(ClassProperties.Keys).Concat(Methods.Keys.Select(m => m.Substring(0, m.IndexOf('.'))))
+                .Concat(Bases.Keys).Concat(Bases.Values).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         public Node FindArea(string fullName)

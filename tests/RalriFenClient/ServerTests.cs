@@ -22,7 +22,8 @@ namespace Tests.RalriFenClient
             "object Journal CJournal\nmethod CAlarmPoint Accept set State string Accepted\nmethod CJournal LoadRecord record CJournalRecord\n" +
             "method CJournal DeleteRecord delete\n" +
             "area North\narea North.Pumps\nobject Node CServer\nmethod CServer ToMain state Main\nmethod CServer ToStandby state Standby\n" +
-            "method CServer Stop state Shutdown\n";
+            "method CServer Stop state Shutdown\nobject Templates CGroup\nobject Templates.Pump CAlarmPoint\nobject Templates.Pump.Motor CMotor\n" +
+            "object Templates.Fan CAlarmPoint\nobject Templates.Fan.Blades CMotor\nbase CAlarmPoint CPoint\nbase CAnalogPoint CPoint\n";
 
         private readonly string[] _data = { Path.GetTempFileName(), Path.GetTempFileName() };
         private readonly Process[] _servers = new Process[2];
@@ -250,6 +251,49 @@ namespace Tests.RalriFenClient
             {
                 Assert.Contains("Unknown state: Flying", refused.StandardError.ReadToEnd());
                 Assert.True(refused.WaitForExit(10000));
+            }
+        }
+
+        [Fact]
+        public void EditsObjectsAndTellsTheClientsThatAdvisedThem()
+        {
+            using (Connection connection = LoggedOn())
+            using (Connection watcher = LoggedOn())
+            {
+                var updates = new System.Collections.Concurrent.BlockingCollection<string>();
+                watcher.ObjectUpdated += (s, e) => updates.Add(e.UpdateType + " " + e.ObjectName);
+                watcher.RegisterForObjectUpdates("CAlarmPoint", "CAnalogPoint");
+                DBObject plant = connection.GetObject("Plant");
+
+                DBObject pump = plant.CreateInstance(connection.GetObject("Templates.Pump"), "Pump3");
+                Assert.Equal("Templates.Pump", pump.TemplateObject.FullName);
+                Assert.Equal(new[] { "Plant.Pump3.Motor" }, pump.GetDescendants(string.Empty, "*").Select(o => o.FullName));
+                connection.ConvertInstance(pump.Id, connection.GetObject("Templates.Fan").Id, false);
+                Assert.Equal(new[] { "Plant.Pump3.Blades" }, pump.GetDescendants(string.Empty, "*").Select(o => o.FullName));
+
+                DBObject copy = pump.CopyTo(connection.GetObject("Plant.Area2"), "Pump4");
+                Assert.Throws<ArgumentException>(() => pump.CopyTo(plant, "Pump1"));
+                Assert.Throws<InvalidOperationException>(() => plant.CopyTo(pump, "Plant"));
+                copy.Rename("Pump5");
+                copy.MoveTo(plant);
+                Assert.Equal("Plant.Pump5.Blades", connection.GetObject(copy.Id).GetChildren(string.Empty, "*").Single().FullName);
+
+                Assert.Throws<InvalidOperationException>(() => pump.Delete(false));
+                pump.Delete(true);
+                Assert.Null(connection.GetObject("Plant.Pump3.Blades"));
+
+                Assert.Equal(new[] { "CAnalogPoint" }, connection.Server.GetAvailableConversions(copy.Id).Select(c => c.Name));
+                copy.Convert("CAnalogPoint");
+                Assert.Equal("CAnalogPoint", connection.Server.LookupObject(copy.Id).ClassName);
+                Assert.Equal(-1, connection.Server.SetAggregate(copy.Id, "Historic", string.Empty).Index);
+
+                var expected = new[] { "Created Plant.Pump3", "Modified Plant.Pump3", "Created Plant.Area2.Pump4", "Renamed Plant.Area2.Pump5",
+                    "Renamed Plant.Pump5", "Deleted Plant.Pump3", "Modified Plant.Pump5", "Modified Plant.Pump5" };
+                foreach (string update in expected)
+                {
+                    Assert.True(updates.TryTake(out string arrived, TimeSpan.FromSeconds(10)));
+                    Assert.Equal(update, arrived);
+                }
             }
         }
     }
