@@ -14,6 +14,8 @@
 //   object edits:  instance TEMPLATE PARENT NAME   delete OBJECT force|keep   rename OBJECT NAME
 //           move OBJECT PARENT   copy OBJECT PARENT NAME   convert OBJECT CLASS (prints the conversions first)
 //           convert-instance INSTANCE TEMPLATE force|keep   aggregate OBJECT AGGREGATE CLASS|- (-: disable)
+//   users:  password USEROBJECT OLD NEW   pin USEROBJECT OLD NEW   logon USER PASSWORD (logs off, then on again)
+//           validate PASSWORD   validate-user USER PASSWORD   profile   inactivity (the inactivity log-off)
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -50,7 +52,7 @@ internal static class Program
                     {
                         a = Run(connection, args, a);
                     }
-                    catch (Exception e) when (e is RalriFenException || e is ArgumentException || e is InvalidOperationException)
+                    catch (Exception e) when (e is RalriFenException || e is ArgumentException || e is InvalidOperationException || e is UnauthorizedAccessException)
                     {
                         Console.WriteLine("{0} failed: {1}: {2}", args[a], e.GetType().FullName, e.Message);
                         failed = true;
@@ -247,6 +249,36 @@ internal static class Program
                     Print(o);
                 return a + 4;
             }
+            case "password":
+                connection.ChangeUserPassword(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3]);
+                Console.WriteLine("{0}: password changed", args[a + 1]);
+                return a + 4;
+            case "pin":
+                connection.ChangeUserVoicemailPin(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3]);
+                Console.WriteLine("{0}: voicemail PIN changed", args[a + 1]);
+                return a + 4;
+            case "logon":
+                connection.LogOff();
+                connection.LogOn(args[a + 1], args[a + 2]);
+                Console.WriteLine("logged on as {0} (user object {1})", connection.UserName, connection.UserObjectId);
+                return a + 3;
+            case "validate":
+                Console.WriteLine("password of {0} valid: {1}", connection.UserName, connection.Server.ValidatePassword(args[a + 1]));
+                return a + 2;
+            case "validate-user":
+                Console.WriteLine("password of {0} valid: {1}", args[a + 1], connection.Server.ValidateUser(args[a + 1], args[a + 2]));
+                return a + 3;
+            case "profile":
+            {
+                UserProfileDetails profile = connection.Server.GetUserProfile();
+                Console.WriteLine("profile of {0}: locale {1}, home page '{2}', inactivity timeout {3}, times in UTC {4}",
+                    connection.UserName, profile.Locale, profile.Homepage, profile.InactivityTimeout, profile.DisplayTimesInUtc);
+                return a + 1;
+            }
+            case "inactivity":
+                connection.Server.InactivityLogOff();
+                Console.WriteLine("inactivity log-off: logged on {0}", connection.IsLoggedOn);
+                return a + 1;
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -281,7 +313,8 @@ internal static class Program
 
     private static bool IsCall(string word) =>
         Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor",
-            "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate" }, word) >= 0;
+            "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
+            "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

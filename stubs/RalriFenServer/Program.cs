@@ -4,7 +4,8 @@
 // guest's reads, if the data allows them), find and list objects, get and set properties, invoke
 // methods (of objects and their aggregates; some run SQL statements on the database the data file
 // names, through ODBC), the server state and poll, object edits (instances of templates, delete,
-// rename, move, copy, conversions, aggregates), and object, property and state updates and the
+// rename, move, copy, conversions, aggregates), users (passwords and voicemail PINs checked and
+// changed, the profile from the user's object), and object, property and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -16,7 +17,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -182,6 +182,7 @@ namespace RalriFenServer
                 case 0x1F4: // LogOn
                     return LogOn(session, r);
                 case 0x1F5: // LogOff
+                case 0x1F6: // InactivityLogOff
                     session.User = null;
                     return Body(w => { });
             }
@@ -242,6 +243,22 @@ namespace RalriFenServer
                     return ConvertObject(r);
                 case 0x137: // ConvertInstance
                     return ConvertInstance(r);
+                case 0x1F7: // ValidatePassword
+                {
+                    bool valid = Valid(session.User, ReadStr(r));
+                    return Body(w => w.Write(valid));
+                }
+                case 0x1FB: // ValidateUser
+                {
+                    bool valid = Valid(ReadStr(r), ReadStr(r));
+                    return Body(w => w.Write(valid));
+                }
+                case 0x1F8: // ChangePassword
+                    return ChangeSecret(r, tree.Users, "password");
+                case 0x1F9: // ChangeVoicemailPin
+                    return ChangeSecret(r, tree.Pins, "PIN");
+                case 0x1A2: // GetUserProfile
+                    return Profile(session);
                 case 0x195: // SetAggregate
                     return SetAggregate(r);
                 case 0x192: // SetProperties
@@ -393,22 +410,68 @@ namespace RalriFenServer
         {
             string user = ReadStr(r);
             string password = ReadStr(r);
-            if (!tree.Users.TryGetValue(user, out string known) || Transform(known) != password)
+            if (!Valid(user, password))
                 throw new Fault("RalriFen.Client.Advanced.InvalidPasswordException", "The user name or password is wrong.");
             session.User = user;
-            Node userObject = tree.Nodes.Values.FirstOrDefault(n => string.Equals(n.ClassName, "CUser", StringComparison.OrdinalIgnoreCase)
-                && string.Equals(n.Name, user, StringComparison.OrdinalIgnoreCase));
+            Node userObject = UserObject(user);
             return Body(w => w.Write(userObject == null ? -1 : userObject.Id));
         }
 
-        /// <summary>The form the client sends a password in: base64 of the MD5 of 64 zero bytes and the password's UTF-16.</summary>
-        private static string Transform(string password)
+        /// <summary>Whether the password, in the form the client sends it, is the user's.</summary>
+        private bool Valid(string user, string password)
         {
-            if (password.Length == 0)
-                return password;
-            byte[] data = new byte[64].Concat(Encoding.Unicode.GetBytes(password)).ToArray();
-            using (var md5 = MD5.Create())
-                return Convert.ToBase64String(md5.ComputeHash(data));
+            return user != null && tree.Users.TryGetValue(user, out string known) && known == password;
+        }
+
+        /// <summary>The CUser object of the user's name, if any.</summary>
+        private Node UserObject(string user)
+        {
+            return tree.Nodes.Values.FirstOrDefault(n => Same(n.ClassName, "CUser") && Same(n.Name, user));
+        }
+
+        /// <summary>
+        /// ChangePassword and ChangeVoicemailPin: the user of the user object, whose old password or
+        /// PIN (in the kept form) must match, takes the new one.
+        /// </summary>
+        private byte[] ChangeSecret(BinaryReader r, Dictionary<string, string> secrets, string what)
+        {
+            Node node = Object(r.ReadInt32());
+            string oldSecret = ReadStr(r);
+            string newSecret = ReadStr(r);
+            string user = tree.Users.Keys.FirstOrDefault(u => Same(node.ClassName, "CUser") && Same(node.Name, u))
+                ?? throw new Fault("InvalidObjectException", "The object " + node.FullName + " is not a user.", node.Id);
+            if ((secrets.TryGetValue(user, out string known) ? known : string.Empty) != oldSecret)
+                throw new Fault("RalriFen.Client.Advanced.InvalidPasswordException", "The old " + what + " of " + user + " is wrong.");
+            secrets[user] = newSecret;
+            return Body(w => { });
+        }
+
+        /// <summary>
+        /// GetUserProfile: from the properties of the user's object named as the profile's fields
+        /// (Locale, Calendar, DisplayTimesInUtc, DefaultDateFormat, Homepage, InactivityTimeout in
+        /// minutes, MustConfirmMethods, MinimumAlarmBannerRows, AlarmBannerFilterTimeout in minutes,
+        /// Favorites); those it lacks are zero, false or empty.
+        /// </summary>
+        private byte[] Profile(Session session)
+        {
+            Node user = UserObject(session.User);
+            T Field<T>(string name, T none) => user != null && user.Properties.TryGetValue(name, out Property p) && p.Value != null
+                ? (T)Converted(user, name, new Property { Value = none }, p.Value) : none;
+            return Body(w =>
+            {
+                w.Write(Field("Locale", 0));
+                w.Write((byte)Field("Calendar", 0));
+                w.Write(Field("DisplayTimesInUtc", false));
+                Str(w, Field("DefaultDateFormat", string.Empty));
+                Str(w, Field("Homepage", string.Empty));
+                w.Write(Field("InactivityTimeout", 0));
+                w.Write(Field("MustConfirmMethods", false));
+                w.Write(Field("MinimumAlarmBannerRows", 0));
+                w.Write(Field("AlarmBannerFilterTimeout", 0));
+                Str(w, Field("Favorites", string.Empty));
+                w.Write(0);                                     // dock states
+                w.Write(0);                                     // features
+            });
         }
 
         private object Invoke(Session session, Node node, string name, object[] arguments)

@@ -1,5 +1,6 @@
 // The object tree the stand-in server works on, loaded from a data file. Lines:
-//   user NAME PASSWORD                          (its user object, if any, is the CUser object of that name)
+//   user NAME PASSWORD [PIN]                    (its user object, if any, is the CUser object of that name; PIN: its
+//                                                voicemail PIN, none by default)
 //   guest                                       (a client that has not logged on may find objects and areas and
 //                                                read and advise properties, as the server's guest; without it, nothing)
 //   object FULL.NAME CLASS [ID]                 (the parent is the object named by the part before the last dot;
@@ -37,6 +38,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace RalriFenServer
@@ -80,7 +83,9 @@ namespace RalriFenServer
 
     internal sealed class Tree
     {
+        /// <summary>The users' passwords and voicemail PINs, in the form the client sends them.</summary>
         public readonly Dictionary<string, string> Users = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public readonly Dictionary<string, string> Pins = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<int, Node> Nodes = new Dictionary<int, Node>();
         public readonly Dictionary<int, Node> Areas = new Dictionary<int, Node>();
         public readonly Dictionary<string, Method> Methods = new Dictionary<string, Method>(StringComparer.OrdinalIgnoreCase);
@@ -119,7 +124,8 @@ namespace RalriFenServer
                 switch (f[0])
                 {
                     case "user":
-                        Users[f[1]] = f[2];
+                        Users[f[1]] = Transform(f[2]);
+                        Pins[f[1]] = Transform(f.Length > 3 ? f[3] : string.Empty);
                         break;
                     case "guest":
                         Guest = true;
@@ -262,6 +268,16 @@ namespace RalriFenServer
         {
             int state = Array.FindIndex(StateNames, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
             return state >= 0 ? state : throw new InvalidDataException("Unknown state: " + name);
+        }
+
+        /// <summary>The form the client sends a password in: base64 of the MD5 of 64 zero bytes and the password's UTF-16.</summary>
+        public static string Transform(string password)
+        {
+            if (password.Length == 0)
+                return password;
+            byte[] data = new byte[64].Concat(Encoding.Unicode.GetBytes(password)).ToArray();
+            using (var md5 = MD5.Create())
+                return Convert.ToBase64String(md5.ComputeHash(data));
         }
 
         /// <summary>The value and flags of a property or class line, from its TYPE field on.</summary>

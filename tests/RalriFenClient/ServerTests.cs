@@ -23,7 +23,8 @@ namespace Tests.RalriFenClient
             "method CJournal DeleteRecord delete\n" +
             "area North\narea North.Pumps\nobject Node CServer\nmethod CServer ToMain state Main\nmethod CServer ToStandby state Standby\n" +
             "method CServer Stop state Shutdown\nobject Templates CGroup\nobject Templates.Pump CAlarmPoint\nobject Templates.Pump.Motor CMotor\n" +
-            "object Templates.Fan CAlarmPoint\nobject Templates.Fan.Blades CMotor\nbase CAlarmPoint CPoint\nbase CAnalogPoint CPoint\n";
+            "object Templates.Fan CAlarmPoint\nobject Templates.Fan.Blades CMotor\nbase CAlarmPoint CPoint\nbase CAnalogPoint CPoint\n" +
+            "property Users.Operator Locale uint 1033\n";
 
         private readonly string[] _data = { Path.GetTempFileName(), Path.GetTempFileName() };
         private readonly Process[] _servers = new Process[2];
@@ -294,6 +295,31 @@ namespace Tests.RalriFenClient
                     Assert.True(updates.TryTake(out string arrived, TimeSpan.FromSeconds(10)));
                     Assert.Equal(update, arrived);
                 }
+            }
+        }
+
+        [Fact]
+        public void ChangesPasswordsAndPinsChecksThemAndGivesTheUsersProfile()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                ObjectId user = connection.UserObjectId;
+                Assert.Throws<InvalidPasswordException>(() => connection.ChangeUserPassword(user, "wrong", "Better1"));
+                connection.ChangeUserPassword(user, "secret", "Better1");
+                Assert.True(connection.Server.ValidatePassword("Better1"));
+                Assert.False(connection.Server.ValidateUser("Operator", "secret"));
+                connection.LogOff();
+                Assert.Throws<InvalidPasswordException>(() => connection.LogOn("Operator", "secret"));
+                connection.LogOn("Operator", "Better1");
+
+                connection.ChangeUserVoicemailPin(user, string.Empty, "1234");
+                Assert.Throws<InvalidPasswordException>(() => connection.ChangeUserVoicemailPin(user, string.Empty, "5678"));
+                Assert.Throws<InvalidObjectException>(() => connection.ChangeUserPassword(connection.GetObject("Plant").Id, "secret", "x"));
+
+                Assert.Equal(1033, connection.Server.GetUserProfile().Locale);
+                connection.Server.InactivityLogOff();
+                Assert.False(connection.IsLoggedOn);
+                Assert.Throws<UnauthorizedAccessException>(() => connection.Server.GetUserProfile());
             }
         }
     }
