@@ -16,6 +16,8 @@
 //           convert-instance INSTANCE TEMPLATE force|keep   aggregate OBJECT AGGREGATE CLASS|- (-: disable)
 //   users:  password USEROBJECT OLD NEW   pin USEROBJECT OLD NEW   logon USER PASSWORD (logs off, then on again)
 //           validate PASSWORD   validate-user USER PASSWORD   profile   inactivity (the inactivity log-off)
+//   metadata:  class CLASS[,CLASS...] (definitions)   classes BASE|- (derived from BASE; -: those of no base)
+//           severities   queries
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -279,6 +281,39 @@ internal static class Program
                 connection.Server.InactivityLogOff();
                 Console.WriteLine("inactivity log-off: logged on {0}", connection.IsLoggedOn);
                 return a + 1;
+            case "class":
+                foreach (ClassDefinition definition in connection.GetClasses(args[a + 1].Split(',')))
+                {
+                    Console.WriteLine("class {0}, base {1}, derived: {2}", definition.Name, definition.BaseClass == null ? "-" : definition.BaseClass.Name,
+                        string.Join(", ", Array.ConvertAll(new List<ClassDefinition>(definition.DerivedClasses).ToArray(), d => d.Name)));
+                    foreach (PropertyDefinition property in definition.ConfigurationProperties)
+                        Console.WriteLine("  configuration {0} {1}{2}", property.Name, property.DataType.Name, property.IsWritable ? string.Empty : " (read-only)");
+                    foreach (PropertyDefinition property in definition.DynamicProperties)
+                        Console.WriteLine("  dynamic {0} {1}", property.Name, property.DataType.Name);
+                    foreach (MethodDefinition method in definition.Methods)
+                    {
+                        var parameters = new List<string>();
+                        foreach (MethodParameterDefinition parameter in method.Parameters)
+                            parameters.Add(parameter.ParameterType.Name + " " + parameter.Name + (parameter.IsOptional ? " (optional)" : string.Empty));
+                        Console.WriteLine("  method {0} {1}({2})", method.ReturnType.Name, method.Name, string.Join(", ", parameters));
+                    }
+                    foreach (AggregateDefinition aggregate in definition.Aggregates)
+                        Console.WriteLine("  aggregate {0}: {1}", aggregate.Name, string.Join(", ", Array.ConvertAll(new List<ClassDefinition>(aggregate.AggregateClasses).ToArray(), c => c.Name)));
+                }
+                return a + 2;
+            case "classes":
+                Console.WriteLine("classes of base {0}:", args[a + 1]);
+                foreach (ClassMetadata metadata in connection.Server.ListClasses(args[a + 1] == "-" ? string.Empty : args[a + 1]))
+                    Console.WriteLine("  {0}", metadata.Name);
+                return a + 2;
+            case "severities":
+                foreach (Severity severity in connection.GetSeverities())
+                    Console.WriteLine("  {0} {1}", severity.Priority, severity.Description);
+                return a + 1;
+            case "queries":
+                foreach (QueryDetails query in connection.Server.ListQueries())
+                    Console.WriteLine("  {0}: {1}", query.Title, query.Query);
+                return a + 1;
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -314,7 +349,8 @@ internal static class Program
     private static bool IsCall(string word) =>
         Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor",
             "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
-            "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity" }, word) >= 0;
+            "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
+            "class", "classes", "severities", "queries" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

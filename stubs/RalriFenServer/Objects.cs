@@ -152,14 +152,20 @@ namespace RalriFenServer
         /// </summary>
         private void AggregateDetails(BinaryWriter w, Node node, string name)
         {
-            var classes = tree.Nodes.Values.Where(n => Same(n.ClassName, node.ClassName) && n.Aggregates.ContainsKey(name))
-                .Select(n => n.Aggregates[name]).Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var classes = AggregateClasses(node.ClassName, name);
             Str(w, name);
             w.Write(classes.FindIndex(c => Same(c, node.Aggregates[name])));
             w.Write(0);
             w.Write(classes.Count);
             classes.ForEach(c => Str(w, c));
             w.Write(0);
+        }
+
+        /// <summary>The classes an aggregate has on the objects of a class.</summary>
+        private List<string> AggregateClasses(string className, string name)
+        {
+            return tree.Nodes.Values.Where(n => Same(n.ClassName, className) && n.Aggregates.ContainsKey(name))
+                .Select(n => n.Aggregates[name]).Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// <summary>Refuses a name that an object in the parent has.</summary>

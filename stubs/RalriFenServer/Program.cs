@@ -5,7 +5,8 @@
 // methods (of objects and their aggregates; some run SQL statements on the database the data file
 // names, through ODBC), the server state and poll, object edits (instances of templates, delete,
 // rename, move, copy, conversions, aggregates), users (passwords and voicemail PINs checked and
-// changed, the profile from the user's object), and object, property and state updates and the
+// changed, the profile from the user's object), class definitions, severities and queries, and
+// object, property and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -36,7 +37,7 @@ namespace RalriFenServer
         /// <summary>The requests that change nothing: a guest may make them if the data file allows guests.</summary>
         private static readonly HashSet<int> GuestRequests = new HashSet<int>
         {
-            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135
+            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB
         };
 
         private Program(Tree tree)
@@ -223,6 +224,27 @@ namespace RalriFenServer
                     Node node = tree.Add(parent.Id, className, name);
                     ObjectEvent(0xC8, node);
                     return Body(w => Details(w, node));
+                }
+                case 0xC8: // GetClassMetadata
+                {
+                    var names = Enumerable.Range(0, r.ReadInt32()).Select(i => ReadStr(r)).ToList();
+                    var classes = names.Select(n => tree.Classes().FirstOrDefault(c => Same(c, n)) ?? throw new Fault("System.ArgumentException", "No class is named " + n + ".")).ToList();
+                    return Body(w => classes.ForEach(c => ClassMetadata(w, c)));
+                }
+                case 0xCA: // ListClassMetadata: the classes derived from the base, or those of no base
+                {
+                    string baseClass = ReadStr(r);
+                    if (baseClass.Length > 0 && !tree.Classes().Any(c => Same(c, baseClass)))
+                        throw new Fault("System.ArgumentException", "No class is named " + baseClass + ".");
+                    var classes = tree.Classes().Where(c => Same(tree.Bases.TryGetValue(c, out string b) ? b : string.Empty, baseClass)).ToList();
+                    return Body(w => { w.Write(classes.Count); classes.ForEach(c => ClassMetadata(w, c)); });
+                }
+                case 0xC9: // GetSeverities
+                    return Body(w => { w.Write(tree.Severities.Count); tree.Severities.ForEach(s => Severity(w, s.Key)); });
+                case 0xCB: // ListQueries
+                {
+                    var queries = tree.Nodes.Values.Where(n => n.Properties.TryGetValue("Query", out Property q) && q.Value is string).ToList();
+                    return Body(w => { w.Write(queries.Count); queries.ForEach(q => { Str(w, q.Name); Str(w, (string)q.Properties["Query"].Value); }); });
                 }
                 case 0x12F: // GetTemplateObject
                     return TemplateOf(r);

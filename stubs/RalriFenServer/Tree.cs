@@ -32,6 +32,12 @@
 //   area FULL.NAME                                (an area of interest; the parent is named as for objects)
 //   base CLASS BASECLASS                          (the class derives from the base class; an object converts to the
 //                                                  classes that share its class's base)
+//   parameter CLASS METHOD NAME TYPE [optional]   (the next parameter of the method, whose line comes before; TYPE as
+//                                                  for properties)
+//   severity PRIORITY DESCRIPTION                 (a severity; DESCRIPTION runs to the line's end)
+// A class's definition holds its class lines' properties (live ones are dynamic, the others configuration),
+// its methods with their parameters, the aggregates its objects have, its base and the classes derived from
+// it. The objects that hold a string property Query are the query definitions, titled by their names.
 // A name holding spaces is written in double quotes ("Operators Group.Operator").
 using System;
 using System.Collections.Generic;
@@ -72,8 +78,17 @@ namespace RalriFenServer
         public readonly List<string> Overrides = new List<string>();
     }
 
+    internal sealed class Parameter
+    {
+        public string Name;
+        /// <summary>A value of the parameter's type.</summary>
+        public object Sample;
+        public bool Optional;
+    }
+
     internal sealed class Method
     {
+        public readonly List<Parameter> Parameters = new List<Parameter>();
         public string Kind;
         public string Target;
         public object Value;
@@ -89,6 +104,8 @@ namespace RalriFenServer
         public readonly Dictionary<int, Node> Nodes = new Dictionary<int, Node>();
         public readonly Dictionary<int, Node> Areas = new Dictionary<int, Node>();
         public readonly Dictionary<string, Method> Methods = new Dictionary<string, Method>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The severities' descriptions by priority, in the file's order.</summary>
+        public readonly List<KeyValuePair<int, string>> Severities = new List<KeyValuePair<int, string>>();
         /// <summary>The base class of each class that has one.</summary>
         public readonly Dictionary<string, string> Bases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The properties each object of a class starts with, by class.</summary>
@@ -181,6 +198,14 @@ namespace RalriFenServer
                     case "base":
                         Bases[f[1]] = f[2];
                         break;
+                    case "parameter":
+                        if (!Methods.TryGetValue(f[1] + "." + f[2], out Method owner))
+                            throw new InvalidDataException("No method " + f[1] + "." + f[2] + " given before: " + line);
+                        owner.Parameters.Add(new Parameter { Name = f[3], Sample = f[4] == "string" ? "" : f[4] == "bool" ? false : Parse(f[4], "0"), Optional = f.Length > 5 && f[5] == "optional" });
+                        break;
+                    case "severity":
+                        Severities.Add(new KeyValuePair<int, string>(int.Parse(f[1], CultureInfo.InvariantCulture), Rest(line, tokens, 2, 0)));
+                        break;
                     case "state":
                         State = StateNumber(f[1]);
                         if (f.Length > 2)
@@ -239,10 +264,11 @@ namespace RalriFenServer
                 Rename(child, child.Name, nodes);
         }
 
-        /// <summary>The classes the file names: of objects, properties, methods and bases.</summary>
+        /// <summary>The classes the file names: of objects, aggregates, properties, methods and bases.</summary>
         public List<string> Classes()
         {
-            return Nodes.Values.Select(n => n.ClassName).Concat(ClassProperties.Keys).Concat(Methods.Keys.Select(m => m.Substring(0, m.IndexOf('.'))))
+            return Nodes.Values.Select(n => n.ClassName).Concat(Nodes.Values.SelectMany(n => n.Aggregates.Values).Where(c => c.Length > 0))
+                .Concat(ClassProperties.Keys).Concat(Methods.Keys.Select(m => m.Substring(0, m.IndexOf('.'))))
                 .Concat(Bases.Keys).Concat(Bases.Values).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 

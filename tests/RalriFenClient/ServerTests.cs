@@ -24,7 +24,9 @@ namespace Tests.RalriFenClient
             "area North\narea North.Pumps\nobject Node CServer\nmethod CServer ToMain state Main\nmethod CServer ToStandby state Standby\n" +
             "method CServer Stop state Shutdown\nobject Templates CGroup\nobject Templates.Pump CAlarmPoint\nobject Templates.Pump.Motor CMotor\n" +
             "object Templates.Fan CAlarmPoint\nobject Templates.Fan.Blades CMotor\nbase CAlarmPoint CPoint\nbase CAnalogPoint CPoint\n" +
-            "property Users.Operator Locale uint 1033\n";
+            "property Users.Operator Locale uint 1033\nclass CAnalogPoint Value double 0 readonly live\nmethod CAnalogPoint SetLimit set Units string bar\n" +
+            "parameter CAnalogPoint SetLimit Limit double\naggregate Plant.Pump1 Historic CHistoric\nseverity 500 Medium\n" +
+            "object Queries CQuery\nproperty Queries Query string State = 'Active'\n";
 
         private readonly string[] _data = { Path.GetTempFileName(), Path.GetTempFileName() };
         private readonly Process[] _servers = new Process[2];
@@ -320,6 +322,29 @@ namespace Tests.RalriFenClient
                 connection.Server.InactivityLogOff();
                 Assert.False(connection.IsLoggedOn);
                 Assert.Throws<UnauthorizedAccessException>(() => connection.Server.GetUserProfile());
+            }
+        }
+
+        [Fact]
+        public void DefinesTheClassesOfTheDataAndListsSeveritiesAndQueries()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                ClassDefinition analog = connection.GetClasses("CAnalogPoint").Single();
+                Assert.Equal("CPoint", analog.BaseClass.Name);
+                Assert.Equal(new[] { "CAlarmPoint", "CAnalogPoint" }, analog.BaseClass.DerivedClasses.Select(c => c.Name));
+                Assert.Equal(new[] { "CAlarmPoint", "CAnalogPoint" }, connection.Server.ListClasses("CPoint").Select(c => c.Name));
+                PropertyDefinition value = analog.DynamicProperties.Single();
+                Assert.Equal(typeof(double), value.DataType);
+                Assert.False(value.IsWritable);
+                MethodDefinition setLimit = analog.Methods.Single();
+                Assert.Equal(typeof(string), setLimit.ReturnType);
+                Assert.Equal(typeof(double), setLimit.Parameters.Single().ParameterType);
+                Assert.Equal("CHistoric", connection.GetClass("CAlarmPoint").Aggregates.Single().AggregateClasses.Single().Name);
+                Assert.Throws<ArgumentException>(() => connection.GetClass("CNothing"));
+
+                Assert.Equal("Medium", connection.GetSeverities().Single().Description);
+                Assert.Equal("State = 'Active'", connection.Server.ListQueries().Single().Query);
             }
         }
     }
