@@ -18,6 +18,9 @@
 //           validate PASSWORD   validate-user USER PASSWORD   profile   inactivity (the inactivity log-off)
 //   metadata:  class CLASS[,CLASS...] (definitions)   classes BASE|- (derived from BASE; -: those of no base)
 //           severities   queries
+//   security:  security OBJECT PERMISSION (its list, and whether this user has the permission)
+//           secure OBJECT USER PERMISSION[,PERMISSION...]|inherit only|descendants (descendants: theirs go)
+//           overrides OBJECT [NAME,NAME...|-] (sets them, -: none, then prints them)   references OBJECT
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -314,6 +317,49 @@ internal static class Program
                 foreach (QueryDetails query in connection.Server.ListQueries())
                     Console.WriteLine("  {0}: {1}", query.Title, query.Query);
                 return a + 1;
+            case "security":
+            {
+                DBObject o = Get(connection, args[a + 1]);
+                AccessControlList acl = o.GetSecurity();
+                foreach (AccessControlEntry entry in acl.Values)
+                    Console.WriteLine("  {0}: {1}", entry.UserName, entry.Permissions);
+                Console.WriteLine("{0}: {1}, {2} may {3}: {4}", o.FullName, acl.InheritedFromParent ? "inherited" : "its own", connection.UserName, args[a + 2],
+                    o.CheckPermissions((ObjectPermissions)Enum.Parse(typeof(ObjectPermissions), args[a + 2])));
+                return a + 3;
+            }
+            case "secure":
+            {
+                var acl = new AccessControlList { InheritedFromParent = args[a + 3] == "inherit" };
+                if (!acl.InheritedFromParent)
+                    acl.Add(new AccessControlEntry(args[a + 2], (ObjectPermissions)Enum.Parse(typeof(ObjectPermissions), args[a + 3])));
+                Get(connection, args[a + 1]).SetSecurity(acl, args[a + 4] == "descendants");
+                Console.WriteLine("{0} secured", args[a + 1]);
+                return a + 5;
+            }
+            case "overrides":
+            {
+                DBObject o = Get(connection, args[a + 1]);
+                int end = a + 2;
+                if (end < args.Length && !IsCall(args[end]))
+                {
+                    var overrides = new PropertyOverrideCollection();
+                    foreach (string name in args[end++].Split(','))
+                        if (name != "-")
+                            overrides.Add(name);
+                    o.SetPropertyOverrides(overrides);
+                }
+                Console.WriteLine("{0} overrides: {1}", o.FullName, string.Join(", ", o.GetPropertyOverrides()));
+                return end;
+            }
+            case "references":
+            {
+                DBObject o = Get(connection, args[a + 1]);
+                foreach (DBObject to in o.GetReferencesTo())
+                    Console.WriteLine("  {0} refers to {1}", to.FullName, o.FullName);
+                foreach (DBObject from in o.GetReferencesFrom())
+                    Console.WriteLine("  {0} refers to {1}", o.FullName, from.FullName);
+                return a + 2;
+            }
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -350,7 +396,7 @@ internal static class Program
         Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor",
             "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
             "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
-            "class", "classes", "severities", "queries" }, word) >= 0;
+            "class", "classes", "severities", "queries", "security", "secure", "overrides", "references" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

@@ -1,5 +1,5 @@
 // The stand-in server's object edits (see Program.cs): instances of templates, delete, rename,
-// move, copy, conversions and aggregates.
+// move, copy, conversions and aggregates; security.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -159,6 +159,61 @@ namespace RalriFenServer
             w.Write(classes.Count);
             classes.ForEach(c => Str(w, c));
             w.Write(0);
+        }
+
+        /// <summary>The access control list the object has, or takes from the nearest object above it that has one.</summary>
+        private byte[] Security(BinaryReader r)
+        {
+            Node node = Object(r.ReadInt32());
+            Node holder = node;
+            while (holder != null && holder.Security == null)
+                holder = Lookup(holder.ParentId);
+            var entries = holder == null ? new Dictionary<string, int>() : holder.Security;
+            return Body(w =>
+            {
+                w.Write(entries.Count);
+                foreach (var entry in entries)
+                {
+                    Str(w, entry.Key);
+                    w.Write(entry.Value);
+                }
+                w.Write(node.Security == null && node.Id != 0 ? 1 : 0);
+            });
+        }
+
+        /// <summary>
+        /// SetSecurity: the object keeps the list, or none if the list is inherited from its parent;
+        /// the objects below it may lose theirs.
+        /// </summary>
+        private byte[] SetSecurity(BinaryReader r)
+        {
+            Node node = Object(r.ReadInt32());
+            var entries = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            for (int count = r.ReadInt32(); count > 0; count--)
+                entries[ReadStr(r)] = r.ReadInt32();
+            bool inherited = r.ReadInt32() != 0;
+            bool removeFromDescendants = r.ReadInt32() != 0;
+            node.Security = inherited ? null : entries;
+            if (removeFromDescendants)
+                foreach (Node below in tree.Nodes.Values.Where(n => tree.IsBelow(n, node.Id, tree.Nodes)))
+                    below.Security = null;
+            return Body(w => w.Write(0));
+        }
+
+        /// <summary>
+        /// The session user's rights over the object from the nearest access control list (all if
+        /// there is none): the user's and Everyone's, or a client that has not logged on Guest's.
+        /// </summary>
+        private int Rights(Node node)
+        {
+            for (; node != null; node = Lookup(node.ParentId))
+            {
+                var entries = node.Security;
+                int Of(string user) => user != null && entries.TryGetValue(user, out int rights) ? rights : 0;
+                if (entries != null)
+                    return current?.User == null ? Of("Guest") | Of("Web") : Of(current.User) | Of("Everyone");
+            }
+            return -1;
         }
 
         /// <summary>The classes an aggregate has on the objects of a class.</summary>

@@ -5,8 +5,8 @@
 // methods (of objects and their aggregates; some run SQL statements on the database the data file
 // names, through ODBC), the server state and poll, object edits (instances of templates, delete,
 // rename, move, copy, conversions, aggregates), users (passwords and voicemail PINs checked and
-// changed, the profile from the user's object), class definitions, severities and queries, and
-// object, property and state updates and the
+// changed, the profile from the user's object), class definitions, severities and queries,
+// security, property overrides and references, and object, property and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -33,11 +33,13 @@ namespace RalriFenServer
         private readonly Dictionary<int, Link> sinks = new Dictionary<int, Link>();
         private readonly List<Session> sessions = new List<Session>();
         private int nextSinkId = 1;
+        /// <summary>The session whose request is being answered (under the tree's lock).</summary>
+        private Session current;
 
         /// <summary>The requests that change nothing: a guest may make them if the data file allows guests.</summary>
         private static readonly HashSet<int> GuestRequests = new HashSet<int>
         {
-            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB
+            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB, 0x197, 0x198, 0x19A, 0x19B
         };
 
         private Program(Tree tree)
@@ -117,7 +119,10 @@ namespace RalriFenServer
                     try
                     {
                         lock (treeLock)
+                        {
+                            current = session;
                             reply = Answer(session, code, request);
+                        }
                     }
                     catch (Fault fault)
                     {
@@ -281,6 +286,35 @@ namespace RalriFenServer
                     return ChangeSecret(r, tree.Pins, "PIN");
                 case 0x1A2: // GetUserProfile
                     return Profile(session);
+                case 0x197: // GetSecurity
+                    return Security(r);
+                case 0x196: // SetSecurity
+                    return SetSecurity(r);
+                case 0x198: // GetPropertyOverrides
+                {
+                    Node node = Object(r.ReadInt32());
+                    return Body(w => { w.Write(node.Overrides.Count); node.Overrides.ForEach(o => Str(w, o)); });
+                }
+                case 0x199: // SetPropertyOverrides
+                {
+                    Node node = Object(r.ReadInt32());
+                    var overrides = Enumerable.Range(0, r.ReadInt32()).Select(i => ReadStr(r)).ToList();
+                    node.Overrides.Clear();
+                    node.Overrides.AddRange(overrides);
+                    return Body(w => { });
+                }
+                case 0x19A: // GetReferencesTo: the objects with a property that holds the object's id
+                {
+                    Node node = Object(r.ReadInt32());
+                    var found = tree.Nodes.Values.Where(n => n.Properties.Values.Any(p => p.Ref && Equals(p.Value, node.Id))).ToList();
+                    return Body(w => { w.Write(found.Count); found.ForEach(n => Details(w, n)); });
+                }
+                case 0x19B: // GetReferencesFrom: the objects whose ids the object's properties hold
+                {
+                    Node node = Object(r.ReadInt32());
+                    var found = node.Properties.Values.Where(p => p.Ref).Select(p => Lookup((int)p.Value)).Where(n => n != null).Distinct().ToList();
+                    return Body(w => { w.Write(found.Count); found.ForEach(n => Details(w, n)); });
+                }
                 case 0x195: // SetAggregate
                     return SetAggregate(r);
                 case 0x192: // SetProperties
@@ -731,7 +765,7 @@ namespace RalriFenServer
             Str(w, node.FullName);
             w.Write(node.TemplateId);                           // template
             w.Write((node.ClassName == "CGroup" ? 2 : 0) | (node.TemplateId != -1 ? 4 : 0));   // flags: IsGroup, IsInstance
-            w.Write(-1);                                        // access rights: all
+            w.Write(Rights(node));                              // access rights
             w.Write(1);                                         // configuration version
             w.Write(-1);                                        // instance
             w.Write(node.Aggregates.Count);

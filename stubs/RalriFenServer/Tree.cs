@@ -6,7 +6,8 @@
 //   object FULL.NAME CLASS [ID]                 (the parent is the object named by the part before the last dot;
 //                                                the root object is named Root; ID: its id, else the next free one)
 //   property FULL.NAME PROPERTY TYPE VALUE [readonly] [live]
-//                                               (TYPE: int, short, uint, double, bool, string; a string value runs to
+//                                               (TYPE: int, short, uint, double, bool, string, or ref, whose value is the
+//                                                full name of an object given before, kept as its id; a string value runs to
 //                                                the line's end, in double quotes if it ends in a flag word; live: a
 //                                                client advising it gets its current value at once, then each change)
 //   class CLASS PROPERTY TYPE VALUE [readonly] [live]
@@ -55,10 +56,12 @@ namespace RalriFenServer
         public object Value;
         public bool ReadOnly;
         public bool Live;
+        /// <summary>Whether the value is the id of another object.</summary>
+        public bool Ref;
 
         public Property Copy()
         {
-            return new Property { Value = Value, ReadOnly = ReadOnly, Live = Live };
+            return new Property { Value = Value, ReadOnly = ReadOnly, Live = Live, Ref = Ref };
         }
     }
 
@@ -74,6 +77,8 @@ namespace RalriFenServer
         public readonly Dictionary<string, string> Aggregates = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Of an instance: the template it was made from.</summary>
         public int TemplateId = -1;
+        /// <summary>The rights of each user over the object and those below it that have none of their own; null: none.</summary>
+        public Dictionary<string, int> Security;
         /// <summary>Of an instance: the properties that keep their own values when it takes another template's.</summary>
         public readonly List<string> Overrides = new List<string>();
     }
@@ -307,7 +312,7 @@ namespace RalriFenServer
         }
 
         /// <summary>The value and flags of a property or class line, from its TYPE field on.</summary>
-        private static Property ReadProperty(string line, MatchCollection tokens, string type)
+        private Property ReadProperty(string line, MatchCollection tokens, string type)
         {
             var property = new Property();
             int flags = 0;
@@ -320,7 +325,9 @@ namespace RalriFenServer
                 else
                     break;
             }
-            property.Value = Parse(type, Rest(line, tokens, 4, flags));
+            string text = Rest(line, tokens, 4, flags);
+            property.Ref = type == "ref";
+            property.Value = property.Ref ? (Find(text) ?? throw new InvalidDataException("No object " + text + " given before: " + line)).Id : Parse(type, text);
             return property;
         }
 

@@ -26,7 +26,7 @@ namespace Tests.RalriFenClient
             "object Templates.Fan CAlarmPoint\nobject Templates.Fan.Blades CMotor\nbase CAlarmPoint CPoint\nbase CAnalogPoint CPoint\n" +
             "property Users.Operator Locale uint 1033\nclass CAnalogPoint Value double 0 readonly live\nmethod CAnalogPoint SetLimit set Units string bar\n" +
             "parameter CAnalogPoint SetLimit Limit double\naggregate Plant.Pump1 Historic CHistoric\nseverity 500 Medium\n" +
-            "object Queries CQuery\nproperty Queries Query string State = 'Active'\n";
+            "object Queries CQuery\nproperty Queries Query string State = 'Active'\nobject Drive CMotor\nproperty Plant.Pump1 Drive ref Drive\n";
 
         private readonly string[] _data = { Path.GetTempFileName(), Path.GetTempFileName() };
         private readonly Process[] _servers = new Process[2];
@@ -345,6 +345,37 @@ namespace Tests.RalriFenClient
 
                 Assert.Equal("Medium", connection.GetSeverities().Single().Description);
                 Assert.Equal("State = 'Active'", connection.Server.ListQueries().Single().Query);
+            }
+        }
+
+        [Fact]
+        public void KeepsSecurityPerObjectAndGivesRightsOverridesAndReferences()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                DBObject plant = connection.GetObject("Plant");
+                Assert.True(plant.CheckPermissions(ObjectPermissions.Full));
+                var operators = new AccessControlList();
+                operators.Add(new AccessControlEntry("Operator", ObjectPermissions.Operator));
+                plant.SetSecurity(operators, false);
+                var everyone = new AccessControlList();
+                everyone.Add(new AccessControlEntry(AccessControlEntry.Everyone, ObjectPermissions.Configure));
+                connection.GetObject("Plant.Area2").SetSecurity(everyone, false);
+
+                DBObject pump = connection.GetObject("Plant.Pump1");
+                Assert.True(pump.GetSecurity().InheritedFromParent);
+                Assert.Equal(ObjectPermissions.Operator, pump.GetSecurity()["Operator"].Permissions.Permissions);
+                Assert.True(pump.CheckPermissions(ObjectPermissions.Control));
+                Assert.False(pump.CheckPermissions(ObjectPermissions.Configure));
+                Assert.True(connection.GetObject("Plant.Area2.Fan1").CheckPermissions(ObjectPermissions.Configure));
+                plant.SetSecurity(operators, true);
+                Assert.False(connection.GetObject("Plant.Area2.Fan1").CheckPermissions(ObjectPermissions.Configure));
+                Assert.Throws<InvalidObjectException>(() => connection.Server.GetSecurity((ObjectId)999));
+
+                pump.SetPropertyOverrides(new PropertyOverrideCollection { "Setpoint" });
+                Assert.Equal(new[] { "Setpoint" }, pump.GetPropertyOverrides());
+                Assert.Equal(new[] { "Plant.Pump1" }, connection.GetObject("Drive").GetReferencesTo().Select(o => o.FullName));
+                Assert.Equal(new[] { "Drive" }, pump.GetReferencesFrom().Select(o => o.FullName));
             }
         }
     }
