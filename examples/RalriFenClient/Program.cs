@@ -21,6 +21,8 @@
 //   security:  security OBJECT PERMISSION (its list, and whether this user has the permission)
 //           secure OBJECT USER PERMISSION[,PERMISSION...]|inherit only|descendants (descendants: theirs go)
 //           overrides OBJECT [NAME,NAME...|-] (sets them, -: none, then prints them)   references OBJECT
+//   transfer:  export OBJECT FILE   import PARENT FILE   versions (of the export format)   validate-config OBJECT
+//           stores (document stores)   document OBJECT   document-set OBJECT VERSION TEXT (unforced: VERSION must be the document's)
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -360,6 +362,52 @@ internal static class Program
                     Console.WriteLine("  {0} refers to {1}", o.FullName, from.FullName);
                 return a + 2;
             }
+            case "export":
+                using (var file = File.Create(args[a + 2]))
+                    Get(connection, args[a + 1]).ExportConfiguration(file);
+                Console.Write("{0} exported to {1}:\n{2}", args[a + 1], args[a + 2], File.ReadAllText(args[a + 2]));
+                return a + 3;
+            case "import":
+            {
+                DBObject imported;
+                using (var file = File.OpenRead(args[a + 2]))
+                    imported = Get(connection, args[a + 1]).ImportConfiguration(file);
+                Print(imported);
+                foreach (DBObject o in imported.GetDescendants(string.Empty, "*"))
+                    Print(o);
+                return a + 3;
+            }
+            case "versions":
+                foreach (var version in connection.Server.GetExportVersions())
+                    Console.WriteLine("  export version {0}: {1}", version.Item1, version.Item2);
+                return a + 1;
+            case "validate-config":
+            {
+                Warning[] warnings = connection.Server.ValidateConfiguration(Get(connection, args[a + 1]).Id);
+                Console.WriteLine("{0}: {1} warnings", args[a + 1], warnings.Length);
+                foreach (Warning warning in warnings)
+                    Console.WriteLine("  {0}.{1}: {2}", warning.ObjectName, warning.FieldName, warning.Text);
+                return a + 2;
+            }
+            case "stores":
+                foreach (ObjectDetails store in connection.Server.ListDocumentStores())
+                    Console.WriteLine("  store {0} {1}", (int)store.Id, store.FullName);
+                return a + 1;
+            case "document":
+            {
+                var content = new MemoryStream();
+                connection.Server.GetDocumentContent(Get(connection, args[a + 1]).Id, content, out int version, out int crc);
+                Console.WriteLine("{0}: version {1}, crc {2:x8}: {3}", args[a + 1], version, crc, System.Text.Encoding.UTF8.GetString(content.ToArray()));
+                return a + 2;
+            }
+            case "document-set":
+            {
+                int version = int.Parse(args[a + 2], CultureInfo.InvariantCulture);
+                var content = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(args[a + 3]));
+                connection.Server.SetDocumentContent(Get(connection, args[a + 1]).Id, content, ref version, false, out int crc);
+                Console.WriteLine("{0}: now version {1}, crc {2:x8}", args[a + 1], version, crc);
+                return a + 4;
+            }
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -396,7 +444,8 @@ internal static class Program
         Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor",
             "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
             "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
-            "class", "classes", "severities", "queries", "security", "secure", "overrides", "references" }, word) >= 0;
+            "class", "classes", "severities", "queries", "security", "secure", "overrides", "references",
+            "export", "import", "versions", "validate-config", "stores", "document", "document-set" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

@@ -6,7 +6,8 @@
 // names, through ODBC), the server state and poll, object edits (instances of templates, delete,
 // rename, move, copy, conversions, aggregates), users (passwords and voicemail PINs checked and
 // changed, the profile from the user's object), class definitions, severities and queries,
-// security, property overrides and references, and object, property and state updates and the
+// security, property overrides and references, configuration export and import in the data file's
+// lines, documents, and object, property and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -39,7 +40,8 @@ namespace RalriFenServer
         /// <summary>The requests that change nothing: a guest may make them if the data file allows guests.</summary>
         private static readonly HashSet<int> GuestRequests = new HashSet<int>
         {
-            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB, 0x197, 0x198, 0x19A, 0x19B
+            0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB, 0x197, 0x198, 0x19A, 0x19B,
+            0x138, 0x13D, 0x13F, 0x140, 0x1A0
         };
 
         private Program(Tree tree)
@@ -251,6 +253,26 @@ namespace RalriFenServer
                     var queries = tree.Nodes.Values.Where(n => n.Properties.TryGetValue("Query", out Property q) && q.Value is string).ToList();
                     return Body(w => { w.Write(queries.Count); queries.ForEach(q => { Str(w, q.Name); Str(w, (string)q.Properties["Query"].Value); }); });
                 }
+                case 0x138: // ExportConfig
+                    return Export(r);
+                case 0x139: // ImportConfig
+                    return Import(r);
+                case 0x13D: // GetExportVersions: the stand-in's own format, one version
+                    return Body(w => { w.Write(1); w.Write(Link.Version); Str(w, "Stand-in data file lines"); });
+                case 0x140: // ValidateConfig
+                    return Validate(r);
+                case 0x13F: // GetOperatorDocumentStores: the objects that hold documents
+                {
+                    var stores = tree.Nodes.Values.Where(n => n.Content != null).Select(n => tree.Nodes[n.ParentId]).Distinct().ToList();
+                    return Body(w => { w.Write(stores.Count); stores.ForEach(n => Details(w, n)); });
+                }
+                case 0x1A0: // GetDocumentContent
+                {
+                    Node node = Document(r.ReadInt32());
+                    return Body(w => { w.Write(node.Content.Length); w.Write(node.Content); w.Write(node.ContentVersion); w.Write(Crc(node.Content)); });
+                }
+                case 0x1A1: // SetDocumentContent
+                    return SetDocument(r);
                 case 0x12F: // GetTemplateObject
                     return TemplateOf(r);
                 case 0x131: // CreateInstance

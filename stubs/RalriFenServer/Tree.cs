@@ -36,6 +36,8 @@
 //   parameter CLASS METHOD NAME TYPE [optional]   (the next parameter of the method, whose line comes before; TYPE as
 //                                                  for properties)
 //   severity PRIORITY DESCRIPTION                 (a severity; DESCRIPTION runs to the line's end)
+//   content FULL.NAME TEXT                        (the object is a document holding TEXT, to the line's end, in UTF-8,
+//                                                  at version 1; its parent is a document store)
 // A class's definition holds its class lines' properties (live ones are dynamic, the others configuration),
 // its methods with their parameters, the aggregates its objects have, its base and the classes derived from
 // it. The objects that hold a string property Query are the query definitions, titled by their names.
@@ -79,6 +81,9 @@ namespace RalriFenServer
         public int TemplateId = -1;
         /// <summary>The rights of each user over the object and those below it that have none of their own; null: none.</summary>
         public Dictionary<string, int> Security;
+        /// <summary>Of a document: its content and version.</summary>
+        public byte[] Content;
+        public int ContentVersion;
         /// <summary>Of an instance: the properties that keep their own values when it takes another template's.</summary>
         public readonly List<string> Overrides = new List<string>();
     }
@@ -208,6 +213,10 @@ namespace RalriFenServer
                             throw new InvalidDataException("No method " + f[1] + "." + f[2] + " given before: " + line);
                         owner.Parameters.Add(new Parameter { Name = f[3], Sample = f[4] == "string" ? "" : f[4] == "bool" ? false : Parse(f[4], "0"), Optional = f.Length > 5 && f[5] == "optional" });
                         break;
+                    case "content":
+                        Find(f[1]).Content = Encoding.UTF8.GetBytes(Rest(line, tokens, 2, 0));
+                        Find(f[1]).ContentVersion = 1;
+                        break;
                     case "severity":
                         Severities.Add(new KeyValuePair<int, string>(int.Parse(f[1], CultureInfo.InvariantCulture), Rest(line, tokens, 2, 0)));
                         break;
@@ -299,6 +308,57 @@ namespace RalriFenServer
         {
             int state = Array.FindIndex(StateNames, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
             return state >= 0 ? state : throw new InvalidDataException("Unknown state: " + name);
+        }
+
+        /// <summary>
+        /// Reads exported object, property and aggregate lines, their names taken from the parent:
+        /// checks them all, then adds the objects they name (with merge, those there already take
+        /// the lines too; without, they are refused). Gives the first line's object; the objects
+        /// added go to the list.
+        /// </summary>
+        public Node Import(Node parent, IEnumerable<string> lines, bool merge, List<Node> added)
+        {
+            string prefix = parent.Id == 0 ? string.Empty : parent.FullName + ".";
+            var names = new HashSet<string>(Nodes.Values.Select(n => n.FullName), StringComparer.OrdinalIgnoreCase);
+            var steps = new List<Action>();
+            string top = null;
+            foreach (string line in lines.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
+            {
+                MatchCollection tokens = Token.Matches(line);
+                string[] f = tokens.Cast<Match>().Select(m => Unquote(m.Value)).ToArray();
+                if (f.Length < (f[0] == "object" ? 3 : 4) || (f[0] != "object" && f[0] != "property" && f[0] != "aggregate"))
+                    throw new InvalidDataException("Not an object, property or aggregate line: " + line);
+                string name = prefix + f[1];
+                int dot = name.LastIndexOf('.');
+                if (f[0] == "object")
+                {
+                    if (!merge && names.Contains(name))
+                        throw new InvalidDataException("An object named " + name + " is there already.");
+                    if (dot >= 0 && !names.Contains(name.Substring(0, dot)))
+                        throw new InvalidDataException("No object holds " + name + ".");
+                    names.Add(name);
+                    top = top ?? name;
+                    steps.Add(() =>
+                    {
+                        if (Find(name) == null)
+                            added.Add(Add(dot < 0 ? 0 : Find(name.Substring(0, dot)).Id, f[2], name.Substring(dot + 1)));
+                    });
+                    continue;
+                }
+                if (!names.Contains(name))
+                    throw new InvalidDataException("No object " + name + " for: " + line);
+                if (f[0] == "property")
+                {
+                    Property property = ReadProperty(line, tokens, f[3]);
+                    steps.Add(() => Find(name).Properties[f[2]] = property);
+                }
+                else
+                    steps.Add(() => Find(name).Aggregates[f[2]] = f[3]);
+            }
+            if (top == null)
+                throw new InvalidDataException("No object line.");
+            steps.ForEach(step => step());
+            return Find(top);
         }
 
         /// <summary>The form the client sends a password in: base64 of the MD5 of 64 zero bytes and the password's UTF-16.</summary>

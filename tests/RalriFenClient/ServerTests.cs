@@ -26,7 +26,8 @@ namespace Tests.RalriFenClient
             "object Templates.Fan CAlarmPoint\nobject Templates.Fan.Blades CMotor\nbase CAlarmPoint CPoint\nbase CAnalogPoint CPoint\n" +
             "property Users.Operator Locale uint 1033\nclass CAnalogPoint Value double 0 readonly live\nmethod CAnalogPoint SetLimit set Units string bar\n" +
             "parameter CAnalogPoint SetLimit Limit double\naggregate Plant.Pump1 Historic CHistoric\nseverity 500 Medium\n" +
-            "object Queries CQuery\nproperty Queries Query string State = 'Active'\nobject Drive CMotor\nproperty Plant.Pump1 Drive ref Drive\n";
+            "object Queries CQuery\nproperty Queries Query string State = 'Active'\nobject Drive CMotor\nproperty Plant.Pump1 Drive ref Drive\n" +
+            "object Docs CGroup\nobject Docs.Notes CDocument\ncontent Docs.Notes Check pump 2\n";
 
         private readonly string[] _data = { Path.GetTempFileName(), Path.GetTempFileName() };
         private readonly Process[] _servers = new Process[2];
@@ -376,6 +377,39 @@ namespace Tests.RalriFenClient
                 Assert.Equal(new[] { "Setpoint" }, pump.GetPropertyOverrides());
                 Assert.Equal(new[] { "Plant.Pump1" }, connection.GetObject("Drive").GetReferencesTo().Select(o => o.FullName));
                 Assert.Equal(new[] { "Drive" }, pump.GetReferencesFrom().Select(o => o.FullName));
+            }
+        }
+
+        [Fact]
+        public void ImportsWhatItExportsAsACopyAndKeepsDocumentsByVersion()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                var exported = new MemoryStream();
+                connection.GetObject("Plant.Pump1").ExportConfiguration(exported);
+                Assert.Throws<ArgumentException>(() => connection.GetObject("Plant").ImportConfiguration(exported));
+                DBObject copy = connection.GetObject("Templates").ImportConfiguration(exported);
+                Assert.Equal("Templates.Pump1", copy.FullName);
+                Assert.Equal(42.5, copy.GetProperty("Setpoint"));
+                Assert.False(copy.IsPropertyWritable("Severity"));
+                Assert.Equal("Drive", copy.GetReferencesFrom().Single().FullName);
+                connection.DeleteObject(connection.GetObject("Drive").Id, false);
+                Assert.Equal("Templates.Pump1", connection.Server.ValidateConfiguration(connection.GetObject("Templates").Id).Single().ObjectName);
+                Assert.Single(connection.Server.GetExportVersions());
+
+                ObjectId notes = connection.Server.ListDocumentStores().Single().Id;
+                notes = connection.GetObject(notes).GetChildren(string.Empty, "*").Single().Id;
+                connection.Server.GetDocumentContent(notes, new MemoryStream(), out int version, out int crc);
+                var content = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Pump 2 checked"));
+                connection.Server.SetDocumentContent(notes, content, ref version, false, out int newCrc);
+                Assert.Equal(2, version);
+                Assert.NotEqual(crc, newCrc);
+                int stale = 1;
+                Assert.Throws<InvalidOperationException>(() => connection.Server.SetDocumentContent(notes, content, ref stale, false, out newCrc));
+                var read = new MemoryStream();
+                connection.Server.GetDocumentContent(notes, read, out version, out crc);
+                Assert.Equal("Pump 2 checked", System.Text.Encoding.UTF8.GetString(read.ToArray()));
+                Assert.Equal(newCrc, crc);
             }
         }
     }
