@@ -23,6 +23,7 @@
 //           overrides OBJECT [NAME,NAME...|-] (sets them, -: none, then prints them)   references OBJECT
 //   transfer:  export OBJECT FILE   import PARENT FILE   versions (of the export format)   validate-config OBJECT
 //           stores (document stores)   document OBJECT   document-set OBJECT VERSION TEXT (unforced: VERSION must be the document's)
+//   alarms and events:  alarms OBJECT   events OBJECT FROM TO (times in ISO 8601)
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -408,6 +409,15 @@ internal static class Program
                 Console.WriteLine("{0}: now version {1}, crc {2:x8}", args[a + 1], version, crc);
                 return a + 4;
             }
+            case "alarms":
+                foreach (AlarmDetails alarm in Get(connection, args[a + 1]).GetAlarms())
+                    Console.WriteLine("  {0:u} {1} {2} {3}/{4} ({5}, {6}): {7}", alarm.ActiveTime, alarm.Source, alarm.State, alarm.ConditionName, alarm.SubConditionName,
+                        alarm.Severity.Description, alarm.Category, alarm.Message);
+                return a + 2;
+            case "events":
+                foreach (EventDetails e in Get(connection, args[a + 1]).GetEvents(DateTimeOffset.Parse(args[a + 2], CultureInfo.InvariantCulture), DateTimeOffset.Parse(args[a + 3], CultureInfo.InvariantCulture)))
+                    Console.WriteLine("  {0:u} {1} ({2}, {3}, {4}): {5}", e.Time, e.Source, e.Severity.Description, e.Category, e.User, e.Message);
+                return a + 4;
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -445,7 +455,7 @@ internal static class Program
             "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
             "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
             "class", "classes", "severities", "queries", "security", "secure", "overrides", "references",
-            "export", "import", "versions", "validate-config", "stores", "document", "document-set" }, word) >= 0;
+            "export", "import", "versions", "validate-config", "stores", "document", "document-set", "alarms", "events" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

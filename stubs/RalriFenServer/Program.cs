@@ -7,7 +7,7 @@
 // rename, move, copy, conversions, aggregates), users (passwords and voicemail PINs checked and
 // changed, the profile from the user's object), class definitions, severities and queries,
 // security, property overrides and references, configuration export and import in the data file's
-// lines, documents, and object, property and state updates and the
+// lines, documents, an object's alarms and events, and object, property and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -41,7 +41,7 @@ namespace RalriFenServer
         private static readonly HashSet<int> GuestRequests = new HashSet<int>
         {
             0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB, 0x197, 0x198, 0x19A, 0x19B,
-            0x138, 0x13D, 0x13F, 0x140, 0x1A0
+            0x138, 0x13D, 0x13F, 0x140, 0x1A0, 0x19C, 0x19D
         };
 
         private Program(Tree tree)
@@ -273,6 +273,44 @@ namespace RalriFenServer
                 }
                 case 0x1A1: // SetDocumentContent
                     return SetDocument(r);
+                case 0x19D: // GetAlarms
+                {
+                    Node node = Object(r.ReadInt32());
+                    return Body(w =>
+                    {
+                        w.Write(node.Alarms.Count);
+                        foreach (Record alarm in node.Alarms)
+                        {
+                            w.Write(alarm.State);
+                            Severity(w, alarm.Priority);
+                            Str(w, alarm.Condition);
+                            Str(w, alarm.SubCondition);
+                            w.Write(alarm.Time.ToFileTimeUtc());
+                            Str(w, node.FullName);
+                            Str(w, alarm.Message);
+                            Str(w, alarm.Category);
+                        }
+                    });
+                }
+                case 0x19C: // GetEvents: those from the first time to the second
+                {
+                    Node node = Object(r.ReadInt32());
+                    long from = r.ReadInt64(), to = r.ReadInt64();
+                    var events = node.Events.Where(e => e.Time.ToFileTimeUtc() >= from && e.Time.ToFileTimeUtc() <= to).ToList();
+                    return Body(w =>
+                    {
+                        w.Write(events.Count);
+                        foreach (Record e in events)
+                        {
+                            Severity(w, e.Priority);
+                            w.Write(e.Time.ToFileTimeUtc());
+                            Str(w, node.FullName);
+                            Str(w, e.Message);
+                            Str(w, e.Category);
+                            Str(w, e.User);
+                        }
+                    });
+                }
                 case 0x12F: // GetTemplateObject
                     return TemplateOf(r);
                 case 0x131: // CreateInstance

@@ -36,6 +36,11 @@
 //   parameter CLASS METHOD NAME TYPE [optional]   (the next parameter of the method, whose line comes before; TYPE as
 //                                                  for properties)
 //   severity PRIORITY DESCRIPTION                 (a severity; DESCRIPTION runs to the line's end)
+//   alarm FULL.NAME STATE PRIORITY CONDITION SUBCONDITION TIME CATEGORY MESSAGE
+//                                                 (a current alarm of the object; STATE: Inactive, Disabled,
+//                                                  AcceptedUncleared, UnacceptedCleared or UnacceptedUncleared; TIME: when it
+//                                                  became active, ISO 8601, UTC; MESSAGE runs to the line's end)
+//   event FULL.NAME TIME PRIORITY CATEGORY USER MESSAGE   (a past event of the object, as for alarms)
 //   content FULL.NAME TEXT                        (the object is a document holding TEXT, to the line's end, in UTF-8,
 //                                                  at version 1; its parent is a document store)
 // A class's definition holds its class lines' properties (live ones are dynamic, the others configuration),
@@ -81,11 +86,22 @@ namespace RalriFenServer
         public int TemplateId = -1;
         /// <summary>The rights of each user over the object and those below it that have none of their own; null: none.</summary>
         public Dictionary<string, int> Security;
+        public readonly List<Record> Alarms = new List<Record>();
+        public readonly List<Record> Events = new List<Record>();
         /// <summary>Of a document: its content and version.</summary>
         public byte[] Content;
         public int ContentVersion;
         /// <summary>Of an instance: the properties that keep their own values when it takes another template's.</summary>
         public readonly List<string> Overrides = new List<string>();
+    }
+
+    /// <summary>An alarm or event of an object.</summary>
+    internal sealed class Record
+    {
+        public int State;
+        public int Priority;
+        public DateTime Time;
+        public string Condition, SubCondition, Category, User, Message;
     }
 
     internal sealed class Parameter
@@ -125,6 +141,8 @@ namespace RalriFenServer
         public string Database;
         /// <summary>The server states by number, as the client's ServerState names them.</summary>
         public static readonly string[] StateNames = { "None", "Starting", "ConfigurationError", "Main", "Synchronizing", "Standby", "Shutdown", "Initializing", "Loading", "SynchronizingHistoric" };
+        /// <summary>The alarm states by number, as the client's AlarmState names them.</summary>
+        public static readonly string[] AlarmStates = { "Inactive", "Disabled", "AcceptedUncleared", "UnacceptedCleared", "UnacceptedUncleared" };
         public int State = 3;
         public DateTime StateSince = DateTime.UtcNow;
         private int nextId = 1;
@@ -213,6 +231,22 @@ namespace RalriFenServer
                             throw new InvalidDataException("No method " + f[1] + "." + f[2] + " given before: " + line);
                         owner.Parameters.Add(new Parameter { Name = f[3], Sample = f[4] == "string" ? "" : f[4] == "bool" ? false : Parse(f[4], "0"), Optional = f.Length > 5 && f[5] == "optional" });
                         break;
+                    case "alarm":
+                        int alarmState = Array.IndexOf(AlarmStates, f[2]);
+                        Find(f[1]).Alarms.Add(new Record
+                        {
+                            State = alarmState >= 0 ? alarmState : throw new InvalidDataException("Unknown alarm state: " + line),
+                            Priority = int.Parse(f[3], CultureInfo.InvariantCulture),
+                            Condition = f[4],
+                            SubCondition = f[5],
+                            Time = Time(f[6]),
+                            Category = f[7],
+                            Message = Rest(line, tokens, 8, 0)
+                        });
+                        break;
+                    case "event":
+                        Find(f[1]).Events.Add(new Record { Time = Time(f[2]), Priority = int.Parse(f[3], CultureInfo.InvariantCulture), Category = f[4], User = f[5], Message = Rest(line, tokens, 6, 0) });
+                        break;
                     case "content":
                         Find(f[1]).Content = Encoding.UTF8.GetBytes(Rest(line, tokens, 2, 0));
                         Find(f[1]).ContentVersion = 1;
@@ -223,7 +257,7 @@ namespace RalriFenServer
                     case "state":
                         State = StateNumber(f[1]);
                         if (f.Length > 2)
-                            StateSince = DateTime.Parse(f[2], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+                            StateSince = Time(f[2]);
                         break;
                     default:
                         throw new InvalidDataException("Unknown line: " + line);
@@ -389,6 +423,12 @@ namespace RalriFenServer
             property.Ref = type == "ref";
             property.Value = property.Ref ? (Find(text) ?? throw new InvalidDataException("No object " + text + " given before: " + line)).Id : Parse(type, text);
             return property;
+        }
+
+        /// <summary>A time in ISO 8601, UTC.</summary>
+        private static DateTime Time(string text)
+        {
+            return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
 
         /// <summary>The line from the field given to the end, less the flags at its end; the quotes round one token are dropped.</summary>

@@ -27,7 +27,9 @@ namespace Tests.RalriFenClient
             "property Users.Operator Locale uint 1033\nclass CAnalogPoint Value double 0 readonly live\nmethod CAnalogPoint SetLimit set Units string bar\n" +
             "parameter CAnalogPoint SetLimit Limit double\naggregate Plant.Pump1 Historic CHistoric\nseverity 500 Medium\n" +
             "object Queries CQuery\nproperty Queries Query string State = 'Active'\nobject Drive CMotor\nproperty Plant.Pump1 Drive ref Drive\n" +
-            "object Docs CGroup\nobject Docs.Notes CDocument\ncontent Docs.Notes Check pump 2\n";
+            "object Docs CGroup\nobject Docs.Notes CDocument\ncontent Docs.Notes Check pump 2\n" +
+            "alarm Plant.Area2.Fan1 UnacceptedUncleared 500 Fault Trip 2026-12-01T06:10:00Z Electrical Fan tripped\n" +
+            "event Plant.Area2.Fan1 2026-11-30T22:00:00Z 500 Process Operator Started\nevent Plant.Area2.Fan1 2026-12-01T06:10:00Z 500 Process \"\" Tripped\n";
 
         private readonly string[] _data = { Path.GetTempFileName(), Path.GetTempFileName() };
         private readonly Process[] _servers = new Process[2];
@@ -410,6 +412,24 @@ namespace Tests.RalriFenClient
                 connection.Server.GetDocumentContent(notes, read, out version, out crc);
                 Assert.Equal("Pump 2 checked", System.Text.Encoding.UTF8.GetString(read.ToArray()));
                 Assert.Equal(newCrc, crc);
+            }
+        }
+
+        [Fact]
+        public void GivesAnObjectsAlarmsAndItsEventsInTheRange()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                DBObject fan = connection.GetObject("Plant.Area2.Fan1");
+                AlarmDetails alarm = fan.GetAlarms().Single();
+                Assert.Equal(AlarmState.UnacceptedUncleared, alarm.State);
+                Assert.Equal("Medium", alarm.Severity.Description);
+                Assert.Equal(new DateTimeOffset(2026, 12, 1, 6, 10, 0, TimeSpan.Zero), alarm.ActiveTime);
+                Assert.Equal("Plant.Area2.Fan1", alarm.Source);
+                EventDetails tripped = fan.GetEvents(new DateTimeOffset(2026, 12, 1, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2026, 12, 2, 0, 0, 0, TimeSpan.Zero)).Single();
+                Assert.Equal("Tripped", tripped.Message);
+                Assert.Equal(2, fan.GetEvents(new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2027, 1, 1, 0, 0, 0, TimeSpan.Zero)).Count);
+                Assert.Empty(connection.GetObject("Plant.Pump1").GetAlarms());
             }
         }
     }
