@@ -24,6 +24,7 @@
 //   transfer:  export OBJECT FILE   import PARENT FILE   versions (of the export format)   validate-config OBJECT
 //           stores (document stores)   document OBJECT   document-set OBJECT VERSION TEXT (unforced: VERSION must be the document's)
 //   alarms and events:  alarms OBJECT   events OBJECT FROM TO (times in ISO 8601)
+//   menu and status:  menu OBJECT   methods OBJECT   method OBJECT NAME   status OBJECT
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -418,6 +419,36 @@ internal static class Program
                 foreach (EventDetails e in Get(connection, args[a + 1]).GetEvents(DateTimeOffset.Parse(args[a + 2], CultureInfo.InvariantCulture), DateTimeOffset.Parse(args[a + 3], CultureInfo.InvariantCulture)))
                     Console.WriteLine("  {0:u} {1} ({2}, {3}, {4}): {5}", e.Time, e.Source, e.Severity.Description, e.Category, e.User, e.Message);
                 return a + 4;
+            case "menu":
+            {
+                ObjectMenuDetails menu = connection.Server.GetObjectMenu(Get(connection, args[a + 1]).Id, GetObjectMenuOptions.None);
+                foreach (MethodDetails method in menu.Methods)
+                    Console.WriteLine("  method {0}", method.Name);
+                foreach (QueryDetails query in menu.Queries)
+                    Console.WriteLine("  query {0}: {1}", query.Title, query.Query);
+                foreach (LinkDetails link in menu.Links)
+                    Console.WriteLine("  link {0}: {1}", link.DisplayName, link.Details.FullName);
+                if (menu.TemplateObject != null)
+                    Console.WriteLine("  template {0}", menu.TemplateObject.FullName);
+                return a + 2;
+            }
+            case "methods":
+            case "method":
+            {
+                ObjectId id = Get(connection, args[a + 1]).Id;
+                foreach (MethodDetails method in call == "methods" ? connection.Server.GetObjectMethods(id) : new[] { connection.Server.GetObjectMethod(id, args[a + 2]) })
+                {
+                    var parameters = new List<string>();
+                    foreach (MethodParameterDetails parameter in method.Parameters)
+                        parameters.Add(parameter.DataType.Name + " " + parameter.Name + (parameter.IsEnabled ? string.Empty : " (disabled)"));
+                    Console.WriteLine("  {0}({1}){2}, confirm {3}", method.Name, string.Join(", ", parameters), method.HasReturnValue ? " returns a value" : string.Empty, method.ConfirmType);
+                }
+                return call == "methods" ? a + 2 : a + 3;
+            }
+            case "status":
+                foreach (ObjectStatusDetails status in connection.Server.GetObjectStatus(Get(connection, args[a + 1]).Id))
+                    Console.WriteLine("  {0} = {1}", status.Name, status.Value);
+                return a + 2;
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -455,7 +486,8 @@ internal static class Program
             "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
             "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
             "class", "classes", "severities", "queries", "security", "secure", "overrides", "references",
-            "export", "import", "versions", "validate-config", "stores", "document", "document-set", "alarms", "events" }, word) >= 0;
+            "export", "import", "versions", "validate-config", "stores", "document", "document-set", "alarms", "events",
+            "menu", "methods", "method", "status" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

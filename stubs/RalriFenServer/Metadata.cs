@@ -1,5 +1,5 @@
 // The stand-in server's metadata (see Program.cs): class definitions and severities, built from the
-// data file's lines (see Tree.cs).
+// data file's lines (see Tree.cs); an object's methods and menu.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -74,6 +74,84 @@ namespace RalriFenServer
                 classes.ForEach(c => Str(w, c));
             }
             w.Write(0);                                         // alarm conditions
+        }
+
+        /// <summary>The methods of an object's class, and those of its aggregates' classes with the aggregate's name.</summary>
+        private List<(string Aggregate, string Name, Method Method)> MethodsOf(Node node)
+        {
+            var methods = new List<(string, string, Method)>();
+            foreach (var owner in new[] { new KeyValuePair<string, string>(null, node.ClassName) }.Concat(node.Aggregates.Where(a => a.Value.Length > 0)))
+                methods.AddRange(tree.Methods.Where(m => m.Key.StartsWith(owner.Value + ".", StringComparison.OrdinalIgnoreCase))
+                    .Select(m => (owner.Key, m.Key.Substring(owner.Value.Length + 1), m.Value)));
+            return methods;
+        }
+
+        /// <summary>
+        /// A method's details: its display name, the aggregate it is reached through, its name, its
+        /// parameters, confirmation text, flags (it returns a value; it needs no confirmation) and
+        /// description.
+        /// </summary>
+        private static void MethodDetails(BinaryWriter w, string aggregate, string name, Method method)
+        {
+            Str(w, name);
+            w.Write(aggregate == null ? 0 : 1);
+            if (aggregate != null)
+            {
+                w.Write(0x30000000);
+                Str(w, aggregate);
+            }
+            w.Write(0);
+            w.Write(name.PadRight(24, '\0').Substring(0, 24).ToCharArray());
+            w.Write(method.Parameters.Count);
+            foreach (Parameter parameter in method.Parameters)
+            {
+                Str(w, parameter.Name);
+                w.Write(0);                                     // no range or enumeration
+                Variant(w, null);                               // default value
+                Str(w, parameter.Name);
+                w.Write(parameter.Optional ? 2 : 0);
+                w.Write(VarType(parameter.Sample));
+                Str(w, string.Empty);                           // format
+                Str(w, string.Empty);                           // description
+            }
+            Str(w, string.Empty);                               // confirmation text
+            w.Write(0x82);
+            Str(w, string.Empty);
+        }
+
+        /// <summary>
+        /// GetObjectMenu: the object's methods, no trends, the query definitions among its children,
+        /// its ref properties as links, no views, the template of its hierarchy and its own.
+        /// </summary>
+        private byte[] Menu(Node node)
+        {
+            var methods = MethodsOf(node);
+            var queries = tree.Nodes.Values.Where(n => n.ParentId == node.Id && n.Properties.TryGetValue("Query", out Property q) && q.Value is string).ToList();
+            var links = node.Properties.Where(p => p.Value.Ref && Lookup((int)p.Value.Value) != null).ToList();
+            return Body(w =>
+            {
+                w.Write(methods.Count);
+                methods.ForEach(m => MethodDetails(w, m.Aggregate, m.Name, m.Method));
+                w.Write(0);
+                w.Write(queries.Count);
+                foreach (Node query in queries)
+                {
+                    Str(w, query.Name);
+                    Str(w, query.Name);
+                    Str(w, (string)query.Properties["Query"].Value);
+                }
+                w.Write(links.Count);
+                foreach (var link in links)
+                {
+                    Str(w, link.Key);
+                    Details(w, Lookup((int)link.Value.Value));
+                }
+                w.Write(false);
+                w.Write(false);
+                w.Write(false);
+                Found(w, TemplateOf(node), Details);
+                Found(w, Lookup(node.TemplateId), Details);
+            });
         }
 
         /// <summary>The database field type of a property's value.</summary>

@@ -20,12 +20,11 @@ namespace RalriFenServer
         }
 
         /// <summary>GetTemplateObject: the template of the nearest instance that holds the object, or is it.</summary>
-        private byte[] TemplateOf(BinaryReader r)
+        private Node TemplateOf(Node node)
         {
-            Node node = Lookup(r.ReadInt32());
             while (node != null && node.TemplateId == -1)
                 node = Lookup(node.ParentId);
-            return Found(node == null ? null : Lookup(node.TemplateId), Details);
+            return node == null ? null : Lookup(node.TemplateId);
         }
 
         /// <summary>DeleteObject: without force, an object that holds others is refused; with force they go too.</summary>

@@ -7,7 +7,8 @@
 // rename, move, copy, conversions, aggregates), users (passwords and voicemail PINs checked and
 // changed, the profile from the user's object), class definitions, severities and queries,
 // security, property overrides and references, configuration export and import in the data file's
-// lines, documents, an object's alarms and events, and object, property and state updates and the
+// lines, documents, an object's alarms and events, its menu, methods and status, and object,
+// property and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -41,7 +42,7 @@ namespace RalriFenServer
         private static readonly HashSet<int> GuestRequests = new HashSet<int>
         {
             0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB, 0x197, 0x198, 0x19A, 0x19B,
-            0x138, 0x13D, 0x13F, 0x140, 0x1A0, 0x19C, 0x19D
+            0x138, 0x13D, 0x13F, 0x140, 0x1A0, 0x19C, 0x19D, 0x1A3, 0x1A4, 0x1A5, 0x1A6
         };
 
         private Program(Tree tree)
@@ -312,7 +313,28 @@ namespace RalriFenServer
                     });
                 }
                 case 0x12F: // GetTemplateObject
-                    return TemplateOf(r);
+                    return Found(TemplateOf(Lookup(r.ReadInt32())), Details);
+                case 0x1A5: // GetObjectMethods
+                {
+                    var methods = MethodsOf(Object(r.ReadInt32()));
+                    return Body(w => { w.Write(methods.Count); methods.ForEach(m => MethodDetails(w, m.Aggregate, m.Name, m.Method)); });
+                }
+                case 0x1A6: // GetObjectMethod: by its name, AGGREGATE.METHOD for an aggregate's
+                {
+                    Node node = Object(r.ReadInt32());
+                    string name = ReadStr(r);
+                    var method = MethodsOf(node).FirstOrDefault(m => Same(m.Aggregate == null ? m.Name : m.Aggregate + "." + m.Name, name));
+                    if (method.Method == null)
+                        throw new Fault("RalriFen.Client.Advanced.MethodNotFoundException", "The object " + node.FullName + " has no method " + name + ".");
+                    return Body(w => MethodDetails(w, method.Aggregate, method.Name, method.Method));
+                }
+                case 0x1A3: // GetObjectMenu
+                    return Menu(Object(r.ReadInt32()));
+                case 0x1A4: // GetObjectStatus: the object's live properties
+                {
+                    var live = Object(r.ReadInt32()).Properties.Where(p => p.Value.Live).ToList();
+                    return Body(w => { w.Write(live.Count); live.ForEach(p => { Str(w, p.Key); Variant(w, p.Value.Value); }); });
+                }
                 case 0x131: // CreateInstance
                     return CreateInstance(r);
                 case 0x132: // DeleteObject

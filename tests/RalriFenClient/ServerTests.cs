@@ -29,7 +29,8 @@ namespace Tests.RalriFenClient
             "object Queries CQuery\nproperty Queries Query string State = 'Active'\nobject Drive CMotor\nproperty Plant.Pump1 Drive ref Drive\n" +
             "object Docs CGroup\nobject Docs.Notes CDocument\ncontent Docs.Notes Check pump 2\n" +
             "alarm Plant.Area2.Fan1 UnacceptedUncleared 500 Fault Trip 2026-12-01T06:10:00Z Electrical Fan tripped\n" +
-            "event Plant.Area2.Fan1 2026-11-30T22:00:00Z 500 Process Operator Started\nevent Plant.Area2.Fan1 2026-12-01T06:10:00Z 500 Process \"\" Tripped\n";
+            "event Plant.Area2.Fan1 2026-11-30T22:00:00Z 500 Process Operator Started\nevent Plant.Area2.Fan1 2026-12-01T06:10:00Z 500 Process \"\" Tripped\n" +
+            "method CHistoric Purge set Purged bool true\nparameter CHistoric Purge Before string optional\nproperty Plant.Pump1 Running bool true live\n";
 
         private readonly string[] _data = { Path.GetTempFileName(), Path.GetTempFileName() };
         private readonly Process[] _servers = new Process[2];
@@ -430,6 +431,24 @@ namespace Tests.RalriFenClient
                 Assert.Equal("Tripped", tripped.Message);
                 Assert.Equal(2, fan.GetEvents(new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2027, 1, 1, 0, 0, 0, TimeSpan.Zero)).Count);
                 Assert.Empty(connection.GetObject("Plant.Pump1").GetAlarms());
+            }
+        }
+
+        [Fact]
+        public void GivesAnObjectsMethodsMenuAndStatus()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                ObjectId pump = connection.GetObject("Plant.Pump1").Id;
+                Assert.Equal(new[] { "Accept", "Historic.Purge" }, connection.Server.GetObjectMethods(pump).Select(m => m.Name));
+                MethodDetails purge = connection.Server.GetObjectMethod(pump, "Historic.Purge");
+                Assert.Equal(MethodTargetType.Aggregate, purge.Target);
+                Assert.Equal(typeof(string), purge.Parameters.Single().DataType);
+                Assert.Throws<MethodNotFoundException>(() => connection.Server.GetObjectMethod(pump, "Explode"));
+                ObjectMenuDetails menu = connection.Server.GetObjectMenu(pump, GetObjectMenuOptions.None);
+                Assert.Equal(2, menu.Methods.Count);
+                Assert.Equal("Drive", menu.Links.Single().Details.FullName);
+                Assert.Equal(true, connection.Server.GetObjectStatus(pump).Single(s => s.Name == "Running").Value);
             }
         }
     }
