@@ -25,6 +25,9 @@
 //           stores (document stores)   document OBJECT   document-set OBJECT VERSION TEXT (unforced: VERSION must be the document's)
 //   alarms and events:  alarms OBJECT   events OBJECT FROM TO (times in ISO 8601)
 //   menu and status:  menu OBJECT   methods OBJECT   method OBJECT NAME   status OBJECT
+//   offline edits:  offline OBJECT PROPERTY VALUE PARENT NAME CLASS   (an offline copy of OBJECT whose PROPERTY
+//           takes VALUE, and a new offline object; queried, committed before it is deployed (refused),
+//           assigned to this user, deployed, committed, queried again)
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -449,6 +452,9 @@ internal static class Program
                 foreach (ObjectStatusDetails status in connection.Server.GetObjectStatus(Get(connection, args[a + 1]).Id))
                     Console.WriteLine("  {0} = {1}", status.Name, status.Value);
                 return a + 2;
+            case "offline":
+                Offline(connection, Get(connection, args[a + 1]), args[a + 2], args[a + 3], Get(connection, args[a + 4]), args[a + 5], args[a + 6]);
+                return a + 7;
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -481,13 +487,49 @@ internal static class Program
         }
     }
 
+    private static void Offline(Connection connection, DBObject o, string property, string value, DBObject parent, string name, string className)
+    {
+        IServer server = connection.Server;
+        ObjectDetails[] made = server.OfflineObjectCreate(new[] { o.Id }, new[] { parent.Id }, new[] { name }, new[] { className });
+        var ids = Array.ConvertAll(made, m => m.Id);
+        foreach (ObjectDetails m in made)
+            Console.WriteLine("  offline {0} {1}", (int)m.Id, m.FullName);
+        connection.GetObject(ids[0]).SetProperty(property, value);
+        PrintChanges(server.OfflineObjectQuery(ids));
+        try
+        {
+            server.OfflineObjectCommit(ids);
+        }
+        catch (InvalidOperationException e)
+        {
+            Console.WriteLine("commit failed: {0}", e.Message);
+        }
+        server.OfflineObjectAssign(ids, connection.UserName);
+        server.OfflineObjectSetDeployState(ids, true, out Warning[] warnings);
+        PrintChanges(server.OfflineObjectQuery(ids));
+        server.OfflineObjectCommit(ids);
+        Console.WriteLine("committed; offline objects left: {0}", server.OfflineObjectQuery(ids).Length);
+        Console.WriteLine("{0}.{1} = {2}", o.FullName, property, o.GetProperty(property));
+        Print(Get(connection, parent.FullName + "." + name));
+    }
+
+    private static void PrintChanges(ObjectChangeDetails[] objects)
+    {
+        foreach (ObjectChangeDetails changed in objects)
+        {
+            Console.WriteLine("  {0} {1}{2}{3}", (int)changed.Id, changed.FullName, changed.IsNew ? " (new)" : string.Empty, changed.IsDeployed ? " (deployed)" : string.Empty);
+            foreach (PropertyChangeDetails change in changed.Changes)
+                Console.WriteLine("    {0}: {1} -> {2}", change.Name, change.OldValue ?? "(none)", change.NewValue);
+        }
+    }
+
     private static bool IsCall(string word) =>
         Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor",
             "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
             "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
             "class", "classes", "severities", "queries", "security", "secure", "overrides", "references",
             "export", "import", "versions", "validate-config", "stores", "document", "document-set", "alarms", "events",
-            "menu", "methods", "method", "status" }, word) >= 0;
+            "menu", "methods", "method", "status", "offline" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

@@ -8,7 +8,7 @@
 // changed, the profile from the user's object), class definitions, severities and queries,
 // security, property overrides and references, configuration export and import in the data file's
 // lines, documents, an object's alarms and events, its menu, methods and status, and object,
-// property and state updates and the
+// offline edits, and property and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -42,7 +42,7 @@ namespace RalriFenServer
         private static readonly HashSet<int> GuestRequests = new HashSet<int>
         {
             0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB, 0x197, 0x198, 0x19A, 0x19B,
-            0x138, 0x13D, 0x13F, 0x140, 0x1A0, 0x19C, 0x19D, 0x1A3, 0x1A4, 0x1A5, 0x1A6
+            0x138, 0x13D, 0x13F, 0x140, 0x1A0, 0x19C, 0x19D, 0x1A3, 0x1A4, 0x1A5, 0x1A6, 0x324
         };
 
         private Program(Tree tree)
@@ -399,6 +399,29 @@ namespace RalriFenServer
                 }
                 case 0x195: // SetAggregate
                     return SetAggregate(r);
+                case 0x320: // OfflineObjectCreate
+                    return OfflineCreate(r);
+                case 0x321: // OfflineObjectAssign
+                {
+                    var copies = Offline(r);
+                    string user = ReadStr(r);
+                    copies.ForEach(n => n.AssignedTo = user.Length == 0 ? null : user);
+                    return Body(w => { });
+                }
+                case 0x322: // OfflineObjectSetDeployState
+                {
+                    var copies = Offline(r);
+                    bool deploy = r.ReadBoolean();
+                    copies.ForEach(n => n.Deployed = deploy);
+                    return Body(w => w.Write(0));
+                }
+                case 0x323: // OfflineObjectCommit
+                    return OfflineCommit(session, Offline(r));
+                case 0x324: // OfflineObjectQuery: the offline objects among those given, or those of the objects given, with their changes
+                {
+                    var copies = Enumerable.Range(0, r.ReadInt32()).Select(i => OfflineOf(r.ReadInt32())).Where(n => n != null).ToList();
+                    return Body(w => { w.Write(copies.Count); copies.ForEach(n => Changes(w, n)); });
+                }
                 case 0x192: // SetProperties
                 {
                     Node node = Object(r.ReadInt32());
@@ -775,10 +798,10 @@ namespace RalriFenServer
                 s.Sink.Event(s.LinkId, Body(w => { w.Write(code); Str(w, node.ClassName); w.Write(node.Id); Str(w, node.FullName); }));
         }
 
+        /// <summary>The object or offline object of the id, if any.</summary>
         private Node Lookup(int id)
         {
-            tree.Nodes.TryGetValue(id, out Node node);
-            return node;
+            return tree.Nodes.TryGetValue(id, out Node node) || tree.Offline.TryGetValue(id, out node) ? node : null;
         }
 
         private Node Object(int id)
@@ -846,7 +869,7 @@ namespace RalriFenServer
             Str(w, node.Name);
             Str(w, node.FullName);
             w.Write(node.TemplateId);                           // template
-            w.Write((node.ClassName == "CGroup" ? 2 : 0) | (node.TemplateId != -1 ? 4 : 0));   // flags: IsGroup, IsInstance
+            w.Write(Flags(node));
             w.Write(Rights(node));                              // access rights
             w.Write(1);                                         // configuration version
             w.Write(-1);                                        // instance

@@ -88,6 +88,10 @@ namespace RalriFenServer
         public Dictionary<string, int> Security;
         public readonly List<Record> Alarms = new List<Record>();
         public readonly List<Record> Events = new List<Record>();
+        /// <summary>Of an offline object: the object it copies (-1: a new one), whether it is deployed, and the user it is assigned to.</summary>
+        public int OriginalId = -1;
+        public bool Deployed;
+        public string AssignedTo;
         /// <summary>Of a document: its content and version.</summary>
         public byte[] Content;
         public int ContentVersion;
@@ -129,6 +133,8 @@ namespace RalriFenServer
         public readonly Dictionary<string, string> Pins = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<int, Node> Nodes = new Dictionary<int, Node>();
         public readonly Dictionary<int, Node> Areas = new Dictionary<int, Node>();
+        /// <summary>The offline objects, which no name or list finds until they are committed: copies of objects and new ones.</summary>
+        public readonly Dictionary<int, Node> Offline = new Dictionary<int, Node>();
         public readonly Dictionary<string, Method> Methods = new Dictionary<string, Method>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The severities' descriptions by priority, in the file's order.</summary>
         public readonly List<KeyValuePair<int, string>> Severities = new List<KeyValuePair<int, string>>();
@@ -265,7 +271,8 @@ namespace RalriFenServer
             }
         }
 
-        public Node Add(int parentId, string className, string name, int? id = null)
+        /// <summary>Adds an object under the parent, to the tree or to the objects given (as offline objects are).</summary>
+        public Node Add(int parentId, string className, string name, int? id = null, Dictionary<int, Node> into = null)
         {
             Node parent = Nodes[parentId];
             if (id == null)
@@ -283,7 +290,7 @@ namespace RalriFenServer
                 FullName = parentId == 0 ? name : parent.FullName + "." + name
             };
             TakeDefaults(node);
-            Nodes[node.Id] = node;
+            (into ?? Nodes)[node.Id] = node;
             return node;
         }
 

@@ -451,5 +451,31 @@ namespace Tests.RalriFenClient
                 Assert.Equal(true, connection.Server.GetObjectStatus(pump).Single(s => s.Name == "Running").Value);
             }
         }
+
+        [Fact]
+        public void CommitsDeployedOfflineEditsOfTheirUserToTheTree()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                IServer server = connection.Server;
+                DBObject pump = connection.GetObject("Plant.Pump1");
+                ObjectId[] ids = server.OfflineObjectCreate(new[] { pump.Id }, new[] { connection.GetObject("Plant").Id }, new[] { "Pump9" }, new[] { "CAlarmPoint" })
+                    .Select(o => o.Id).ToArray();
+                Assert.Null(connection.GetObject("Plant.Pump9"));
+                connection.GetObject(ids[0]).SetProperty("Setpoint", 55.0);
+                Assert.Equal(42.5, pump.GetProperty("Setpoint"));
+                Assert.Equal(55.0, server.OfflineObjectQuery(new[] { pump.Id }).Single().Changes.Single().NewValue);
+
+                Assert.Throws<InvalidOperationException>(() => server.OfflineObjectCommit(ids));
+                server.OfflineObjectAssign(ids, "Engineer");
+                server.OfflineObjectSetDeployState(ids, true, out Warning[] warnings);
+                Assert.Throws<UnauthorizedAccessException>(() => server.OfflineObjectCommit(ids));
+                server.OfflineObjectAssign(ids, "Operator");
+                server.OfflineObjectCommit(ids);
+                Assert.Equal(55.0, pump.GetProperty("Setpoint"));
+                Assert.Equal(ids[1], connection.GetObject("Plant.Pump9").Id);
+                Assert.Empty(server.OfflineObjectQuery(ids));
+            }
+        }
     }
 }
