@@ -132,19 +132,20 @@ namespace RalriFen.Client
 namespace RalriFen.Client.Advanced
 {
     /// <summary>
-    /// A tag of the server that the client observes or controls.
+    /// A tag of the server that the client observes or controls. The caller of AddTags gives its
+    /// id, path and update rate; the server's reply fills the rest, and the rate it grants.
     /// </summary>
     public sealed class TagDetails
     {
-        public int Id { get; internal set; }
+        public int Id { get; set; }
 
-        public string Path { get; internal set; }
+        public string Path { get; set; }
 
         public bool IsValid { get; internal set; }
 
         public Type DataType { get; internal set; }
 
-        public TimeSpan UpdateRate { get; internal set; }
+        public TimeSpan UpdateRate { get; set; }
 
         public string InitialStatus { get; internal set; }
 

@@ -28,6 +28,9 @@
 //   offline edits:  offline OBJECT PROPERTY VALUE PARENT NAME CLASS   (an offline copy of OBJECT whose PROPERTY
 //           takes VALUE, and a new offline object; queried, committed before it is deployed (refused),
 //           assigned to this user, deployed, committed, queried again)
+//   tags:   tags PATH int|double|bool|string VALUE   (a tag is an object's property, OBJECT.PROPERTY: validated
+//           with a misspelt one, added here and by a second client, listed, read, written, and the second
+//           client's TagsUpdated printed; an unknown tag id read; removed)
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -455,6 +458,9 @@ internal static class Program
             case "offline":
                 Offline(connection, Get(connection, args[a + 1]), args[a + 2], args[a + 3], Get(connection, args[a + 4]), args[a + 5], args[a + 6]);
                 return a + 7;
+            case "tags":
+                Tags(connection, args, args[a + 1], Value(args[a + 2], args[a + 3]));
+                return a + 4;
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -513,6 +519,38 @@ internal static class Program
         Print(Get(connection, parent.FullName + "." + name));
     }
 
+    private static void Tags(Connection connection, string[] args, string path, object value)
+    {
+        IServer server = connection.Server;
+        foreach (TagDetails checkedTag in server.ValidateTags(path, path + "X"))
+            Console.WriteLine("  {0}: valid {1}, {2}", checkedTag.Path, checkedTag.IsValid, checkedTag.DataType == null ? "-" : checkedTag.DataType.Name);
+        using (var other = new Connection("Example.Tags"))
+        {
+            other.Connect(new ServerNode(ConnectionType.Standard, args[0], int.Parse(args[1], CultureInfo.InvariantCulture)));
+            other.LogOn(args[2], args[3]);
+            var updated = new ManualResetEventSlim();
+            other.Server.TagsUpdated += (s, e) =>
+            {
+                foreach (TagUpdate update in e.Updates)
+                    Console.WriteLine("TagsUpdated on the second client: tag {0} {1} = {2}", update.Id, update.Status, update.Value);
+                updated.Set();
+            };
+            other.Server.AddTags(new TagDetails { Id = 1, Path = path, UpdateRate = TimeSpan.FromSeconds(1) });
+
+            var tag = new TagDetails { Id = 7, Path = path, UpdateRate = TimeSpan.FromMilliseconds(500) };
+            server.AddTags(tag);
+            Console.WriteLine("tag {0} {1}: valid {2}, {3} {4} = {5}, every {6} ms", tag.Id, tag.Path, tag.IsValid, tag.DataType.Name, tag.InitialStatus, tag.InitialValue, tag.UpdateRate.TotalMilliseconds);
+            foreach (TagDetails listed in server.ListTags())
+                Console.WriteLine("  listed tag {0} {1}", listed.Id, listed.Path);
+            server.WriteTagValue(7, value);
+            Console.WriteLine("tag 7 written: {0}", server.ReadTagValue(7));
+            Console.WriteLine("second client heard: {0}", updated.Wait(TimeSpan.FromSeconds(5)));
+            Console.WriteLine("tag 8 read: {0}", server.ReadTagValue(8));
+            server.RemoveTags(7);
+            Console.WriteLine("tags left: {0}", server.ListTags().Length);
+        }
+    }
+
     private static void PrintChanges(ObjectChangeDetails[] objects)
     {
         foreach (ObjectChangeDetails changed in objects)
@@ -529,7 +567,7 @@ internal static class Program
             "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
             "class", "classes", "severities", "queries", "security", "secure", "overrides", "references",
             "export", "import", "versions", "validate-config", "stores", "document", "document-set", "alarms", "events",
-            "menu", "methods", "method", "status", "offline" }, word) >= 0;
+            "menu", "methods", "method", "status", "offline", "tags" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

@@ -8,7 +8,7 @@
 // changed, the profile from the user's object), class definitions, severities and queries,
 // security, property overrides and references, configuration export and import in the data file's
 // lines, documents, an object's alarms and events, its menu, methods and status, and object,
-// offline edits, and property and state updates and the
+// offline edits, tags (the objects' properties), and property, tag and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -42,7 +42,8 @@ namespace RalriFenServer
         private static readonly HashSet<int> GuestRequests = new HashSet<int>
         {
             0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB, 0x197, 0x198, 0x19A, 0x19B,
-            0x138, 0x13D, 0x13F, 0x140, 0x1A0, 0x19C, 0x19D, 0x1A3, 0x1A4, 0x1A5, 0x1A6, 0x324
+            0x138, 0x13D, 0x13F, 0x140, 0x1A0, 0x19C, 0x19D, 0x1A3, 0x1A4, 0x1A5, 0x1A6, 0x324,
+            0x2BC, 0x2BD, 0x2BE, 0x2BF, 0x2C0
         };
 
         private Program(Tree tree)
@@ -60,6 +61,8 @@ namespace RalriFenServer
             public bool StateUpdates;
             public readonly HashSet<string> ObjectClasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             public readonly HashSet<string> Properties = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            /// <summary>The tags the client added, by the ids it gave them.</summary>
+            public readonly Dictionary<int, Tag> Tags = new Dictionary<int, Tag>();
         }
 
         private sealed class Fault : Exception
@@ -399,6 +402,55 @@ namespace RalriFenServer
                 }
                 case 0x195: // SetAggregate
                     return SetAggregate(r);
+                case 0x2BC: // AddTags
+                    return AddTags(session, r);
+                case 0x2BD: // RemoveTags: the reply says whether the client has no tags left
+                {
+                    bool had = session.Tags.Count > 0;
+                    for (int count = r.ReadInt32(); count > 0; count--)
+                        session.Tags.Remove(r.ReadInt32());
+                    return Body(w => w.Write(had && session.Tags.Count == 0));
+                }
+                case 0x2BE: // ValidateTags
+                {
+                    var paths = Enumerable.Range(0, r.ReadInt32()).Select(i => ReadStr(r)).ToList();
+                    return Body(w => paths.ForEach(p =>
+                    {
+                        bool valid = TagOf(p, out Node node, out string property);
+                        w.Write(valid);
+                        w.Write(valid ? VarType(node.Properties[property].Value) : (short)0);
+                        w.Write(0u);
+                    }));
+                }
+                case 0x2BF: // ListTags
+                    return Body(w =>
+                    {
+                        w.Write(session.Tags.Count);
+                        foreach (var tag in session.Tags)
+                        {
+                            w.Write(tag.Key);
+                            Str(w, tag.Value.Path);
+                            w.Write(VarType(TagValue(tag.Value)));
+                            w.Write(tag.Value.Rate);
+                        }
+                    });
+                case 0x2C0: // ReadTagValue: an unknown tag's value is the error's text
+                {
+                    int id = r.ReadInt32();
+                    object value = session.Tags.TryGetValue(id, out Tag tag) && Lookup(tag.NodeId) != null ? TagValue(tag) : "No tag has the id " + id + ".";
+                    return Body(w => Variant(w, value));
+                }
+                case 0x2C1: // WriteTagValue
+                {
+                    int id = r.ReadInt32();
+                    if (!session.Tags.TryGetValue(id, out Tag tag) || Lookup(tag.NodeId) == null)
+                        throw new Fault("System.ArgumentException", "No tag has the id " + id + ".");
+                    Node node = Lookup(tag.NodeId);
+                    if (PropertyOf(node, tag.Property).ReadOnly)
+                        throw NotSettable(node, tag.Property);
+                    Set(node, tag.Property, ReadVariant(r));
+                    return Body(w => { });
+                }
                 case 0x320: // OfflineObjectCreate
                     return OfflineCreate(r);
                 case 0x321: // OfflineObjectAssign
@@ -751,6 +803,7 @@ namespace RalriFenServer
             property.Value = value;
             foreach (Session s in sessions.Where(s => s.Sink != null && s.Properties.Contains(node.Id + "." + name)))
                 s.Sink.Event(s.LinkId, Body(w => { w.Write(0x12C); w.Write(1); w.Write(node.Id); Str(w, name); Variant(w, previous); Variant(w, value); }));
+            TagsChanged(node, name, value);
             ObjectEvent(0xC9, node);
         }
 

@@ -477,5 +477,35 @@ namespace Tests.RalriFenClient
                 Assert.Empty(server.OfflineObjectQuery(ids));
             }
         }
+
+        [Fact]
+        public void ServesTagsAndTellsAnotherClientWhenOneIsWritten()
+        {
+            using (Connection connection = LoggedOn())
+            using (Connection other = LoggedOn())
+            {
+                var updates = new System.Collections.Concurrent.BlockingCollection<TagUpdate>();
+                other.Server.TagsUpdated += (s, e) => { foreach (TagUpdate u in e.Updates) updates.Add(u); };
+                other.Server.AddTags(new TagDetails { Id = 3, Path = "Plant.Pump1.Setpoint", UpdateRate = TimeSpan.FromSeconds(1) });
+                Assert.Equal(new[] { true, false }, connection.Server.ValidateTags("Plant.Pump1.Setpoint", "Plant.Pump1.Nothing").Select(t => t.IsValid));
+
+                var tag = new TagDetails { Id = 1, Path = "Plant.Pump1.Setpoint", UpdateRate = TimeSpan.FromSeconds(1) };
+                connection.Server.AddTags(tag);
+                Assert.Equal(42.5, tag.InitialValue);
+                Assert.Equal(typeof(double), tag.DataType);
+                Assert.Equal("Plant.Pump1.Setpoint", connection.Server.ListTags().Single().Path);
+                connection.Server.WriteTagValue(1, 61.5);
+                Assert.True(updates.TryTake(out TagUpdate update, TimeSpan.FromSeconds(10)));
+                Assert.Equal(3, update.Id);
+                Assert.Equal(61.5, update.Value);
+                Assert.Equal(61.5, connection.Server.ReadTagValue(1));
+                Assert.Equal(61.5, connection.GetObject("Plant.Pump1").GetProperty("Setpoint"));
+
+                Assert.IsType<string>(connection.Server.ReadTagValue(2));
+                Assert.Throws<ArgumentException>(() => connection.Server.WriteTagValue(2, 1.0));
+                connection.Server.RemoveTags(1);
+                Assert.Empty(connection.Server.ListTags());
+            }
+        }
     }
 }
