@@ -31,6 +31,8 @@
 //   tags:   tags PATH int|double|bool|string VALUE   (a tag is an object's property, OBJECT.PROPERTY: validated
 //           with a misspelt one, added here and by a second client, listed, read, written, and the second
 //           client's TagsUpdated printed; an unknown tag id read; removed)
+//   browse: browse OBJECT CLASS|- CHILD[.CHILD...]   tag-browse OBJECT CHILD[.CHILD...]   (lists at OBJECT, moves to
+//           the child, lists there, and gives the last item's full name and its path from OBJECT)
 // A call that fails prints its error, and the next call runs; the exit code is then 1.
 using System;
 using System.Collections.Generic;
@@ -107,6 +109,13 @@ internal static class Program
     private static void Print(AreaOfInterest area)
     {
         Console.WriteLine("  area {0} {1}", (int)area.Id, area.FullName);
+    }
+
+    private static void Print(BrowseNode[] nodes)
+    {
+        foreach (BrowseNode node in nodes)
+            Console.WriteLine("  {0} {1} ({2}{3}){4}", node.NodeType, node.Label, node.IconType, node.ClassName.Length == 0 ? string.Empty : " " + node.ClassName,
+                node.Description.Length == 0 ? string.Empty : ": " + node.Description);
     }
 
     private static void Print(DBObject o)
@@ -461,6 +470,28 @@ internal static class Program
             case "tags":
                 Tags(connection, args, args[a + 1], Value(args[a + 2], args[a + 3]));
                 return a + 4;
+            case "browse":
+            case "tag-browse":
+            {
+                ObjectId id = Get(connection, args[a + 1]).Id;
+                using (IBrowse browse = call == "browse" ? connection.Server.GetObjectBrowse(id, args[a + 2] == "-" ? string.Empty : args[a + 2], string.Empty, null)
+                    : connection.Server.GetTagBrowse(id, null, TagAccessRights.Readable))
+                {
+                    string child = args[call == "browse" ? a + 3 : a + 2];
+                    Console.WriteLine("{0} of {1}: flat {2}, branches {3}, root {4}", call, args[a + 1], browse.IsFlat, browse.AllowBranches, browse.AllowRoot);
+                    Print(browse.List());
+                    browse.MoveTo(child.Split('.'));
+                    Console.WriteLine("at {0}:", child);
+                    BrowseNode[] nodes = browse.List();
+                    Print(nodes);
+                    if (nodes.Length > 0)
+                    {
+                        string fullName = browse.GetFullName(nodes[nodes.Length - 1].Label);
+                        Console.WriteLine("{0}: path {1}", fullName, string.Join("/", browse.GetPath(fullName)));
+                    }
+                }
+                return call == "browse" ? a + 4 : a + 3;
+            }
             case "aggregate":
             {
                 AggregateDetails aggregate = connection.Server.SetAggregate(Get(connection, args[a + 1]).Id, args[a + 2], args[a + 3] == "-" ? string.Empty : args[a + 3]);
@@ -567,7 +598,7 @@ internal static class Program
             "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
             "class", "classes", "severities", "queries", "security", "secure", "overrides", "references",
             "export", "import", "versions", "validate-config", "stores", "document", "document-set", "alarms", "events",
-            "menu", "methods", "method", "status", "offline", "tags" }, word) >= 0;
+            "menu", "methods", "method", "status", "offline", "tags", "browse", "tag-browse" }, word) >= 0;
 
     private static object Value(string type, string text)
     {

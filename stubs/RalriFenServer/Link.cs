@@ -12,6 +12,7 @@ namespace RalriFenServer
     internal sealed class Link
     {
         public const int Version = 6 << 24 | 69 << 16 | 3700;   // 6.69.3700: checksums, no nonce, no secure session
+        public const int LinkTypeBrowse = 2;
         public const int LinkTypeAdvise = 20;
 
         private readonly Socket socket;

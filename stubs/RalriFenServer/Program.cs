@@ -8,7 +8,8 @@
 // changed, the profile from the user's object), class definitions, severities and queries,
 // security, property overrides and references, configuration export and import in the data file's
 // lines, documents, an object's alarms and events, its menu, methods and status, and object,
-// offline edits, tags (the objects' properties), and property, tag and state updates and the
+// offline edits, tags (the objects' properties), browsing objects and tags on a browse link, and
+// object, property, tag and state updates and the
 // server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
@@ -43,7 +44,7 @@ namespace RalriFenServer
         {
             0x12C, 0x12D, 0x13C, 0x12E, 0x190, 0x193, 0x13A, 0x13B, 0x19E, 0x19F, 0x258, 0x259, 0x25A, 0x12F, 0x135, 0xC8, 0xC9, 0xCA, 0xCB, 0x197, 0x198, 0x19A, 0x19B,
             0x138, 0x13D, 0x13F, 0x140, 0x1A0, 0x19C, 0x19D, 0x1A3, 0x1A4, 0x1A5, 0x1A6, 0x324,
-            0x2BC, 0x2BD, 0x2BE, 0x2BF, 0x2C0
+            0x2BC, 0x2BD, 0x2BE, 0x2BF, 0x2C0, 0x13E, 0x2C2
         };
 
         private Program(Tree tree)
@@ -51,10 +52,13 @@ namespace RalriFenServer
             this.tree = tree;
         }
 
-        /// <summary>What one main link has asked for.</summary>
+        /// <summary>What one main link, or browse link, has asked for.</summary>
         private sealed class Session
         {
             public Link Link;
+            /// <summary>Of a browse link: the browse's state (objects or tags, the object browsed, the filter) and where it is.</summary>
+            public object[] Browse;
+            public readonly List<string> Position = new List<string>();
             public int LinkId;
             public Link Sink;
             public string User;
@@ -161,6 +165,8 @@ namespace RalriFenServer
 
         private byte[] Answer(Session session, int code, BinaryReader r)
         {
+            if (session.Link.LinkType == Link.LinkTypeBrowse && code != 1)
+                return Browse(session, code, r);
             switch (code)
             {
                 case 1: // SetClientDetails: the features of the database
@@ -450,6 +456,22 @@ namespace RalriFenServer
                         throw NotSettable(node, tag.Property);
                     Set(node, tag.Property, ReadVariant(r));
                     return Body(w => { });
+                }
+                case 0x13E: // GetObjectBrowse: the state the browse link starts from; the stand-in has no named filters
+                {
+                    Node node = Object(r.ReadInt32());
+                    string className = ReadStr(r);
+                    string filter = ReadStr(r);
+                    if (filter.Length > 0)
+                        throw new Fault("System.ArgumentException", "The stand-in server has no browse filter " + filter + ".");
+                    return Body(w => { w.Write((short)0); w.Write(3); Variant(w, "objects"); Variant(w, node.Id); Variant(w, className); });
+                }
+                case 0x2C2: // GetTagBrowse
+                {
+                    Node node = Object(r.ReadInt32());
+                    r.ReadUInt16();
+                    int rights = r.ReadInt16();
+                    return Body(w => { w.Write((short)0); w.Write(3); Variant(w, "tags"); Variant(w, node.Id); Variant(w, rights); });
                 }
                 case 0x320: // OfflineObjectCreate
                     return OfflineCreate(r);

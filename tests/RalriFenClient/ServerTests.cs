@@ -507,5 +507,33 @@ namespace Tests.RalriFenClient
                 Assert.Empty(connection.Server.ListTags());
             }
         }
+
+        [Fact]
+        public void BrowsesTheTreeAndTheTagsOnALinkOfItsOwn()
+        {
+            using (Connection connection = LoggedOn())
+            {
+                ObjectId plant = connection.GetObject("Plant").Id;
+                using (IBrowse browse = connection.Server.GetObjectBrowse(plant, "CPoint", string.Empty, null))
+                {
+                    Assert.Equal(new[] { "Pump1", "Area2" }, browse.List().Select(n => n.Label));
+                    browse.MoveTo("Area2");
+                    BrowseNode fan = browse.List().Single();
+                    Assert.Equal(BrowseNodeType.Leaf, fan.NodeType);
+                    Assert.Equal("Plant.Area2.Fan1", browse.GetFullName(fan.Label));
+                    Assert.Equal(new[] { "Area2", "Fan1" }, browse.GetPath("Plant.Area2.Fan1"));
+                    Assert.Throws<ArgumentException>(() => browse.MoveTo("Nowhere"));
+                }
+                using (IBrowse tags = connection.Server.GetTagBrowse(plant, null, TagAccessRights.Writable))
+                {
+                    tags.MoveTo("Pump1");
+                    BrowseNode[] leaves = tags.List();
+                    Assert.Contains(leaves, n => n.Label == "Setpoint" && n.IconType == BrowseIconType.Tag);
+                    Assert.DoesNotContain(leaves, n => n.Label == "Severity");
+                    Assert.Equal("Plant.Pump1.Setpoint", tags.GetFullName("Setpoint"));
+                    Assert.Equal(new[] { "Pump1", "Setpoint" }, tags.GetPath("Plant.Pump1.Setpoint"));
+                }
+            }
+        }
     }
 }
