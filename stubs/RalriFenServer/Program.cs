@@ -3,14 +3,13 @@
 // the object tree of the data file named on its command line (see Tree.cs): log on and off (and a
 // guest's reads, if the data allows them), find and list objects, get and set properties, invoke
 // methods (of objects and their aggregates; some run SQL statements on the database the data file
-// names, through ODBC), the server state and poll, object edits (instances of templates, delete,
-// rename, move, copy, conversions, aggregates), users (passwords and voicemail PINs checked and
-// changed, the profile from the user's object), class definitions, severities and queries,
+// names, through ODBC), the server state and poll, areas, object edits (instances of templates,
+// delete, rename, move, copy, conversions, aggregates), users (passwords and voicemail PINs checked
+// and changed, the profile from the user's object), class definitions, severities and queries,
 // security, property overrides and references, configuration export and import in the data file's
-// lines, documents, an object's alarms and events, its menu, methods and status, and object,
-// offline edits, tags (the objects' properties), browsing objects and tags on a browse link, and
-// object, property, tag and state updates and the
-// server's shutdown pushed over each client's advise link.
+// lines, documents, an object's alarms and events, its menu, methods and status, offline edits,
+// tags (the objects' properties), browsing objects and tags on a browse link, and object,
+// property, tag and state updates and the server's shutdown pushed over each client's advise link.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
 using System;
@@ -853,6 +852,7 @@ namespace RalriFenServer
             foreach (Node n in gone)
             {
                 tree.Nodes.Remove(n.Id);
+                tree.Offline.Remove(n.Id);
                 ObjectEvent(0xCA, n);
             }
         }

@@ -13,7 +13,7 @@
 //   class CLASS PROPERTY TYPE VALUE [readonly] [live]
 //                                               (a property each object of the class starts with, those that
 //                                                clients create too)
-//   aggregate FULL.NAME AGGREGATE CLASS         (an aggregate of the object; PROPERTY AGGREGATE.NAME is one of its
+//   aggregate FULL.NAME AGGREGATE CLASS         (an aggregate of the object, disabled if CLASS is ""; PROPERTY AGGREGATE.NAME is one of its
 //                                                properties, and AGGREGATE.METHOD runs a method of its class)
 //   method CLASS METHOD set PROPERTY TYPE VALUE   (sets the property and returns its new value)
 //   method CLASS METHOD record CLASS              (adds a child of that class holding the arguments as Arg0.., returns its id)
@@ -46,6 +46,7 @@
 // A class's definition holds its class lines' properties (live ones are dynamic, the others configuration),
 // its methods with their parameters, the aggregates its objects have, its base and the classes derived from
 // it. The objects that hold a string property Query are the query definitions, titled by their names.
+// The tags are the objects' properties (see Tags.cs).
 // A name holding spaces is written in double quotes ("Operators Group.Operator").
 using System;
 using System.Collections.Generic;
