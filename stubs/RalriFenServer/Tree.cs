@@ -13,8 +13,9 @@
 //   class CLASS PROPERTY TYPE VALUE [readonly] [live]
 //                                               (a property each object of the class starts with, those that
 //                                                clients create too)
-//   aggregate FULL.NAME AGGREGATE CLASS         (an aggregate of the object, disabled if CLASS is ""; PROPERTY AGGREGATE.NAME is one of its
-//                                                properties, and AGGREGATE.METHOD runs a method of its class)
+//   aggregate FULL.NAME AGGREGATE CLASS         (an aggregate of the object, disabled if CLASS is ""; PROPERTY
+//                                                AGGREGATE.NAME is one of its properties, and AGGREGATE.METHOD runs a
+//                                                method of its class)
 //   method CLASS METHOD set PROPERTY TYPE VALUE   (sets the property and returns its new value)
 //   method CLASS METHOD record CLASS              (adds a child of that class holding the arguments as Arg0.., returns its id)
 //   method CLASS METHOD delete                    (deletes the child whose id is the first argument, and the objects
@@ -85,6 +86,8 @@ namespace RalriFenServer
         public readonly Dictionary<string, string> Aggregates = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Of an instance: the template it was made from.</summary>
         public int TemplateId = -1;
+        /// <summary>Of an instance: the properties that keep their own values when it takes another template's.</summary>
+        public readonly List<string> Overrides = new List<string>();
         /// <summary>The rights of each user over the object and those below it that have none of their own; null: none.</summary>
         public Dictionary<string, int> Security;
         public readonly List<Record> Alarms = new List<Record>();
@@ -96,8 +99,6 @@ namespace RalriFenServer
         /// <summary>Of a document: its content and version.</summary>
         public byte[] Content;
         public int ContentVersion;
-        /// <summary>Of an instance: the properties that keep their own values when it takes another template's.</summary>
-        public readonly List<string> Overrides = new List<string>();
     }
 
     /// <summary>An alarm or event of an object.</summary>
