@@ -272,7 +272,7 @@ namespace RalriFenServer
                     return Validate(r);
                 case 0x13F: // GetOperatorDocumentStores: the objects that hold documents
                 {
-                    var stores = tree.Nodes.Values.Where(n => n.Content != null).Select(n => tree.Nodes[n.ParentId]).Distinct().ToList();
+                    var stores = tree.Nodes.Values.Where(n => n.Content != null).Select(n => Lookup(n.ParentId)).Where(n => n != null).Distinct().ToList();
                     return Body(w => { w.Write(stores.Count); stores.ForEach(n => Details(w, n)); });
                 }
                 case 0x1A0: // GetDocumentContent
