@@ -9,6 +9,7 @@
 //           create CLASS PARENT NAME         setall OBJECT PROPERTY VALUE [PROPERTY VALUE ...] (string values)
 //           areas                            area-create PARENT|- NAME
 //           area-rename AREA NAME            area-move AREA PARENT      area-delete AREA
+//           area-copy AREA PARENT NAME
 //           state                            poll
 //           monitor HOST:PORT HOST:PORT SECONDS   (ServerSystemMonitor over two nodes)
 //   object edits:  instance TEMPLATE PARENT NAME   delete OBJECT force|keep   rename OBJECT NAME
@@ -209,6 +210,9 @@ internal static class Program
                 Print(area);
                 return a + 3;
             }
+            case "area-copy":
+                Print(Area(connection, args[a + 1]).CopyTo(Area(connection, args[a + 2]), args[a + 3]));
+                return a + 4;
             case "area-delete":
                 Area(connection, args[a + 1]).Delete(false);
                 Console.WriteLine("{0} deleted", args[a + 1]);
@@ -593,7 +597,7 @@ internal static class Program
     }
 
     private static bool IsCall(string word) =>
-        Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "state", "poll", "monitor",
+        Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "area-copy", "state", "poll", "monitor",
             "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
             "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
             "class", "classes", "severities", "queries", "security", "secure", "overrides", "references",
