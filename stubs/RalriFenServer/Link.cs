@@ -1,8 +1,11 @@
 // One TCP link of the stand-in server: the handshake, requests and replies, and events, in the
-// wire format that 004's ScxComClientTcp, ScxComReader and ScxComWriter define.
+// wire format that 004's ScxComClientTcp, ScxComReader and ScxComWriter define, and in a secure
+// session as its SecureSocket: encrypted each way, each message followed by its HMAC-SHA1.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip.Compression;
@@ -11,7 +14,6 @@ namespace RalriFenServer
 {
     internal sealed class Link
     {
-        public const int Version = 6 << 24 | 69 << 16 | 3700;   // 6.69.3700: checksums, no nonce, no secure session
         public const int LinkTypeBrowse = 2;
         public const int LinkTypeAdvise = 20;
 
@@ -19,8 +21,10 @@ namespace RalriFenServer
         private readonly Crc32 crc = new Crc32();
         private readonly object writeLock = new object();
         private uint sendId;
+        private CounterCipher readCipher, writeCipher;
+        private HMAC readMac, writeMac;
 
-        public Link(Socket socket)
+        public Link(Socket socket, int version)
         {
             this.socket = socket;
             ReadInt();                                  // the client's version
@@ -29,12 +33,24 @@ namespace RalriFenServer
             ReadInt();
             Send(BitConverter.GetBytes(0x00040200));
             Send(BitConverter.GetBytes(0));
-            Send(BitConverter.GetBytes(Version));
+            Send(BitConverter.GetBytes(version));
         }
 
         public int LinkType { get; private set; }
 
         public string ClientId { get; private set; }
+
+        public bool Secure => readCipher != null;
+
+        /// <summary>Starts a secure session with the keys of Secure.Keys, or ends it with null.</summary>
+        public void Keys(byte[] keys)
+        {
+            byte[] Part(int offset, int length) => keys.Skip(offset).Take(length).ToArray();
+            readMac = keys == null ? null : new HMACSHA1(Part(0, 20));
+            writeMac = keys == null ? null : new HMACSHA1(Part(20, 20));
+            readCipher = keys == null ? null : new CounterCipher(Part(40, 32), Part(104, 16));
+            writeCipher = keys == null ? null : new CounterCipher(Part(72, 32), Part(120, 16));
+        }
 
         /// <summary>Reads a request: its code, and a reader over the rest of its body.</summary>
         public BinaryReader ReadRequest(out int code)
@@ -45,6 +61,13 @@ namespace RalriFenServer
             CheckCrc();
             byte[] body = ReadBody();
             CheckCrc();
+            if (Secure)
+            {
+                readMac.TransformFinalBlock(new byte[0], 0, 0);
+                if (!readCipher.Transform(Receive(20)).SequenceEqual(readMac.Hash))
+                    throw new InvalidDataException("HMAC mismatch from " + ClientId);
+                readMac.Initialize();
+            }
             var reader = new BinaryReader(new MemoryStream(body), Encoding.Unicode);
             code = reader.ReadInt32();
             return reader;
@@ -126,6 +149,16 @@ namespace RalriFenServer
 
         private byte[] ReadRaw(int count)
         {
+            byte[] bytes = Receive(count);
+            if (!Secure)
+                return bytes;
+            bytes = readCipher.Transform(bytes);
+            readMac.TransformBlock(bytes, 0, count, null, 0);
+            return bytes;
+        }
+
+        private byte[] Receive(int count)
+        {
             var bytes = new byte[count];
             for (int done = 0; done < count;)
             {
@@ -139,6 +172,8 @@ namespace RalriFenServer
 
         private void Send(byte[] bytes)
         {
+            if (Secure)
+                bytes = writeCipher.Transform(bytes.Concat(writeMac.ComputeHash(bytes)).ToArray());
             socket.Send(bytes);
         }
     }

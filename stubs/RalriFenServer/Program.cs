@@ -10,6 +10,8 @@
 // lines, documents, an object's alarms and events, its menu, methods and status, offline edits,
 // tags (the objects' properties), browsing objects and tags on a browse link, and object,
 // property, tag and state updates and the server's shutdown pushed over each client's advise link.
+// From the version 6.69.4002 that the data file may give, passwords come hashed with the server's
+// nonce; a secure session (see Secure.cs) carries them in plain text, and the data file may require one.
 //
 //   RalriFenServer.exe DATAFILE [--port P]   (port: 5481)
 using System;
@@ -20,6 +22,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -61,6 +64,8 @@ namespace RalriFenServer
             public int LinkId;
             public Link Sink;
             public string User;
+            /// <summary>The nonce the server gave last, for a password or a secure session, and the keys of the session being started.</summary>
+            public byte[] Nonce, Keys;
             public bool StateUpdates;
             public readonly HashSet<string> ObjectClasses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             public readonly HashSet<string> Properties = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -104,7 +109,7 @@ namespace RalriFenServer
             Session session = null;
             try
             {
-                var link = new Link(socket);
+                var link = new Link(socket, tree.Version);
                 if (link.LinkType == Link.LinkTypeAdvise)
                 {
                     int sinkId;
@@ -145,6 +150,9 @@ namespace RalriFenServer
                         });
                     }
                     link.Reply(status, reply);
+                    // A secure session starts after the reply to its start, and ends after the reply to its end.
+                    if (status == S_OK && (code == 6 || code == 7))
+                        link.Keys(session.Keys);
                 }
             }
             catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
@@ -196,6 +204,21 @@ namespace RalriFenServer
                     return Body(w => { });
                 case 0x66: // GetServerState
                     return Body(State);
+                case 5: // InitSecureSession: a nonce and the certificate
+                    session.Nonce = Secure.Nonce();
+                    return Body(w => { w.Write(session.Nonce); w.Write(Secure.Certificate.RawData.Length); w.Write(Secure.Certificate.RawData); });
+                case 6: // StartSecureSession: the pre-master secret, encrypted with the certificate's key, and the client's nonce
+                {
+                    byte[] rest = r.ReadBytes((int)(r.BaseStream.Length - r.BaseStream.Position));
+                    session.Keys = Secure.Keys(rest.Take(rest.Length - 32).ToArray(), rest.Skip(rest.Length - 32).Concat(session.Nonce).ToArray());
+                    return Body(w => { });
+                }
+                case 7: // EndSecureSession
+                    session.Keys = null;
+                    return Body(w => { });
+                case 0x1FA: // GetServerNonce
+                    session.Nonce = Secure.Nonce();
+                    return Body(w => w.Write(session.Nonce));
                 case 0x1F4: // LogOn
                     return LogOn(session, r);
                 case 0x1F5: // LogOff
@@ -267,7 +290,7 @@ namespace RalriFenServer
                 case 0x139: // ImportConfig
                     return Import(r);
                 case 0x13D: // GetExportVersions: the stand-in's own format, one version
-                    return Body(w => { w.Write(1); w.Write(Link.Version); Str(w, "Stand-in data file lines"); });
+                    return Body(w => { w.Write(1); w.Write(tree.Version); Str(w, "Stand-in data file lines"); });
                 case 0x140: // ValidateConfig
                     return Validate(r);
                 case 0x13F: // GetOperatorDocumentStores: the objects that hold documents
@@ -362,18 +385,18 @@ namespace RalriFenServer
                     return ConvertInstance(r);
                 case 0x1F7: // ValidatePassword
                 {
-                    bool valid = Valid(session.User, ReadStr(r));
+                    bool valid = Valid(session, session.User, r);
                     return Body(w => w.Write(valid));
                 }
                 case 0x1FB: // ValidateUser
                 {
-                    bool valid = Valid(ReadStr(r), ReadStr(r));
+                    bool valid = Valid(session, ReadStr(r), r);
                     return Body(w => w.Write(valid));
                 }
                 case 0x1F8: // ChangePassword
-                    return ChangeSecret(r, tree.Users, "password");
+                    return ChangeSecret(session, r, tree.Users, "password");
                 case 0x1F9: // ChangeVoicemailPin
-                    return ChangeSecret(r, tree.Pins, "PIN");
+                    return ChangeSecret(session, r, tree.Pins, "PIN");
                 case 0x1A2: // GetUserProfile
                     return Profile(session);
                 case 0x197: // GetSecurity
@@ -642,19 +665,49 @@ namespace RalriFenServer
 
         private byte[] LogOn(Session session, BinaryReader r)
         {
+            byte[] clientNonce = Nonced(session) ? r.ReadBytes(32) : null;
             string user = ReadStr(r);
-            string password = ReadStr(r);
-            if (!Valid(user, password))
+            if (!Valid(session, user, r, clientNonce))
                 throw new Fault("RalriFen.Client.Advanced.InvalidPasswordException", "The user name or password is wrong.");
             session.User = user;
             Node userObject = UserObject(user);
             return Body(w => w.Write(userObject == null ? -1 : userObject.Id));
         }
 
-        /// <summary>Whether the password, in the form the client sends it, is the user's.</summary>
-        private bool Valid(string user, string password)
+        /// <summary>
+        /// Whether the password that comes next in the request is the user's: in a secure session in
+        /// plain text; else, from 6.69.4002, the client's nonce (unless read before) and an HMAC-SHA1
+        /// (keyed with 64 zero bytes) of the nonce the server gave last, the client's, the user name and
+        /// the password in its kept form; before that, in its kept form.
+        /// </summary>
+        private bool Valid(Session session, string user, BinaryReader r, byte[] clientNonce = null)
         {
-            return user != null && tree.Users.TryGetValue(user, out string known) && known == password;
+            PasswordsAllowed(session);
+            string known = null;
+            bool isUser = user != null && tree.Users.TryGetValue(user, out known);
+            if (session.Link.Secure)
+                return isUser && known == Tree.Transform(ReadStr(r));
+            if (!Nonced(session))
+                return isUser && known == ReadStr(r);
+            clientNonce = clientNonce ?? r.ReadBytes(32);
+            byte[] hash = r.ReadBytes(20), serverNonce = session.Nonce;
+            session.Nonce = null;
+            using (var hmac = new HMACSHA1(new byte[64]))
+                return isUser && serverNonce != null
+                    && hash.SequenceEqual(hmac.ComputeHash(serverNonce.Concat(clientNonce).Concat(Encoding.Unicode.GetBytes(user + known)).ToArray()));
+        }
+
+        /// <summary>Whether a password outside a secure session comes hashed with nonces.</summary>
+        private bool Nonced(Session session)
+        {
+            return !session.Link.Secure && (tree.Version & 0xFFFF) >= 4002;
+        }
+
+        /// <summary>A server that requires secure sessions takes passwords in one only.</summary>
+        private void PasswordsAllowed(Session session)
+        {
+            if (tree.Secure && !session.Link.Secure)
+                throw new Fault("RalriFen.Client.Advanced.SecureSessionRequiredException", "The server takes passwords in a secure session only.");
         }
 
         /// <summary>The CUser object of the user's name, if any.</summary>
@@ -667,8 +720,9 @@ namespace RalriFenServer
         /// ChangePassword and ChangeVoicemailPin: the user of the user object, whose old password or
         /// PIN (in the kept form) must match, takes the new one.
         /// </summary>
-        private byte[] ChangeSecret(BinaryReader r, Dictionary<string, string> secrets, string what)
+        private byte[] ChangeSecret(Session session, BinaryReader r, Dictionary<string, string> secrets, string what)
         {
+            PasswordsAllowed(session);
             Node node = Object(r.ReadInt32());
             string oldSecret = ReadStr(r);
             string newSecret = ReadStr(r);
@@ -961,7 +1015,8 @@ namespace RalriFenServer
             w.Write(tree.State);
             Str(w, Tree.StateNames[tree.State]);
             w.Write(0);
-            foreach (string text in new[] { "6.69.3700", Environment.OSVersion.ToString(), "", "", "", "", Environment.MachineName })
+            string version = (tree.Version >> 24) + "." + (tree.Version >> 16 & 0xFF) + "." + (tree.Version & 0xFFFF);
+            foreach (string text in new[] { version, Environment.OSVersion.ToString(), "", "", "", "", Environment.MachineName })
                 Str(w, text);
             w.Write(tree.StateSince.ToFileTimeUtc());
             w.Write(0);

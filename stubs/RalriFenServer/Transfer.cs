@@ -17,7 +17,7 @@ namespace RalriFenServer
         {
             int version = r.ReadInt32();
             Node node = Object(r.ReadInt32());
-            if (version != 0 && version != Link.Version)
+            if (version != 0 && version != tree.Version)
                 throw new Fault("System.ArgumentException", "The stand-in server exports no version " + version + ".");
             var text = new StringBuilder();
             var warnings = new List<KeyValuePair<Node, string>>();

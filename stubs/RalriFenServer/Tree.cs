@@ -44,6 +44,10 @@
 //   event FULL.NAME TIME PRIORITY CATEGORY USER MESSAGE   (a past event of the object, as for alarms)
 //   content FULL.NAME TEXT                        (the object is a document holding TEXT, to the line's end, in UTF-8,
 //                                                  at version 1; its parent is a document store)
+//   version MAJOR.MINOR.BUILD                     (the version the server reports, 6.69.3700 by default; from 6.69.4002
+//                                                  passwords come hashed with nonces, see Program.Valid)
+//   secure                                        (passwords are taken in a secure session only: outside one, log on,
+//                                                  their checks and changes are refused with SecureSessionRequiredException)
 // A class's definition holds its class lines' properties (live ones are dynamic, the others configuration),
 // its methods with their parameters, the aggregates its objects have, its base and the classes derived from
 // it. The objects that hold a string property Query are the query definitions, titled by their names.
@@ -145,6 +149,8 @@ namespace RalriFenServer
         /// <summary>The properties each object of a class starts with, by class.</summary>
         public readonly Dictionary<string, Dictionary<string, Property>> ClassProperties = new Dictionary<string, Dictionary<string, Property>>(StringComparer.OrdinalIgnoreCase);
         public bool Guest;
+        public bool Secure;
+        public int Version = 6 << 24 | 69 << 16 | 3700;
         /// <summary>The ODBC connection string the sql methods run on, if the data file gives one.</summary>
         public string Database;
         /// <summary>The server states by number, as the client's ServerState names them.</summary>
@@ -182,6 +188,13 @@ namespace RalriFenServer
                         break;
                     case "guest":
                         Guest = true;
+                        break;
+                    case "secure":
+                        Secure = true;
+                        break;
+                    case "version":
+                        int[] parts = f[1].Split('.').Select(p => int.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+                        Version = parts[0] << 24 | parts[1] << 16 | parts[2];
                         break;
                     case "object":
                         int dot = f[1].LastIndexOf('.');
