@@ -17,6 +17,8 @@
 //           convert-instance INSTANCE TEMPLATE force|keep   aggregate OBJECT AGGREGATE CLASS|- (-: disable)
 //   users:  password USEROBJECT OLD NEW   pin USEROBJECT OLD NEW   logon USER PASSWORD (logs off, then on again)
 //           validate PASSWORD   validate-user USER PASSWORD   profile   inactivity (the inactivity log-off)
+//           secure-session OBJECT PROPERTY int|double|bool|string VALUE   (starts a secure session, gets and sets the
+//           property in it, starts a second one, which the client refuses, and ends it)
 //   metadata:  class CLASS[,CLASS...] (definitions)   classes BASE|- (derived from BASE; -: those of no base)
 //           severities   queries
 //   security:  security OBJECT PERMISSION (its list, and whether this user has the permission)
@@ -296,6 +298,33 @@ internal static class Program
             case "validate-user":
                 Console.WriteLine("password of {0} valid: {1}", args[a + 1], connection.Server.ValidateUser(args[a + 1], args[a + 2]));
                 return a + 3;
+            case "secure-session":
+            {
+                connection.Server.StartSecureSession();
+                Console.WriteLine("secure session started");
+                try
+                {
+                    DBObject o = Get(connection, args[a + 1]);
+                    Console.WriteLine("{0}.{1} = {2}", args[a + 1], args[a + 2], o.GetProperty(args[a + 2]) ?? "(null)");
+                    o.SetProperty(args[a + 2], Value(args[a + 3], args[a + 4]));
+                    Console.WriteLine("{0}.{1} set, now {2}", args[a + 1], args[a + 2], Get(connection, args[a + 1]).GetProperty(args[a + 2]));
+                    try
+                    {
+                        connection.Server.StartSecureSession();
+                        Console.WriteLine("second secure session started");
+                    }
+                    catch (InvalidOperationException e)
+                    {
+                        Console.WriteLine("second start refused: {0}", e.Message);
+                    }
+                }
+                finally
+                {
+                    connection.Server.EndSecureSession();
+                    Console.WriteLine("secure session ended");
+                }
+                return a + 5;
+            }
             case "profile":
             {
                 UserProfileDetails profile = connection.Server.GetUserProfile();
@@ -599,7 +628,7 @@ internal static class Program
     private static bool IsCall(string word) =>
         Array.IndexOf(new[] { "get", "set", "invoke", "find", "children", "descendants", "watch", "create", "setall", "areas", "area-create", "area-rename", "area-move", "area-delete", "area-copy", "state", "poll", "monitor",
             "instance", "delete", "rename", "move", "copy", "convert", "convert-instance", "aggregate",
-            "password", "pin", "logon", "validate", "validate-user", "profile", "inactivity",
+            "password", "pin", "logon", "validate", "validate-user", "secure-session", "profile", "inactivity",
             "class", "classes", "severities", "queries", "security", "secure", "overrides", "references",
             "export", "import", "versions", "validate-config", "stores", "document", "document-set", "alarms", "events",
             "menu", "methods", "method", "status", "offline", "tags", "browse", "tag-browse" }, word) >= 0;
