@@ -38,18 +38,27 @@ namespace Tests.RalriFenClient
 
         public ServerTests()
         {
-            for (int s = 0; s < 2; s++)
+            // The first node is the Main one, the second its Standby.
+            Start(0, Data);
+            Start(1, Data + "state Standby\n");
+        }
+
+        /// <summary>Starts server s (stopping the one there) on the data given.</summary>
+        private void Start(int s, string data)
+        {
+            if (_servers[s] != null)
             {
-                // The first node is the Main one, the second its Standby.
-                File.WriteAllText(_data[s], Data + (s == 1 ? "state Standby\n" : ""));
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                _ports[s] = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalriFenServer.exe");
-                _servers[s] = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{_data[s]}\" --port {_ports[s]}") { UseShellExecute = false, RedirectStandardOutput = true });
-                _servers[s].StandardOutput.ReadLine();
+                _servers[s].Kill();
+                _servers[s].WaitForExit();
             }
+            File.WriteAllText(_data[s], data);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _ports[s] = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalriFenServer.exe");
+            _servers[s] = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{_data[s]}\" --port {_ports[s]}") { UseShellExecute = false, RedirectStandardOutput = true });
+            _servers[s].StandardOutput.ReadLine();
         }
 
         public void Dispose()
@@ -79,6 +88,37 @@ namespace Tests.RalriFenClient
                 Assert.False(connection.IsLoggedOn);
                 var error = Assert.Throws<InvalidPasswordException>(() => connection.LogOn("Operator", "wrong"));
                 Assert.Contains("password", error.Message);
+            }
+        }
+
+        [Fact]
+        public void FromVersion4002PasswordsAreHashedWithTheServersNonce()
+        {
+            Start(0, Data + "version 6.69.4002\n");
+            using (Connection connection = LoggedOn())
+            {
+                Assert.Equal(4002, connection.Server.PeerVersion.Build);
+                Assert.True(connection.Server.ValidateUser("Operator", "secret"));
+                Assert.False(connection.Server.ValidatePassword("wrong"));
+                connection.LogOff();
+                Assert.Throws<InvalidPasswordException>(() => connection.LogOn("Operator", "wrong"));
+            }
+        }
+
+        [Fact]
+        public void AServerThatRequiresASecureSessionGetsOneForLogOnAndPasswordChanges()
+        {
+            Start(0, Data + "version 6.69.4002\nsecure\n");
+            using (Connection connection = LoggedOn())
+            {
+                // The log-on ended its session: there is none to end.
+                Assert.Throws<InvalidOperationException>(() => connection.Server.EndSecureSession());
+                connection.ChangeUserPassword(connection.UserObjectId, "secret", "Better1");
+                Assert.Equal(42.5, connection.GetObject("Plant.Pump1").GetProperty("Setpoint"));
+                connection.LogOff();
+                Assert.Throws<InvalidPasswordException>(() => connection.LogOn("Operator", "secret"));
+                connection.LogOn("Operator", "Better1");
+                Assert.True(connection.IsLoggedOn);
             }
         }
 
