@@ -458,9 +458,10 @@ namespace Torleren.Stubs.PsiServer
             public int Cursor = -1;
         }
 
-        public TagBrowseError BrowseOpen(TagBrowseOpenInputData input, out int session)
+        public TagBrowseError BrowseOpen(TagBrowseOpenInputData input, out int session, out int recordCount)
         {
             session = 0;
+            recordCount = -1;
             if (input == null)
                 return TagBrowseError.PARAMETER;
             var fields = new HashSet<TagBrowseFieldId>();
@@ -507,6 +508,7 @@ namespace Torleren.Stubs.PsiServer
                 }
                 session = _nextSession++;
                 _sessions[session] = new BrowseSession { Records = ordered.ToList(), Fields = fields };
+                recordCount = _sessions[session].Records.Count;
             }
             return TagBrowseError.OK;
         }

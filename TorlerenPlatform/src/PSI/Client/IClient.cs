@@ -42,8 +42,8 @@ namespace Torleren.Platform.PSI.Client
 
         void Unsubscribe(object subscriptionHandle);
 
-        /// <summary>Opens a browse session over the tags that match the input's filter.</summary>
-        TagBrowseError BrowseOpen(TagBrowseOpenInputData input, out int session);
+        /// <summary>Opens a browse session over the tags that match the input's filter, and gives their number.</summary>
+        TagBrowseError BrowseOpen(TagBrowseOpenInputData input, out int session, out int recordCount);
 
         /// <summary>Moves to the first matching record; END_OF_DATA when there is none.</summary>
         TagBrowseError BrowseFirst(int session);

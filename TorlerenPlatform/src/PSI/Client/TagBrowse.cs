@@ -149,8 +149,8 @@ namespace Torleren.Platform.PSI.Client
         public int Handle { get; private set; }
 
         /// <summary>
-        /// The number of records of the open session, counted through the client's cursor at open
-        /// (which is then back on the first record); -1 while no session is open.
+        /// The number of records of the open session, as the client gave it at open; -1 while no
+        /// session is open.
         /// </summary>
         public int RecordCount { get; private set; } = -1;
 
@@ -163,15 +163,11 @@ namespace Torleren.Platform.PSI.Client
                     task.Prop2 = TagBrowseError.PARAMETER;
                     return;
                 }
-                int session;
-                task.Prop2 = _client.BrowseOpen(task.Prop1, out session);
+                int session, count;
+                task.Prop2 = _client.BrowseOpen(task.Prop1, out session, out count);
                 if (task.Prop2 != TagBrowseError.OK)
                     return;
                 _session = session;
-                int count = 0;
-                for (TagBrowseError error = _client.BrowseFirst(session); error == TagBrowseError.OK; error = _client.BrowseNext(session))
-                    count++;
-                _client.BrowseFirst(session);
                 RecordCount = count;
             });
         }
