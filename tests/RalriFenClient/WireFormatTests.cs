@@ -149,6 +149,17 @@ namespace Tests.RalriFenClient
         }
 
         [Fact]
+        public void TheEventLoopEndsQuietlyOnceItsConnectionIsClosed()
+        {
+            using (var peer = new Peer())
+            using (ScxComClient client = Connect(peer, false, 3500))
+            {
+                client.Disconnect();
+                Assert.Null(client.BeginReceiveEvent(result => { }));
+            }
+        }
+
+        [Fact]
         public void AFailedHandshakeStatusIsRefused()
         {
             using (var peer = new Peer())

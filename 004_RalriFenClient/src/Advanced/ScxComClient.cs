@@ -343,15 +343,15 @@ namespace RalriFen.Client.Advanced
             Justification = "RalriFen API is based on COM so we have to retain identical naming convention for compatibility.")]
         public override void Disconnect()
         {
-            if (this.secureSocket != null)
+            SecureSocket socket = System.Threading.Interlocked.Exchange(ref this.secureSocket, null);
+            if (socket != null)
             {
-                if (this.secureSocket.Connected)
+                if (socket.Connected)
                 {
-                    this.secureSocket.Shutdown(SocketShutdown.Both);
+                    socket.Shutdown(SocketShutdown.Both);
                 }
 
-                this.secureSocket.Close();
-                this.secureSocket = null;
+                socket.Close();
             }
         }
 
@@ -481,8 +481,14 @@ namespace RalriFen.Client.Advanced
         {
             try
             {
+                SecureSocket socket = this.secureSocket;
+                if (socket == null)
+                {
+                    return null;
+                }
+
                 byte[] buffer = new byte[4];
-                return this.secureSocket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, callback, buffer);
+                return socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, callback, buffer);
             }
             catch (SocketException se)
             {
