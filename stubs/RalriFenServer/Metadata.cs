@@ -24,7 +24,7 @@ namespace RalriFenServer
             w.Write(derived.Count);
             derived.ForEach(d => Str(w, d));
             w.Write(0);                                         // icon
-            if ((tree.Version & 0xFFFF) >= 3725)
+            if (tree.From(3725))
                 Str(w, string.Empty);                           // default property
             var properties = tree.ClassProperties.TryGetValue(className, out var defaults) ? defaults.ToList() : new List<KeyValuePair<string, Property>>();
             w.Write(properties.Count);

@@ -46,7 +46,8 @@ namespace RalriFenServer
             string name = ReadStr(r);
             if (node.Id == 0)
                 throw new Fault("System.InvalidOperationException", "The root cannot be renamed.");
-            Free(Lookup(node.ParentId), name);
+            if (!Same(node.Name, name))
+                Free(Lookup(node.ParentId), name);
             tree.Rename(node, name, tree.Nodes);
             ObjectEvent(0xCB, node);
             return Body(w => Details(w, node));
@@ -231,7 +232,8 @@ namespace RalriFenServer
 
         private Node Parent(int id)
         {
-            return Object(id == -1 ? 0 : id);
+            id = id == -1 ? 0 : id;
+            return tree.Nodes.TryGetValue(id, out Node parent) ? parent : throw new Fault("InvalidObjectException", "No object has the id " + id + ".", id);
         }
 
         private static bool Same(string a, string b)

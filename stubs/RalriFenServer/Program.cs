@@ -700,7 +700,7 @@ namespace RalriFenServer
         /// <summary>Whether a password outside a secure session comes hashed with nonces.</summary>
         private bool Nonced(Session session)
         {
-            return !session.Link.Secure && (tree.Version & 0xFFFF) >= 4002;
+            return !session.Link.Secure && tree.From(4002);
         }
 
         /// <summary>A server that requires secure sessions takes passwords in one only.</summary>
@@ -906,7 +906,8 @@ namespace RalriFenServer
             foreach (Node n in gone)
             {
                 tree.Nodes.Remove(n.Id);
-                tree.Offline.Remove(n.Id);
+                foreach (Node copy in tree.Offline.Values.Where(o => o.Id == n.Id || o.OriginalId == n.Id).ToList())
+                    tree.Offline.Remove(copy.Id);
                 ObjectEvent(0xCA, n);
             }
         }
@@ -923,7 +924,7 @@ namespace RalriFenServer
 
         private void ObjectEvent(int code, Node node)
         {
-            foreach (Session s in sessions.Where(s => s.Sink != null && (s.ObjectClasses.Count == 0 || s.ObjectClasses.Contains(node.ClassName))))
+            foreach (Session s in sessions.Where(s => s.Sink != null && s.ObjectClasses.Contains(node.ClassName)))
                 s.Sink.Event(s.LinkId, Body(w => { w.Write(code); Str(w, node.ClassName); w.Write(node.Id); Str(w, node.FullName); }));
         }
 

@@ -347,6 +347,12 @@ namespace RalriFenServer
             return Areas.Values.FirstOrDefault(a => a.Id != 0 && string.Equals(a.FullName, fullName, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>Whether the client reads what changed at the build given, as it judges: minor 69 or more, and the build at least that.</summary>
+        public bool From(int build)
+        {
+            return (Version >> 16 & 0xFF) >= 69 && (Version & 0xFFFF) >= build;
+        }
+
         public Node Find(string fullName)
         {
             return Nodes.Values.FirstOrDefault(n => string.Equals(n.FullName, fullName, StringComparison.OrdinalIgnoreCase));
