@@ -906,7 +906,8 @@ namespace RalriFenServer
             foreach (Node n in gone)
             {
                 tree.Nodes.Remove(n.Id);
-                foreach (Node copy in tree.Offline.Values.Where(o => o.Id == n.Id || o.OriginalId == n.Id).ToList())
+                Node copy = OfflineOf(n.Id);
+                if (copy != null)
                     tree.Offline.Remove(copy.Id);
                 ObjectEvent(0xCA, n);
             }
