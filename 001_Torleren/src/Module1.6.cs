@@ -164,10 +164,10 @@ internal partial class Module1 {
 		hPropSetStbyQueue = -1;
 		// The tree nodes are emptied first. The map object itself is then released and deleted,
 		// and the pointer is nulled so that it is not reused.
-		ClearTree((std.PairSource*)AlmIDStbyStructMap);
 		std.TreeHandle* tmp_;
 		tmp_ = AlmIDStbyStructMap;
 		if (tmp_ != null) {
+			ClearTree((std.PairSource*)tmp_);
 			ReleaseStbyMap(tmp_, 1);
 		}
 		AlmIDStbyStructMap = null;
