@@ -551,7 +551,7 @@ internal partial class Module1
 
     internal static unsafe bool IsElementIteratorNotEqual(std.RecordIterator* self, std.RecordIterator* _Right)
     {
-      return ((*(int*) self == *(int*) _Right ? 0 : 1) == 0 ? 1 : 0) != 0;
+      return ((*(int*) self != *(int*) _Right ? 0 : 1) == 0 ? 1 : 0) != 0;
     }
 
     internal static unsafe std.BitReference* CopyBitIterator(std.BitIterator2* self, std.BitReference* result)
