@@ -58,6 +58,16 @@ namespace Torleren.PelnoVik.Alarm.Server
                 try
                 {
                     // Free other state (managed objects).
+                    if (m_Var != null)
+                    {
+                        m_Var.StateChanged -= AlarmInputChangedHandler;
+                        m_Var.Unsubscribe();
+                    }
+                    if (m_SetPoint != null)
+                    {
+                        m_SetPoint.StateChanged -= AlarmInputChangedHandler;
+                        m_SetPoint.Unsubscribe();
+                    }
                     IDisposable idisposable = m_Var as IDisposable;
                     if (idisposable != null)
                     {
