@@ -216,14 +216,13 @@ namespace Torleren.PelnoVik.Alarm.Server
                 if (pThisRDB->fRampUp > 0)
                 {
                     float fRateOfChange;
-                    // The interval since the previous call, in raw ticks. A negative interval (for
-                    // example after the tick counter wraps) skips the check.
+                    // The interval since the previous call, in raw ticks. A zero or negative interval
+                    // (for example after the tick counter wraps) skips the check.
                     int delta = iOnTicks - m_lastAnaTick;
 
-                    if (delta >= 0)
+                    if (delta > 0)
                     {
-                        // When delta is zero the division is by zero in float, giving infinity or
-                        // NaN rather than an exception. Infinity raises the alarm, NaN does not.
+                        // delta is positive here, so the division gives a finite rate.
                         fRateOfChange = (fOldVar - fVar) * 1000 * NativeFunctions.AnalogPeriod / delta;
                         if (pThisRDB->fRampUp < Math.Abs(fRateOfChange))
                         {

@@ -150,7 +150,7 @@ namespace Torleren.PelnoVik.Alarm.Server
             int tick = (int)NativeFunctions.KerRawTime();
             int delta = tick - m_lastTick;
             int held = (Deviation > 0 ? Limit(ConditionDeviationHigh, setpoint + Deviation, value, true) | Limit(ConditionDeviationLow, setpoint - Deviation, value, false) : 0)
-                | (Rate > 0 && delta >= 0 && Rate < Math.Abs((m_lastValue - value) * 1000 * NativeFunctions.AnalogPeriod / delta) ? 1 << ConditionRate : 0)
+                | (Rate > 0 && delta > 0 && Rate < Math.Abs((m_lastValue - value) * 1000 * NativeFunctions.AnalogPeriod / delta) ? 1 << ConditionRate : 0)
                 | Limit(ConditionLow, Low, value, false) | Limit(ConditionHigh, High, value, true)
                 | Limit(ConditionLowLow, LowLow, value, false) | Limit(ConditionHighHigh, HighHigh, value, true);
 
