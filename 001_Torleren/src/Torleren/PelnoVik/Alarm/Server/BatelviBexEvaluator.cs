@@ -205,7 +205,10 @@ namespace Torleren.PelnoVik.Alarm.Server
             // the alarm evaluator has been subscribed so
             // add a Refresh estimate for the alarm to the LateQueue
             // so that it will be evaluated and value retrieved at that time
-            Enqueue(InitialEvaluationDelay);
+            if (Subscribed)
+            {
+                Enqueue(InitialEvaluationDelay);
+            }
         }
 
         //----------------------------------------------------------------------
