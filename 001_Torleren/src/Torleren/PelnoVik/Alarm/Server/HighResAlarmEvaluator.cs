@@ -219,12 +219,15 @@ namespace Torleren.PelnoVik.Alarm.Server
 
 		void ReceiveTimestamp(Task task)
 		{
+			if (m_TimerReadTimeoutTask == null)
+				return;
 			if (false == CalculateTimestamp())
 				return;
 
 			if (m_TimerReadTimeoutTask != null)
 			{
 				m_TimerReadTimeoutTask.Cancel();
+				m_TimerReadTimeoutTask = null;
 			}
 			SetTimestamp();
 		}
