@@ -190,7 +190,7 @@ namespace Torleren.PelnoVik.Alarm.Server
                     {
                         // Equal levels are ordered by runtime address so that distinct alarms
                         // never compare equal and the sorted set keeps them all.
-                        result = (int)((int)m_pAlarmRT - (int)other.m_pAlarmRT);
+                        result = ((ulong)m_pAlarmRT).CompareTo((ulong)other.m_pAlarmRT);
                     }
                     else
                     {
