@@ -1202,8 +1202,8 @@ namespace Torleren.Platform.Data
                                    "      Max. exe. time: " + hc.MaxExecutionTime.ToString("000.000");
                     break;
                 case 4:
-                    // Printed unmasked, unlike the log messages.
-                    result =   "Conn. string: " + hc.ConnectionString;
+                    // Printed masked, like the log messages.
+                    result =   "Conn. string: " + MaskConnectionString(hc.ConnectionString);
                     break;
                 case 5:
                     result =   "Last statement: " + hc.StatementExecutionFinished;
@@ -1476,6 +1476,12 @@ namespace Torleren.Platform.Data
                     count = pair.Key; // Skip already existing part also
                 }
                 count++;
+            }
+
+            // Handles past the largest key are free as well
+            if(handleHigher < 0 && count > nextHandle)
+            {
+                handleHigher = count;
             }
 
             // Try only above the checked handle
