@@ -1068,9 +1068,9 @@ internal partial class Module1
     }
     if (hasHardware != 0)
     {
-      // Hardware alarms accept only messages 33 to 35 and 56. They are not sent when an earlier
-      // step failed or hardware alarms are disabled.
-      if (nMessage < 33 || (nMessage > 35 && nMessage != 56))
+      // Hardware alarms accept only messages 33 to 35 and 56, or 57 when it came from 56 above. They
+      // are not sent when an earlier step failed or hardware alarms are disabled.
+      if (nMessage < 33 || (nMessage > 35 && nMessage != 56 && !(nMessage == 57 && hasCategories != 0)))
       {
         error = 274;
       }
