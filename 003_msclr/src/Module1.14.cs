@@ -66,9 +66,9 @@ internal partial class Module1
         else
         {
             status = SetCurrentIndex(h, GetRecordCount(h) - 1);
-            // 412 here means the record count is zero or the last row is not loaded, so the last
-            // page must be requested and the result arrives later as event type 16.
-            if (status == 412)
+            // 0 or 412 here means the current page is not the last one (or holds no rows), so the
+            // last page must be requested and the result arrives later as event type 16.
+            if (status == 412 || status == 0)
             {
                 BrowseDataReadyEventHandler.SetRequestInformation(*(int*)(p + EventHandlerOffset), 16, cookie, (short)412);
                 status = LegacyAdaptor.Instance.PageLast(*(short*)(p + ViewHandleOffset));
@@ -79,7 +79,7 @@ internal partial class Module1
             }
             else
             {
-                // The move succeeded on a page that is not the last, so it is reported at once as
+                // The move failed with a stored or server error, so it is reported at once as
                 // type 9.
                 NotifyBrowseEvent(h, 9, status, cookie, false);
             }
