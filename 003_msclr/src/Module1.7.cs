@@ -44,9 +44,9 @@ internal partial class Module1
 
         if (uvInput != pCntl->nDspType)
         {
-            // Only types 0 to 15 pass this check. Within that range, the switch sorts them into
+            // Only types 0 to 16 pass this check. Within that range, the switch sorts them into
             // view types, rejected types, and the remaining type handled by default.
-            bool validType = ((0 <= uvInput && uvInput < 16)? 1 : 0) != 0;
+            bool validType = ((0 <= uvInput && uvInput < 17)? 1 : 0) != 0;
             if (validType)
             {
                 switch (uvInput)
