@@ -1188,10 +1188,10 @@ internal unsafe partial class Module1
         var s = (ALMRUNTIME*)pAlarmPtr;
         short t, @as;
         var by = (sbyte*)bufferPtr;
-        // The event pointer is read here even for type 7. A null event uses the runtime state at
+        // Type 7 has no event pointer and is treated as a null event. A null event uses the runtime state at
         // offset 26, and the low 6 bits are kept. Values above 7 fall back to 1118 in
         // FormatDbState.
-        h = (_EVENT*)(*(int*)((nint)s + 31));
+        h = (_EVENT*)(*(short*)((nint)s + 20) == 7 ? 0 : *(int*)((nint)s + 31));
         int @do;
         if (h == null)
         {
