@@ -185,7 +185,7 @@ namespace RalriFen.Client.Advanced
         /// <summary>Handles cleanup sensitive to managed/unmanaged environments.</summary>
         protected virtual void Dispose(bool disposing)
         {
-            if (disposing)
+            if (disposing && this.stream != null)
             {
                 this.stream.Close();
                 this.stream = null;
