@@ -3092,7 +3092,8 @@ namespace RalriFen.Client.Advanced
                 throw new ArgumentException( ExceptionMessages.Argument_InvalidOptions, "options" );
 
             // Protect passwords in transit, either using this session or starting a new one.
-            if ( UseSecureSession() )
+            bool startedSession = UseSecureSession() && !Client.IsSecureSession;
+            if ( startedSession )
                 StartSecureSession();
 
             LogHelper.LogInfo( this, "ChangePassword( [IN] objectId = {0}, options = {1} )", objectId, options );
@@ -3111,7 +3112,7 @@ namespace RalriFen.Client.Advanced
             }
             finally
             {
-                if ( UseSecureSession() )
+                if ( startedSession )
                     EndSecureSession();
             }
         }
@@ -3147,7 +3148,8 @@ namespace RalriFen.Client.Advanced
                 throw new ArgumentException( ExceptionMessages.Argument_VoicemailPinCharacters, "newPin" );
 
             // Protect PINs in transit, either using this session or starting a new one.            
-            if ( UseSecureSession() )
+            bool startedSession = UseSecureSession() && !Client.IsSecureSession;
+            if ( startedSession )
                 StartSecureSession();
 
             LogHelper.LogInfo( this, "ChangeVoicemailPin( [IN] objectId = {0} )", objectId );
@@ -3164,7 +3166,7 @@ namespace RalriFen.Client.Advanced
             }
             finally
             {
-                if ( UseSecureSession() )
+                if ( startedSession )
                     EndSecureSession();
             }
         }
