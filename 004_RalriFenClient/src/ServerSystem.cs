@@ -56,7 +56,12 @@ namespace RalriFen.Client
 		public string Name
 		{
 			get { return this.name; }
-			set { this.name = value; }
+			set
+			{
+				if (this.owner != null)
+					this.owner.ChangeKey(this, value);
+				this.name = value;
+			}
 		}
 
 		public bool IsEnabled
@@ -140,6 +145,7 @@ namespace RalriFen.Client
 		/// </summary>
 		private readonly ServerNode[] nodes = new ServerNode[MaxNodes];
 		private bool isEnabled = true;
+		internal ServerSystemCollection owner;
 	}
 
 	public sealed class ServerSystemCollection : KeyedCollection<string, ServerSystem>
@@ -203,6 +209,46 @@ namespace RalriFen.Client
 		protected override string GetKeyForItem(ServerSystem item)
 		{
 			return item.Name;
+		}
+
+		internal void ChangeKey(ServerSystem item, string newKey)
+		{
+			this.ChangeItemKey(item, newKey);
+		}
+
+		protected override void InsertItem(int index, ServerSystem item)
+		{
+			base.InsertItem(index, item);
+			if (item != null)
+				item.owner = this;
+		}
+
+		protected override void SetItem(int index, ServerSystem item)
+		{
+			ServerSystem old = this.Items[index];
+			base.SetItem(index, item);
+			if (old != null)
+				old.owner = null;
+			if (item != null)
+				item.owner = this;
+		}
+
+		protected override void RemoveItem(int index)
+		{
+			ServerSystem old = this.Items[index];
+			base.RemoveItem(index);
+			if (old != null)
+				old.owner = null;
+		}
+
+		protected override void ClearItems()
+		{
+			foreach (ServerSystem system in this.Items)
+			{
+				if (system != null)
+					system.owner = null;
+			}
+			base.ClearItems();
 		}
 	}
 }
