@@ -67,9 +67,8 @@ namespace RalriFen.Logging
                 if (!string.IsNullOrEmpty(logEvent.Exception.StackTrace))
                 {
                     builder.AppendLine();
-                    // AppendFormat treats the stack trace as a format string, so braces in it can
-                    // throw a FormatException.
-                    builder.AppendFormat(logEvent.Exception.StackTrace);
+                    // The stack trace is appended as plain text.
+                    builder.Append(logEvent.Exception.StackTrace);
                 }
             }
 
