@@ -73,6 +73,10 @@ namespace RalriFen.Logging
                 // The directory, base name and extension are cached because every file name built
                 // later is put together from them.
                 this.directory = Path.GetDirectoryName(this.fileName);
+                if (string.IsNullOrEmpty(this.directory))
+                {
+                    this.directory = ".";
+                }
                 this.baseFileName = Path.GetFileNameWithoutExtension(this.fileName);
                 this.extension = Path.GetExtension(this.fileName);
             }
@@ -175,6 +179,11 @@ namespace RalriFen.Logging
             // Rolling over happens before the write, so one message can push a file past the
             // limit.
             this.CheckIfNewFileNeeded();
+
+            if (this.writer == null)
+            {
+                this.OpenFile();
+            }
 
             if (this.writer != null)
             {
