@@ -24,11 +24,12 @@ public class TestingTools
 
     public static void ReleaseKernelTaskQueue()
     {
-        // The field is not cleared after release, so a later GetKernelTaskQueue returns the
-        // released queue.
+        // The field is cleared after release, so a later GetKernelTaskQueue creates a new
+        // queue.
         if (_kernelTaskQueue != null)
         {
             KernelTaskQueue.Release(_kernelTaskQueue);
+            _kernelTaskQueue = null;
         }
     }
     #endregion
