@@ -154,8 +154,7 @@ namespace Torleren.PelnoVik.PlatformScheduling
         public virtual void GetSpecialDays([MarshalAs(UnmanagedType.U1)] bool ignoreDeleted, TaskCallbackMethod<ITask> callback)
         {
             Task<GetSpecialDayData> task = null;
-            // The scheduler is always asked with true here, whatever value ignoreDeleted holds.
-            task = this.m_scheduler.GetSpecialDays(true);
+            task = this.m_scheduler.GetSpecialDays(ignoreDeleted);
             task.Completed.Register(this.m_taskQueue, callback);
             task.Enqueue();
         }
