@@ -107,9 +107,10 @@ namespace Torleren.PelnoVik.User
         /// </summary>
         private void FreeWinUserInfo()
         {
-            if (this._isWinUser)
+            if (this._isWinUser && this._winUserInfo != (USERINFO_VAR*)0)
             {
                 Module1.delete((void*)this._winUserInfo);
+                this._winUserInfo = (USERINFO_VAR*)0;
             }
         }
                 
