@@ -179,8 +179,8 @@ namespace Torleren.PelnoVik.RuntimeManager
             switch (e.Message.MsgType)
             {
                 case CommunicationMessageTypeEnum.Starting:
-                    // multipleUpdate writes the fields directly and skips the State setter, so the
-                    // exit flags are left as they were.
+                    // multipleUpdate writes the fields directly and skips the State setter, but
+                    // clears the exit flags on a change to a state other than Stopped, as the setter does.
                     multipleUpdate(InstanceStateEnum.Starting, String.Empty, 0);
                     break;
 
@@ -309,6 +309,13 @@ namespace Torleren.PelnoVik.RuntimeManager
             {
                 if (this.state != state)
                 {
+                    if (state != InstanceStateEnum.Stopped)
+                    {
+                        this.exceptionExit = false;
+                        this.abnormalExit = false;
+                        this.sysAbortExit = false;
+                    }
+
                     this.state = state;
 
                     // Raise the StateChanged event
