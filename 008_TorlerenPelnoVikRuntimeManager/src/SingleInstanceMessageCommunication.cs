@@ -139,9 +139,13 @@ namespace Torleren.PelnoVik.RuntimeManager
                                     verboseInfo.nGas = 0;
                                     verboseInfo.sMsg = new byte[1024];
                                     // The count is in characters, not bytes. With a multi-byte
-                                    // Default code page, 1024 characters could need more than the
-                                    // 1024-byte buffer.
+                                    // Default code page, it is reduced until the encoded bytes fit
+                                    // the 1024-byte buffer.
                                     int iMinLength = Math.Min(comMsg.StringField.Length, 1024);
+                                    while (System.Text.Encoding.Default.GetByteCount(comMsg.StringField.Substring(0, iMinLength)) > 1024)
+                                    {
+                                        iMinLength--;
+                                    }
                                     System.Text.Encoding.Default.GetBytes(comMsg.StringField, 0, iMinLength, verboseInfo.sMsg, 0);
                                     return SendVerboseMessage(hWnd, verboseInfo);
                                 }
