@@ -283,8 +283,8 @@ namespace Torleren.PelnoVik.RuntimeManager
                 {
                     // Id and HasExited throw InvalidOperationException when no process is
                     // associated with procInfo, for example before the first Start; that case is
-                    // treated as not running. After a failed attach procInfo is null, so a
-                    // NullReferenceException would not be caught here.
+                    // treated as not running. After a failed attach procInfo is an unstarted
+                    // Process and attached is false, so it is also treated as not running.
                     return attached && procInfo.Id != 0 && !procInfo.HasExited; 
                 }
                 catch (InvalidOperationException)
@@ -854,7 +854,7 @@ namespace Torleren.PelnoVik.RuntimeManager
         private void attachToProcess(int pid)
         {
             // A pid of 0 leaves the current state unchanged. A pid that no longer exists sets
-            // procInfo to null, and later reads of procInfo.Id then fail.
+            // procInfo to an unstarted Process, so the instance reads as not attached.
             if (pid != 0)
             {
                 try
@@ -875,7 +875,7 @@ namespace Torleren.PelnoVik.RuntimeManager
                 catch (Exception)
                 {
                     //Invalid process, setup the values correctly
-                    this.procInfo = null;
+                    this.procInfo = new Process();
                     this.attached = false;
                 }
             }
