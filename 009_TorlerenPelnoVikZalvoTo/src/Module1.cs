@@ -106,6 +106,10 @@ internal partial class Module1
 			}
 
 			rgbValues = rgbStr.Split(new[] { ',' });
+			if (rgbValues.Length < 3)
+			{
+				throw new ArgumentException();
+			}
 
 			int red;
 			found = int.TryParse(rgbValues[0], out red);
