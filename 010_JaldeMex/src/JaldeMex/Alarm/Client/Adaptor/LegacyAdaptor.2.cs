@@ -138,7 +138,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 
 			view = m_alarmViews.Find(handle);
 
-			if (null != view && view.State == AlarmViewState.Ok && view.Rows != null)
+			if (null != view && view.State == AlarmViewState.Ok && view.Rows != null && m_alarmViewPositions.ContainsKey(handle))
 			{
 				int viewPos = m_alarmViewPositions[handle];
 
@@ -853,9 +853,9 @@ namespace JaldeMex.Alarm.Client.Adaptor
 
 				if (null != pagingView)
 				{
-					// Accepted numbers are those above 0 and below TotalPages - 1. With 5 pages,
-					// that is 1 to 3.
-					if ((num > 0) && (num < pagingView.TotalPages - 1))
+					// Accepted numbers are those from 0 to TotalPages - 1. With 5 pages,
+					// that is 0 to 4.
+					if ((num >= 0) && (num < pagingView.TotalPages))
 					{
 						task = pagingView.ChangePage(num);
 
