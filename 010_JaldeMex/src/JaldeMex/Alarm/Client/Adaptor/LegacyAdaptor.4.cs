@@ -337,7 +337,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
                                 {
                                     builder.SetPartialFilter(text);
                                 }
-                                this.CommitFilterEditSession(sessionHandle, -1);
+                                this.CommitFilterEditSession(cfa, sessionHandle, -1);
                             }
                         }
                         // With hCicode of -1 the commit runs unobserved. Otherwise the handle is
