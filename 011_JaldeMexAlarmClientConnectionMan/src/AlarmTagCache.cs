@@ -252,6 +252,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 _connector.LocaleChanged.Unregister(OnLocaleChanged);
                 _incompleteAlarmIds.Clear();
                 _pendingAlarmIds.Clear();
+                ResumePendingCalls();
                 _waitingTasks.Clear();
             }
         }
@@ -411,7 +412,6 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 switch (eventType)
                 {
                     case SubscriptionEventType.AlarmsAddedTracking:
-                    case SubscriptionEventType.AlarmsModifiedTracking:
                         break;
                     default:
                         {
