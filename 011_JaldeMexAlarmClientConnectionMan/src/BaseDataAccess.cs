@@ -289,9 +289,9 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
         /// <returns>ITask.</returns>
         public virtual ITask SetFilter(IAlarmFilter filter)
         {
-            // Each filter change gets the next cookie, so listeners can tell results of the new
-            // query apart from stale ones.
-            return SetFilter(filter, FilterCookie + 1);
+            // Each filter change gets the next cookie when its task runs, so listeners can tell
+            // results of the new query apart from stale ones.
+            return SetFilter(filter, -1);
         }
 
         /// <summary>
