@@ -740,10 +740,10 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 IEnumerable<DataRow> keys;
                 // The keys are only narrowed when the field list contains "CLUSTER" with that
                 // exact casing. The comparison against each key's CLUSTER value ignores case. A
-                // row whose CLUSTER value is null would throw when Equals is called on it.
+                // row whose CLUSTER value is null does not match.
                 if (!string.IsNullOrEmpty(cluster) && this.FieldNameList.Contains("CLUSTER"))
                 {
-                    keys = this.Keys.Where(key => key.Field<string>("CLUSTER").Equals(cluster, StringComparison.InvariantCultureIgnoreCase));
+                    keys = this.Keys.Where(key => string.Equals(key.Field<string>("CLUSTER"), cluster, StringComparison.InvariantCultureIgnoreCase));
                 }
                 else
                 {

@@ -977,8 +977,8 @@ namespace JaldeMex.Alarm.Client.Model
                 else
                 {
                     // Keeps only the keys whose "CLUSTER" column matches, ignoring case. A row
-                    // with a null CLUSTER value would throw here.
-                    newFilter._keys = this.Keys.Where(key => key.Field<string>("CLUSTER").Equals(cluster, StringComparison.InvariantCultureIgnoreCase)).Distinct();
+                    // with a null CLUSTER value does not match.
+                    newFilter._keys = this.Keys.Where(key => string.Equals(key.Field<string>("CLUSTER"), cluster, StringComparison.InvariantCultureIgnoreCase)).Distinct();
                     if (newFilter._keys.Count() == 0)
                     {
                         // A single-cluster copy with no matching keys is reported as null, so that
