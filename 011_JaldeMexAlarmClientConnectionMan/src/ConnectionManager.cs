@@ -396,9 +396,9 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     var refs = ((UserConnectionSession)session).AtomicLogOut();
                     if (refs <= 0 && _isValid)
                     {
-                        // Removal uses the upper-cased UserName, not GuestUser, so a guest session
-                        // whose credential name differs from GUEST is not removed by this line.
-                        _activeSessions.Remove(credentials.UserName.ToUpperInvariant());
+                        // Removal uses the same key as FindSession, so a guest session is removed
+                        // under GuestUser whatever its credential name holds.
+                        _activeSessions.Remove((credentials is GuestDBCredential) ? GuestUser : credentials.UserName.ToUpperInvariant());
                         var ltask = session.Disconnect(null);
                         if (ltask != null)
                             yield return ltask;
