@@ -243,15 +243,15 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                             // remove columns
                             int tableColCount = Table.Columns.Count;
                             // The loop walks backwards so that RemoveAt does not shift columns
-                            // that have not been checked yet. The match is case-sensitive, so only
-                            // column names containing "_UPPER" in upper case are dropped.
+                            // that have not been checked yet. The match ignores case, so column
+                            // names containing "_upper" in any case are dropped.
                             for (int columnNdx = tableColCount - 1; columnNdx >= 0; columnNdx--)
                             {
                                 DataColumn column = Table.Columns[columnNdx];
                                 // These are the UPPER(...) helper columns added only for
                                 // case-insensitive ordering. They are removed before the data is
                                 // formatted or shown.
-                                if (column.ColumnName.Contains(UpperFieldSuffix.ToUpperInvariant()))
+                                if (column.ColumnName.IndexOf(UpperFieldSuffix, StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
                                     Table.Columns.RemoveAt(columnNdx);
                                 }
