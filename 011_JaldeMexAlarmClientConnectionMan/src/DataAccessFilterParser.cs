@@ -460,11 +460,11 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     {
                         case DataAccessFilterParser.SqlOr:
                             {
-                                // OR with a TRUE operand is itself TRUE, so the two operands
+                                // OR of two TRUE operands is itself TRUE, so the two operands
                                 // collapse into a single TRUE token placed where the OR was. The
                                 // operand at i - 1 is removed before the one at i - 2 so the lower
                                 // index still points at the right token.
-                                if (postfixFilters[i-1].Trim() == FilterParserDefs.TrueValue || postfixFilters[i - 2].Trim() == FilterParserDefs.TrueValue)
+                                if (postfixFilters[i-1].Trim() == FilterParserDefs.TrueValue && postfixFilters[i - 2].Trim() == FilterParserDefs.TrueValue)
                                 {
                                     postfixFilters[i] = FilterParserDefs.TrueValue;
                                     postfixFilters.RemoveAt(i - 1); postfixFilters.RemoveAt(i - 2);
