@@ -106,7 +106,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
 
             _cacheViewsByCluster = new Dictionary<string, Dictionary<int, CacheView>>();
 
-            _cacheCleanupTask = new TimerTask(_cacheCleanupPeriodMs, _cacheCleanupPeriodMs, taskQueue, CleanupCache);
+            _cacheCleanupTask = new TimerTask(_cacheCleanupPeriodMs, _cacheCleanupPeriodMs, _sequentialCompletionTaskQueue, CleanupCache);
             _cacheCleanupTask.Start(_cacheCleanupPeriodMs);
         }
 
@@ -203,6 +203,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                         }
 
                         _cacheTable.EndLoadData();
+                        _cacheTable.AcceptChanges();
 
                         // Update the start time
                         _cacheStartTime = oldestTime;
