@@ -85,7 +85,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 _categoryToAttributesMap.Clear();
                 // Only tracking and condition categories are read; simple-event categories are
                 // never in the map.
-                Category[] categories = _server.QueryEventCategories(EventType.Tracking | EventType.Condition);
+                Category[] categories = bSuccess ? _server.QueryEventCategories(EventType.Tracking | EventType.Condition) : new Category[0];
                 foreach (Category cat in categories)
                 {
                     Opc.Ae.Attribute[] attributes = _server.QueryEventAttributes(cat.ID);
