@@ -192,12 +192,12 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     var obj = _connection.GetObject(objectId);
                     // Objects that are not in service are left untouched and the method returns
                     // false without logging.
-                    var inService = obj != null && (bool)GetRalriFenDBObjectProperty(obj, "InService");
+                    var inService = obj != null && (GetRalriFenDBObjectProperty(obj, "InService") as bool?) == true;
                     if (obj != null)
                     {
                         if (inService)
                         {
-                            var currentPath = (string)GetRalriFenDBObjectProperty(obj, "Path");
+                            var currentPath = (string)GetRalriFenDBObjectProperty(obj, "Path") ?? string.Empty;
                             var date = DateTime.Now;
                             // Replaces the last eight characters of the path with today's date as
                             // yyyyMMdd, so an archive path always ends in an eight-digit date
