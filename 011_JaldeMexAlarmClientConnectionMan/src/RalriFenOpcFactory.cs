@@ -108,7 +108,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                                                   {
                                                       Name = system.Attribute("name").Value,
                                                       Host = system.Element("Server").Attribute("name").Value,
-                                                      Port = Int16.Parse(system.Element("Server").Attribute("port").Value, CultureInfo.CurrentCulture)
+                                                      Port = unchecked((short)UInt16.Parse(system.Element("Server").Attribute("port").Value, CultureInfo.CurrentCulture))
                                                   }).ToList();
 
                 // Systems are added only after the whole file parses, so a failed load leaves the

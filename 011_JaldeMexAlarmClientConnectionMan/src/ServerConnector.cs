@@ -432,10 +432,9 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                             IEnumerable<ServerNode> nodes = system.Descendants("Server").Select(node =>
                                 {
                                     string hostName = node.Attribute("name").Value;
-                                    // A port above 32767 or a non-numeric port fails here, because
-                                    // the attribute is parsed as a short using the current
-                                    // culture.
-                                    short port = short.Parse(node.Attribute("port").Value, CultureInfo.CurrentCulture);
+                                    // A non-numeric port fails here, because the attribute is
+                                    // parsed as a number using the current culture.
+                                    ushort port = ushort.Parse(node.Attribute("port").Value, CultureInfo.CurrentCulture);
                                     return new ServerNode(ConnectionType.Standard, hostName, port);
                                 });
 

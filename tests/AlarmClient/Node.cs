@@ -42,7 +42,7 @@ namespace Tests.AlarmClient
                 string examples = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlarmClient");
                 File.Copy(Path.Combine(examples, "node.txt"), Path.Combine(Folder, "node.txt"));
                 File.Copy(Path.Combine(examples, "alarms.sql"), Path.Combine(Folder, "alarms.sql"));
-                // 011 reads the port as a short: a free one below 32768.
+                // A free port.
                 for (_port = 20000 + new Random().Next(10000); ; _port++)
                 {
                     try
