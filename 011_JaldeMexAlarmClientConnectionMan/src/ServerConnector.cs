@@ -277,7 +277,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             }
             set
             {
-                if (value != _alarmServerStatus && _alarmServerStatus != ServerStatus.Running)
+                if (value != _alarmServerStatus)
                 {
                     var prevState = State;
 
@@ -2082,8 +2082,8 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                                 if (_serverConfiguration.TryGetValue(ServerConfigurationQueryRowLimit, out queryRowLimitValue))
                                 {
                                     // Convert throws FormatException on a non-numeric value. That
-                                    // exception is not in the set that is swallowed below, so it
-                                    // propagates after the connection is closed.
+                                    // exception is in the set that is swallowed below, so it is
+                                    // logged after the connection is closed.
                                     QueryRowLimit = Convert.ToInt32(queryRowLimitValue);
                                     if (ClientQueryRowLimit != -1)
                                     {
@@ -2117,10 +2117,10 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 {                    
                     Logger.Write("Exception", "An error occurred whilst reading server configuration", 0, TraceEventType.Error, "ConnectionManager", e.ToString());
                     odbcConnection.Close();
-                    // Only ODBC and constraint failures are swallowed. The finally block still
-                    // runs in every case and returns the connection to the pool, where it is
-                    // disposed if it is not open.
-                    if (!(e is OdbcException || e is ConstraintException))
+                    // Only ODBC, constraint and value conversion failures are swallowed. The
+                    // finally block still runs in every case and returns the connection to the
+                    // pool, where it is disposed if it is not open.
+                    if (!(e is OdbcException || e is ConstraintException || e is FormatException || e is OverflowException))
                     {
                         throw;
                     }
