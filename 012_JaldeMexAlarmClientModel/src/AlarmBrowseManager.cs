@@ -112,7 +112,7 @@ namespace JaldeMex.Alarm.Client.Model
                 {
                     newPageIndex = lastPage;
                 }
-                else if (newPageIndex < 0)
+                if (newPageIndex < 0)
                 {
                     newPageIndex = 0;
                 }
@@ -693,11 +693,11 @@ namespace JaldeMex.Alarm.Client.Model
 
                         yield return delTask;
 
-                        // After a release, the loop stops before removing the row, but the code
-                        // below still runs.
+                        // After a release, the task ends before removing the row, and the code
+                        // below does not run.
                         if (!_isValid)
                         {
-                            break;
+                            yield break;
                         }
 
                         // The row is removed from the key list only after its delete task has
