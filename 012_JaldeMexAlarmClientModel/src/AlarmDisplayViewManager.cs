@@ -153,6 +153,11 @@ namespace JaldeMex.Alarm.Client.Model
             }
             
             this.ClearDataAccess();
+            if (_displayView != null)
+            {
+                // As on a configuration change: the refresh that follows asks for keys again.
+                this.OnDisplayViewFilterModified(new FilterModifiedEventArgs(_displayView.Filter));
+            }
 
             this.BindView(_displayView, null, DataReadyType.KeysAndValues);
         }
@@ -809,6 +814,9 @@ namespace JaldeMex.Alarm.Client.Model
             this.ClearDataAccess();
             if (_displayView != null)
             {
+                // Unregisters the filter handler and sets _requestKeys, so the refresh asks for
+                // keys again.
+                this.OnDisplayViewFilterModified(new FilterModifiedEventArgs(_displayView.Filter));
                 ITask refreshTask = this.Refresh(_displayView);
                 if (refreshTask != null)
                 {
