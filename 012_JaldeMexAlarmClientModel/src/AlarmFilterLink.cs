@@ -206,9 +206,8 @@ namespace JaldeMex.Alarm.Client.Model
 
                 SetParsedRowFilter(updateTask, parsedRowFilter);
                 SetRowFiltersAsString(updateTask, args.RowFilters);
-                // The event carries the parsed SQL here, while the other steps pass on the raw
-                // value.
-                changedArgs.RowFilters = parsedRowFilter;
+                // The event carries the raw value here, as the other steps do.
+                changedArgs.RowFilters = args.RowFilters;
                 changed = true;
             }
 
