@@ -132,11 +132,10 @@ namespace JaldeMex.Alarm.Client.Model
         /// <param name="firstFilterPart">First portion of the filter to be included.</param>
         public void SetPartialFilter(string firstFilterPart)
         {
-            // ResetBrowse rebuilds the list from the old buffer before it is cleared.
-            // AddPartialFilter then rebuilds it from the new text, but only if that text is not
-            // empty; otherwise the old entries stay in the list while the buffer is empty.
-            this.ResetBrowse();
+            // The buffer is cleared before ResetBrowse rebuilds the list, so an empty text leaves
+            // an empty list. AddPartialFilter then rebuilds it from the new text if it is not empty.
             this._rowFilterBuffer.Clear();
+            this.ResetBrowse();
             this.AddPartialFilter(firstFilterPart);
         }
 
@@ -484,7 +483,8 @@ namespace JaldeMex.Alarm.Client.Model
         {
             string userFilter, parsedFilter;
             // The parse result is stored on the args even on failure. The target below is still
-            // called, then with empty user and parsed filters if the parse failed.
+            // called with the text; it parses it again with its area and category filters and
+            // keeps its filter when that fails.
             task.Prop1.Result = this.ParseRowFilter(this._rowFilterBuffer, out userFilter, out parsedFilter);
             IRowFilterCommitArgs args = new ParseSucceededEventArgs(this, userFilter, parsedFilter);
             LoggingHelper.WriteLog(LoggingConstraint.Create(30, TraceEventType.Information, "AlarmModel"), LoggingHelper.FormattedMethodName("AlarmFilterSession.CommitFilter"), FormatHelper.Create(" userFilter=\"{0}\" parsedFilter=\"{1}\"", userFilter, parsedFilter));
