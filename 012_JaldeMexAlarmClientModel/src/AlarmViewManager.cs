@@ -219,7 +219,7 @@ namespace JaldeMex.Alarm.Client.Model
             IBindableView bindableView = alarmView as IBindableView;
             if (bindableView != null)
             {
-                if (ready == DataReadyType.Add)
+                if (ready == DataReadyType.Add && rows != null)
                 {
                     _availableRecords = rows.Count; 
                 }
