@@ -173,23 +173,22 @@ namespace JaldeMex.Alarm.Client.Model
 
                 if (keys != null)
                 {
-                    // The loop stops at the first command that cannot merge and puts it back at
-                    // the tail of the queue; commands behind it are not merged in this pass, and
+                    // The loop stops at the first command that cannot merge and leaves it at
+                    // the head of the queue; commands behind it are not merged in this pass, and
                     // ExecuteAll picks them up in a later pass.
-                    for (var newcmd = DequeueCommand(); newcmd != null; newcmd = DequeueCommand())
+                    for (var newcmd = (_commands != null && _commands.Any()) ? _commands.Peek() : null; newcmd != null; newcmd = (_commands != null && _commands.Any()) ? _commands.Peek() : null)
                     {
                         if (newcmd.Type != cmd.Type)
                         {
-                            EnqueueCommand(newcmd);
                             break;
                         }
 
                         if (newcmd.Filter.Keys == null)
                         {
-                            EnqueueCommand(newcmd);
                             break;
                         }
 
+                        DequeueCommand();
                         keys = keys.Concat(newcmd.Filter.Keys);
                     }
 
