@@ -127,15 +127,18 @@ namespace JaldeMex.Alarm.Client.Model
         {
             if (_isValid)
             {
-                // Unsubscribing from a subscription !!
-                _subscription.SubscriptionChanged.Unregister(SubscriptionChangedHandler);
-
-                // The handler is unregistered first so that no events arrive while the
-                // subscription is being torn down.
-                ITask releaseTask = _subscription.Release();
-                if (releaseTask != null)
+                if (_subscription != null)
                 {
-                    releaseTask.Enqueue();
+                    // Unsubscribing from a subscription !!
+                    _subscription.SubscriptionChanged.Unregister(SubscriptionChangedHandler);
+
+                    // The handler is unregistered first so that no events arrive while the
+                    // subscription is being torn down.
+                    ITask releaseTask = _subscription.Release();
+                    if (releaseTask != null)
+                    {
+                        releaseTask.Enqueue();
+                    }
                 }
                 _subscription = null;
                 _isValid = false;
