@@ -820,18 +820,19 @@ namespace JaldeMex.Alarm.Client.Model
         {
             #region task
 
-            // Release moves straight to NoUser before running LogoutTask, and LogoutTask acts only
-            // in Releasing, so the yielded logout task changes nothing here; the session and
-            // connection status are cleared below regardless.
+            // Release moves to Releasing before running LogoutTask, so the model logs the user out,
+            // and then sets NoUser; the session and connection status are cleared below regardless.
             if (UserState != UserLogInState.NoUser && Session != null)
             {
-                UserState = UserLogInState.NoUser;
+                UserState = UserLogInState.Releasing;
 
                 var logoutTask = new IterativeTask(_taskQueue, LogoutTask);
                 if (logoutTask != null)
                 {
                     yield return logoutTask;
                 }
+
+                UserState = UserLogInState.NoUser;
             }
 
             #endregion
