@@ -88,8 +88,13 @@ namespace JaldeMex.CTAPIWrapper
         /// <summary>
         /// The result buffer must hold at least nMaxCount characters.
         /// </summary>
+        public static long ctCicode(IntPtr hCTAPI, string command, int hWin, int nMode, StringBuilder result, int nMaxCount, object o)
+        {
+            return ctCicodeNative(hCTAPI, command, hWin, nMode, result, nMaxCount, o);
+        }
+
         [DllImport("ctapi.dll", EntryPoint = "ctCicode", SetLastError = true)]
-        public static extern long ctCicode(IntPtr hCTAPI, [In, MarshalAs(UnmanagedType.LPStr)] string command, int hWin, int nMode, [MarshalAs(UnmanagedType.LPStr)] StringBuilder result, int nMaxCount, [In, MarshalAs(UnmanagedType.AsAny)] object o);
+        private static extern uint ctCicodeNative(IntPtr hCTAPI, [In, MarshalAs(UnmanagedType.LPStr)] string command, int hWin, int nMode, [MarshalAs(UnmanagedType.LPStr)] StringBuilder result, int nMaxCount, [In, MarshalAs(UnmanagedType.AsAny)] object o);
 
         [DllImport("ctapi.dll", EntryPoint = "ctCancelIO", SetLastError = true)]
         public static extern int ctCancelIO(IntPtr hCTAPI, IntPtr pctOverlapped);
