@@ -255,10 +255,11 @@ namespace MELSALIO.SCADA.OPC.DaServer
                             OpcBrowseElementInternal[] outputBrowseElements = OutputBrowseElementsFromQueue( browseElements, maxElementsReturned, out moreElements );
 
                             // either S_OK or S_FALSE are successful
-                            browseTask.Prop1 = (moreElements) ? OpcError.S_FALSE : OpcError.S_OK;
+                            BrowseContinuationPoints continuationPoints = _continuationPoints;
+                            browseTask.Prop1 = (continuationPoints == null) ? OpcError.E_FAIL : (moreElements) ? OpcError.S_FALSE : OpcError.S_OK;
                             // The leftover queue is passed as is, even when it is empty.
-                            browseTask.Prop2 = new BrowseOutput(
-                                _continuationPoints.CreateContinuationPoint( itemID, browseElements ),
+                            browseTask.Prop2 = (continuationPoints == null) ? null : new BrowseOutput(
+                                continuationPoints.CreateContinuationPoint( itemID, browseElements ),
                                 outputBrowseElements );
                         }
                         else
@@ -415,9 +416,10 @@ namespace MELSALIO.SCADA.OPC.DaServer
                                     OpcBrowseElementInternal[] outputBrowseElements = OutputBrowseElementsFromQueue( browseElements, maxElementsReturned, out moreElements );
 
                                     // either S_OK or S_FALSE are successful
-                                    browseTask.Prop1 = (moreElements) ? OpcError.S_FALSE : OpcError.S_OK;
-                                    browseTask.Prop2 = new BrowseOutput(
-                                        _continuationPoints.CreateContinuationPoint( itemID, browseElements ),
+                                    BrowseContinuationPoints continuationPoints = _continuationPoints;
+                                    browseTask.Prop1 = (continuationPoints == null) ? OpcError.E_FAIL : (moreElements) ? OpcError.S_FALSE : OpcError.S_OK;
+                                    browseTask.Prop2 = (continuationPoints == null) ? null : new BrowseOutput(
+                                        continuationPoints.CreateContinuationPoint( itemID, browseElements ),
                                         outputBrowseElements );
                                     break;
                                 // A flat list has no branches, so a branches-only browse succeeds
