@@ -97,8 +97,7 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
                 _selectedAppointment = value;
                 if (_selectedAppointment.Source != null)
                 {
-                    // This stores the source's own recurrence object, not a copy, so later edits
-                    // through this view model change it directly.
+                    // This stores the source's own recurrence object; Init edits a copy of it.
                     Recurrence = _selectedAppointment.Source.Recurrence;
                     // StartDate runs CalculateEndDate against the old end time. EndDate is then
                     // assigned as given, so the stored end is exactly the source end, not a
@@ -727,8 +726,9 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
             if (appointment != null)
             {
                 // An existing working recurrence is kept, so reopening after a save shows the
-                // saved edits. Close sets it back to the source or to null.
-                if (this._recurrence == null)
+                // saved edits. Close sets it back to the source or to null; the stored recurrence
+                // itself is copied, so edits stay off it until they are saved.
+                if (this._recurrence == null || (appointment.Source != null && this._recurrence == appointment.Source.Recurrence))
                 {
                     if(appointment.Source != null && appointment.Source.Recurrence != null)
                     {
