@@ -403,8 +403,8 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
             TimeZone timeZone = TimeZone.CurrentTimeZone;
             DaylightTime dayLightSaving = timeZone.GetDaylightChanges(VisibleRangeStart.Year);
 
-            // Removes only ReadOnlySlot entries; the slot added below is a plain Slot, so it is
-            // not removed by this call.
+            // Removes only ReadOnlySlot entries; the slot added below is a ReadOnlySlot, so the
+            // previous gap slot is removed by this call.
             this.SpecialSlots.RemoveAll(slot => slot is ReadOnlySlot);
 
             // The gap is added only when the change lies strictly inside the visible range; if the
@@ -413,8 +413,8 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
             { 
                 // The slot covers the skipped local hour, for example 02:00 to 03:00 with a
                 // one-hour delta.
-                Slot slot = new Slot(dayLightSaving.Start, dayLightSaving.Start.Add(dayLightSaving.Delta));
-                slot.IsReadOnly = false;
+                Slot slot = new ReadOnlySlot { Start = dayLightSaving.Start, End = dayLightSaving.Start.Add(dayLightSaving.Delta) };
+                slot.IsReadOnly = true;
                 this.SpecialSlots.Insert(0, slot);
                 this.RaisePropertyChanged("SpecialSlots");
             }            
