@@ -80,13 +80,14 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
 
         public void LoadCompleted(System.Collections.Generic.List<SpecialDayCategory> categories)
         {
-            // Replaced wholly, without a change notification, so bindings made before loading keep
-            // the old collection.
+            // Replaced wholly, then a change notification is raised so bindings made before loading
+            // pick up the new collection.
             Categories = new ObservableCollection<SpecialDayCategory>();
             foreach (var cat in categories)
             {
                 Categories.Add(cat);
             }
+            RaisePropertyChanged("Categories");
         }
     }
 }
