@@ -38,6 +38,7 @@ namespace JaldeMex.TimeSchedulerControls.ViewModels
             {
                 SpecialDays.Add(specialDay);
             }
+            RaisePropertyChanged("SpecialDays");
         }
     }
 }
