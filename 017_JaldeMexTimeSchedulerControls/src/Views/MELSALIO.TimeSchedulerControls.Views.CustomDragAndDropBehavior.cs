@@ -56,7 +56,7 @@ namespace JaldeMex.TimeSchedulerControls.Views
                     }
                     else
                     {
-                        disappt = state.Appointment as DisplayAppointment;
+                        disappt = draggedApp as DisplayAppointment;
                     }
 
                     // Items that aren't DisplayAppointment never block a drop.
