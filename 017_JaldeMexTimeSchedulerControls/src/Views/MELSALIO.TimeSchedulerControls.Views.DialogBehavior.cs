@@ -35,6 +35,7 @@ namespace JaldeMex.TimeSchedulerControls.Views
         {
             base.OnDetaching();
             _messenger.Unregister<GalaSoft.MvvmLight.Messaging.DialogMessage>(this, this.ShowInvalidTimeMessageBox);
+            _owner.Close();
         }
 
         public string Identifier { get; set; }
