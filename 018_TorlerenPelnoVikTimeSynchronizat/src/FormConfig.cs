@@ -334,9 +334,15 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 			{
 				pollTimeComponents = new string[]{pollTimeComponents[0], "0"};
 			}
-			// This assumes the text has already passed ValidateFormData. For example, "2:15" gives
-			// 60 * 2 + 15 = 135 minutes, and "3" gives 180.
-			newSettings.PollTimeMinutes = 60 * Int32.Parse(pollTimeComponents[0],CultureInfo.CurrentCulture) + Int32.Parse(pollTimeComponents[1],CultureInfo.CurrentCulture);
+			// Text that passed ValidateFormData always parses. For example, "2:15" gives
+			// 60 * 2 + 15 = 135 minutes, and "3" gives 180. Text that does not parse keeps the
+			// stored value.
+			int pollHours;
+			int pollMinutes;
+			if (pollTimeComponents.Length == 2 && Int32.TryParse(pollTimeComponents[0], NumberStyles.Integer, CultureInfo.CurrentCulture, out pollHours) && Int32.TryParse(pollTimeComponents[1], NumberStyles.Integer, CultureInfo.CurrentCulture, out pollMinutes))
+			{
+				newSettings.PollTimeMinutes = 60 * pollHours + pollMinutes;
+			}
 
 			newSettings.TimeSources.Clear();
 			foreach(ListViewItem listItem in listTimeSources.Items)
@@ -601,6 +607,10 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 			if (_serviceProxy.ServiceIsInstalled && _serviceProxy.StartupType != ServiceStartupType.Disabled)
 			{
 				int index = cmbStartupType.SelectedIndex;
+				if (index < 0)
+				{
+					return;
+				}
 				string itemText = (string)cmbStartupType.Items[index];
 				if(!_serviceStartupTypes.ContainsKey(itemText))
 				{
