@@ -65,7 +65,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
             // in that case.
             checkOption.Visible = checkOption.Text.Length > 0;
 
-            if (checkOption.Visible)
+            if (checkOption.Text.Length > 0)
             {
                 checkOption.Checked = checkBoxValue;
             }

@@ -92,7 +92,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
             // Without a Cancel button the client area is cut at the button's top edge, hiding the
             // empty button row.
-            if (btnCancel.Visible == false)
+            if (showCancelButton == false)
                 ClientSize = new Size(ClientSize.Width, ClientSize.Height) { Height = btnCancel.Top };
             else
             {
