@@ -215,7 +215,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
         {
             IntPtr currentHandle = NativeMethods.GetTopWindow(IntPtr.Zero);
 
-            while (true)
+            while (currentHandle != IntPtr.Zero)
             {
                 if (NativeMethods.GetParent(currentHandle) == IntPtr.Zero)
                 {
@@ -228,6 +228,8 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
                 currentHandle = NativeMethods.GetWindow(currentHandle, 2);   // 2-GW_HWNDNEXT 
             }
+
+            return IntPtr.Zero;
         }
     }
 }
