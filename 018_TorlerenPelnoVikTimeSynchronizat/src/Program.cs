@@ -186,8 +186,9 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
         /// <summary>
         /// The running copies of the program, by its process name. Under Mono another program's
-        /// process is named after the runtime, so there a copy is a process whose command line
-        /// names the program's file, from whichever folder.
+        /// process is named after the runtime, so there a copy is a process that runs the program's
+        /// file, from whichever folder: the file is the first or (after the runtime) the second word
+        /// of its command line, so a shell that starts it is not counted.
         /// </summary>
         private static Process[] GetProcessesOfProgram()
         {
@@ -198,7 +199,7 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
             {
                 try
                 {
-                    return File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Any(a => Path.GetFileName(a) == program);
+                    return File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Take(2).Any(a => Path.GetFileName(a) == program);
                 }
                 catch (IOException)
                 {
