@@ -79,6 +79,20 @@ namespace Tests.AlarmClient
         }
 
         [Fact]
+        public void ABrowseViewTurnsToItsFirstAndLastPageByNumber()
+        {
+            short filter = Adaptor.CreateFilterHnd(AlarmDisplayType.SOE, "*", null, null, null);
+            short view = Adaptor.CreateViewHnd(1, AlarmViewType.Browse, filter);
+            Adaptor.RefreshView(view);
+            Assert.True(Node.WaitFor(() => Adaptor.TotalPages(view) >= 1));
+            // Page numbers count from 0, as PageIndex does.
+            Assert.Equal(0, Adaptor.Page(view, 0));
+            Assert.Equal(0, Adaptor.Page(view, Adaptor.TotalPages(view) - 1));
+            Adaptor.DeleteViewHnd(view);
+            Adaptor.DeleteFilterHnd(filter);
+        }
+
+        [Fact]
         public void CommandsByRecordRowsAndTagChangeTheAlarms()
         {
             Node.SetState("Fan1", 0x101);

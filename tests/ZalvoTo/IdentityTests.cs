@@ -20,6 +20,7 @@ namespace Tests.ZalvoTo
             Assert.Equal(Color.FromArgb(255, 128, 0), (Color)Module1.ParseColor("255,128,0", (int)KnownColor.Window));
             Assert.Equal(Color.FromKnownColor(KnownColor.Window), (Color)Module1.ParseColor("255,x,0", (int)KnownColor.Window));
             Assert.Equal(Color.FromKnownColor(KnownColor.Window), (Color)Module1.ParseColor("300,0,0", (int)KnownColor.Window));
+            Assert.Equal(Color.FromKnownColor(KnownColor.Window), (Color)Module1.ParseColor("255,128", (int)KnownColor.Window));
             Assert.Equal(Color.FromKnownColor(KnownColor.Window), (Color)Module1.ParseColor(null, (int)KnownColor.Window));
         }
 
