@@ -203,5 +203,14 @@ namespace Tests.PlatformData
                 Assert.NotEqual(0, db.Exec("SELECT 1").ReturnError);
             }
         }
+
+        [Fact]
+        public void AFreeHandleIsFoundAboveTheLargestOneInUse()
+        {
+            var used = new System.Collections.Generic.SortedList<int, DataObjectProxy> { { 0, null }, { 1, null }, { 2, null } };
+            int lastGiven = 0;
+            Assert.Equal(3, DataManager.GetFreeHandleVer2(used, ref lastGiven));
+            Assert.Equal(3, lastGiven);
+        }
     }
 }

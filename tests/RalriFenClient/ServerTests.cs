@@ -123,6 +123,21 @@ namespace Tests.RalriFenClient
         }
 
         [Fact]
+        public void APasswordChangesInASecureSessionTheCallerStarted()
+        {
+            Start(0, Data + "version 6.69.4002\n");
+            using (Connection connection = LoggedOn())
+            {
+                connection.Server.StartSecureSession();
+                connection.ChangeUserPassword(connection.UserObjectId, "secret", "Better1");
+                connection.Server.EndSecureSession();
+                connection.LogOff();
+                connection.LogOn("Operator", "Better1");
+                Assert.True(connection.IsLoggedOn);
+            }
+        }
+
+        [Fact]
         public void FindsObjectsByIdAndNameAndListsChildrenAndDescendants()
         {
             using (Connection connection = LoggedOn())

@@ -191,5 +191,15 @@ namespace Tests.RalriFenClient
 
             Assert.Throws<InvalidOperationException>(() => new ServerSystem(XmlReader.Create(new StringReader("<System><Name>x</Name><IsEnabled>maybe</IsEnabled></System>"))));
         }
+
+        [Fact]
+        public void ARenamedSystemIsFoundByItsNewName()
+        {
+            var system = new ServerSystem("Plant");
+            var systems = new ServerSystemCollection { system };
+            system.Name = "Works";
+            Assert.Same(system, systems["Works"]);
+            Assert.False(systems.Contains("Plant"));
+        }
     }
 }
