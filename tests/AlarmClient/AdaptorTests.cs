@@ -113,6 +113,13 @@ namespace Tests.AlarmClient
                 Assert.True(Adaptor.EnableRecordNumber(Node.Cluster, 3, ++_code));
                 Assert.Equal(CommandStatus.Succeeded, Result(_code));
                 Assert.True(Node.WaitFor(() => (Node.State("Fan1") & 0x200) == 0));
+                // Commands by rows without a handle go out in batches, in the order given.
+                Assert.True(Adaptor.DisableRows(view, 0, 1, -1));
+                Assert.True(Adaptor.EnableRows(view, 0, 1, -1));
+                Assert.True(Adaptor.DisableRows(view, 0, 1, -1));
+                Assert.True(Node.WaitFor(() => (Node.State("Fan1") & 0x200) != 0));
+                System.Threading.Thread.Sleep(1500);
+                Assert.NotEqual(0, Node.State("Fan1") & 0x200);
                 Adaptor.DeleteViewHnd(view);
 
                 Assert.True(Adaptor.AddEvent((ulong)System.DateTime.UtcNow.ToFileTimeUtc(), "From the adaptor", "Fan1", Node.Cluster, ++_code));

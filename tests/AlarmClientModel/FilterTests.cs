@@ -69,5 +69,20 @@ namespace Tests.AlarmClientModel
             Assert.Equal("Pump1", filter.RowFiltersAsString);
             Assert.False(changes.TryTake(out change, 500));
         }
+
+        [Fact]
+        public void ALinkedFilterPassesOnTheRowFilterAsGiven()
+        {
+            // A view's filter linked to a named one tells its listeners the text, not the SQL.
+            var named = new AlarmFilter(Queue, FilterType.Current);
+            var linked = new AlarmFilter(Queue, FilterType.Current);
+            linked.LinkTo(named, new FilterModifiedEventFlags(FilterModifiedEventType.RowFilters)).EnqueueAndWait();
+            var changes = new BlockingCollection<FilterModifiedEventArgs>();
+            linked.FilterModified.Register(TaskManager.Default.CreateQueue("Listener"), changes.Add);
+            named.SetRowFiltersAsString("TAG=Pump*;CATEGORY=1").EnqueueAndWait();
+            FilterModifiedEventArgs change;
+            Assert.True(changes.TryTake(out change, Wait));
+            Assert.Equal("TAG=Pump*;CATEGORY=1", change.RowFilters);
+        }
     }
 }
