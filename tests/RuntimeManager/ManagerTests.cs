@@ -137,6 +137,25 @@ namespace Tests.RuntimeManager
         }
 
         [Fact]
+        public void AProcessAttachedToOneThatHasEndedStartsAgain()
+        {
+            using (var node = new Node(TwoProcesses))
+            {
+                Run(node, manager =>
+                {
+                    ITorlerenProcess alarm = manager.TorlerenProcesses[1];
+                    int ended = alarm.ProcessID;
+                    alarm.Stop();
+                    Node.Pump(() => alarm.ProcessStatus.State == InstanceStateEnum.Stopped);
+                    // As a ProcessEnd message that names the ended process does.
+                    Node.Call(alarm, "attachToProcess", ended);
+                    alarm.Start();
+                    Node.Pump(() => alarm.ProcessStatus.State == InstanceStateEnum.Running);
+                });
+            }
+        }
+
+        [Fact]
         public void ASecondLaunchHandsItsArgumentsToTheFirstAndExits()
         {
             Display.Ensure();

@@ -8,6 +8,7 @@ namespace Tests.TimeSync
     using System.Runtime.InteropServices;
     using System.Windows.Forms;
     using Torleren.PelnoVik.TimeSynchronization.Configuration;
+    using Torleren.PelnoVik.TimeSynchronization.Resources;
     using Xunit;
 
     public class FormConfigTests
@@ -35,6 +36,35 @@ namespace Tests.TimeSync
                     Field<TextBox>(form, "txtPort").Text = (standIns.Port + 1).ToString();
                     Assert.True(apply.Enabled);
                 }
+            }
+        }
+
+        [Fact]
+        public void ApplySavesWithAManualStartupTypeAndTheOffClientsPollTimeCleared()
+        {
+            Display.Ensure();
+            using (var standIns = new StandIns())
+            {
+                standIns.Install();
+                new ServiceProxy().StartupType = ServiceStartupType.Manual;
+                var settings = new ServiceSettings();
+                settings.LoadRegistrySettings();
+                settings.ConfigFilePath = Path.Combine(standIns.Folder, "TimeSyncConfig.xml");
+                using (var form = new FormConfig(settings))
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    Field<TextBox>(form, "txtPollTime").Text = string.Empty;
+                    Field<CheckBox>(form, "cbLogInformationEvents").Checked = true;
+                    Field<Button>(form, "btnApply").PerformClick();
+                }
+
+                var saved = new ServiceSettings();
+                saved.LoadRegistrySettings();
+                saved.LoadFileSettings(saved.ConfigFilePath);
+                Assert.True(saved.LogInformationEvents);
+                Assert.Equal(1440, saved.PollTimeMinutes);
+                Assert.Equal(ServiceStartupType.Manual, new ServiceProxy().StartupType);
             }
         }
 
