@@ -202,5 +202,21 @@ namespace Tests.AlarmClient
             }
             Assert.True(Node.WaitFor(() => Node.Status(Operator).State == RedundancyConnectorState.Connected, 30));
         }
+
+        [Fact]
+        public void AHangingServerLeavesTheClusterUntilItRunsAgain()
+        {
+            Assert.True(Node.WaitFor(() => Node.Status(Operator) != null && Node.Status(Operator).State == RedundancyConnectorState.Connected));
+            Node.Invoke("ServerStatus", "Hang");
+            try
+            {
+                Assert.True(Node.WaitFor(() => Node.Status(Operator).State != RedundancyConnectorState.Connected));
+            }
+            finally
+            {
+                Node.Invoke("ServerStatus", "Run");
+            }
+            Assert.True(Node.WaitFor(() => Node.Status(Operator).State == RedundancyConnectorState.Connected));
+        }
     }
 }

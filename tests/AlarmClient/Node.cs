@@ -7,6 +7,8 @@ namespace Tests.AlarmClient
     using System.Net;
     using System.Net.Sockets;
     using System.Threading;
+    using global::RalriFen.Client;
+    using global::RalriFen.Client.Simple;
     using JaldeMex.Alarm.Client.Connection.Manager;
     using JaldeMex.Alarm.Client.Model;
     using JaldeMex.Alarm.Client.Model.Interfaces;
@@ -117,6 +119,17 @@ namespace Tests.AlarmClient
                 command.Parameters.AddWithValue("time", DateTime.UtcNow);
                 command.Parameters.AddWithValue("tag", tag);
                 command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>What the server does: a method of one of its objects runs (node.txt).</summary>
+        public static void Invoke(string objectName, string method)
+        {
+            using (var connection = new Connection("Tests"))
+            {
+                connection.Connect(new ServerNode(ConnectionType.Standard, "127.0.0.1", _port));
+                connection.LogOn("Operator", "secret");
+                connection.GetObject(objectName).InvokeMethod(method);
             }
         }
 

@@ -35,6 +35,7 @@ namespace Tests.AlarmConnection
             {
                 { "Pump*", "UPPER(CIAlarmObject.AlarmSource) LIKE 'PUMP%'" },
                 { "(TAG=A OR TAG=B) AND PRIORITY=2", "((UPPER(CIAlarmObject.AlarmSource) = 'A') OR (UPPER(CIAlarmObject.AlarmSource) = 'B')) AND (CIAlarmObject.Priority = 2)" },
+                { "(TAG=A OR TAG=*) AND PRIORITY=2", "((UPPER(CIAlarmObject.AlarmSource) = 'A') OR (true=true)) AND (CIAlarmObject.Priority = 2)" },
                 { "CLUSTER=C1;TAG<>X_1", "('C1' = 'C1') AND (UPPER(CIAlarmObject.AlarmSource) NOT LIKE 'X\\_1')" },
             };
             foreach (var rowFilter in cases)
