@@ -204,7 +204,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                             break;
                         case "val":
 
-                            // WIN-25439 - filter delimiters should not be left in the filter expression
+                            // Filter delimiters should not be left in the filter expression
                             returnList.Add(element.Value.Trim('"'));
                             break;
                         case "log":

@@ -229,7 +229,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
             // filter below act on the Filter it leaves behind.
             IterativeTask applySubscriptionFilterTask = new IterativeTask(TaskQueue, t => base.SetFilterTask(parentTask, originalFilter, cookie));
             yield return applySubscriptionFilterTask;
-            //:221614: Until issue is resolved we need to modify the original filter to include sorting in the filter being sent to OPC
+            // Until issue is resolved we need to modify the original filter to include sorting in the filter being sent to OPC
             // Get all the sortings which are not part of Filter, i.e. Filter will not have sorting if it is not displayed in client
             if (_isValid)
             {
@@ -354,7 +354,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
         /// </summary>
         /// <param name="parentTask">the task that calls this method</param>
         /// <returns>an iterator for the refresh tasks</returns>
-        [SuppressMessage("Microsoft.Design", "CA2201:DoNotRaiseReservedExceptionTypes", Justification = "This is a known issue based on the interaction with the OPC code.")] // For bug fix: 391524
+        [SuppressMessage("Microsoft.Design", "CA2201:DoNotRaiseReservedExceptionTypes", Justification = "This is a known issue based on the interaction with the OPC code.")]
         private IEnumerator<ITask> RefreshAllClusters(ForkJoinTask parentTask)
         {
 
