@@ -665,28 +665,24 @@ namespace Torleren.Platform.Data
 
         public static int SetError(DataErrorLogAndInfo errorInfo)
         {
-            int result = LastErrorInfo.SetError(errorInfo);
-            return result;
+            return LastErrorInfo.SetError(errorInfo);
         }
 
         public static int SetAndLogError(DataErrorLogAndInfo errorInfo)
         {            
-            int result = LastErrorInfo.SetAndLogError(errorInfo);
-            return result;
+            return LastErrorInfo.SetAndLogError(errorInfo);
         }
 
         public static int SetAndLogError(string errorArea, string errorContext, int errorContextHandle, 
                              string errorDescription, int errorError)
         {
-            int result = LastErrorInfo.SetAndLogError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
-            return result;
+            return LastErrorInfo.SetAndLogError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
         }
 
         public static int SetError(string errorArea, string errorContext, int errorContextHandle, 
                       string errorDescription, int errorError)
         {
-            int result = LastErrorInfo.SetError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
-            return result;
+            return LastErrorInfo.SetError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
         }
 
         public static DataErrorLogAndInfo LastErrorInfo

@@ -409,8 +409,7 @@ namespace MELSALIO.SCADA.OPC.DaServer
 			if (!Configuration.OverrideMode) { properties.Remove(PropertyIDEnum.PID_V_OVERRIDEMODE); }
 			if (!Configuration.ControlMode) { properties.Remove(PropertyIDEnum.PID_V_CONTROLMODE); }
 			if (!Configuration.Status) { properties.Remove(PropertyIDEnum.PID_V_STATUS); }
-			PropertyIDEnum[] converted = properties.ToArray();
-			return converted;
+			return properties.ToArray();
 		}
 
 		protected void LogError(string title, string message)

@@ -1062,8 +1062,7 @@ namespace JaldeMex.TimeSchedulerControls
         /// <returns>System.DateTime</returns>
         public virtual DateTime GetRDBMemoryTime()
         {
-            DateTime localRDBMemTime = RDBMemTime;
-            return localRDBMemTime;
+            return RDBMemTime;
         }
 
         /// <summary>
@@ -1072,8 +1071,7 @@ namespace JaldeMex.TimeSchedulerControls
         /// <returns>System.DateTime</returns>
         public virtual DateTime GetSchedulingDiskTime()
         {
-            DateTime time = SchedulingDiskTime;
-            return time;
+            return SchedulingDiskTime;
         }
         #endregion
         #region Special days

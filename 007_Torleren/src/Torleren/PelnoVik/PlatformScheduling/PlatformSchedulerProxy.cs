@@ -99,20 +99,17 @@ namespace Torleren.PelnoVik.PlatformScheduling
             {
                 num = 0x100;
             }
-            short num2 = num;
-            return num2;
+            return num;
         }
         
         public virtual string[] GetConfigScheduleFieldNames()
         {
-            string[] configScheduleFieldNames = this.m_scheduler.GetConfigScheduleFieldNames();
-            return configScheduleFieldNames;
+            return this.m_scheduler.GetConfigScheduleFieldNames();
         }
         
         public virtual string[] GetRuntimeScheduleFieldNames()
         {
-            string[] runtimeScheduleFieldNames = this.m_scheduler.GetRuntimeScheduleFieldNames();
-            return runtimeScheduleFieldNames;
+            return this.m_scheduler.GetRuntimeScheduleFieldNames();
         }
 
         /// <summary>
@@ -129,8 +126,7 @@ namespace Torleren.PelnoVik.PlatformScheduling
         
         public virtual string[] GetCategoryFieldNames()
         {
-            string[] categoryFieldNames = this.m_scheduler.GetCategoryFieldNames();
-            return categoryFieldNames;
+            return this.m_scheduler.GetCategoryFieldNames();
         }
 
         /// <summary>
@@ -147,8 +143,7 @@ namespace Torleren.PelnoVik.PlatformScheduling
 
         public virtual string[] GetSpecialDayFieldNames()
         {
-            string[] specialDayFieldNames = this.m_scheduler.GetSpecialDayFieldNames();
-            return specialDayFieldNames;
+            return this.m_scheduler.GetSpecialDayFieldNames();
         }
 
         public virtual void GetSpecialDays([MarshalAs(UnmanagedType.U1)] bool ignoreDeleted, TaskCallbackMethod<ITask> callback)
@@ -212,8 +207,7 @@ namespace Torleren.PelnoVik.PlatformScheduling
             taskQueue = (KernelTaskQueue)(this.m_taskQueue);
             task = this.m_scheduler.GetSchedulingFileDiskTime();
             taskQueue.KerBackDoorEnqueueAndWait(task, false);
-            long diskFileTime = task.Prop1.DiskFileTime;
-            return diskFileTime;
+            return task.Prop1.DiskFileTime;
         }
 
         /// <summary>
@@ -299,8 +293,7 @@ namespace Torleren.PelnoVik.PlatformScheduling
                     torlerenError = 0x100;
                     break;
             }
-            short num2 = torlerenError;
-            return num2;
+            return torlerenError;
         }
 
         private IScheduler m_scheduler;

@@ -13,8 +13,7 @@ namespace Torleren.PelnoVik.Alarm.Server
         {
             get 
             {
-                ALM_NOTIFY_VAR_MSG_EX* rc = m_pNotifyMsg;
-                return rc;
+                return m_pNotifyMsg;
             }
         }
 
@@ -22,8 +21,7 @@ namespace Torleren.PelnoVik.Alarm.Server
         {
             get 
             {
-                sbyte* rc = m_cluster;
-                return rc;
+                return m_cluster;
             }
         }
 
@@ -31,8 +29,7 @@ namespace Torleren.PelnoVik.Alarm.Server
         {
             get 
             {
-                sbyte* rc = m_tag;
-                return rc;
+                return m_tag;
             }
         }
 
@@ -199,8 +196,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 
         public virtual unsafe byte NotOperator()
         {
-            byte rc = m_pLoneTagRef->bNot;
-            return rc;
+            return m_pLoneTagRef->bNot;
         }
 
         public virtual int GetSubscriptionCount()

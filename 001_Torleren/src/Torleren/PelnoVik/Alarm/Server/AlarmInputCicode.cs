@@ -112,8 +112,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 
         public virtual unsafe ELEMENT* GetElement()
         {
-            ELEMENT* var = this.m_pElement;
-            return var;
+            return this.m_pElement;
         }
 
         /// <summary>
@@ -121,8 +120,7 @@ namespace Torleren.PelnoVik.Alarm.Server
         /// </summary>
         public virtual byte NotOperator()
         {
-            byte var = 0;
-            return var;
+            return 0;
         }
         #endregion
     }

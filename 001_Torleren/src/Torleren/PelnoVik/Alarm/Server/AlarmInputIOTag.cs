@@ -46,14 +46,12 @@ namespace Torleren.PelnoVik.Alarm.Server
 
         public virtual unsafe ELEMENT* GetElement()
         {
-            ELEMENT* rc = m_pElement;
-            return rc;
+            return m_pElement;
         }
 
         public virtual byte NotOperator()
         {
-            byte rc = m_bNot;
-            return rc;
+            return m_bNot;
         }
 
         public virtual unsafe int GetSubscriptionCount()

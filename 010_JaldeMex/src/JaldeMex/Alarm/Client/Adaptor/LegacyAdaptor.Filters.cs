@@ -287,8 +287,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
         /// how the session was requested. </returns>
         public IRowFilterSession GetFilterSession(short handle)
         {
-            IRowFilterSession sess = this.m_filterSessions.Find(handle);
-            return sess;
+            return this.m_filterSessions.Find(handle);
         }
 
         /// <summary>

@@ -73,8 +73,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
             {
                 // Callers get only the registration side of the event, so they can add callbacks
                 // but cannot raise the event themselves.
-                IRegisterTaskCallback<DisplayViewReadyEventArgs> localRef = this.m_displayViewReady;
-                return localRef;
+                return this.m_displayViewReady;
             }
         }
 
@@ -85,8 +84,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
         {
             get
             {
-                IRegisterTaskCallback<CommandCompletedArgs> localRef = this.m_commandCompleted;
-                return localRef;
+                return this.m_commandCompleted;
             }
         }
 
@@ -97,8 +95,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
         {
             get
             {
-                IRegisterTaskCallback<GetTagByRecordNumberCompletedArgs> localRef = this.m_getTagByRecordNumberCompleted;
-                return localRef;
+                return this.m_getTagByRecordNumberCompleted;
             }
         }
 
@@ -109,8 +106,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
         {
             get
             {
-                IRegisterTaskCallback<ClearAlarmFilterNameArgs> localRef = this.m_clearAlarmFilterName;
-                return localRef;
+                return this.m_clearAlarmFilterName;
             }
         }
 
@@ -121,8 +117,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
         {
             get
             {
-                IRegisterTaskCallback<UnblockCicodeArgs> localRef = this.m_blockedCicodeCompleted;
-                return localRef;
+                return this.m_blockedCicodeCompleted;
             }
         }
 
@@ -134,8 +129,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
         {
             get
             {
-                EventQueueManager localRef = this.m_eventQueueManager;
-                return localRef;
+                return this.m_eventQueueManager;
             }
         }
 

@@ -211,8 +211,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
         {
             // The method name is left-aligned and padded to 64 characters so log columns line up.
             // For example, "X" becomes "X" followed by 63 spaces.
-            FormatHelper formatted = FormatHelper.Create("{0,-64}", method);
-            return formatted;
+            return FormatHelper.Create("{0,-64}", method);
         }
         #endregion
 
@@ -232,8 +231,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
             // "Area=1", FilterType.Alarm and a count type C give "Area=1:Alarm:C". The same three
             // inputs always give the same alias.
             sb.AppendFormat("{0}:{1}:{2}", sFilterText, type, countType);
-            string str              = sb.ToString();
-            return str;
+            return sb.ToString();
         }
         #endregion
 
