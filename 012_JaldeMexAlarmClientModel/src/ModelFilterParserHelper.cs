@@ -319,8 +319,8 @@ namespace JaldeMex.Alarm.Client.Model
         /// <param name="input">The infix filter expression to convert to postfix notation</param>
         /// <param name="re">A Regex to use to break the filter down into tokens</param>
         /// <returns>A Postfix expression</returns>
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification = "[Feature Work Item: 667087] Refactor. Client model module.")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1051:DoNotDeclareVisibleInstanceFields", Justification = "[Feature Work Item: 667027] Security Review Exception. CTAPI module.")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification = "Refactor. Client model module.")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1051:DoNotDeclareVisibleInstanceFields", Justification = "Security Review Exception. CTAPI module.")]
         private static IList<string> InfixToPostfix(string input, Regex re)
         {
             if (string.IsNullOrEmpty(input))
@@ -469,7 +469,7 @@ namespace JaldeMex.Alarm.Client.Model
             return resultList;
         }
 
-        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification = "[Feature Work Item: 667087] Refactor. Client model module.")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification = "Refactor. Client model module.")]
         private static IList<string> ValidComparisons(IList<string> postfix, IDictionary<string, TypeCode> fields)
         {
             if (postfix == null)
