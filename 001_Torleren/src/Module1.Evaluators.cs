@@ -14,12 +14,12 @@ internal unsafe partial class Module1 {
 		if (a->AlarmDevicePropTag.AlarmPropTag.AlmMgrTimeStatus == 0) {
 			b = jph((AlarmDevicePropTag*)a);
 		} else {
-			int num = (int)a->AlarmDevicePropTag.AlmPropType;
+			int propType = (int)a->AlarmDevicePropTag.AlmPropType;
 			// Types 4 through 40 map onto cases 0 through 36. For example, type 4 is case 0 (okr),
 			// type 20 is case 16 (okp), types 21 to 27 read at offset 116, type 28 is case 24
 			// (okq), and types 36 to 40 read at offset 120. Any other type falls back to jph.
-			int num2 = num - 4;
-			switch (num2) {
+			int caseIndex = propType - 4;
+			switch (caseIndex) {
 			case 0:
 				b = okr(a);
 				break;

@@ -488,7 +488,7 @@ namespace Torleren.Platform.Data
 																	int inDatabaseWidth, 
 																	int nUserDefinedTextWidth)
 				{
-					int num = 0;
+					int textWidth = 0;
 					if (dbObjectType == null)
 					{
 						return 1;
@@ -503,26 +503,26 @@ namespace Torleren.Platform.Data
 						{
 							if (inDatabaseWidth < 1 || inDatabaseWidth > 0xA6A)
 							{
-								num = nUserDefinedTextWidth;
-								if (num > nUserDefinedTextWidth)
+								textWidth = nUserDefinedTextWidth;
+								if (textWidth > nUserDefinedTextWidth)
 								{
 									return nUserDefinedTextWidth;
 								}
-								return num;
+								return textWidth;
 							}
-							num = inDatabaseWidth;
-							if (num > nUserDefinedTextWidth)
+							textWidth = inDatabaseWidth;
+							if (textWidth > nUserDefinedTextWidth)
 							{
 								return nUserDefinedTextWidth;
 							}
-							return num;
+							return textWidth;
 						}
-						num = nUserDefinedTextWidth;
-						if (num > nUserDefinedTextWidth)
+						textWidth = nUserDefinedTextWidth;
+						if (textWidth > nUserDefinedTextWidth)
 						{
 							return nUserDefinedTextWidth;
 						}
-						return num;
+						return textWidth;
 					}
 
 					if (Object.ReferenceEquals(dbObjectType, typeof(bool)))

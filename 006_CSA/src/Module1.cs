@@ -972,9 +972,9 @@ internal partial class Module1
 	{
 		IPSIValue iPSIValue = null;
 		iPSIValue = Module1.TagValueAsPSIValue(tagValue, error);
-		short num = Module1.CheckIndex(iPSIValue, index);
+		short indexError = Module1.CheckIndex(iPSIValue, index);
 		int result = 0;
-		if (num == 0)
+		if (indexError == 0)
 		{
 			if (iPSIValue != null)
 			{
@@ -985,7 +985,7 @@ internal partial class Module1
 		}
 		else if (error != null)
 		{
-			*error = num;
+			*error = indexError;
 		}
 		return result;
 	}
@@ -998,20 +998,20 @@ internal partial class Module1
 	{
 		IPSIValue iPSIValue = null;
 		iPSIValue = Module1.TagValueAsPSIValue(tagValue, error);
-		short num = Module1.CheckIndex(iPSIValue, index);
-		uint num2 = 0u;
-		if (num == 0)
+		short indexError = Module1.CheckIndex(iPSIValue, index);
+		uint result = 0u;
+		if (indexError == 0)
 		{
 			if (iPSIValue != null)
 			{
-				num2 = iPSIValue.GetAsUInt32(index);
+				result = iPSIValue.GetAsUInt32(index);
 			}
 		}
 		else if (error != null)
 		{
-			*error = num;
+			*error = indexError;
 		}
-		return num2;
+		return result;
 	}
 
 	/// <summary>
@@ -1022,20 +1022,20 @@ internal partial class Module1
 	{
 		IPSIValue iPSIValue = null;
 		iPSIValue = Module1.TagValueAsPSIValue(tagValue, error);
-		short num = Module1.CheckIndex(iPSIValue, index);
-		double num2 = 0.0;
-		if (num == 0)
+		short indexError = Module1.CheckIndex(iPSIValue, index);
+		double result = 0.0;
+		if (indexError == 0)
 		{
 			if (iPSIValue != null)
 			{
-				num2 = iPSIValue.GetAsDouble(index);
+				result = iPSIValue.GetAsDouble(index);
 			}
 		}
 		else if (error != null)
 		{
-			*error = num;
+			*error = indexError;
 		}
-		return num2;
+		return result;
 	}
 
 	/// <summary>
@@ -1791,32 +1791,32 @@ internal partial class Module1
 	internal unsafe static short VarTagBrowseGetField(CSA.CSAToPSI* r, int sessionHandle, sbyte* fieldName, sbyte* fieldValue, short fieldValueBufSize, byte bRegionalFormat)
 	{
 		IPSIValue value = null;
-		TagBrowseProxy value2 = null;
-		short num2;
-		if (Module1.TagBrowseSessionMapRootGet((TagBrowseSessionMapRoot*)((byte*)r + 60)).TryGetValue(sessionHandle, out value2))
+		TagBrowseProxy browseProxy = null;
+		short errorCode;
+		if (Module1.TagBrowseSessionMapRootGet((TagBrowseSessionMapRoot*)((byte*)r + 60)).TryGetValue(sessionHandle, out browseProxy))
 		{
 			// A null fieldName pointer is not rejected, so ToLower on the resulting string must
 			// not see null.
 			string text = Module1.ToManagedString(fieldName);
-			TagBrowseFieldId value3;
-			if (!TagBrowseField.IdLookup.TryGetValue(text.ToLower(), out value3))
+			TagBrowseFieldId fieldId;
+			if (!TagBrowseField.IdLookup.TryGetValue(text.ToLower(), out fieldId))
 			{
-				num2 = 414;
+				errorCode = 414;
 			}
 			else
 			{
-				num2 = 0;
-				TagBrowseError field = Module1.TagBrowseErrorOf(value2.GetField(value3, out value));
-				num2 = Module1.TagBrowseErrorToCode(field);
-				if (num2 == 0)
+				errorCode = 0;
+				TagBrowseError field = Module1.TagBrowseErrorOf(browseProxy.GetField(fieldId, out value));
+				errorCode = Module1.TagBrowseErrorToCode(field);
+				if (errorCode == 0)
 				{
 					// Browse fields are read as a single element.
 					int item = 0;
 					// CheckIndex also decides what happens when value is null after a successful
 					// GetField. On any index error the output buffer is emptied so the caller
 					// never reads stale text.
-					short num3 = Module1.CheckIndex(value, item);
-					if (num3 == 0)
+					short indexError = Module1.CheckIndex(value, item);
+					if (indexError == 0)
 					{
 						Module1.PSIValueToBuffer(value, item, fieldValue, fieldValueBufSize, bRegionalFormat);
 					}
@@ -1826,16 +1826,16 @@ internal partial class Module1
 						{
 							*fieldValue = 0;
 						}
-						num2 = num3;
+						errorCode = indexError;
 					}
 				}
 			}
 		}
 		else
 		{
-			num2 = 410;
+			errorCode = 410;
 		}
-		return num2;
+		return errorCode;
 	}
 
 	/// <summary>

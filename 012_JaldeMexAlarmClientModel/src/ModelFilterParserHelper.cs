@@ -484,11 +484,11 @@ namespace JaldeMex.Alarm.Client.Model
             List<string> preResults = new List<string>();
             for (int i = 0; i < postfix.Count; i++)
             {
-                string str1 = postfix[i];
+                string token = postfix[i];
 
-                if (Operator.LogicalOps.Contains(str1))
+                if (Operator.LogicalOps.Contains(token))
                 {
-                    preResults.Add(str1);
+                    preResults.Add(token);
                 }
                 else
                 {
@@ -499,19 +499,19 @@ namespace JaldeMex.Alarm.Client.Model
                         return null;
                     }
 
-                    string upperStr1 = str1.ToUpperInvariant();
-                    string str2 = postfix[++i];
-                    string str3 = postfix[++i];
+                    string upperField = token.ToUpperInvariant();
+                    string comparison = postfix[++i];
+                    string term = postfix[++i];
 
                     // The field must be a known key in upper case, and the middle token must be a
                     // comparison operator. Token order is not checked beyond this fixed triple
                     // layout.
-                    if (!fields.Keys.Contains(upperStr1) || !Operator.ComparisonOps.Contains(str2))
+                    if (!fields.Keys.Contains(upperField) || !Operator.ComparisonOps.Contains(comparison))
                     {
                         return null;
                     }
 
-                    if (fields.ContainsKey(upperStr1) && !ValidValue(fields[upperStr1], str3))
+                    if (fields.ContainsKey(upperField) && !ValidValue(fields[upperField], term))
                     {
                         return null;
                     }

@@ -16,14 +16,14 @@ namespace b
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 // Constrained region around the lock, so the lock is released even under
                 // asynchronous exceptions.
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 // The delegate is prepared ahead of time so it can run at unload without JIT
                 // failure.
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -31,7 +31,7 @@ namespace b
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
@@ -58,14 +58,14 @@ namespace b
         [PrePrepareMethod]
         private void SingletonDomainUnload(object source, EventArgs arguments)
         {
-            bool flag = false;
+            bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
                 // The same lock as AddHandler, so no handler is pushed while the stack is being
                 // enumerated.
-                Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+                Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
                 IEnumerator enumerator = this.GetEnumerator();
                 try
                 {
@@ -88,7 +88,7 @@ namespace b
             }
             finally
             {
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }

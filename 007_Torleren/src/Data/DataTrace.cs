@@ -38,35 +38,35 @@ namespace Data
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AddString(string name, sbyte* pValue)
         {
-            bool flag;
+            bool added;
             // A null native pointer is written as name=NULL, unquoted, so it can be told apart
             // from an empty quoted string.
             if (pValue == null)
             {
-                flag = this.AddString(string.Format("{0}=NULL,", name));
+                added = this.AddString(string.Format("{0}=NULL,", name));
             }
             else
             {
-                flag = this.AddString(string.Format("{0}=\"{1}\",", name, new string(pValue)));
+                added = this.AddString(string.Format("{0}=\"{1}\",", name, new string(pValue)));
             }
-            return flag;
+            return added;
         }
         
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AddString(string context)
         {
-            bool flag;
+            bool added;
             // Nothing is appended for null, and the false return tells the caller so.
             if (context == null)
             {
-                flag = false;
+                added = false;
             }
             else
             {
                 this._context = this._context + context;
-                flag = true;
+                added = true;
             }
-            return flag;
+            return added;
         }
         
         [return: MarshalAs(UnmanagedType.U1)]

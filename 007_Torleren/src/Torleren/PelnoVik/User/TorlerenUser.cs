@@ -89,16 +89,16 @@ namespace Torleren.PelnoVik.User
         /// </summary>
         public virtual int Size(Torleren.Platform.Transport.MessageVersion version)
         {
-            int num;
+            int size;
             if (this._isWinUser)
             {
-                num = Torleren.Platform.Transport.SerializationHelper.GetByteCount(this._userName, System.Text.Encoding.UTF8) + 7 + this._winUserInfoSize;
+                size = Torleren.Platform.Transport.SerializationHelper.GetByteCount(this._userName, System.Text.Encoding.UTF8) + 7 + this._winUserInfoSize;
             }
             else
             {
-                num = Torleren.Platform.Transport.SerializationHelper.GetByteCount(this._userName, System.Text.Encoding.UTF8) + 3;
+                size = Torleren.Platform.Transport.SerializationHelper.GetByteCount(this._userName, System.Text.Encoding.UTF8) + 3;
             }
-            return num;
+            return size;
         }
         
         

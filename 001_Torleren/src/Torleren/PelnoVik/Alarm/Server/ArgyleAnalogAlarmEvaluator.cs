@@ -234,13 +234,13 @@ namespace Torleren.PelnoVik.Alarm.Server
 
                 {
                     bool bLoCond;
-                    bool b24;
+                    bool bLowActive;
                     // The low threshold stays widened by hysteresis while either low or low-low is
                     // active. This stops low-low falling back to no alarm while the value is still
                     // just above the low-low limit.
-                    if ((pThisRT->wState & AlarmClassMask) == AlarmClassLow || (pThisRT->wState & AlarmClassMask) == AlarmClassLowLow) { b24 = true; }
-                    else { b24 = false; }
-                    if (b24)
+                    if ((pThisRT->wState & AlarmClassMask) == AlarmClassLow || (pThisRT->wState & AlarmClassMask) == AlarmClassLowLow) { bLowActive = true; }
+                    else { bLowActive = false; }
+                    if (bLowActive)
                     {
                         bLoCond = fVar < pThisRDB->fLoLim + pThisRDB->fHisteresis;
                     }
@@ -255,12 +255,12 @@ namespace Torleren.PelnoVik.Alarm.Server
                 }
                 {
                     bool bHiCond;
-                    bool b25;
+                    bool bHighActive;
                     // The high threshold uses hysteresis the same way when high or high-high is
                     // active.
-                    if ((pThisRT->wState & AlarmClassMask) == AlarmClassHigh || (pThisRT->wState & AlarmClassMask) == AlarmClassHighHigh) { b25 = true; }
-                    else { b25 = false; }
-                    if (b25)
+                    if ((pThisRT->wState & AlarmClassMask) == AlarmClassHigh || (pThisRT->wState & AlarmClassMask) == AlarmClassHighHigh) { bHighActive = true; }
+                    else { bHighActive = false; }
+                    if (bHighActive)
                     {
                         bHiCond = fVar > pThisRDB->fHiLim - pThisRDB->fHisteresis;
                     }
@@ -275,11 +275,11 @@ namespace Torleren.PelnoVik.Alarm.Server
                 }
                 {
                     bool bLoLoCond;
-                    bool b26;
+                    bool bLowLowActive;
                     // Low-low is checked after low, so a value below both limits ends as low-low.
-                    if ((pThisRT->wState & AlarmClassMask) == AlarmClassLowLow) { b26 = true; }
-                    else { b26 = false; }
-                    if (b26)
+                    if ((pThisRT->wState & AlarmClassMask) == AlarmClassLowLow) { bLowLowActive = true; }
+                    else { bLowLowActive = false; }
+                    if (bLowLowActive)
                     {
                         bLoLoCond = fVar < pThisRDB->fLoLoLim + pThisRDB->fHisteresis;
                     }
@@ -294,10 +294,10 @@ namespace Torleren.PelnoVik.Alarm.Server
                 }
                 {
                     bool bHiHiCond;
-                    bool b27;
-                    if ((pThisRT->wState & AlarmClassMask) == AlarmClassHighHigh) { b27 = true; }
-                    else { b27 = false; }
-                    if (b27)
+                    bool bHighHighActive;
+                    if ((pThisRT->wState & AlarmClassMask) == AlarmClassHighHigh) { bHighHighActive = true; }
+                    else { bHighHighActive = false; }
+                    if (bHighHighActive)
                     {
                         bHiHiCond = fVar > pThisRDB->fHiHiLim - pThisRDB->fHisteresis;
                     }
