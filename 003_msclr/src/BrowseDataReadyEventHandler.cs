@@ -99,7 +99,6 @@ public class BrowseDataReadyEventHandler : IDisposable
     {
 
         BrowseDataReadyEventHandler pEventHandler = null;
-        pEventHandler = null;
         if (m_instances.TryGetValue(ID, out pEventHandler))
             pEventHandler.SetRequestInformation(RequestCode, Cookie, errorOnFailure);
     }
@@ -110,7 +109,6 @@ public class BrowseDataReadyEventHandler : IDisposable
     public static void ReleaseEventHandler(int hashCode)
     {
         BrowseDataReadyEventHandler pEventHandler = null;
-        pEventHandler = null;
         if (m_instances.TryGetValue(hashCode, out pEventHandler))
         {
             m_instances.Remove(hashCode);

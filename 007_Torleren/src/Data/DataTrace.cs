@@ -72,26 +72,23 @@ namespace Data
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AddInt16(string name, short value)
         {
-            short num = value;
-            this._context = this._context + string.Format("{0}={1},", name, num.ToString());
+            this._context = this._context + string.Format("{0}={1},", name, value.ToString());
             return true;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AddInt32(string name, int value)
         {
-            int num = value;
-            this._context = this._context + string.Format("{0}={1},", name, num.ToString());
+            this._context = this._context + string.Format("{0}={1},", name, value.ToString());
             return true;
         }
         
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AddReal(string name, double value)
         {
-            double num = value;
             // G15 keeps 15 significant digits, so 0.1 is written as 0.1 rather than with its full
             // binary tail.
-            this._context = this._context + string.Format("{0}={1},", name, num.ToString("G15"));
+            this._context = this._context + string.Format("{0}={1},", name, value.ToString("G15"));
             return true;
         }
         

@@ -62,8 +62,7 @@ namespace Torleren.PelnoVik.PlatformScheduling
         [return: MarshalAs(UnmanagedType.U1)]
         protected virtual unsafe bool IgnoreFilter(sbyte* name)
         {
-            bool flag = false;
-            return flag;
+            return false;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -88,8 +88,6 @@ namespace Torleren.PelnoVik.PlatformScheduling
         {
             short num = 0;
             Task<GetResourceNameData> task = null;
-            task = null;
-            num = 0;
             KernelTaskQueue taskQueue = null;
             taskQueue = (KernelTaskQueue)(this.m_taskQueue);
             task = this.m_scheduler.GetResourceName(scheduleId);
@@ -202,7 +200,6 @@ namespace Torleren.PelnoVik.PlatformScheduling
         public virtual long GetSchedulingFileDiskTime()
         {
             Task<GetSchedulingFileDiskTimeData> task = null;
-            task = null;
             KernelTaskQueue taskQueue = null;
             taskQueue = (KernelTaskQueue)(this.m_taskQueue);
             task = this.m_scheduler.GetSchedulingFileDiskTime();
