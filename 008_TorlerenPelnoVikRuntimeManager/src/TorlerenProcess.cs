@@ -1243,8 +1243,8 @@ namespace Torleren.PelnoVik.RuntimeManager
             Match strCPUs = Regex.Match(cpus, @"\d+");
             while (strCPUs.Success)
             {
-                int num = int.Parse(strCPUs.Value);
-                cpuList.Add(num);
+                int cpu = int.Parse(strCPUs.Value);
+                cpuList.Add(cpu);
                 strCPUs = strCPUs.NextMatch();
             }
 

@@ -86,18 +86,18 @@ namespace Torleren.PelnoVik.PlatformScheduling
         /// </summary>
         public virtual unsafe short GetResourceName(int scheduleId, sbyte* pStrBuf, int nBufSize)
         {
-            short num = 0;
+            short torlerenError = 0;
             Task<GetResourceNameData> task = null;
             KernelTaskQueue taskQueue = null;
             taskQueue = (KernelTaskQueue)(this.m_taskQueue);
             task = this.m_scheduler.GetResourceName(scheduleId);
             taskQueue.KerBackDoorEnqueueAndWait(task, false);
-            num = this.ConvertSchedulerErroToTorlerenError(task.Prop1.Result);
-            if ((num == 0) && (Module1.PlatformSchedulingMarshalStringToUnMan(task.Prop1.ResourceName, pStrBuf, nBufSize) == 0))
+            torlerenError = this.ConvertSchedulerErroToTorlerenError(task.Prop1.Result);
+            if ((torlerenError == 0) && (Module1.PlatformSchedulingMarshalStringToUnMan(task.Prop1.ResourceName, pStrBuf, nBufSize) == 0))
             {
-                num = 0x100;
+                torlerenError = 0x100;
             }
-            return num;
+            return torlerenError;
         }
         
         public virtual string[] GetConfigScheduleFieldNames()
