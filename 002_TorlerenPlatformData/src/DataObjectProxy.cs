@@ -115,14 +115,14 @@ namespace Torleren.Platform.Data
         public override int SetAndLogError(DataErrorLogAndInfo errorInfo)
         {
             int nError = base.SetAndLogError(errorInfo);
-            nError     =(int)DataManager.SetError(errorInfo);
+            nError     =DataManager.SetError(errorInfo);
             return nError;
         }
 
         public override int SetAndLogError(string errorArea, string errorContext, int errorContextHandle, string errorDescription, int errorError)
         {
             int nError = base.SetAndLogError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
-            nError     =(int)DataManager.SetError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
+            nError     =DataManager.SetError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
                   return nError;
         }
 
@@ -132,15 +132,15 @@ namespace Torleren.Platform.Data
         /// </summary>
         public int SetError(DataErrorLogAndInfo errorInfo)
         {
-            int nError = (int)_lastErrorInfo.SetError(errorInfo);
-            nError     =(int)DataManager.SetError(errorInfo);
+            int nError = _lastErrorInfo.SetError(errorInfo);
+            nError     =DataManager.SetError(errorInfo);
             return nError;
         }
 
         public int SetError(string errorArea, string errorContext, int errorContextHandle, string errorDescription, int errorError)
         {
-            int nError =(int) _lastErrorInfo.SetError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
-            nError     =(int)DataManager.SetError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
+            int nError =_lastErrorInfo.SetError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
+            nError     =DataManager.SetError(errorArea, errorContext, errorContextHandle, errorDescription, errorError);
             return nError;
         }
 

@@ -417,7 +417,7 @@ namespace Torleren.Platform.Data
         return iErrorCode;
       }
 
-      outRecordsetRowCount = (int)this._dataCache.Rows.Count;
+      outRecordsetRowCount = this._dataCache.Rows.Count;
 
       iErrorCode = (int)DataErrorCode.eDataErrorNoError;
       return iErrorCode;
@@ -437,7 +437,7 @@ namespace Torleren.Platform.Data
         return iErrorCode;
       }
 
-      nOutRecordsetColumnCount = (int)this._dataCache.Columns.Count;
+      nOutRecordsetColumnCount = this._dataCache.Columns.Count;
 
       iErrorCode = (int)DataErrorCode.eDataErrorNoError;
       return iErrorCode;

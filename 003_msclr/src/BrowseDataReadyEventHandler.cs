@@ -47,7 +47,7 @@ public class BrowseDataReadyEventHandler : IDisposable
         AlarmBrowseWrapper* pClientCall = m_pClientCall;
         if (pClientCall != null)
         {
-            short rc = (short)0;
+            short rc = 0;
             // A null arg counts as success and sends rc 0.
             if (arg != null && arg.Status == DataReadyType.Failed)
             {

@@ -1413,7 +1413,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                         if (stateInt > 0)
                         {
                             var stateType = AlarmFilterConstants.GetStateType(stateInt);
-                            if (_typeLookup.TryGetValue((short)stateType, out description))
+                            if (_typeLookup.TryGetValue(stateType, out description))
                             {
                                 alarmRow["TYPE"] = description;
                             }
@@ -1875,7 +1875,7 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                 if (stateValue > 0)
                 {
                     var stateType = AlarmFilterConstants.GetStateType(stateValue);
-                    if (_typeLookup.TryGetValue((short)stateType, out description))
+                    if (_typeLookup.TryGetValue(stateType, out description))
                     {
                         alarm["TYPE"] = description;
                     }

@@ -80,7 +80,7 @@ namespace RalriFen.Client.Advanced
 
                 client.Writer.Write(linkId);
                 client.Writer.Write(sink.sinkId);
-                client.SendRequest((int)CommonMethodCode.Advise);
+                client.SendRequest(CommonMethodCode.Advise);
 
                 RalriFen.Logging.LogHelper.LogInfo(staticLoggingSource, "Advise complete");
 
@@ -101,7 +101,7 @@ namespace RalriFen.Client.Advanced
                     if (sendUnadvise)
                     {
                         RalriFen.Logging.LogHelper.LogInfo(this, "Unadvising server of event sink");
-                        client.SendRequest((int)CommonMethodCode.Unadvise);
+                        client.SendRequest(CommonMethodCode.Unadvise);
                         RalriFen.Logging.LogHelper.LogInfo(this, "Unadvise complete");
                     }
                 }
@@ -157,7 +157,7 @@ namespace RalriFen.Client.Advanced
                 throw new CommunicationsException(ExceptionMessages.Communications_UnexpectedEventDuringAdviseConnect);
             }
 
-            if (client.Reader.ReadInt32() != (int)CommonEventCode.Advise)
+            if (client.Reader.ReadInt32() != CommonEventCode.Advise)
             {
                 throw new CommunicationsException(ExceptionMessages.Communications_UnexpectedEventDuringAdviseConnect);
             }

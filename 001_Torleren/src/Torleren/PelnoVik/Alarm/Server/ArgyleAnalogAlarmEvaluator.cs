@@ -58,23 +58,23 @@ namespace Torleren.PelnoVik.Alarm.Server
 
             // Raw tick taken on every call, including disabled ones, because line 295 always
             // stores it as the base for the next rate-of-change interval.
-            iOnTicks = (int)NativeFunctions.KerRawTime();
+            iOnTicks = NativeFunctions.KerRawTime();
 
             if (Subscribed && (pThisRT->wState & AlarmDisabled) == 0)
             {
                 double dTmp;
-                dTmp = (double) m_Var.GetElement()->dwValue;
+                dTmp = m_Var.GetElement()->dwValue;
                 fVar = (float)dTmp;
-                timeStamp = (ulong)(m_Var.GetElement()->stTime);
-                qualityAndSeq = (ulong)(m_Var.GetElement()->qwQuality);
+                timeStamp = m_Var.GetElement()->stTime;
+                qualityAndSeq = m_Var.GetElement()->qwQuality;
                 short trigger;
                 trigger = (short)(m_Trigger.GetElement()->dwValue);
                 // The event time is the later of the variable and trigger timestamps.
-                if (timeStamp < (ulong)(m_Trigger.GetElement()->stTime))
+                if (timeStamp < m_Trigger.GetElement()->stTime)
                 {
-                    timeStamp = (ulong)(m_Trigger.GetElement()->stTime);
+                    timeStamp = m_Trigger.GetElement()->stTime;
                 }
-                dTmp = (double)m_SetPoint.GetElement()->dwValue;
+                dTmp = m_SetPoint.GetElement()->dwValue;
                 fSetPoint = (float)dTmp;
 
 
@@ -188,9 +188,9 @@ namespace Torleren.PelnoVik.Alarm.Server
                         {
                             // An active deviation takes the later of the event time and the
                             // setpoint's time as its on time.
-                            if (timeStamp < (ulong)(m_SetPoint.GetElement()->stTime))
+                            if (timeStamp < m_SetPoint.GetElement()->stTime)
                             {
-                                timeStamp = (ulong)(m_SetPoint.GetElement()->stTime);
+                                timeStamp = m_SetPoint.GetElement()->stTime;
                             }
                             // Calculate on time
                             iMillis = NativeFunctions.ConvertLongToInt((long)timeStamp);

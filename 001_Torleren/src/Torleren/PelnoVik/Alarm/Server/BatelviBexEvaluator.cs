@@ -151,7 +151,7 @@ namespace Torleren.PelnoVik.Alarm.Server
         {
             get
             {
-                return (ALMRUNTIME*)m_pAlarmRT;
+                return m_pAlarmRT;
             }
         }
 

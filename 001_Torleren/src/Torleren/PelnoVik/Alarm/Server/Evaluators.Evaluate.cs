@@ -48,7 +48,7 @@ namespace Torleren.PelnoVik.Alarm.Server
         /// </summary>
         protected bool DelayElapsed(int since, int delay)
         {
-            int held = (int)NativeFunctions.KerRawTime() - since;
+            int held = NativeFunctions.KerRawTime() - since;
             if (delay <= 0 || held >= delay)
             {
                 return true;
@@ -88,7 +88,7 @@ namespace Torleren.PelnoVik.Alarm.Server
             }
             else if (m_conditionSince == 0)
             {
-                m_conditionSince = (int)NativeFunctions.KerRawTime();
+                m_conditionSince = NativeFunctions.KerRawTime();
             }
             bool on = condition && DelayElapsed(m_conditionSince, m_Delay != null ? m_Delay->iDelay : 0);
             if (condition && !on)
@@ -147,7 +147,7 @@ namespace Torleren.PelnoVik.Alarm.Server
                 return;
             }
 
-            int tick = (int)NativeFunctions.KerRawTime();
+            int tick = NativeFunctions.KerRawTime();
             int delta = tick - m_lastTick;
             int held = (Deviation > 0 ? Limit(ConditionDeviationHigh, setpoint + Deviation, value, true) | Limit(ConditionDeviationLow, setpoint - Deviation, value, false) : 0)
                 | (Rate > 0 && delta > 0 && Rate < Math.Abs((m_lastValue - value) * 1000 * NativeFunctions.AnalogPeriod / delta) ? 1 << ConditionRate : 0)

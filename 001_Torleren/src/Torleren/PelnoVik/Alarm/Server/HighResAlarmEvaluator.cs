@@ -48,7 +48,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 
 						if (Var != null && (Var->wFlags & (long)((long)ELEMFLAG.READSUCCESS | (long)ELEMFLAG.WRITESUCCESS)) == (long)((long)ELEMFLAG.READSUCCESS | (long)ELEMFLAG.WRITESUCCESS))
 						{
-							ulong lTime = (ulong)Var->Time;
+							ulong lTime = Var->Time;
 							int nTime = ConvertLongToInt((long)lTime);
 							// The element time is in 100 ns ticks; the remainder within one second
 							// divided by 10000 gives milliseconds, e.g. 12345678 ticks leaves
@@ -265,8 +265,8 @@ namespace Torleren.PelnoVik.Alarm.Server
 			switch (HresTimeType)	//set up the HRES record
 			{
 				case (int)TIME.DATE:
-					Tnow = (uint)UsrTimeSub((int)pHres->Time, 7);
-					Toff = (uint)UsrTimeSub((int)pHres->Time, 0);
+					Tnow = (uint)UsrTimeSub(pHres->Time, 7);
+					Toff = (uint)UsrTimeSub(pHres->Time, 0);
 					// Two BCD digits in the top byte give the hour, e.g. Tm 0x14305025 reads as
 					// 14:30:50 plus 25 hundredths, so milliSec becomes 250.
 					nOffSet = ((Tm >> 28 & 0x0F) * 10) + ((Tm >> 24 & 0x0F) * 1);
@@ -288,8 +288,8 @@ namespace Torleren.PelnoVik.Alarm.Server
 					break;
 
 				case (int)TIME.HHMMSSMIL:
-					Tnow = (uint)UsrTimeSub((int)pHres->Time, 7);
-					Toff = (uint)UsrTimeSub((int)pHres->Time, 0);
+					Tnow = (uint)UsrTimeSub(pHres->Time, 7);
+					Toff = (uint)UsrTimeSub(pHres->Time, 0);
 					// HHMMSSMIL packs the time as decimal digits, e.g. 143050250 gives hour 14,
 					// minute 30, second 50 and 25 hundredths.
 					nOffSet = (Tm / 1000000);
@@ -303,8 +303,8 @@ namespace Torleren.PelnoVik.Alarm.Server
 					break;
 
 				case (int)TIME.HHMMSS:
-					Tnow = (uint)UsrTimeSub((int)pHres->Time, 7);
-					Toff = (uint)UsrTimeSub((int)pHres->Time, 0);
+					Tnow = (uint)UsrTimeSub(pHres->Time, 7);
+					Toff = (uint)UsrTimeSub(pHres->Time, 0);
 					// HHMMSS here is milliseconds since midnight, e.g. 52250250 gives hour 14,
 					// minute 30, second 50 and 250 ms.
 					nOffSet = (Tm / 3600000);
@@ -323,7 +323,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 					break;
 
 				case (int)TIME.HHMMSS24:
-					Tnow = (uint)UsrTimeSub((int)pHres->Time, 7);
+					Tnow = (uint)UsrTimeSub(pHres->Time, 7);
 					nOffSet = (((Tm >> 28 & 0x0F) * 10) + (Tm >> 24 & 0x0F)) * 3600;
 					nOffSet += (((Tm >> 20 & 0x0F) * 10) + (Tm >> 16 & 0x0F)) * 60;
 					nOffSet += (((Tm >> 12 & 0x0F) * 10) + (Tm >> 8 & 0x0F));
@@ -338,7 +338,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 					break;
 
 				case (int)TIME.HHMMSS24_MILLISEC:
-					Tnow = (uint)UsrTimeSub((int)pHres->Time, 7);
+					Tnow = (uint)UsrTimeSub(pHres->Time, 7);
 					nOffSet = ((Tm / 1000000) * 3600) + (((Tm / 10000) % 100) * 60) + (((Tm / 100) % 100) * 1);
 					if (((uint)(KerTimeCount() - Tnow + Hres24HrDeadBand)) < nOffSet)
 						Tnow = Tnow - 86400;
@@ -348,7 +348,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 					break;
 
 				case (int)TIME.HHMMSS24_MILLISEC2:
-					Tnow = (uint)UsrTimeSub((int)pHres->Time, 7);
+					Tnow = (uint)UsrTimeSub(pHres->Time, 7);
 					nOffSet = ((Tm / 3600000) * 3600) + (((Tm / 60000) % 60) * 60) + (((Tm / 1000) % 60) * 1);
 					if (((uint)(KerTimeCount() - Tnow + Hres24HrDeadBand)) < nOffSet)
 						Tnow = Tnow - 86400;
@@ -358,7 +358,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 					break;
 
 				case (int)TIME.DATE_WINDOWS:
-					Tnow = (uint)(UsrTimeSub((int)pHres->Time, 7) + 86400);
+					Tnow = (uint)(UsrTimeSub(pHres->Time, 7) + 86400);
 
 					nOffSet = (((Tm >> 28 & 0x0F) * 10) + (Tm >> 24 & 0x0F)) * 3600;
 					nOffSet += (((Tm >> 20 & 0x0F) * 10) + (Tm >> 16 & 0x0F)) * 60;
@@ -384,7 +384,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 					break;
 
 				case (int)TIME.DATE_WINDOWS_MILLISEC:
-					Tnow = (uint)(UsrTimeSub((int)pHres->Time, 7) + 86400);
+					Tnow = (uint)(UsrTimeSub(pHres->Time, 7) + 86400);
 
 					nOffSet = ((Tm / 1000000) * 3600) + (((Tm / 10000) % 100) * 60) + (((Tm / 100) % 100));
 					days = nOffSet / (60 * 60 * 24);
@@ -405,7 +405,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 					break;
 
 				case (int)TIME.DATE_WINDOWS_MILLISEC2:
-					Tnow = (uint)(UsrTimeSub((int)pHres->Time, 7) + 86400);
+					Tnow = (uint)(UsrTimeSub(pHres->Time, 7) + 86400);
 
 					nOffSet = ((Tm / 3600000) * 3600) + (((Tm / 60000) % 60) * 60) + (((Tm / 1000) % 60));
 					days = nOffSet / (60 * 60 * 24);
@@ -444,7 +444,7 @@ namespace Torleren.PelnoVik.Alarm.Server
 			m_Timer.StateChanged -= new IAlarmInput.StateChangedHandler(TimerChangedHandler);
 			m_Timer.Unsubscribe();
 
-			if ((pHres->Status & (int)ALMINT_STS_ON) != 0)
+			if ((pHres->Status & ALMINT_STS_ON) != 0)
 			{
 				AlmRuntimeSetOnTime((ALMRUNTIME*)rt, (uint)pHres->Time, pHres->milliSec);
 			}

@@ -324,7 +324,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 
             connection = (IRecordQuery)m_userSession;
 
-            task = connection.GetNextRecordNumber((int)currentID, filterStr, cluster, (int)cicode);
+            task = connection.GetNextRecordNumber(currentID, filterStr, cluster, cicode);
 
             return task;
         }
