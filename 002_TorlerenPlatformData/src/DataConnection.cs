@@ -614,7 +614,7 @@ namespace Torleren.Platform.Data
             if (_connection == null)
             {
                 // A connection must be opened
-                error = 6;
+                error = (int)DataErrorCode.eDataErrorConnectionNotExists;
                 return error;
             }
 
@@ -1459,7 +1459,7 @@ namespace Torleren.Platform.Data
             }
             else
             {
-                error = 6;
+                error = (int)DataErrorCode.eDataErrorConnectionNotExists;
             }
 
             // The transaction is disposed after Close, because disposing it earlier would leave
@@ -1590,7 +1590,7 @@ namespace Torleren.Platform.Data
             // Connection is not opened!
             if (_connection == null)
             {
-                error = 6;
+                error = (int)DataErrorCode.eDataErrorConnectionNotExists;
                 return error;
             }
 
@@ -1679,7 +1679,7 @@ namespace Torleren.Platform.Data
             // returns 11. The stored _transaction is attached to every command created afterwards.
             if (_transaction != null)
             {
-                return 11; // Tansaction is in progress.
+                return (int)DataErrorCode.eDataErrorTransactionAlreadyPending; // Tansaction is in progress.
             }
 
             int error = 0;
@@ -1743,7 +1743,7 @@ namespace Torleren.Platform.Data
             else
             {
                 // 12 means no transaction is in progress, for both commit and rollback.
-                error = 12;
+                error = (int)DataErrorCode.eDataErrorNoActiveTransaction;
             }
 
             return error;
@@ -1792,7 +1792,7 @@ namespace Torleren.Platform.Data
             }
             else
             {
-                error = 12;
+                error = (int)DataErrorCode.eDataErrorNoActiveTransaction;
             }
 
             return error;
@@ -1911,14 +1911,14 @@ namespace Torleren.Platform.Data
 
             if (fieldType == null)
             {
-                error = 2;
+                error = (int)DataErrorCode.eDataErrorWrongArgument;
                 return error;
             }
 
             // Connection is not opened!
             if (_connection == null)
             {
-                error = 6;
+                error = (int)DataErrorCode.eDataErrorConnectionNotExists;
                 return error;
             }
 
@@ -2002,7 +2002,7 @@ namespace Torleren.Platform.Data
             // Connection is not opened!
             if (_connection == null)
             {
-                error = 6;
+                error = (int)DataErrorCode.eDataErrorConnectionNotExists;
                 return error;
             }
 
@@ -2084,7 +2084,7 @@ namespace Torleren.Platform.Data
             // Connection is not opened!
             if (_connection == null)
             {
-                error = 6;
+                error = (int)DataErrorCode.eDataErrorConnectionNotExists;
                 return error;
             }
 
@@ -2097,7 +2097,7 @@ namespace Torleren.Platform.Data
             // The append needs the definition from DeviceOpen, and returns 18 without it.
             if (DeviceTableDefinition == null)
             {
-                error = 18;
+                error = (int)DataErrorCode.eDataErrorDataInconsistent;
                 return error;
             }
 
@@ -2235,7 +2235,7 @@ namespace Torleren.Platform.Data
             // Connection is not opened!
             if (_connection == null)
             {
-                error = 6;
+                error = (int)DataErrorCode.eDataErrorConnectionNotExists;
                 return error;
             }
 
@@ -2320,7 +2320,7 @@ namespace Torleren.Platform.Data
             // Connection is not opened!
             if (_connection == null)
             {
-                error = 6;
+                error = (int)DataErrorCode.eDataErrorConnectionNotExists;
                 return error;
             }
 
@@ -2493,7 +2493,7 @@ namespace Torleren.Platform.Data
                 if (queryTimeOut < -1)
                 {
                     isDefined = true;
-                    error = 2;
+                    error = (int)DataErrorCode.eDataErrorWrongArgument;
                     queryTimeOut = 30;
                 }
                 else if (queryTimeOut == -1)
@@ -2515,7 +2515,7 @@ namespace Torleren.Platform.Data
                 }
                 else
                 {
-                    error = 2;
+                    error = (int)DataErrorCode.eDataErrorWrongArgument;
                 }
             }
 
@@ -2550,7 +2550,7 @@ namespace Torleren.Platform.Data
                 {
                     isDefined = false;
                     connectionTimeOut = 30;
-                    error = 2;
+                    error = (int)DataErrorCode.eDataErrorWrongArgument;
                 }
             }
             else

@@ -356,7 +356,7 @@ namespace Torleren.Platform.Data
             DbDataReader reader = _reader;
             if (reader == null || reader.IsClosed)
             {
-                retVal = 16;
+                retVal = (int)DataErrorCode.eDataErrorRecordsetIsClosed;
                 return retVal;
             }
 
@@ -572,7 +572,7 @@ namespace Torleren.Platform.Data
             DbDataReader reader = _reader;
             if (reader == null || reader.IsClosed)
             {
-                retVal = 16;
+                retVal = (int)DataErrorCode.eDataErrorRecordsetIsClosed;
                 return retVal;
             }
             table = new DataTableCache("TransContextTable", null);
