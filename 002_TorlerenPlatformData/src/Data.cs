@@ -501,7 +501,7 @@ namespace Torleren.Platform.Data
 						// width 20 with user width 30 gives 20.
 						if (inDatabaseWidth > 0)
 						{
-							if (inDatabaseWidth < 1 || inDatabaseWidth > 0xA6A)
+							if (inDatabaseWidth < 1 || inDatabaseWidth > TypeCodeTextMaximalLegacyWidth)
 							{
 								textWidth = nUserDefinedTextWidth;
 								if (textWidth > nUserDefinedTextWidth)
@@ -533,7 +533,7 @@ namespace Torleren.Platform.Data
 					{
 						if (inDatabaseWidth > 0)
 						{
-							if (inDatabaseWidth < 1 || inDatabaseWidth > 0xA6A)
+							if (inDatabaseWidth < 1 || inDatabaseWidth > TypeCodeTextMaximalLegacyWidth)
 								return nUserDefinedTextWidth;
 							if (inDatabaseWidth > nUserDefinedTextWidth)
 								return nUserDefinedTextWidth;

@@ -188,7 +188,7 @@ namespace Torleren.PelnoVik.RuntimeManager
                     // Resizes the form so the list fits its rows. For example, with no groups and
                     // 4 rows of 17 px, height = 45 + 68 = 113. With the list at 350 px, the form
                     // shrinks by 237 px.
-                    int height = (listView.Groups.Count + 1) * 45;
+                    int height = (listView.Groups.Count + 1) * grpHeaderHeight;
                     foreach (ListViewItem lvi in listView.Items)
                     {
                         height += lvi.Bounds.Height;
