@@ -479,10 +479,10 @@ internal unsafe partial class Module1
     internal static int pendingCount;
     internal static uint pendingExitCode;
     internal static bool progressFlag;
-    internal static d.Progress.State progressStateFirst;
-    internal static d.Progress.State progressStateFourth;
-    internal static d.Progress.State progressStateSecond;
-    internal static d.Progress.State progressStateThird;
+    internal static CrtImplementationDetails.Progress.State progressStateFirst;
+    internal static CrtImplementationDetails.Progress.State progressStateFourth;
+    internal static CrtImplementationDetails.Progress.State progressStateSecond;
+    internal static CrtImplementationDetails.Progress.State progressStateThird;
     internal static System.EventHandler qmk;
     [DllImport(NativeLibrary)] internal static extern std.AlarmMapTree._Node* AlarmNodeMax(std.AlarmMapTree._Node* p0);
     [DllImport(NativeLibrary)] internal static extern void ApplyServerSettings(byte* p0, ServerSettings* p1);

@@ -1222,22 +1222,22 @@ internal partial class Module1
 
     internal static void ThrowNestedLoadException(Exception innerException, Exception nestedException)
     {
-        throw new d.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadError(string errorMessage)
     {
-        throw new d.ModuleLoadException(errorMessage);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
     }
 
     internal static void ThrowModuleLoadError(string errorMessage, Exception innerException)
     {
-        throw new d.ModuleLoadException(errorMessage, innerException);
+        throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
     }
 
     internal static void RegisterUninitializer(EventHandler handler)
     {
-        d.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+        CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
     }
 
     [SecuritySafeCritical]
@@ -1288,26 +1288,26 @@ internal partial class Module1
 
     internal static void ResetInitProgress()
     {
-        progressStateThird = default(d.Progress.State);
+        progressStateThird = default(CrtImplementationDetails.Progress.State);
     }
 
     internal static void ResetCleanupProgress()
     {
-        progressStateSecond = default(d.Progress.State);
+        progressStateSecond = default(CrtImplementationDetails.Progress.State);
     }
 
     internal static void ResetExitProgress()
     {
-        progressStateFourth = default(d.Progress.State);
+        progressStateFourth = default(CrtImplementationDetails.Progress.State);
     }
 
     internal static void ResetStartupProgress()
     {
-        progressStateFirst = default(d.Progress.State);
+        progressStateFirst = default(CrtImplementationDetails.Progress.State);
     }
 
     [SecurityCritical]
-    internal static unsafe void ReportAppDomainInitFailure(d.LanguageSupport* self)
+    internal static unsafe void ReportAppDomainInitFailure(CrtImplementationDetails.LanguageSupport* self)
     {
         qmr((ModuleLoadTarget*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         qls();
@@ -1315,7 +1315,7 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void ReportUnloadRegistrationFailure(d.LanguageSupport* self)
+    internal static unsafe void ReportUnloadRegistrationFailure(CrtImplementationDetails.LanguageSupport* self)
     {
         qmr((ModuleLoadTarget*)self, "The C++ module failed to load during registration for the unload events.\n");
         // The uninitializer handler is registered after the failure message is set. That message

@@ -163,7 +163,7 @@ namespace common {
     internal partial struct DateTime { }
     internal partial struct Interval { }
 }
-namespace d {
+namespace CrtImplementationDetails {
     internal partial struct LanguageSupport { }
 }
 internal partial struct fy

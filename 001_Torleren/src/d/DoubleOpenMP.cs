@@ -6,7 +6,7 @@ using System.Security;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-namespace d
+namespace CrtImplementationDetails
 {
     [Serializable]
 internal class OpenMPWithMultipleAppdomainsException : Exception
