@@ -1,7 +1,7 @@
 // The native half's functions and globals that the managed code names: each declared as its
 // call sites use it and imported from NativeLibrary. No managed body is written for any of them.
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 using std;
 using JaldeMex.Alarm.Client.Adaptor;
 

@@ -1,4 +1,4 @@
-using b;
+using CrtImplementationDetails;
 using System;
 using std;
 using System.Runtime.CompilerServices;

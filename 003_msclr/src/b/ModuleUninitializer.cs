@@ -5,7 +5,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Security;
 using System.Threading;
 
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Stack of handlers that run at unload, newest first, because the stack enumerates in LIFO

@@ -1,4 +1,4 @@
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// The CRT's initialization progress of one part of the module (native, per-domain, per-process).
