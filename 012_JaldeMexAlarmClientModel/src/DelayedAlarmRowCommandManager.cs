@@ -176,8 +176,9 @@ namespace JaldeMex.Alarm.Client.Model
                     // The loop stops at the first command that cannot merge and leaves it at
                     // the head of the queue; commands behind it are not merged in this pass, and
                     // ExecuteAll picks them up in a later pass.
-                    for (var newcmd = (_commands != null && _commands.Any()) ? _commands.Peek() : null; newcmd != null; newcmd = (_commands != null && _commands.Any()) ? _commands.Peek() : null)
+                    while (_commands.Any())
                     {
+                        var newcmd = _commands.Peek();
                         if (newcmd.Type != cmd.Type)
                         {
                             break;
