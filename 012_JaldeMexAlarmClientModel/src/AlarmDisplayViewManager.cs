@@ -82,14 +82,6 @@ namespace JaldeMex.Alarm.Client.Model
         {
             if (_isValid == true)
             {
-                if (_displayView != null)
-                {
-                    // Runs the handler so it unregisters itself from the view filter before
-                    // release. The handler does nothing unless keys were requested for a
-                    // static-pagination filter.
-                    this.OnDisplayViewFilterModified(new FilterModifiedEventArgs(_displayView.Filter));
-                }
-            
                 // The poll timer is stopped before the data accesses are released, so no bind is
                 // queued against released views.
                 if (_checkForNewDataTask != null)
@@ -153,11 +145,6 @@ namespace JaldeMex.Alarm.Client.Model
             }
             
             this.ClearDataAccess();
-            if (_displayView != null)
-            {
-                // As on a configuration change: the refresh that follows asks for keys again.
-                this.OnDisplayViewFilterModified(new FilterModifiedEventArgs(_displayView.Filter));
-            }
 
             this.BindView(_displayView, null, DataReadyType.KeysAndValues);
         }
@@ -814,9 +801,6 @@ namespace JaldeMex.Alarm.Client.Model
             this.ClearDataAccess();
             if (_displayView != null)
             {
-                // Unregisters the filter handler and sets _requestKeys, so the refresh asks for
-                // keys again.
-                this.OnDisplayViewFilterModified(new FilterModifiedEventArgs(_displayView.Filter));
                 ITask refreshTask = this.Refresh(_displayView);
                 if (refreshTask != null)
                 {
@@ -850,6 +834,14 @@ namespace JaldeMex.Alarm.Client.Model
                         TraceEventType.Information, AlarmModel.LoggingCategory),
                     LoggingHelper.FormattedMethodName("AlarmDisplayViewManager.ClearDataAccess"));
             
+            if (_displayView != null)
+            {
+                // Runs the handler so it unregisters itself from the view filter and sets
+                // _requestKeys, so the next refresh asks for keys again. The handler does nothing
+                // unless keys were requested for a static-pagination filter.
+                this.OnDisplayViewFilterModified(new FilterModifiedEventArgs(_displayView.Filter));
+            }
+
             // Pending refreshes are cancelled before the data accesses they target are released.
             this.CancelPendingRefreshTasks();
             this.ReleaseKeyDataAccess();
