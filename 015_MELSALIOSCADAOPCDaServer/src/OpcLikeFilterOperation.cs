@@ -60,10 +60,9 @@ namespace MELSALIO.SCADA.OPC.DaServer
                                 return true;
                         }
 
-                        // Retrying the whole target lets "*" match when no suffix did, for example
-                        // with the pattern "*" against "X" giving an empty remaining pattern,
-                        // which matches.
-                        return Match(target, pattern.Substring(patternIndex), caseSensitive);
+                        // No suffix matched, so the rest of the pattern must match the empty rest
+                        // of the target.
+                        return Match(target.Substring(source), pattern.Substring(patternIndex), caseSensitive);
 
                     case '?':
                         if (source >= target.Length)
@@ -92,12 +91,23 @@ namespace MELSALIO.SCADA.OPC.DaServer
 
                         var prev = '\0';
 
+                        // A class that the pattern ends before closing matches nothing.
+                        if (patternIndex >= pattern.Length)
+                        {
+                            return false;
+                        }
+
                         // If the next character is ! then we actually need [^
                         if (pattern[patternIndex] == '!')
                         {
                             // The first read takes the '!' and the second takes the first
                             // character of the class list.
                             destination = ConvertCase(pattern[patternIndex++], caseSensitive);
+
+                            if (patternIndex >= pattern.Length)
+                            {
+                                return false;
+                            }
 
                             destination = ConvertCase(pattern[patternIndex++], caseSensitive);
 
