@@ -697,6 +697,14 @@ namespace MELSALIO.SCADA.OPC.DaServer
                     // updates.
                     item.ValueUpdated -= HandleItemUpdate;
                     _items.Remove(serverHandle);
+                    // The item also leaves the group's other sets and its pending update, so the
+                    // group neither activates it again nor reports it.
+                    _activeItems.Remove(item);
+                    _deadBandOverriddenItems.Remove(item);
+                    _updateRateOverriddenItems.Remove(item);
+                    _updates = _updates
+                        .Where(x => !x.Value.Contains(item))
+                        .ToDictionary(x => x.Key, x => x.Value);
                     item.Dispose();
 
                     _serverDiagnostics.RemoveItem(_opcServerHandle, _serverGroupHandle, serverHandle);
