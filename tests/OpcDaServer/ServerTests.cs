@@ -259,6 +259,24 @@ namespace Tests.OpcDaServer
         }
 
         [Fact]
+        public void ARemovedItemsPendingValueIsNotSent()
+        {
+            using (var host = new Host())
+            {
+                var group = host.AddGroup("G", 2000);
+                var updates = new List<OpcItemState>();
+                group.ItemUpdateCallback += (g, states, t, type) => { lock (updates) updates.AddRange(states); };
+                var h = Host.AddItems(group, "Utility.Pump1", "Utility.Pump2");
+                Thread.Sleep(300);
+                OpcError[] errors;
+                Assert.Equal(OpcError.S_OK, group.RemoveItems(new[] { h[0] }, out errors));
+                Assert.True(WaitFor(() => { lock (updates) return updates.Count > 0; }));
+                lock (updates)
+                    Assert.Equal(new uint[] { 2 }, updates.Select(s => s.ClientHandle));
+            }
+        }
+
+        [Fact]
         public void TheFirstValueAndAChangeInTheIoServerReachTheDataCallback()
         {
             using (var host = new Host())
@@ -363,6 +381,11 @@ namespace Tests.OpcDaServer
             Assert.False(like("Pump5", "Pump[0-2]", true));
             Assert.False(like("Pump12", "Pump#", true));
             Assert.False(like("Pump1x", "Pump1", true));
+            // After '*' the rest of the pattern is matched against what is left of the target.
+            Assert.False(like("AB", "A*A?", true));
+            // A class the pattern leaves open matches nothing.
+            Assert.False(like("Pump1", "Pump[", true));
+            Assert.False(like("Pump1", "Pump[!", true));
         }
 
         [Fact]
