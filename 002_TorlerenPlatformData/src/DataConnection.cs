@@ -696,6 +696,13 @@ namespace Torleren.Platform.Data
             {
                 error = 4; // internal
 
+                // The reader is closed here too, so the connection can run further commands.
+                if (reader != null)
+                {
+                    reader.Close();
+                    reader.Dispose();
+                }
+
                 SetAndLogError("GetRecordset", "", this.Handle, exc.Message, error);
                 dataExc = new DataException(_lastErrorInfo);
                 dataExc.OriginalException = exc;
@@ -2127,9 +2134,10 @@ namespace Torleren.Platform.Data
                 DataTableCache.Row.Cell cell = row.Cells[i];
 
                 columns += column.ColumnName;
-                // Cell values go through ToString, so a null cell value throws here rather than
-                // producing SQL NULL.
-                values += ToSqlLiteral(cell.Value.ToString(), (column.NETType == typeof(string)) || (column.NETType == typeof(DateTime)));
+                // A null or DBNull cell gives SQL NULL. Other values are written in the invariant
+                // culture, and a date in the sortable form (2000-01-02T03:04:05).
+                object value = cell.Value is DateTime ? ((DateTime)cell.Value).ToString("s", CultureInfo.InvariantCulture) : cell.Value;
+                values += (value == null || value is DBNull) ? "NULL" : ToSqlLiteral(Convert.ToString(value, CultureInfo.InvariantCulture), (column.NETType == typeof(string)) || (column.NETType == typeof(DateTime)));
 
                 if (i < table.Header.Columns.Count - 1)
                 {
