@@ -140,6 +140,12 @@ namespace Tests.PlatformData
 
                     row.Rows.Add(0, cells);
                     Assert.Equal(0, db.Call("SQLDeviceAppend", b => db.Connection.DeviceAppend(b, row)).ReturnError);
+                    // A null cell is appended as NULL.
+                    cells.Cells[0].Value = "8";
+                    cells.Cells[1].Value = "Dev8";
+                    cells.Cells[2].Value = null;
+                    Assert.Equal(0, db.Call("SQLDeviceAppend", b => db.Connection.DeviceAppend(b, row)).ReturnError);
+                    Assert.Equal("1", setup.Scalar("SELECT count(*) FROM " + table + " WHERE id = 8 AND level IS NULL"));
                     Assert.Equal(0, db.Call("SQLDeviceQuery", b => db.Connection.DeviceQuery(b, "UPDATE " + table + " SET level = 4 WHERE id = 7")).ReturnError);
                     Assert.Equal("4", setup.Scalar("SELECT level FROM " + table + " WHERE name = 'Dev7'"));
                     Assert.Equal(0, db.Call("SQLDeviceZap", b => db.Connection.DeviceZap(b)).ReturnError);
