@@ -43,8 +43,8 @@ namespace Tests.RalriFenClient
             Start(1, Data + "state Standby\n");
         }
 
-        /// <summary>Starts server s (stopping the one there) on the data given.</summary>
-        private void Start(int s, string data)
+        /// <summary>Starts server s (stopping the one there) on the data given, on a new port or its own.</summary>
+        private void Start(int s, string data, bool samePort = false)
         {
             if (_servers[s] != null)
             {
@@ -52,10 +52,13 @@ namespace Tests.RalriFenClient
                 _servers[s].WaitForExit();
             }
             File.WriteAllText(_data[s], data);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _ports[s] = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            if (!samePort)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                _ports[s] = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+            }
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalriFenServer.exe");
             _servers[s] = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" \"{_data[s]}\" --port {_ports[s]}") { UseShellExecute = false, RedirectStandardOutput = true });
             _servers[s].StandardOutput.ReadLine();
@@ -199,6 +202,35 @@ namespace Tests.RalriFenClient
                 Assert.Equal("Plant.Pump1", updated.ObjectName);
                 pump.UnregisterPropertyUpdates();
                 watcher.UnregisterObjectUpdates();
+            }
+        }
+
+        [Fact]
+        public void AfterTheServerRestartsTheNextConnectionToTheNodeGetsEventsAgain()
+        {
+            var node = new ServerNode(ConnectionType.Standard, "127.0.0.1", _ports[0]);
+            Connection Connect()
+            {
+                var connection = new Connection("Tests");
+                connection.Connect(node);
+                connection.LogOn("Operator", "secret");
+                return connection;
+            }
+
+            using (Connection before = Connect())
+            {
+                before.GetObject("Plant.Pump1").RegisterForPropertyUpdates("Setpoint");
+                Start(0, Data, true);
+                using (Connection watcher = Connect())
+                using (Connection other = Connect())
+                {
+                    DBObject pump = watcher.GetObject("Plant.Pump1");
+                    var arrived = new ManualResetEventSlim();
+                    pump.PropertyUpdated += (s, e) => arrived.Set();
+                    pump.RegisterForPropertyUpdates("Setpoint");
+                    other.GetObject("Plant.Pump1").SetProperty("Setpoint", 61.5);
+                    Assert.True(arrived.Wait(TimeSpan.FromSeconds(10)));
+                }
             }
         }
 

@@ -186,6 +186,10 @@ namespace RalriFen.Client.Advanced
                 if (linkId == -1)
                 {
                     client.Dispose();
+                    lock (lockObject)
+                    {
+                        sinks.Remove(this);
+                    }
                     return;
                 }
 
@@ -218,6 +222,10 @@ namespace RalriFen.Client.Advanced
             catch (CommunicationsException e)
             {
                 client.Dispose();
+                lock (lockObject)
+                {
+                    sinks.Remove(this);
+                }
                 RalriFen.Logging.LogHelper.LogErrorException(this, e, "Exception processing event");
             }
         }
