@@ -174,9 +174,13 @@ namespace Torleren.PelnoVik.TimeSynchronization.Configuration
 
         /// <summary>
         /// Raised for success, failure and cancellation alike, and the dialog closes in every case.
+        /// A failure of the work is shown to the user first.
         /// </summary>
         private void Work_Completed(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                UserInterface.ShowMessage(ConfigProgram.GetLocalizedString("Error"), e.Error.Message, MessageBoxIcon.Hand);
+
             // Close the window to clean up properly.
             Close();
         }

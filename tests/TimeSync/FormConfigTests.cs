@@ -68,6 +68,28 @@ namespace Tests.TimeSync
             }
         }
 
+        [Fact]
+        public void AFailureOfTheWorkInAProgressBoxIsShown()
+        {
+            Display.Ensure();
+            using (var box = new FormProgressBox((s, e) => throw new InvalidOperationException("The service did not stop."), null, "Stopping", ProgressBarStyle.Marquee))
+            using (var closer = new Timer { Interval = 50 })
+            {
+                string shown = null;
+                closer.Tick += (s, e) =>
+                {
+                    foreach (var message in Application.OpenForms.OfType<FormMessage>().ToList())
+                    {
+                        shown = Field<Label>(message, "lblCaption").Text + ": " + Field<RichTextBox>(message, "richTxtMessage").Text;
+                        message.Close();
+                    }
+                };
+                closer.Start();
+                box.ShowDialog();
+                Assert.Equal("Error: The service did not stop.", shown);
+            }
+        }
+
         [DllImport("libtorleren-user32.so")]
         private static extern IntPtr GetTopWindow(IntPtr window);
 
