@@ -206,7 +206,11 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
         {
             if (_isValid)
             {
-                // The subscription is marked invalid first, so queued tasks and callbacks that run
+                // The cache is detached while the subscription is still valid, as DetachCache
+                // does nothing after release.
+                DetachCache(task);
+
+                // The subscription is then marked invalid, so queued tasks and callbacks that run
                 // later return early.
                 _isValid = false;
                 _connection = null;
@@ -217,8 +221,6 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
                     _subscription.Dispose();
                     _subscription = null;
                 }
-
-                DetachCache(task);
 
                 if (_categoryToAttributeDef != null)
                 {
