@@ -55,8 +55,9 @@ namespace JaldeMex.Alarm.Client.Connection.Manager
 
         private IEnumerator<ITask> InitializeTasks(IAlarmFilter filter)
         {
-            // A second Initialize does nothing, so the filter is applied only once until Release.
-            if (!_isValid)
+            // A second Initialize does nothing, so the filter is applied only once. After Release
+            // the subscription is gone, so Initialize does nothing either.
+            if (!_isValid && _subscription != null)
             {
                 _isValid = true;
 
