@@ -100,8 +100,8 @@ namespace JaldeMex.TimeSchedulerControls
                         //must be disposed OTHERWISE, when a new instance of the control is being loaded, 
                         //the cleanup code for the previous control instance will run *after* (first line) the setup
                         //code for the new control, resulting in the newly added templates being removed. 
-                        _hwndSource.Dispose();
                         _hwndSource.RootVisual = null;
+                        _hwndSource.Dispose();
                     }
 
                     // Disposal order is control, host, view model, resource tree, then worker. The
