@@ -68,23 +68,33 @@ namespace Tests.TimeSync
             }
         }
 
+        /// <summary>
+        /// Starts a timer that closes the program's message boxes as the message loop runs, and hands on
+        /// each one's "caption: text".
+        /// </summary>
+        private static Timer CloseMessages(Action<string> shown)
+        {
+            var closer = new Timer { Interval = 50 };
+            closer.Tick += (s, e) =>
+            {
+                foreach (var message in Application.OpenForms.OfType<FormMessage>().ToList())
+                {
+                    shown(Field<Label>(message, "lblCaption").Text + ": " + Field<RichTextBox>(message, "richTxtMessage").Text);
+                    message.Close();
+                }
+            };
+            closer.Start();
+            return closer;
+        }
+
         [Fact]
         public void AFailureOfTheWorkInAProgressBoxIsShown()
         {
             Display.Ensure();
+            string shown = null;
             using (var box = new FormProgressBox((s, e) => throw new InvalidOperationException("The service did not stop."), null, "Stopping", ProgressBarStyle.Marquee))
-            using (var closer = new Timer { Interval = 50 })
+            using (CloseMessages(text => shown = text))
             {
-                string shown = null;
-                closer.Tick += (s, e) =>
-                {
-                    foreach (var message in Application.OpenForms.OfType<FormMessage>().ToList())
-                    {
-                        shown = Field<Label>(message, "lblCaption").Text + ": " + Field<RichTextBox>(message, "richTxtMessage").Text;
-                        message.Close();
-                    }
-                };
-                closer.Start();
                 box.ShowDialog();
                 Assert.Equal("Error: The service did not stop.", shown);
             }
@@ -141,20 +151,11 @@ namespace Tests.TimeSync
         public void PollTimeIsHoursAndMinutesOfAtMost168Hours59()
         {
             Display.Ensure();
+            string shown = null;
             using (var standIns = new StandIns())
             using (var form = new FormConfig(new ServiceSettings { ConfigFilePath = Path.Combine(standIns.Folder, "TimeSyncConfig.xml") }))
-            using (var closer = new Timer { Interval = 50 })
+            using (CloseMessages(text => shown = text))
             {
-                string shown = null;
-                closer.Tick += (s, e) =>
-                {
-                    foreach (var message in Application.OpenForms.OfType<FormMessage>().ToList())
-                    {
-                        shown = Field<Label>(message, "lblCaption").Text + ": " + Field<RichTextBox>(message, "richTxtMessage").Text;
-                        message.Close();
-                    }
-                };
-                closer.Start();
                 Field<CheckBox>(form, "cbEnableTimeClient").Checked = true;
                 Field<TextBox>(form, "txtPort").Text = "6150";
                 Field<ListView>(form, "listTimeSources").Items.Add(new TimeSourceListItem("nodeB"));
