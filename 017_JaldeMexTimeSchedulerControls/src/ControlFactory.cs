@@ -98,7 +98,7 @@ namespace JaldeMex.TimeSchedulerControls
                     if (_hwndSource != null && (!_hwndSource.IsDisposed))
                     {
                         //must be disposed OTHERWISE, when a new instance of the control is being loaded, 
-                        //the cleanup code for the previous control instance will run *after* (first line) the setup
+                        //the cleanup code for the previous control instance will run *after* the setup
                         //code for the new control, resulting in the newly added templates being removed. 
                         _hwndSource.RootVisual = null;
                         _hwndSource.Dispose();
