@@ -208,6 +208,7 @@ namespace Tests.RalriFenClient
         [Fact]
         public void AfterTheServerRestartsTheNextConnectionToTheNodeGetsEventsAgain()
         {
+            // All connections share one node, unlike LoggedOn's, as the client keeps one event sink a node.
             var node = new ServerNode(ConnectionType.Standard, "127.0.0.1", _ports[0]);
             Connection Connect()
             {
